@@ -1,0 +1,6 @@
+using Telvirex.TWS.Server.SocketsEx;
+
+namespace Telvirex.TWS.Server.SIPMonitor
+{
+	public delegate void OnEventServerHandler(ISocketConnection conn, string eventMessage);
+}

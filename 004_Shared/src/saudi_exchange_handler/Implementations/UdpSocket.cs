@@ -1,0 +1,6 @@
+using Telvirex.TWS.GenericClass;
+
+namespace Telvirex.TWS.GenericClass
+{
+    public delegate void updateUserInfoCompletedEvent();
+  }

@@ -1,0 +1,9 @@
+namespace StateModels
+{
+    internal class ChannelState
+    {
+        public string Label;
+
+        public int Amount;
+    }
+}

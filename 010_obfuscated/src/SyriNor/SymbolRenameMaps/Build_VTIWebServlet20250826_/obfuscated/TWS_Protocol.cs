@@ -1,0 +1,9 @@
+namespace ServiceStartup
+{
+	internal class ModuleInitializer
+	{
+		internal static void Initialize()
+		{
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Telvirex.TWS.Server
+{
+	public interface IProvider : Telvirex.TWS.GenericClass.IGenericProvider
+	{
+		string m_szSiteGrappe { get; set; }
+	}
+}
