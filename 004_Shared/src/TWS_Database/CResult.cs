@@ -1,0 +1,14 @@
+namespace TWS_Database
+{
+    /// <summary>Outcome of a controller or database call: Ok unless an error message was set.</summary>
+    public class CResult
+    {
+        public string ErrorMessage { get; set; }
+        public bool Ok => string.IsNullOrEmpty(ErrorMessage);
+    }
+
+    public class CResult<T> : CResult
+    {
+        public T Result { get; set; }
+    }
+}
