@@ -1,0 +1,32 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using TWS_Database;
+
+namespace TWS_Context
+{
+    public static partial class CContext
+    {
+        public static partial class Controllers
+        {
+            public static CParametersController Parameters { get; } = new CParametersController();
+        }
+    }
+
+    /// <summary>Reads stored parameters: the owner's own value (for the application when one is named), else the global one, else the default.</summary>
+    public class CParametersController
+    {
+        public string GetValue(string key) => GetValue<string>(key, null);
+
+        public T GetValue<T>(string key, T defaultValue = default(T), string ownerGuid = null, string application = null)
+        {
+            var stored = CContext.Database.Queryable<CParameter>().Where(p => p.Name == key).ToList();
+            var parameter = stored.FirstOrDefault(p => ownerGuid != null && p.OwnerGuid == ownerGuid && (application == null || p.Application == application))
+                ?? stored.FirstOrDefault(p => ownerGuid != null && p.OwnerGuid == ownerGuid && string.IsNullOrEmpty(p.Application))
+                ?? stored.FirstOrDefault(p => string.IsNullOrEmpty(p.OwnerGuid));
+            if (parameter?.Value == null) return defaultValue;
+            try { return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(parameter.Value); }
+            catch (Exception) { return defaultValue; }
+        }
+    }
+}
