@@ -9,7 +9,7 @@ using TWS_Logger;
 namespace TWS_Server_Console
 {
     /// <summary>The TWS Server's start: reads App.config, initialises the context, starts the services, runs until Ctrl+C.</summary>
-    public static class Program
+    public static partial class Program
     {
         public static int Main(string[] args)
         {
@@ -29,14 +29,40 @@ namespace TWS_Server_Console
                 if (key.StartsWith("Port.")) ports[key.Substring(5)] = int.Parse(settings[key]);
             CContext.Init(settings["DataPath"] ?? "TWS_Data", settings["ConfigPath"] ?? "TWS_Config", ports);
             LoadSeed(settings["SeedFile"] ?? "Data/TWS_Data.json");
+            StartShared();
+            StartCleaning();
+            StartSecurity();
+            StartRules();
+            StartPjSip();
+            StartSipMonitor();
             CLogger.Info("TWS Server is up (data {0}, config {1})", CContext.DataPath, CContext.ConfigPath);
         }
 
         public static void Stop()
         {
             CLogger.Info("TWS Server is stopping");
+            StopSipMonitor();
+            StopPjSip();
+            StopRules();
+            StopSecurity();
+            StopCleaning();
+            StopShared();
             CContext.Database.Dispose();
         }
+
+        // Each part's start and stop, written in Program.<Part>.cs beside this file when the part is in the build.
+        static partial void StartShared();
+        static partial void StopShared();
+        static partial void StartCleaning();
+        static partial void StopCleaning();
+        static partial void StartSecurity();
+        static partial void StopSecurity();
+        static partial void StartRules();
+        static partial void StopRules();
+        static partial void StartPjSip();
+        static partial void StopPjSip();
+        static partial void StartSipMonitor();
+        static partial void StopSipMonitor();
 
         /// <summary>Fills an empty database from the shipped configuration: { "Collection": [ {document}, ... ], ... }.</summary>
         private static void LoadSeed(string seedFile)
