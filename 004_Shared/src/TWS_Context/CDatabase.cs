@@ -45,15 +45,18 @@ namespace TWS_Context
 
         public CResult Delete<T>(IEnumerable<string> guids, int batchSize = 1000)
         {
-            return Run(() =>
+            int affected = 0;
+            var result = Run(() =>
             {
                 var all = guids.ToList();
                 for (int i = 0; i < all.Count; i += batchSize)
                 {
                     var batch = all.Skip(i).Take(batchSize).Select(g => new BsonValue(g));
-                    Collection<T>().DeleteMany(Query.In("_id", batch));
+                    affected += Collection<T>().DeleteMany(Query.In("_id", batch));
                 }
             });
+            result.AffectedDocuments = affected;
+            return result;
         }
 
         /// <summary>Inserts raw documents (the shipped configuration) into a collection, "Guid" becoming the id.</summary>

@@ -1,9 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
-using Telvirex.TWS.ShareDatabase;
-using Telvirex.TWS.ShareConstants;
-using Telvirex.TWS.ShareInterfaces;
 
 namespace Telvirex.TWS.GenericClass
 {
@@ -149,6 +146,13 @@ namespace Telvirex.TWS.GenericClass
             Swaphold = false;
             Conference = false;
             Callback = false;
+            AnswerWithVideo = false;
+            DropConference = false;
+            HoldConference = false;
+            UnholdConference = false;
+            SingleStepTransfer = false;
+            DivertCall = false;
+            MultiTransfer = false;
         }
         #endregion
     }

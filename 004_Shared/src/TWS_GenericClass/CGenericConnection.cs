@@ -294,7 +294,7 @@ namespace Telvirex.TWS.GenericClass
                         cc.CallYear = cc.TimeStart.Year;
                         cc.CallMonth = cc.TimeStart.Month;
                         cc.CallDay = cc.TimeStart.Day;
-                        cc.CallDayOfMonth = (int)cc.TimeStart.DayOfWeek;
+                        cc.CallDayOfMonth = cc.TimeStart.Day;
                         cc.CallHour = cc.TimeStart.Hour;
                         cc.N = 1;
                         cc.UserGuid = callToModify.UserGuid;

@@ -16,6 +16,7 @@ namespace TWS_Logger
         public static void Error(string format, params object[] args) => Write("ERROR", format, args);
         public static void Error(Exception e, bool withStack = false) => Write("ERROR", withStack ? e?.ToString() : e?.Message);
         public static void Error(Exception e, string message) => Write("ERROR", message + " " + e?.Message);
+        public static void Error(Exception e, string format, params object[] args) => Write("ERROR", Format(format, args) + " " + e?.Message);
         public static void ErrorLog(string source, Exception e, string format, bool withStack, params object[] args)
             => Write("ERROR", source + Format(format, args) + (withStack ? Environment.NewLine + e : ""));
 

@@ -1,6 +1,4 @@
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Interface;
-using Telvirex.TWS.Communication;
+using TWS_Context;
 
 namespace Telvirex.TWS.GenericClass
 {

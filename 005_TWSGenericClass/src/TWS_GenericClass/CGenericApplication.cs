@@ -1,14 +1,10 @@
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Interface;
-using Telvirex.TWS.Communication;
+using TWS_Context;
 using System.Net.Sockets;
 using System.CodeDom;
 using System.Security.Policy;
 using System.ServiceModel;
-using Telvirex.TWS.Communication.Interface;
-using Telvirex.TWS.ExceptionNS;
-using Telvirex.TWS.DataBase;
-using Telvirex.TWS.Constants;
+using TWS_Database;
+using TWS_Constants;
 using System.Data.SqlClient;
 
 namespace Telvirex.TWS.GenericClass

@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using SELDAREX_Logger;
+using TWS_Logger;
 
 
 namespace RalvaNex

@@ -3,8 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
-using SELDAREX_Context;
-using SELDAREX_Logger;
+using TWS_Context;
+using TWS_Logger;
 
 namespace RalvaNex
 {

@@ -7,7 +7,6 @@ using TWS_Constants;
 using TWS_Context;
 using TWS_Database;
 using TWS_Interfaces;
-using TWS_Localizing;
 using TWS_Logger;
 
 namespace RalvaNex
@@ -89,6 +88,7 @@ namespace RalvaNex
                             if (seterror != EError.None)
                             {
                                 CLogger.Info(c_CAN_T_DELETE_RULE, seterror.ToString());
+                                result.ErrorMessage = seterror.ToString();
                                 return result;
                             }
                             else if (!deleteAllCase)
@@ -188,7 +188,7 @@ namespace RalvaNex
                             resultDomaine[i] = GetUserRules(CTwsApplicationsGuids.CAL, profile?.Guid, domains[i], true);
                         }
                     }
-                    List<CProfile> profiles = resultDomaine.Union(result.Result).Where(x => x != null).ToList();
+                    List<CProfile> profiles = resultDomaine.Union(result.Result ?? new CProfile[0]).Where(x => x != null).ToList();
                     if (profiles.Count > 0)
                     {
                         result.Result = profiles.ToArray();
@@ -343,9 +343,9 @@ namespace RalvaNex
                     if (oldActiveProfile == null || oldActiveProfile.Guid != guidProfile)
                     {
                         rules = Get_RulesObject(CTwsApplicationsGuids.CAL, guidUser, ERuleType.User, false);
-                        rules.KeepRulesInCacheWhileAdminUpdateOrMultiUpdates = true;
                         if (rules != null)
                         {
+                            rules.KeepRulesInCacheWhileAdminUpdateOrMultiUpdates = true;
                             lock (GetProfileLock())
                             {
                                 rules.ProfileActive = oldActiveProfile;
@@ -365,7 +365,7 @@ namespace RalvaNex
                                         if (resultResultprod.Result.RulesGuids != null && resultResultprod.Result.RulesGuids.Count > 0)
                                         {
                                             CRulesSorter sorter = new CRulesSorter();
-                                            resultRullesList = rules.Where(r => resultResultprod.Result.RulesGuids[r.Guid] == ERuleActivationState.Activated)
+                                            resultRullesList = rules.Where(r => resultResultprod.Result.RulesGuids.Contains(r.Guid))
                                                                     .OrderBy(r => r, sorter);
                                             if (resultRullesList != null && resultRullesList.ToList().Count() > 0)
                                             {
@@ -377,13 +377,13 @@ namespace RalvaNex
                                 SaveRulesActivation(rules, guidUser);
                             }
                             TryToSaveAProfile(CTwsApplicationsGuids.CAL, guidProfile, guidUser, true);
+                            rules.KeepRulesInCacheWhileAdminUpdateOrMultiUpdates = false;
                             rules = Get_RulesObject(CTwsApplicationsGuids.CAL, guidUser, ERuleType.User, false);
                             if (rules != null)
                             {
                                 result.Result = SyncProfileRules(guidProfile, rules, true);
                             }
                         }
-                        rules.KeepRulesInCacheWhileAdminUpdateOrMultiUpdates = false;
                     }
                     else if (oldActiveProfile != null && oldActiveProfile.Guid == guidProfile)
                     {

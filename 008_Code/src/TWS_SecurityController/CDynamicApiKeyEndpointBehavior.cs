@@ -14,7 +14,7 @@ namespace TWS_SecurityController
         public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
         {
             CDynamicApiKeyMessageInspector inspector = new CDynamicApiKeyMessageInspector();
-            clientRuntime.ClientMessageInspectors.Add(inspector);
+            clientRuntime.MessageInspectors.Add(inspector);
         }
 
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)

@@ -20,7 +20,7 @@ namespace ServiceControl
     /// <summary>
     /// Windows Service management
     /// </summary>
-    internal class ManagedService
+    internal partial class ManagedService
     {
 
         /// <summary>

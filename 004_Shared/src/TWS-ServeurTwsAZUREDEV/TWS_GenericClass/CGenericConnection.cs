@@ -169,7 +169,7 @@ namespace Telvirex.TWS.GenericClass
                                 phone.RedList = "RedList";
                                 phone.Value = "000";
                                 phone.RawValue = "000";
-                                genericConnexion.p_genericSpeakers[0].m_publicUserNumber = "000";
+                                genericConnexion.p_genericLastRedirectedSpeaker.m_publicUserNumber = "000";
                             }
                             else
                             {

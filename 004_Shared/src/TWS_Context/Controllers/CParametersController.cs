@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using TWS_Constants;
 using TWS_Database;
 
 namespace TWS_Context
@@ -27,6 +28,21 @@ namespace TWS_Context
             if (parameter?.Value == null) return defaultValue;
             try { return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(parameter.Value); }
             catch (Exception) { return defaultValue; }
+        }
+
+        public T GetValue<T>(EParameter key, T defaultValue = default(T), string ownerGuid = null, string application = null)
+            => GetValue(key.ToString(), defaultValue, ownerGuid, application);
+
+        public T GetValue<T>(EParameterKeys key, T defaultValue = default(T), string ownerGuid = null, string application = null)
+            => GetValue(key.ToString(), defaultValue, ownerGuid, application);
+
+        /// <summary>Stores the global value of a parameter (set by the install and the services, not by a user).</summary>
+        public CResult SetValueForInstall<T>(string key, T value)
+        {
+            var parameter = CContext.Database.Queryable<CParameter>().FirstOrDefault(p => p.Name == key && string.IsNullOrEmpty(p.OwnerGuid))
+                ?? new CParameter { Name = key };
+            parameter.Value = TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(value);
+            return CContext.Database.Save(parameter);
         }
     }
 }

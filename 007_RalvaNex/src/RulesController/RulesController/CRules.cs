@@ -4,14 +4,13 @@ using System.Collections.Generic;
 using TWS_Constants;
 using TWS_Database;
 using TWS_Context;
-using TWS_Localizing;
 using TWS_Logger;
 using RalvaNex;
 
 namespace RalvaNex
 {
     
-    public class CRules : List<CRule>
+    public partial class CRules : List<CRule>
     {
         #region LES ATTRIBUTS
         private String m_UserGuid;
@@ -419,7 +418,7 @@ namespace RalvaNex
         
         private Int32 FindLastIndexRuleType(ERuleType ruleType, Int32 newpriority)
         {
-            return FindIndex(r => (r.RuleType == ruleType && r.Priority == newpriority));
+            return FindLastIndex(r => (r.RuleType == ruleType && r.Priority == newpriority));
         }
         #endregion
         #endregion

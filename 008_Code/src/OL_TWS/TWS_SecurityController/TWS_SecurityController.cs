@@ -12,10 +12,12 @@ using TWS_Interfaces;
 using TWS_Logger;
 using TWS_SecurityController;
 using System.Diagnostics;
+using TWS_Dongle;
+using YjX67mq3cCbr4SC9UV;
 
 namespace Licensing
 {
-    internal static class LicenseGuard
+    internal static partial class LicenseGuard
     {
         public enum ValidityState { Default, Valid, Unlimited, ALL, SecureLock, SecureLock2 };
         public enum SerialSource { SecureLockamphithearter, firstBlood, SecureLockAlone, SecureLockDuo, SerialCodeMulti, SerialCodeLocal };
@@ -127,6 +129,7 @@ namespace Licensing
         {
             try
             {
+                if (String.IsNullOrEmpty(Ck3)) return false; // an empty serial never verifies a code
                 if (serialSource == SerialSource.SecureLockDuo && Ct == Literals.mPL1auOhl4(1134))
                 {
                     return true;

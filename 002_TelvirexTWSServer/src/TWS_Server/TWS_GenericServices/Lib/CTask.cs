@@ -84,6 +84,7 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
             {
                 int cpt = 0;
                 int limit = 0;
+                select = select?.ToList().AsQueryable();
                 do 
                 {
                     string[] IdsColl = null;
@@ -123,8 +124,8 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
                     DateTime DateTime;
                     if (DateTime.TryParse(time,out DateTime))
                     {
-                        string hourconfig = DateTime.ToString("hh:mm");
-                        string hourServer = DateTime.Now.ToString("hh:mm");
+                        string hourconfig = DateTime.ToString("HH:mm");
+                        string hourServer = DateTime.Now.ToString("HH:mm");
 
                         if (hourconfig == hourServer)
                         {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using TWS_Constants;
 using TWS_Context;
 using TWS_Database;
-using TWS_Database.Extensions;
 using TWS_Logger;
 
 namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
@@ -64,6 +63,7 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
                                 {
                                     ext = "." + (EMediaFileType.Wav.ToString().ToLower());
                                 }
+                                if (ext == "") continue;
 
                                 if (System.IO.File.Exists(doc.MediaFile.Path.ToLower().Replace(ext, ".jpg")))
                                 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using TWS_Context;
 using TWS_Database;
-using TWS_Database.Extensions;
 using TWS_Logger;
 
 namespace Telvirex.TWS.Server.TWS_GenericServices.Lib

@@ -396,7 +396,7 @@ namespace Telvirex.TWS.GenericClass
                         }
                     }
 
-                    sQuery = sQuery.Substring(0, sQuery.Length - 1);
+                    sQuery = sQuery.TrimEnd(' ', ',');
                     sQuery += @")";
                     sQuery += @" VALUES (";
                     for (iCount = 0; iCount < iParam; iCount++)

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SELDAREX_Logger;
-using SELDAREX_Context;
-using SELDAREX_Constants;
-using SELDAREX_Database;
-using SELDAREX_Interfaces;
+using TWS_Logger;
+using TWS_Context;
+using TWS_Constants;
+using TWS_Database;
+using TWS_Interfaces;
 
 namespace RalvaNex
 {
@@ -71,7 +71,7 @@ namespace RalvaNex
 						{
 							if (_profile_triggered.RulesGuids == null || string.IsNullOrEmpty(_profile_triggered.RulesGuids.FirstOrDefault(_current_rule_guid => _current_rule_guid == _rule.Guid)))
 							{
-								if (_rule.RuleType == ERuleType.DisableRule && _rule.ApplicationGuid == CSeldarexApplicationsGuids.RUL)
+								if (_rule.RuleType == ERuleType.DisableRule && _rule.ApplicationGuid == CTwsApplicationsGuids.RUL)
 								{
 									if (_profile_triggered.RulesGuids == null)
 										_profile_triggered.RulesGuids = new List<string>();
@@ -156,7 +156,7 @@ namespace RalvaNex
 
 				if (_is_forwarding_rule_profile_updated)
 				{
-					_RefreshRulesForPABXSipProfile(CSeldarexApplicationsGuids.CAL, _UserGuid, _profile_triggered.UserGuid, _disable_rule);
+					_RefreshRulesForPABXSipProfile(CTwsApplicationsGuids.CAL, _UserGuid, _profile_triggered.UserGuid, _disable_rule);
 				}
 
 				if (_rules.RuleShouldBePlayedInSoftphone && !_is_user_an_sip_peer_user(_rules.UserGuid))
@@ -170,7 +170,7 @@ namespace RalvaNex
 
 		private String ResolveRuleApplication(CRule _rule, EPbxType _pbx_type)
 		{
-			var _application_guid = CSeldarexApplicationsGuids.RUL;
+			var _application_guid = CTwsApplicationsGuids.RUL;
 			if(_rule == null)
 			{
 				return String.Empty;
@@ -182,11 +182,11 @@ namespace RalvaNex
 				 && string.IsNullOrEmpty(_rule.ForwardMediaFile.OwnerGuid) && string.IsNullOrEmpty(_rule.ForwardMediaFile.Path)
 				 && string.IsNullOrEmpty(_rule.ForwardMediaFile.URL) && _rule.ForwardMediaFile.MediaType == EMediaSELDAREXType.NONE
 				  || ((_rule.ForwardToVoiceMail || _rule.ForwardNumber == ETWSGlobalName.ASTERISK_VOICEMAIL.ToString())
-				   && (!string.IsNullOrEmpty(_rule.UserGuid) && CContext.Controllers.Authorizations.IsUserAuthorizedToApplication(CSeldarexApplicationsGuids.MAL, _rule.UserGuid )))) &&
+				   && (!string.IsNullOrEmpty(_rule.UserGuid) && CContext.Controllers.Authorizations.IsUserAuthorizedToApplication(CTwsApplicationsGuids.MAL, _rule.UserGuid )))) &&
 				(!_rule.IsDateFiltered && _rule.RuleType != ERuleType.DisableRule && ERuleForwardPBXLimit.IsForwardAbleOnPBX(_rule.ForwardType, _pbx_type))
 				)
 			{
-				_application_guid = CSeldarexApplicationsGuids.PHP;
+				_application_guid = CTwsApplicationsGuids.PHP;
 			}
 			CLogger.Info("_get_application_guid_for_rule, fRuleGuid: {0}, fUserGuid: {1}, fShouldBePlayedInSoftphone: {2}, fApplication: {3}", _rule.Guid, _rule.UserGuid, _rule_should_be_played_in_softphone, _application_guid);
 			return _application_guid;
@@ -214,7 +214,7 @@ namespace RalvaNex
 				{
 					if (_deny_rules == null || _deny_rules.Length == 0)
 					{
-						_should_create &= !(_rules.Any(_rule => _rule.RuleType != ERuleType.DisableRule && (_rule.ForwardType != ERuleForwardType.VM && _rule.ForwardType != ERuleForwardType.NONE)));
+						_should_create &= !(_rules.Any(_rule => _rule.RuleType != ERuleType.DisableRule && (_rule.ForwardType != EForwardType.VM && _rule.ForwardType != EForwardType.NONE)));
 					}
 					else
 					{
@@ -253,21 +253,22 @@ namespace RalvaNex
 
 					_rules.Where(_rule => _rule.ForwardMediaFile != null && !string.IsNullOrEmpty(_rule.ForwardMediaFile.Guid)).Select(_rule => _rule.ForwardMediaFile.Guid).ToList().ForEach(delegate (string _media_file_guid)
 					{
-						var _media_file = SELDAREX_Context.CContext.Database.Queryable<SELDAREX_Database.CCustomMediaFiles>().FirstOrDefault(_current_media_file => _current_media_file.Guid == _media_file_guid);
+						var _media_file = TWS_Context.CContext.Database.Queryable<TWS_Database.CCustomMediaFiles>().FirstOrDefault(_current_media_file => _current_media_file.Guid == _media_file_guid);
 						if (_media_file != null)
 						{
-							SELDAREX_Logger.CLogger.Info("_rules_with_forwarding_rules > Reset media file (remove user guid and deflag as last used media) {0}", _media_file.Guid);
+							TWS_Logger.CLogger.Info("_rules_with_forwarding_rules > Reset media file (remove user guid and deflag as last used media) {0}", _media_file.Guid);
 							_media_file.ResetIsLastMediaFileUsed();
 							_media_file.ResetUserGuid();
-							SELDAREX_Context.CContext.Database.Save(_media_file);
+							TWS_Context.CContext.Database.Save(_media_file);
 						}
 					});
 
-					_new_rules.ToList().ForEach(delegate (SELDAREX_Database.CRule _rule)
+					_new_rules.ToList().ForEach(delegate (TWS_Database.CRule _rule)
 					{
 						_rule.IsRuleSpam = _original_rules.IsRuleSpam;
 					});
 				}
+				return _new_rules;
 			}
 			catch (Exception ex)
 			{
@@ -285,15 +286,15 @@ namespace RalvaNex
 				var _triggered_rules = (CRules)null;
 				Guid.Parse(_profile_id);
 				IEnumerable<CRule> _rules = null;
-				if (_user_guid == SELDAREX_Constants.CSeldarexApplicationsGuids.CAL)
+				if (_user_guid == TWS_Constants.CTwsApplicationsGuids.CAL)
 				{
 					if(_is_user_an_sip_peer_user(_profile_id) || CRules.GetRuleShouldBePlayedInSoftphone(_profile_id))
 					{
 						_rules = CContext.Database.Queryable<CRule>().Where
 							(
 								_current_rule => (
-										(_current_rule.UserGuid == _profile_id && (_current_rule.ApplicationGuid == SELDAREX_Constants.CSeldarexApplicationsGuids.PHP)) ||
-										(_current_rule.UserGuid == _profile_id && _current_rule.ApplicationGuid == CSeldarexApplicationsGuids.RUL)
+										(_current_rule.UserGuid == _profile_id && (_current_rule.ApplicationGuid == TWS_Constants.CTwsApplicationsGuids.PHP)) ||
+										(_current_rule.UserGuid == _profile_id && _current_rule.ApplicationGuid == CTwsApplicationsGuids.RUL)
 									)
 								);
 					}
@@ -301,7 +302,7 @@ namespace RalvaNex
 					{
 						_rules = CContext.Database.Queryable<CRule>().Where
 							(
-								_current_rule => (_current_rule.UserGuid == _profile_id && _current_rule.ApplicationGuid == CSeldarexApplicationsGuids.PHP)
+								_current_rule => (_current_rule.UserGuid == _profile_id && _current_rule.ApplicationGuid == CTwsApplicationsGuids.PHP)
 							);
 					}
 				}
@@ -316,7 +317,7 @@ namespace RalvaNex
 				if (_rules != null && _rules.ToList().Count() > 0)
 				{
 					CLogger.Info("_profile_for_id: user has rules in DB altogether");
-					_triggered_rules = new CRules(_profile_id, _rules.ToList(), SELDAREX_Constants.EUserType.SIP);
+					_triggered_rules = new CRules(_profile_id, _rules.ToList(), TWS_Constants.EUserType.SIP);
 				}
 				return _triggered_rules;
 			}

@@ -1,3 +1,5 @@
+using Telvirex.TWS.Server.CTI;
+
 namespace Telvirex.TWS.Server.VTI
 {
 	public delegate void VTIMonitorEventCallBack(object sender, VTIMonitorEventArgs e);

@@ -1,0 +1,10 @@
+namespace TWS_Constants
+{
+    /// <summary>The application a call was made or saved from (CCall.App).</summary>
+    public enum EApplication
+    {
+        Unknown = 0,
+        EApplication_TWS = 1,
+        WebPhone = 2,
+    }
+}

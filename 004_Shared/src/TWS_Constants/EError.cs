@@ -1,0 +1,15 @@
+namespace TWS_Constants
+{
+    /// <summary>Result code of the controllers and the CTI/SIP layers; the success spellings are 0.</summary>
+    public enum EError
+    {
+        None = 0,
+        NoError = None,
+        NO_ERROR = None,
+        Error_saving_rules,
+        no_already_exists,
+        Empty_value_out,
+        ERROR_RULE_DELETE_INDEED,
+        ERROR_RULE_PRIORITY_FORBIDDEN,
+    }
+}

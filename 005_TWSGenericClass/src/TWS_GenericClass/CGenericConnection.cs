@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using TWS_Constants;
+using TWS_Context;
+using TWS_Database;
+
+namespace Telvirex.TWS.GenericClass
+{
+    /// <summary>A connection of a call on a user's device: its parties, state and times, and the call log document it is saved in.
+    /// The core slice: the class's data, constructors and the helpers its other slices (save, updateQueueSpeakerInfo, saveToExternalDB) call.</summary>
+    public partial class CGenericConnection : INotifyPropertyChanged
+    {
+        public string m_domainGuid;
+        public string m_userGuid;
+        /// <summary>The phone queue the call came through; equal to m_userGuid for the queue's own connection.</summary>
+        public string m_queueGuid;
+        public string m_deviceNumber;
+        public string m_connectionId;
+        public string m_ccoId;
+        /// <summary>The call log document's guid (CDocument).</summary>
+        public string m_callLogId;
+        public string connectionRoot;
+        public EConnectionDirection m_connectionDirection;
+        public EConnectionState m_currentState;
+        /// <summary>Start of the call, start of the talk (answer), end.</summary>
+        public DateTime m_timeStart;
+        public DateTime m_timeStart1;
+        public DateTime m_timeEnd;
+        /// <summary>The other parties; m_Users[0] is the one the call is with.</summary>
+        public CGenericUser[] m_Users;
+        public List<CSpeaker> m_speakers;
+        public CDocument m_doc;
+        public bool m_IsSaved;
+        /// <summary>The user a queued call was sent to.</summary>
+        public CGenericUser genericForwardedUser;
+        public CGenericUser[] p_genericSpeakers;
+        public CGenericUser[] p_genericQueueSpeakers;
+        public CGenericUser p_genericLastRedirectedSpeaker;
+        public CGenericUser p_genericForwardedSpeaker;
+        public CGenericUser p_genericAlertingSpeakerCallLog;
+        public CGenericUser p_genericCallingSpeakerCallLog;
+        public CGenericUser p_genericCalledSpeakerCallLog;
+        public CGenericUser p_genericAnsweringSpeakerCallLog;
+        public CGenericUser p_genericForwardedSpeakerCallLog;
+        public CGenericUser p_genericLastRedirectedSpeakerCallLog;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public CGenericConnection()
+        {
+            m_Users = new CGenericUser[0];
+        }
+
+        public CGenericConnection(string domainGuid, string userGuid, string connectionId) : this()
+        {
+            m_domainGuid = domainGuid;
+            m_userGuid = userGuid;
+            m_connectionId = connectionId;
+            m_timeStart = m_timeStart1 = m_timeEnd = DateTime.Now;
+        }
+
+        /// <summary>The speaker of the call log for a party: its contact card, its number, calling or called as the connection's direction says.</summary>
+        public static CSpeaker getSpeakerFromContact(CGenericUser user, CGenericConnection connection)
+        {
+            if (user == null) return null;
+            return new CSpeaker
+            {
+                PersonGuid = user.PersonGuid,
+                Firstname = user.Firstname,
+                Lastname = user.Lastname,
+                Company = user.Company,
+                Phone = user.m_publicUserNumber,
+                Type = user.Phones?.FirstOrDefault(p => p.RawValue == user.m_publicUserNumber)?.Type ?? EContactInfoType.EContactInfoType_Work,
+                Cause = connection.m_connectionDirection == EConnectionDirection.Incoming ? ESpeakerCause.Calling : ESpeakerCause.Called,
+            };
+        }
+
+        /// <summary>The party back from a logged call's speakers: the calling or called one, else the first.</summary>
+        public static CGenericUser getSpeakerFromContact(List<CSpeaker> speakers, CGenericConnection connection)
+        {
+            CSpeaker speaker = speakers?.FirstOrDefault(s => s.Cause == ESpeakerCause.Calling || s.Cause == ESpeakerCause.Called) ?? speakers?.FirstOrDefault();
+            if (speaker == null) return null;
+            return new CGenericUser
+            {
+                PersonGuid = speaker.PersonGuid,
+                Firstname = speaker.Firstname,
+                Lastname = speaker.Lastname,
+                Company = speaker.Company,
+                m_publicUserNumber = speaker.Phone,
+                m_rawUserNumber = speaker.Phone,
+            };
+        }
+
+        public static int convertInSecond(TimeSpan time)
+        {
+            return (int)time.TotalSeconds;
+        }
+
+        /// <summary>True when the number is one of the domain's media devices (voice mail, announcements: parameter SYS_MEDIA_DEVICES, numbers separated by ';' or ',').</summary>
+        public static bool IsDeviceNumberInMediaDevicesList(string domainGuid, string number)
+        {
+            string devices = CContext.Controllers.Parameters.GetValue("SYS_MEDIA_DEVICES", string.Empty, domainGuid);
+            return !string.IsNullOrEmpty(number) && devices.Split(';', ',').Any(d => d.Trim() == number);
+        }
+
+        /// <summary>The name shown for a party: first and last name, else the company, else the PBX's name, else the number.</summary>
+        public static string getUserInfoName(CGenericUser user)
+        {
+            string name = ((user.Firstname ?? "") + " " + (user.Lastname ?? "")).Trim();
+            if (name.Length == 0) name = user.Company;
+            if (string.IsNullOrWhiteSpace(name)) name = user.m_PbxName;
+            if (string.IsNullOrWhiteSpace(name)) name = user.m_publicUserNumber;
+            return name;
+        }
+
+        /// <summary>Stores, in the saved call log of a queued call that ended, the speakers known now (the one who took the call).</summary>
+        public static void SaveInterceptCallQueue(CGenericConnection connection)
+        {
+            string guid = connection.m_doc?.Guid ?? connection.m_callLogId;
+            CDocument doc = CContext.Database.Queryable<CDocument>().FirstOrDefault(d => d.Guid == guid);
+            if (doc?.Call == null) return;
+            doc.Call.Speakers = connection.m_speakers;
+            doc.Call.TimeEnd = connection.m_timeEnd;
+            CContext.Database.Save(doc);
+        }
+
+        public static string ToUpperCaseFirst(string text)
+        {
+            if (string.IsNullOrEmpty(text)) return text;
+            return char.ToUpper(text[0]) + text.Substring(1);
+        }
+
+        /// <summary>The time cut down to a whole multiple of the span (e.g. to the second).</summary>
+        public DateTime Truncate(DateTime time, TimeSpan span)
+        {
+            if (span == TimeSpan.Zero) return time;
+            return time.AddTicks(-(time.Ticks % span.Ticks));
+        }
+
+        public CGenericUser getGenericSpeaker(int index)
+        {
+            return p_genericSpeakers != null && index >= 0 && index < p_genericSpeakers.Length ? p_genericSpeakers[index] : null;
+        }
+
+        /// <summary>Tells the connection's listeners that its open call log changed.</summary>
+        public void updateRealTime()
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(m_doc)));
+        }
+
+        /// <summary>Tells the connection's listeners that its call log is closed and saved.</summary>
+        public void sendNotif()
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(m_IsSaved)));
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Telvirex.TWS.GenericClass
+{
+    /// <summary>A DTMF event (CGenericEvent.genericDTMFEvent).</summary>
+    public class CGenericDTMFEvent
+    {
+    }
+}

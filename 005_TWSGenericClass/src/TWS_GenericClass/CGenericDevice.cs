@@ -1,0 +1,7 @@
+namespace Telvirex.TWS.GenericClass
+{
+    /// <summary>Base of the monitored devices (Device).</summary>
+    public class CGenericDevice
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Telvirex.TWS.GenericClass
+{
+    /// <summary>A presence's event (CGenericEvent.genericPresenceEvent).</summary>
+    public class CGenericPresence
+    {
+    }
+}

@@ -1,0 +1,22 @@
+using TWS_Database;
+
+namespace Telvirex.TWS.GenericClass
+{
+    /// <summary>A party of a connection: its contact card (CContact) and the numbers and names the PBX gave for it.</summary>
+    public class CGenericUser : CContact
+    {
+        /// <summary>The number in public (dialable) form.</summary>
+        public string m_publicUserNumber;
+        /// <summary>The number as the PBX gave it.</summary>
+        public string m_rawUserNumber;
+        /// <summary>The party hides its number.</summary>
+        public bool m_IsRedList;
+        /// <summary>The contact card is still to be looked up.</summary>
+        public bool m_needUpdate;
+        public string m_UserInfoName;
+        public string m_UserInfoDisplay;
+        public string m_UserDisplay;
+        /// <summary>The name the PBX gave.</summary>
+        public string m_PbxName;
+    }
+}

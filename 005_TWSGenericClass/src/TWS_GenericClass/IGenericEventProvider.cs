@@ -1,0 +1,7 @@
+namespace Telvirex.TWS.GenericClass
+{
+    /// <summary>Where an application's devices send their events (CGenericApplication.m_genericEventProvider).</summary>
+    public interface IGenericEventProvider
+    {
+    }
+}

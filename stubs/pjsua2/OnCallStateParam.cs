@@ -1,0 +1,8 @@
+// Stand-in for pjsip's pjsua2 C# binding (SWIG classes over the native pjsua SIP stack and media engine), namespace pjsip: the argument of Call.onCallState.
+namespace pjsip
+{
+    public class OnCallStateParam
+    {
+        public SipEvent e { get; set; } = new SipEvent();
+    }
+}

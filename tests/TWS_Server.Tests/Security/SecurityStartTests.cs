@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Runtime.Remoting;
+using System.Threading;
+using TWS_Constants;
+using TWS_Context;
+using TWS_Database;
+using TWS_Interfaces;
+using TWS_SecurityController;
+using Xunit;
+
+namespace TWS_Server.Tests
+{
+    /// <summary>The program's start runs the security manager's loop and publishes the security controller over .NET Remoting.</summary>
+    public class SecurityStartTests
+    {
+        internal static bool WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
+            return condition();
+        }
+
+        [Fact]
+        public void ProgramStart_RunsTheLicenceLoopAndAnswersRemotingTestThroughAProxy()
+        {
+            string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
+            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            TWS_Server_Console.Program.Start();
+            try
+            {
+                // No controller exists yet: the guard was started by the manager's loop.
+                Assert.True(WaitFor(() => File.ReadAllText(log).Substring((int)before).Contains("Licence guard")));
+
+                var proxy = (ISecurityController)Activator.GetObject(typeof(ISecurityController), $"tcp://127.0.0.1:{CContext.Ports["Security"]}/SecurityController");
+                Assert.True(RemotingServices.IsTransparentProxy(proxy));
+                Assert.Equal(0, proxy.RemotingTest());
+            }
+            finally { TWS_Server_Console.Program.Stop(); }
+        }
+
+        [Fact]
+        public void ManagerLoop_OnMoreLicencesUsedThanAvailable_SignalsALogonUpdate()
+        {
+            TestContext.Fresh();
+            CContext.Database.Save(new CUserLicence { Guid = "user-1", Applications = new List<string> { CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.VIS) } });
+            var signalled = new ManualResetEventSlim();
+            Action<EUpdateWhat, string, bool> onSignal = (what, guid, force) => { if (what == EUpdateWhat.Logon) signalled.Set(); };
+            CContext.Controllers.Update.Signaled += onSignal;
+            var manager = new CSecurityManagerSvc();
+            try
+            {
+                new Thread(manager.Start) { IsBackground = true }.Start();
+                Assert.True(signalled.Wait(10000));
+            }
+            finally
+            {
+                manager.Stop();
+                CContext.Controllers.Update.Signaled -= onSignal;
+            }
+        }
+    }
+}
