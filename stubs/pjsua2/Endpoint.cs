@@ -1,6 +1,7 @@
 // Stand-in for pjsip's pjsua2 C# binding (SWIG classes over the native pjsua SIP stack and media engine), namespace pjsip:
 // the library object (Endpoint). With no network, the stand-in is its own registrar and proxy: every account of the one
-// Endpoint that asks to register is registered at once (onRegState 200), and a call to sip:user@... reaches the registered
+// Endpoint that asks to register at this machine is registered at once (onRegState 200; a registrar elsewhere cannot be
+// reached: onRegState 408 and the account stays unregistered), and a call to sip:user@... reaches the registered
 // account of that user as an incoming call. Answer, hangup, transfer (REFER) and DTMF change both sides of a call; the
 // callbacks run one after the other on one thread, as pjsua's worker thread runs them.
 using System;
@@ -8,6 +9,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Threading;
 
 namespace pjsip
@@ -146,11 +149,12 @@ namespace pjsip
                 account.Id = ++m_lastAccountId;
                 account.IdUri = cfg.idUri;
                 account.User = SipText.User(cfg.idUri);
-                account.Registered = !string.IsNullOrEmpty(cfg.regConfig.registrarUri);
                 m_accounts.Add(account);
-                if (account.Registered)
+                if (!string.IsNullOrEmpty(cfg.regConfig.registrarUri))
                 {
-                    Post(() => account.onRegState(new OnRegStateParam { code = pjsip_status_code.PJSIP_SC_OK }));
+                    account.Registered = IsThisMachine(SipText.Host(cfg.regConfig.registrarUri));
+                    var code = account.Registered ? pjsip_status_code.PJSIP_SC_OK : pjsip_status_code.PJSIP_SC_REQUEST_TIMEOUT;
+                    Post(() => account.onRegState(new OnRegStateParam { code = code }));
                 }
             }
         }
@@ -384,6 +388,17 @@ namespace pjsip
                     Trace.WriteLine("pjsua2 stand-in: a callback failed: " + ex);
                 }
             }
+        }
+
+        private static bool IsThisMachine(string host)
+        {
+            if (string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase) || string.Equals(host, Dns.GetHostName(), StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+
+            return IPAddress.TryParse(host, out var address) && (IPAddress.IsLoopback(address)
+                || NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Any(a => a.Address.Equals(address)));
         }
 
         private static string NewTag()

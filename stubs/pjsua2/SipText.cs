@@ -35,6 +35,16 @@ namespace pjsip
             return cut < 0 ? s : s.Substring(0, cut);
         }
 
+        /// <summary>The host of sip:[user@]host[:port][;params].</summary>
+        internal static string Host(string uri)
+        {
+            string s = uri.Trim().Trim('<', '>');
+            s = s.Substring(s.IndexOf(':') + 1);
+            s = s.Substring(s.IndexOf('@') + 1);
+            int cut = s.IndexOfAny(new[] { ';', ':', '>' });
+            return cut < 0 ? s : s.Substring(0, cut);
+        }
+
         internal static string Reason(int code)
         {
             switch (code)

@@ -7,6 +7,7 @@ namespace pjsip
         PJSIP_SC_RINGING = 180,
         PJSIP_SC_OK = 200,
         PJSIP_SC_NOT_FOUND = 404,
+        PJSIP_SC_REQUEST_TIMEOUT = 408,
         PJSIP_SC_REQUEST_TERMINATED = 487,
         PJSIP_SC_DECLINE = 603
     }

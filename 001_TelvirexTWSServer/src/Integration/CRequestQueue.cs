@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using Telvirex.TWS.GenericClass;
 using TWS_Context;
 using TWS_Constants;
-using TWS_Interfaces.DTO.CSTAp3.IN;
 
 
 namespace Telvirex.TWS.Server

@@ -5,5 +5,12 @@ namespace TWS_Constants
     {
         Unknown = 0,
         Idle = 1,
+        /// <summary>The call is going on (ringing or connected).</summary>
+        Active = 2,
+        ECCoState_Active = Active,
+        /// <summary>The call is over.</summary>
+        ECCoState_Destroyed = 3,
+        /// <summary>An outgoing call is being set up.</summary>
+        ECCoState_Initiated = 4,
     }
 }

@@ -6,5 +6,15 @@ namespace TWS_Constants
         Unknown = 0,
         Terminated = 1,
         EConnectionState_Terminated = Terminated,
+        Disconnected = Terminated,
+        EConnectionState_Disconnected = Terminated,
+        eDisconnected = Terminated,
+        Alerting = 2,
+        Connected = 3,
+        EConnectionState_Confirmed = Connected,
+        Hold = 4,
+        Failed = 5,
+        /// <summary>The device is calling out, not answered yet.</summary>
+        EConnectionState_Calling = 6,
     }
 }

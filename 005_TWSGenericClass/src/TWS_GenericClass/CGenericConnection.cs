@@ -35,6 +35,10 @@ namespace Telvirex.TWS.GenericClass
         public bool m_IsSaved;
         /// <summary>The user a queued call was sent to.</summary>
         public CGenericUser genericForwardedUser;
+        /// <summary>The party that last redirected the call to this device (SIP Diversion / Referred-By).</summary>
+        public CGenericUser genericLastRedirectedUser;
+        /// <summary>What the user can do on the connection now (answer, release, hold ...).</summary>
+        public CCallAction m_callAction;
         public CGenericUser[] p_genericSpeakers;
         public CGenericUser[] p_genericQueueSpeakers;
         public CGenericUser p_genericLastRedirectedSpeaker;

@@ -1,3 +1,4 @@
+using TWS_Constants;
 using TWS_Database;
 
 namespace Telvirex.TWS.GenericClass
@@ -18,5 +19,17 @@ namespace Telvirex.TWS.GenericClass
         public string m_UserDisplay;
         /// <summary>The name the PBX gave.</summary>
         public string m_PbxName;
+
+        public CGenericUser()
+        {
+        }
+
+        /// <summary>A party known only by its number, in the given domain (the direction of the connection it is on is not kept).</summary>
+        public CGenericUser(string domainGuid, EConnectionDirection direction, string number)
+        {
+            DomainGuid = domainGuid;
+            m_publicUserNumber = number;
+            m_rawUserNumber = number;
+        }
     }
 }

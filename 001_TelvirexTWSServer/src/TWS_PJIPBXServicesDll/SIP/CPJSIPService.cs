@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using TWS_Constants;
 using TWS_Context;
 using TWS_Logger;
-using TWS_Sockets;
 
 namespace Telvirex.TWS.Server.SIP
 {
@@ -78,7 +77,7 @@ namespace Telvirex.TWS.Server.SIP
 
                 ///Main thread
                 mainThread = Thread.CurrentThread;
-                Thread.CurrentThread.Name = "MainThread";
+                if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "MainThread";
 
                 if (!ep.libIsThreadRegistered())
                 {
@@ -119,6 +118,7 @@ namespace Telvirex.TWS.Server.SIP
             CLogger.Info("TWS_PJMediaServices()->ConferencesServicesV4()->Stop()");
             try
             {
+                _evtServer?.Stop();
                 ep.libRegisterThread("OnStop");
                 if (ep != null)
                 {

@@ -1,6 +1,5 @@
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServices;
-using Telvirex.TWS.Logger;
+using TWS_Logger;
 
 namespace Telvirex.TWS.Server
 {

@@ -1,5 +1,4 @@
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServicesClass;
 using TWS_Logger;
 using pjsip;
 using System;
@@ -10,13 +9,9 @@ using TWS_Constants;
 using static System.Net.Mime.MediaTypeNames;
 using System.Runtime.CompilerServices;
 using System.Net.Sockets;
-using Telvirex.TWS.Generic.Mapper;
 using Newtonsoft.Json;
-using static Telvirex.TWS.Generic.Mapper.MapperCSTATemplatePlugin40;
-using static Telvirex.TWS.Generic.Mapper.MapperCSTATemplatePlugin41;
 using System.Runtime;
 using System.Runtime.Remoting.Contexts;
-using Telvirex.TWS.GenericClass.Plugin_100;
 
 
 namespace Telvirex.TWS.Server.SIP

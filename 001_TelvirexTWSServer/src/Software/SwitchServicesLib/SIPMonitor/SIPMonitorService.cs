@@ -6,16 +6,12 @@ using System.Windows.Threading;
 
 using TWS_Logger;
 using TWS_Constants;
-using TWS_Exceptions;
-using TWS_Sockets;
 using TWS_Context;
-using TWS_CSTAp3XML_Ed3.CSTAp3XML;
 using TWS_Database;
 using TWS_Interfaces;
 using Telvirex.TWS.Server.SocketsEx;
 using Telvirex.TWS.GenericClass;
 using Newtonsoft.Json;
-using SIPSorcery;
 
 using pjsip;
 

@@ -7,9 +7,6 @@ using System.Text;
 using TWS_Logger;
 using TWS_Context;
 using TWS_Constants;
-using TWS_Sockets;
-using TWS_Exceptions;
-using TWS_Interfaces.DTO.CreateObject;
 
 namespace Telvirex.TWS.Server.SIPMonitor
 {
