@@ -1,8 +1,5 @@
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServices;
-using Telvirex.TWS.Server.PlugIn;
 using Telvirex.TWS.Server.SIP.sipsorcery;
-using Telvirex.TWS.Server.SOCKET;
 using CSTAp3XMLEd3.Ed3;
 using SIPSorcery.Net;
 using SIPSorcery.Sys;

@@ -6,5 +6,7 @@ namespace TWS_Constants
         Inactive = 0,
         /// <summary>A file is being played to the call.</summary>
         PLAYING = 1,
+        /// <summary>Nothing is played (the routing script's "play ended").</summary>
+        work_normal = Inactive,
     }
 }

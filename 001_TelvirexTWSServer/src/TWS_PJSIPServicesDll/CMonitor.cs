@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Diagnostics;
 using ProvidersConstant;
-using Telvirex.TWS.Interfaces;
 using Telvirex.TWS.Server.SIP;
 using Unigone.Asn1RT;
 using Unigone.Asn1RT.Type;
@@ -51,7 +50,7 @@ namespace Telvirex.TWS.Server.SIP
                 }
                 catch (Exception ex)
                 {
-                    writeException(ex, "WebRegisterVirtualSip()", szDevice);
+                    writeException(ex, "WebRegisterVirtualSip()");
                     return EError.Error;
                 }
             }
@@ -74,7 +73,7 @@ namespace Telvirex.TWS.Server.SIP
                 }
                 catch (Exception ex)
                 {
-                    writeException(ex, "WebUnRegisterVirtualSip()", szDevice);
+                    writeException(ex, "WebUnRegisterVirtualSip()");
                     return EError.Error;
                 }
             }
@@ -169,7 +168,7 @@ namespace Telvirex.TWS.Server.SIP
             }
             catch (Exception ex)
             {
-                writeException(ex, "StopUserSIPMonitor()", String.Empty);
+                writeException(ex, "StopUserSIPMonitor()");
                 return EError.Error;
             }
             return res;
@@ -418,9 +417,6 @@ namespace Telvirex.TWS.Server.SIP
             if (astRequests.ContainsKey(requestId))
             {
                 CRequestQueue requestQueue = astRequests[requestId];
-                if (requestQueue.evt != null)
-                    requestQueue.evt.Set();
-
                 if (!requestQueue.waitResponse)
                 {
                     astRequests.TryRemove(requestId, out requestQueue);
@@ -429,6 +425,9 @@ namespace Telvirex.TWS.Server.SIP
                 {
                     requestQueue.response = response;
                 }
+
+                if (requestQueue.evt != null)
+                    requestQueue.evt.Set();
             }
         }
 
@@ -683,7 +682,7 @@ namespace Telvirex.TWS.Server.SIP
                 }
                 else if (m_pdu.IsSetForwardingResponse())
                 {
-                    GetForwardingResponse response = m_pdu.GetForwardingResponse;
+                    GetForwardingResponse response = m_pdu.SetForwardingResponse;
                     _device = Devices[device] as Device;
                     TWS_Database.CForwardInfo forwardInfo = new TWS_Database.CForwardInfo();
                     if (_device != null)

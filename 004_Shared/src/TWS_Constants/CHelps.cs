@@ -6,6 +6,12 @@ namespace TWS_Constants
     {
         private static string s_serverName;
 
+        /// <summary>A password as stored (UTF-8 text in Base64) in clear; null or empty stays so.</summary>
+        public static string Uncrypt(this string crypted)
+        {
+            return string.IsNullOrEmpty(crypted) ? crypted : System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(crypted));
+        }
+
         /// <summary>This server's host name, read once.</summary>
         public static string GetServerNameCached()
         {

@@ -5,5 +5,7 @@ namespace TWS_Constants
     public static class EActionType
     {
         public const int Phone = 0;
+        /// <summary>The call log of a call ringing at a phone queue (a phone call's document).</summary>
+        public const int UCDKINTERNALNUMBER_INSERT = Phone;
     }
 }

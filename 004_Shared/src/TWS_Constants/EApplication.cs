@@ -6,5 +6,7 @@ namespace TWS_Constants
         Unknown = 0,
         EApplication_TWS = 1,
         WebPhone = 2,
+        /// <summary>The server's own SIP call queue (the call logs it saves).</summary>
+        UCDKINTERNALNUMBER_PRINTER = EApplication_TWS,
     }
 }

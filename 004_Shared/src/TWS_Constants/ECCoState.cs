@@ -12,5 +12,22 @@ namespace TWS_Constants
         ECCoState_Destroyed = 3,
         /// <summary>An outgoing call is being set up.</summary>
         ECCoState_Initiated = 4,
+        /// <summary>An incoming call rings at the device.</summary>
+        CCoAlerting = 5,
+        DELIVERED = CCoAlerting,
+        CCoActive = Active,
+        CS_ACTIVE = Active,
+        /// <summary>The call is connected (the SIP service keeps such calls Active).</summary>
+        ESTABLISHED = Active,
+        /// <summary>The call is held.</summary>
+        CCoHold = 6,
+        CCoTerminated = ECCoState_Destroyed,
+        CS_NULL = ECCoState_Destroyed,
+        /// <summary>The call was cleared or failed (the routing script's "connection cleared").</summary>
+        FAILED = ECCoState_Destroyed,
+        /// <summary>A call entered a phone queue (queue event).</summary>
+        ucdRandomCco = 7,
+        /// <summary>A queued call left the queue unanswered or ended (queue event).</summary>
+        ucdAbortedCco = 8,
     }
 }

@@ -9,5 +9,12 @@ namespace TWS_Constants
         Incomming = Incoming,
         /// <summary>A call the device made (the SIP service marks its outgoing calls so).</summary>
         EConnectionDirection_Bidirectional = 3,
+        CdIncoming = Incoming,
+        INBOUND = Incoming,
+        CdOutgoing = Outgoing,
+        /// <summary>The direction of a call ringing at a phone queue (the SIP service marks it Incomming).</summary>
+        UCDKINTERNALNUMBER_OUTBOUND = Incoming,
+        /// <summary>A call out to an external number.</summary>
+        EXTERNAL_OUT = 4,
     }
 }

@@ -11,5 +11,13 @@ namespace TWS_Constants
         Empty_value_out,
         ERROR_RULE_DELETE_INDEED,
         ERROR_RULE_PRIORITY_FORBIDDEN,
+        EOK = None,
+        ErrorNone = None,
+        Error,
+        ErrorHost,
+        ErrorFunctionFailed,
+        ErrorConnectionCTIid,
+        /// <summary>The PBX did not answer the request in time.</summary>
+        ProviderResponseTimeout,
     }
 }

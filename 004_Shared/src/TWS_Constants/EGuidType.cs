@@ -7,5 +7,6 @@ namespace TWS_Constants
         Application,
         /// <summary>A phone queue.</summary>
         Phone,
+        Customer,
     }
 }

@@ -4,5 +4,7 @@ namespace TWS_Constants
     public enum EPbxProtocol
     {
         PJSIP = 1,
+        /// <summary>An outside CTI server (a SIP server whose users' devices the SIP monitor serves); the value of EProtocol.PROTOCOL_EXTERN_SERCTI.</summary>
+        PROTOCOL_EXTERN_SERCTI = 3,
     }
 }

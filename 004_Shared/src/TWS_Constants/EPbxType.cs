@@ -6,5 +6,11 @@ namespace TWS_Constants
         SIP,
         /// <summary>The type taken when a device's PBX link is unknown.</summary>
         DTI,
+        PbxLcs,
+        PbxAlcatelTsapiLcs,
+        PbxInteractiveLcs,
+        PbxPhilSipInteractive,
+        PbxSocket_v3,
+        PbxAesOn30,
     }
 }

@@ -6,5 +6,9 @@ namespace TWS_Constants
         PJSIP = 1,
         /// <summary>A device reached directly (no PBX link of its own: the domain's links serve it).</summary>
         DIRECT,
+        /// <summary>A device whose calls an outside CTI server reports (the SIP monitor runs a virtual SIP phone for it).</summary>
+        PROTOCOL_EXTERN_SERCTI,
+        /// <summary>A device whose calls an outside CTI client reports.</summary>
+        PROTOCOL_EXTERN_CLIENTCTI,
     }
 }

@@ -21,6 +21,7 @@ namespace TWS_Database
         /// <summary>The phones in searchable form (DialingPlan.NormalizeNumberForReverse).</summary>
         public List<CPhoneNumber> PhoneNumbers { get; set; }
         public CDevice DefaultDevice { get; set; }
+        public List<CPresence> Presences { get; set; }
 
         /// <summary>Where a contact card comes from.</summary>
         public enum ESource { Local, Iris, XivoPersonalWebServices, Xivo, Outlook, Ldap }

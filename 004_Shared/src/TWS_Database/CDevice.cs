@@ -17,5 +17,8 @@ namespace TWS_Database
         public string PbxLinkGuid { get; set; }
         /// <summary>A softphone the PBX does not supervise: the server plays its forwarding rules.</summary>
         public bool IsSoftphoneNotSupervised { get; set; }
+        /// <summary>The device's password (stored encrypted, CHelps.Uncrypt).</summary>
+        public string Pass { get; set; }
+        public EMediaProtocol MediaProtocole { get; set; }
     }
 }

@@ -9,5 +9,12 @@ namespace TWS_Database
         public EPbxType PbxType { get; set; }
         public EPbxProtocol Protocol { get; set; }
         public string DomainGuid { get; set; }
+        /// <summary>Where the PBX is.</summary>
+        public string Ip { get; set; }
+        public int Port { get; set; }
+        /// <summary>The PBX's SIP domain; links of one SIP domain share one SIP provider.</summary>
+        public string PbxDomain { get; set; }
+        /// <summary>Seconds between two audits of the link.</summary>
+        public int Audit { get; set; }
     }
 }

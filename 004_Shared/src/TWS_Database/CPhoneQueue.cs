@@ -4,5 +4,10 @@ namespace TWS_Database
     public class CPhoneQueue
     {
         public string Guid { get; set; }
+        /// <summary>The user the queue belongs to.</summary>
+        public string UserGuid { get; set; }
+        public string DomainGuid { get; set; }
+        /// <summary>The queue's number and its SIP account.</summary>
+        public CDevice Device { get; set; }
     }
 }

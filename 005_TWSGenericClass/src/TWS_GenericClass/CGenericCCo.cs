@@ -10,5 +10,7 @@ namespace Telvirex.TWS.GenericClass
         public ECCoType m_ccoType;
         public ECCoState m_ccoState;
         public CGenericConnection[] m_Connections;
+        /// <summary>The connection of the call last active at the device.</summary>
+        public string m_lastActiveConnexionId;
     }
 }

@@ -13,6 +13,7 @@ namespace Telvirex.TWS.GenericClass
     public partial class CGenericConnection : INotifyPropertyChanged
     {
         public string m_domainGuid;
+        public string m_domainName;
         public string m_userGuid;
         /// <summary>The phone queue the call came through; equal to m_userGuid for the queue's own connection.</summary>
         public string m_queueGuid;
@@ -22,8 +23,17 @@ namespace Telvirex.TWS.GenericClass
         /// <summary>The call log document's guid (CDocument).</summary>
         public string m_callLogId;
         public string connectionRoot;
+        /// <summary>The connection of the consultation call made from this one (a transfer in progress).</summary>
+        public string connectionChild;
+        /// <summary>The call's id at the PBX (CSTA).</summary>
+        public string m_cstaId;
         public EConnectionDirection m_connectionDirection;
         public EConnectionState m_currentState;
+        public EConnectionState m_currentSubState;
+        /// <summary>The state the connection's last event was sent with.</summary>
+        public EConnectionState m_lastState;
+        public EStateReason m_currentReason;
+        public EEventReason m_eventReason;
         /// <summary>Start of the call, start of the talk (answer), end.</summary>
         public DateTime m_timeStart;
         public DateTime m_timeStart1;
@@ -43,6 +53,7 @@ namespace Telvirex.TWS.GenericClass
         public CGenericUser[] p_genericQueueSpeakers;
         public CGenericUser p_genericLastRedirectedSpeaker;
         public CGenericUser p_genericForwardedSpeaker;
+        public CGenericUser p_genericCalledSpeaker;
         public CGenericUser p_genericAlertingSpeakerCallLog;
         public CGenericUser p_genericCallingSpeakerCallLog;
         public CGenericUser p_genericCalledSpeakerCallLog;
@@ -55,6 +66,7 @@ namespace Telvirex.TWS.GenericClass
         public CGenericConnection()
         {
             m_Users = new CGenericUser[0];
+            m_doc = new CDocument();
         }
 
         public CGenericConnection(string domainGuid, string userGuid, string connectionId) : this()
@@ -147,6 +159,120 @@ namespace Telvirex.TWS.GenericClass
         {
             return p_genericSpeakers != null && index >= 0 && index < p_genericSpeakers.Length ? p_genericSpeakers[index] : null;
         }
+
+        #region parties
+
+        /// <summary>Puts the party of that number at the index of the connection's speakers; returns it (a CGenericUser).</summary>
+        public object setSpeaker(int index, string domainGuid, EConnectionDirection direction, string number)
+        {
+            var user = new CGenericUser(domainGuid, direction, number);
+            CGenericUser[] speakers = p_genericSpeakers ?? new CGenericUser[0];
+            if (speakers.Length <= index)
+            {
+                Array.Resize(ref speakers, index + 1);
+            }
+
+            speakers[index] = user;
+            p_genericSpeakers = speakers;
+            return user;
+        }
+
+        /// <summary>Removes the speaker at the index and the ones after it.</summary>
+        public void setSpeakerNull(int index)
+        {
+            if (p_genericSpeakers != null && p_genericSpeakers.Length > index)
+            {
+                CGenericUser[] speakers = p_genericSpeakers;
+                Array.Resize(ref speakers, index);
+                p_genericSpeakers = speakers;
+            }
+        }
+
+        public CGenericUser getSpeaker(int index)
+        {
+            return getGenericSpeaker(index);
+        }
+
+        public int getSpeakersLength()
+        {
+            return p_genericSpeakers?.Count(s => s != null) ?? 0;
+        }
+
+        /// <summary>Removes the speaker of that number.</summary>
+        public void removeSpeaker(string number)
+        {
+            if (p_genericSpeakers != null)
+            {
+                p_genericSpeakers = p_genericSpeakers.Where(s => s != null && s.m_rawUserNumber != number && s.m_publicUserNumber != number).ToArray();
+            }
+        }
+
+        /// <summary>The connection's parties (m_Users) become its speakers.</summary>
+        public void updateGenericUser()
+        {
+            m_Users = (p_genericSpeakers ?? new CGenericUser[0]).Where(s => s != null).ToArray();
+        }
+
+        /// <summary>Records the times of the state just set: the answer (m_timeStart1) on the first Connected, the end (m_timeEnd) on Terminated.</summary>
+        public void setCurrentState()
+        {
+            if (m_currentState == EConnectionState.Connected && m_timeStart1 <= m_timeStart)
+            {
+                m_timeStart1 = DateTime.Now;
+            }
+            else if (m_currentState == EConnectionState.Terminated)
+            {
+                m_timeEnd = DateTime.Now;
+            }
+        }
+
+        public void setLastRedirectedSpeaker(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericLastRedirectedSpeaker = genericLastRedirectedUser = new CGenericUser(domainGuid, direction, number);
+        }
+
+        public void setForwardedSpeaker(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericForwardedSpeaker = new CGenericUser(domainGuid, direction, number);
+        }
+
+        public void setCalledSpeaker(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericCalledSpeaker = new CGenericUser(domainGuid, direction, number);
+        }
+
+        /// <summary>The devices of the call log (alerting, calling, called, answering, last redirecting); none for an empty number.</summary>
+        public void setAltertingSpeakerCallLog(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericAlertingSpeakerCallLog = callLogSpeaker(domainGuid, direction, number);
+        }
+
+        public void setCallingSpeakerCallLog(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericCallingSpeakerCallLog = callLogSpeaker(domainGuid, direction, number);
+        }
+
+        public void setCalledSpeakerCallLog(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericCalledSpeakerCallLog = callLogSpeaker(domainGuid, direction, number);
+        }
+
+        public void setAnsweringSpeakerCallLog(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericAnsweringSpeakerCallLog = callLogSpeaker(domainGuid, direction, number);
+        }
+
+        public void setLastRedirectedSpeakerCallLog(string domainGuid, EConnectionDirection direction, string number)
+        {
+            p_genericLastRedirectedSpeakerCallLog = callLogSpeaker(domainGuid, direction, number);
+        }
+
+        private static CGenericUser callLogSpeaker(string domainGuid, EConnectionDirection direction, string number)
+        {
+            return string.IsNullOrEmpty(number) ? null : new CGenericUser(domainGuid, direction, number);
+        }
+
+        #endregion
 
         /// <summary>Tells the connection's listeners that its open call log changed.</summary>
         public void updateRealTime()

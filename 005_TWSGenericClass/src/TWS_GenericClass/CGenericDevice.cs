@@ -1,7 +1,310 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using TWS_Constants;
+using TWS_Context;
+using TWS_Database;
+using TWS_Logger;
+
 namespace Telvirex.TWS.GenericClass
 {
-    /// <summary>Base of the monitored devices (Device).</summary>
-    public class CGenericDevice
+    /// <summary>Base of the monitored devices (Device): the device's number, its database device and owner, its PBX link, its
+    /// calls (CCos) and connections, and the events it sends to the event hub of its application.</summary>
+    [Serializable]
+    public class CGenericDevice : IGenericDevice
     {
+        private static long s_countId;
+
+        /// <summary>This device object's number in the logs ("cid=").</summary>
+        public long m_countId;
+        /// <summary>The device's number.</summary>
+        public string m_Device;
+        public EServiceDeviceType m_DeviceType;
+        /// <summary>The device as the database holds it (SIP settings, protocol).</summary>
+        public CDevice m_CDevice;
+        /// <summary>The owner: the user, or the phone queue of a queue's device.</summary>
+        public string m_UserGuid;
+        public string m_domainGuid;
+        public string m_domainName;
+        /// <summary>The phone queue the device is the number of (null for a user's device).</summary>
+        public string queueGuid;
+        public EServerError m_LastError = EServerError.ServerErrorDisConnected;
+        /// <summary>The monitoring's cross reference id at the PBX.</summary>
+        public string m_CrossId;
+        public CForwardInfo m_forwardInfo;
+        [NonSerialized] public CGenericApplication m_genericApplication;
+        /// <summary>The PBX link the device is on, and what the link says of the PBX.</summary>
+        [NonSerialized] public IGenericProvider m_provider;
+        public string m_cpNumber;
+        public EPbxType m_pbxType;
+        public string m_PbxVersion;
+        public EProcoleSubType m_ProtocolSubType;
+        public string m_currentRingTone;
+        /// <summary>Connections the other party left are cleared at once.</summary>
+        public bool m_autoClearedOnDisconnect;
+        /// <summary>The number whose calls the device answers by itself.</summary>
+        public string m_autoAnswerFrom;
+
+        /// <summary>The device's calls and connections by id; the active call and connection.</summary>
+        public Hashtable p_genericCCos = new Hashtable();
+        public Hashtable p_genericConnections = new Hashtable();
+        public CGenericCCo[] genericCCos = new CGenericCCo[0];
+        public string p_activeCCoId;
+        public CGenericConnection p_genericActiveConnection;
+        /// <summary>Connections ringing at the device, and held ones.</summary>
+        public List<CGenericConnection> m_Delivered = new List<CGenericConnection>();
+        public List<CGenericConnection> m_Held = new List<CGenericConnection>();
+
+        /// <summary>Called after each PBX event the device handled (while it has calls).</summary>
+        [NonSerialized] public Action<CGenericDevice> OnDeviceEvent;
+
+        /// <summary>Expiry, in seconds, of the virtual SIP phones' registrations (parameter SIPRegisteringTimeout, 60 by default).</summary>
+        public static int TimeoutSIPRegister => CContext.Controllers.Parameters.GetValue<int>("SIPRegisteringTimeout", 60);
+
+        public CGenericDevice()
+        {
+            m_countId = Interlocked.Increment(ref s_countId);
+        }
+
+        /// <summary>The device of that number in the domain, its properties read from the database (getMyProperties).</summary>
+        public CGenericDevice(string szDevice, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication) : this()
+        {
+            m_Device = szDevice;
+            m_domainGuid = domain.Guid;
+            m_domainName = domain.Name;
+            m_DeviceType = deviceType;
+            m_genericApplication = genericApplication;
+            getMyProperties();
+            findMyProvider();
+        }
+
+        /// <summary>The device of a database device (a phone queue's one): the given device object is kept.</summary>
+        public CGenericDevice(CDevice device, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication) : this()
+        {
+            m_CDevice = device;
+            m_Device = device.Number;
+            m_domainGuid = domain.Guid;
+            m_domainName = domain.Name;
+            m_DeviceType = deviceType;
+            m_genericApplication = genericApplication;
+            readMyOwner();
+            findMyProvider();
+        }
+
+        /// <summary>A user's device.</summary>
+        public CGenericDevice(CContact user, CDevice device, CDomain domain, ref CGenericApplication genericApplication) : this()
+        {
+            m_CDevice = device;
+            m_Device = device.Number;
+            m_UserGuid = user.Guid;
+            m_domainGuid = domain.Guid;
+            m_domainName = domain.Name;
+            m_DeviceType = device.Type;
+            m_genericApplication = genericApplication;
+            findMyProvider();
+        }
+
+        /// <summary>Reads again the device's database device and its owner: the domain's user that has a device of this number,
+        /// else the domain's phone queue of this number.</summary>
+        public virtual void getMyProperties()
+        {
+            CContact user = CContext.Database.Queryable<CContact>()
+                .FirstOrDefault(c => c.IsUser && c.DomainGuid == m_domainGuid && c.Devices != null && c.Devices.Any(d => d != null && d.Number == m_Device));
+            if (user != null)
+            {
+                m_UserGuid = user.Guid;
+                m_CDevice = user.Devices.First(d => d != null && d.Number == m_Device);
+                queueGuid = null;
+                return;
+            }
+
+            CPhoneQueue queue = findMyQueue();
+            if (queue != null)
+            {
+                m_UserGuid = queueGuid = queue.Guid;
+                m_CDevice = queue.Device;
+            }
+        }
+
+        /// <summary>The application's monitor binds the device to its PBX link; a device the database does not hold has none.</summary>
+        private void findMyProvider()
+        {
+            if (m_CDevice != null)
+            {
+                m_genericApplication?.m_genericMonitor?.GetMyProvider(this, true);
+            }
+        }
+
+        private void readMyOwner()
+        {
+            CPhoneQueue queue = findMyQueue();
+            if (queue != null)
+            {
+                m_UserGuid = queueGuid = queue.Guid;
+            }
+        }
+
+        private CPhoneQueue findMyQueue()
+        {
+            return CContext.Database.Queryable<CPhoneQueue>()
+                .FirstOrDefault(q => q.DomainGuid == m_domainGuid && q.Device != null && q.Device.Number == m_Device);
+        }
+
+        /// <summary>A device that is no virtual SIP phone has none to start: false.</summary>
+        public virtual bool StartVirtualSipDevice(object obj)
+        {
+            return false;
+        }
+
+        public virtual void StopVirtualSipDevice(object obj)
+        {
+        }
+
+        public virtual void writeException(Exception ex, string source)
+        {
+            CLogger.Error(ex, "cid=" + m_countId + " ({0})->" + source + "->Exception: {1}", m_Device, ex.Message);
+        }
+
+        #region monitoring
+
+        /// <summary>The device is monitored again (its link is back).</summary>
+        public virtual void StartMonitor(bool restore)
+        {
+            m_LastError = EServerError.ServerErrorConnected;
+        }
+
+        /// <summary>The device is no longer monitored.</summary>
+        public virtual void StopMonitor()
+        {
+            m_CrossId = null;
+            m_LastError = EServerError.ServerErrorDisConnected;
+        }
+
+        #endregion
+
+        #region call control a device type implements
+
+        public virtual EError DivertCall(string szCall, string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError DivertCallFromQueue(string szCall, string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual CForwardInfo SetAllForwards(CForwardInfo fwdToDelete, CForwardInfo fwdToSet)
+        {
+            return m_forwardInfo;
+        }
+
+        public virtual EError SetForward(short intFeature, short intForwardType, string szForwardNum, ref long Id)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError QueryDevice(short intFeature, ref long Id)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        #endregion
+
+        #region calls
+
+        /// <summary>The device's calls now (genericCCos, refreshed from p_genericCCos) and the active one.</summary>
+        public CGenericCCo getGenericActiveCco()
+        {
+            genericCCos = p_genericCCos.Values.Cast<CGenericCCo>().ToArray();
+            return p_activeCCoId != null ? p_genericCCos[p_activeCCoId] as CGenericCCo : null;
+        }
+
+        /// <summary>Puts the connection's parties in its call log speakers (the conversation's open call log).</summary>
+        public void updateConversationSpeakers(CGenericConnection connection)
+        {
+            CGenericUser[] parties = connection.p_genericSpeakers ?? connection.m_Users ?? new CGenericUser[0];
+            connection.m_speakers = parties.Where(u => u != null).Select(u => CGenericConnection.getSpeakerFromContact(u, connection)).ToList();
+        }
+
+        /// <summary>Saves the call log of the connection (closed once the connection is over).</summary>
+        public void updateConverssationCallLog(CGenericConnection connection)
+        {
+            try
+            {
+                CGenericConnection.save(connection, true);
+            }
+            catch (Exception ex)
+            {
+                writeException(ex, "updateConverssationCallLog");
+            }
+        }
+
+        #endregion
+
+        #region events
+
+        /// <summary>Hands the event to the application's event hub, with the device's owner and number.</summary>
+        private void send(CGenericEvent genericEvent)
+        {
+            genericEvent.userGuid = genericEvent.userGuid ?? m_UserGuid;
+            genericEvent.objectGuid = genericEvent.objectGuid ?? m_CDevice?.Guid;
+            genericEvent.objectName = genericEvent.objectName ?? m_Device;
+            m_genericApplication?.m_genericEventProvider?.sendGenericEvent(genericEvent);
+        }
+
+        /// <summary>The device's calls (CallEvent).</summary>
+        public void sendGenericEvent(CGenericCCo[] ccos)
+        {
+            send(new CGenericEvent { eventType = "CallEvent", genericCallEvent = ccos });
+        }
+
+        /// <summary>The ring tone the device plays (SoundEvent).</summary>
+        public void sendGenericEvent(CGenericSoundEvent soundEvent)
+        {
+            send(new CGenericEvent { eventType = "SoundEvent", genericSoundEvent = soundEvent });
+        }
+
+        /// <summary>The connection's state for the users who supervise the device (CallSupervisionEvent).</summary>
+        public void sendGenericSupervisionEvent(CGenericConnection connection, ECCoState ccoState)
+        {
+            send(new CGenericEvent { eventType = "CallSupervisionEvent", genericCallSupervisionEvent = new CGenericConnectionSupervision(connection, ccoState) });
+        }
+
+        /// <summary>The connection as a call of the device's phone queue (CallQueueEvent, for the queue).</summary>
+        public void sendGenericQueueEvent(CGenericConnection connection)
+        {
+            var queued = new CGenericQueuedCCo
+            {
+                m_ccoId = connection.m_ccoId ?? connection.m_connectionId,
+                m_ccoState = connection.m_currentState == EConnectionState.CsNull ? ECCoState.ucdAbortedCco : ECCoState.ucdRandomCco,
+                m_ccoType = connection.m_currentState == EConnectionState.CsNull ? ECCoType.ucdConfirm : ECCoType.ucdRequest,
+                m_Connections = new[] { connection },
+                m_QueueConnections = new CGenericQueueConnection(ref connection),
+            };
+            send(new CGenericEvent(queueGuid, queueGuid, m_Device, new[] { queued }));
+        }
+
+        /// <summary>The connection for the device's web clients (WebConnectionEvent; none: the device has no call left).</summary>
+        public void WebClientSendConnectionEvent(CGenericConnection connection)
+        {
+            var cco = new CGenericCCo
+            {
+                m_ccoId = connection?.m_ccoId,
+                m_ccoState = connection == null ? ECCoState.Idle : ECCoState.Active,
+                m_Connections = connection == null ? new CGenericConnection[0] : new[] { connection },
+            };
+            send(new CGenericEvent { eventType = "WebConnectionEvent", genericCallEvent = new[] { cco } });
+        }
+
+        /// <summary>The device's state for its web clients (ServerEvent).</summary>
+        public void WebClientSendServerErrorEvent(EServerError serverError)
+        {
+            send(new CGenericEvent { eventType = "ServerEvent", genericServerEvent = serverError });
+        }
+
+        #endregion
     }
 }

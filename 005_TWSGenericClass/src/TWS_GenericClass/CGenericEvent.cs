@@ -15,5 +15,24 @@ namespace Telvirex.TWS.GenericClass
         [DataMember] public CGenericConnectionSupervision genericCallSupervisionEvent;
         [DataMember] public CGenericPresence[] genericPresenceEvent;
         [DataMember] public CGenericDTMFEvent genericDTMFEvent;
+        /// <summary>The calls of a phone queue (eventType "CallQueueEvent").</summary>
+        [DataMember] public CGenericQueuedCCo[] genericCallQueueEvent;
+        [DataMember] public CGenericSoundEvent genericSoundEvent;
+        /// <summary>A device's or the server's state (eventType "ServerEvent").</summary>
+        [DataMember] public TWS_Constants.EServerError genericServerEvent;
+
+        public CGenericEvent()
+        {
+        }
+
+        /// <summary>A phone queue's event (CallQueueEvent) about its calls.</summary>
+        public CGenericEvent(string userGuid, string objectGuid, string objectName, CGenericQueuedCCo[] queuedCCos)
+        {
+            eventType = "CallQueueEvent";
+            this.userGuid = userGuid;
+            this.objectGuid = objectGuid;
+            this.objectName = objectName;
+            genericCallQueueEvent = queuedCCos;
+        }
     }
 }

@@ -16,7 +16,14 @@ namespace Telvirex.TWS.GenericClass
         public bool m_needUpdate;
         public string m_UserInfoName;
         public string m_UserInfoDisplay;
-        public string m_UserDisplay;
+        /// <summary>The text shown for the party: the one set, else its number (the routing script reads the caller's number here).</summary>
+        public string m_UserDisplay
+        {
+            get { return m_userDisplay ?? m_publicUserNumber; }
+            set { m_userDisplay = value; }
+        }
+
+        private string m_userDisplay;
         /// <summary>The name the PBX gave.</summary>
         public string m_PbxName;
 

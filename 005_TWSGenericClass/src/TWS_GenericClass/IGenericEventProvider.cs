@@ -3,5 +3,6 @@ namespace Telvirex.TWS.GenericClass
     /// <summary>Where an application's devices send their events (CGenericApplication.m_genericEventProvider).</summary>
     public interface IGenericEventProvider
     {
+        void sendGenericEvent(CGenericEvent genericEvent);
     }
 }

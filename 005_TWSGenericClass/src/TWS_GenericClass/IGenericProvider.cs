@@ -8,6 +8,10 @@ namespace Telvirex.TWS.GenericClass
         EPbxType m_pbxType { get; }
         /// <summary>The PBX link's id.</summary>
         string m_Id { get; }
+        string m_PbxVersion { get; }
+        EProcoleSubType m_ProtocolSubType { get; }
+        /// <summary>Where the PBX is.</summary>
+        System.Net.IPEndPoint endPoint { get; }
         void Stop();
         void Restart();
     }

@@ -15,6 +15,9 @@ namespace CSTAp3XMLEd3.Ed3
         public class SequenceType
         {
             public string CallID { get; set; }
+
+            /// <summary>The device of the connection (the form the SIP Device reads).</summary>
+            public LocalDeviceID DeviceID { get; set; } = new LocalDeviceID();
         }
     }
 }

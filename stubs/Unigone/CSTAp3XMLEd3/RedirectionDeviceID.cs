@@ -8,6 +8,14 @@ namespace CSTAp3XMLEd3.Ed3
         public class ChoiceType
         {
             public Empty_derivations NotKnown { get; set; } = new Empty_derivations();
+
+            /// <summary>The number the call was redirected from, when known (the choice then is NumberDialed).</summary>
+            public DeviceID NumberDialed { get; set; }
+
+            public bool IsNumberDialed()
+            {
+                return NumberDialed != null;
+            }
         }
     }
 }

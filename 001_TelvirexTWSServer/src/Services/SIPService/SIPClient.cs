@@ -136,7 +136,7 @@ namespace Telvirex.TWS.Server.SIP.sipsorcery
                     Thread.Sleep(100);
                     (cachedCall as AutoDivertCall).dialogue = obj;
                     SIPURI sipURI;
-                    SIPURI.TryParse((cachedCall as AutoDivertCall).to + "@" + m_proxySIP, out sipURI);
+                    SIPURI.TryParse("sip:" + (cachedCall as AutoDivertCall).to + "@" + m_proxySIP, out sipURI);
                     SIPRequest sipRerefRequest = GetReferRequest(obj, sipURI, new string[] { "Diversion: <sip:" + m_device.m_CDevice.Number + "@" + m_userAgent.ContactURI.HostAddress + ">"});
 
                     Task.FromResult(m_userAgent.Transfer(sipRerefRequest, TimeSpan.FromSeconds(TRANSFER_RESPONSE_TIMEOUT_SECONDS), _cts.Token, "", "", true));
@@ -244,7 +244,7 @@ namespace Telvirex.TWS.Server.SIP.sipsorcery
         {
             if (m_pendingIncomingCall != null)
             {
-                m_pendingIncomingCall.Redirect(SIPResponseStatusCodesEnum.MovedTemporarily, SIPURI.ParseSIPURIRelaxed(destination + "@" + m_proxySIP), new string[] { "Diversion: <sip:" + m_device.m_CDevice.Number + "@" + m_userAgent.ContactURI + ">" });
+                m_pendingIncomingCall.Redirect(SIPResponseStatusCodesEnum.MovedTemporarily, SIPURI.ParseSIPURIRelaxed(destination + "@" + m_proxySIP), new string[] { "Diversion: <sip:" + m_device.m_CDevice.Number + "@" + m_userAgent.ContactURI.HostAddress + ">" });
             }
         }
 

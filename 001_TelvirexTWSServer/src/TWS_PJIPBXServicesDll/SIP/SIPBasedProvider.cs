@@ -69,7 +69,7 @@ namespace Telvirex.TWS.Server.SIP
                 m_InvokeID = rand.Next(1, 10000);
                 m_pbxType = pbxLink.PbxType;
                 m_sipDomain = pbxLink.PbxDomain;
-                this.m_ProtocolType = pbxLink.Protocol;
+                this.m_ProtocolType = (EProtocol)pbxLink.Protocol;
                 auditTimer = pbxLink.Audit;
             }
             catch (Exception ex)

@@ -27,6 +27,16 @@ namespace TWS_Context
         }
 
         /// <summary>The contact cards of a person (its cards in every directory).</summary>
+        /// <summary>Ok when the user is connected (has a Connection or Telecommuting presence); Result: that presence, the
+        /// Telecommuting one first.</summary>
+        public CResult<CPresence> UserIsConnectedByPresence(string userGuid)
+        {
+            var presences = CContext.Database.Queryable<CContact>().FirstOrDefault(c => c.Guid == userGuid)?.Presences ?? new System.Collections.Generic.List<CPresence>();
+            CPresence presence = presences.FirstOrDefault(p => p.Type == TWS_Constants.EPresenceType.Telecommuting)
+                ?? presences.FirstOrDefault(p => p.Type == TWS_Constants.EPresenceType.Connection);
+            return presence != null ? new CResult<CPresence> { Result = presence } : new CResult<CPresence> { ErrorMessage = "User " + userGuid + " is not connected" };
+        }
+
         public CContact[] GetByPerson(string userGuid, string personGuid)
         {
             if (string.IsNullOrEmpty(personGuid)) return new CContact[0];

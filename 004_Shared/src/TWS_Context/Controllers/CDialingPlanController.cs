@@ -28,6 +28,21 @@ namespace TWS_Context
         }
 
         /// <summary>True when the number is none of the domain's users' devices.</summary>
+        /// <summary>The number a caller gave, as the PBX dials it: the dial characters (digits, +, *, #) only.</summary>
+        public string NormalizeNumberFromCallerToPbx(string domainGuid, string number)
+        {
+            return NormalizeNumber(domainGuid, number, TWS_Constants.EDialingPlanRuleType.eConnection, TWS_Constants.EDialingPlanRuleDirection.eOut, true);
+        }
+
+        /// <summary>The number of a connection, for the PBX (eOut) or from it (eIn): the dial characters (digits, +, *, #) only;
+        /// keepPlus false drops a leading +.</summary>
+        public string NormalizeNumber(string domainGuid, string number, TWS_Constants.EDialingPlanRuleType ruleType, TWS_Constants.EDialingPlanRuleDirection direction, bool keepPlus)
+        {
+            if (number == null) return null;
+            string dial = new string(number.Where(c => char.IsDigit(c) || c == '+' || c == '*' || c == '#').ToArray());
+            return keepPlus ? dial : dial.TrimStart('+');
+        }
+
         public bool IsNumberExternal(string domainGuid, string number)
         {
             if (string.IsNullOrWhiteSpace(number)) return false;

@@ -23,6 +23,12 @@ namespace TWS_Context
         }
 
         /// <summary>The user's profiles, the default one made first when the user has none.</summary>
+        /// <summary>The number the user's calls go out to now: the active profile's OutNumber (null when none).</summary>
+        public string GetActualOutNumber(string userGuid)
+        {
+            return GetActiveProfile(userGuid)?.OutNumber;
+        }
+
         public CProfile[] GetProfiles(string userGuid)
         {
             GetDefaultProfile(userGuid);

@@ -89,8 +89,8 @@ namespace Telvirex.TWS.Server.SIP.Script
             if (cco[0].m_QueueConnections.m_Users != null && cco[0].m_QueueConnections.genericLastRedirectedUser != null)
                 _contactNberWhoDivert = cco[0].m_QueueConnections.genericLastRedirectedUser.m_UserDisplay;
 
-            _userGuid = _queueTWSObj.Guid;
-            _domainGuid = _queueTWSObj.DomainGuid;
+            _userGuid = _queueTWSObj?.Guid;
+            _domainGuid = _queueTWSObj?.DomainGuid;
             CLogger.Debug("m_Id: {0}", _id);
             CLogger.Debug("m_Device: {0}", _device);
             CLogger.Debug("m_State: {0}", _state);
@@ -652,6 +652,7 @@ namespace Telvirex.TWS.Server.SIP.Script
                 GetPlayState s = new GetPlayState();
 
                 s.AccountId = szDevice;
+                s.cid = _cnId;
                 Worktype = PJSIPService.Instance.OnQueryPlayState(null, s);
             }
             catch (Exception ex)

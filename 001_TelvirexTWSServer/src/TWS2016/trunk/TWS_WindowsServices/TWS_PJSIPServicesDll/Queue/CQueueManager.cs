@@ -7,7 +7,6 @@ using TWS_Constants;
 using TWS_Context;
 using TWS_Database;
 using TWS_Logger;
-using static TWS_Constants.Constants;
 using System.IO;
 
 namespace Telvirex.TWS.Server.SIP
@@ -64,7 +63,7 @@ namespace Telvirex.TWS.Server.SIP
 				tcsCommand = new TaskCompletionSource<PlugIn.ModuleCommandResp>();
 
 				Register register = new Register();
-				register.AccountId = phoneQueue.Device.Number;
+				register.AccountId = phoneQueue.Device.SipConfiguration.Username;
 
 				PJSIPService.Instance.OnRegister(null, register);
 				await tcsCommand.Task;
@@ -167,7 +166,7 @@ namespace Telvirex.TWS.Server.SIP
 						try //if the script failed, call will never be stopped
 						{
 							DateTime script_start = System.DateTime.Now;
-							_ = cscript.StartScript(this.phoneQueue, script_launch_idx, GenericCCo);
+							cscript.StartScript(this.phoneQueue, script_launch_idx, GenericCCo);
 							TimeSpan cTotalsDurationTime = DateTime.Now - script_start;
 							ClTrace.WriteLine($"cscript.StartScript() - Total script duration {cTotalsDurationTime.TotalSeconds} s");
 						}
@@ -207,7 +206,7 @@ namespace Telvirex.TWS.Server.SIP
 				PJSIPService.Instance.SendGenericEvent(resultEvent);
 
 				// Ajout de la durée de l'appel dans l'arbre d'appel °v°
-				gc.m_timeEnd = gc.m_timeStart1;
+				gc.m_timeEnd = DateTime.Now;
 
 				CGenericConnection.updateQueueSpeakerInfo(gc);
 

@@ -1,0 +1,10 @@
+namespace TWS_Constants
+{
+    /// <summary>The event that put a connection in its state (CGenericConnection.m_eventReason).</summary>
+    public enum EEventReason
+    {
+        ERUnknown = 0,
+        /// <summary>The call was answered.</summary>
+        EREstablished,
+    }
+}

@@ -1,0 +1,9 @@
+namespace TWS_Constants
+{
+    /// <summary>Role of a monitor (CGenericMonitor.m_monitorType).</summary>
+    public enum EMonitorType
+    {
+        /// <summary>The monitor of a domain's devices.</summary>
+        EMonitorType_Primary,
+    }
+}

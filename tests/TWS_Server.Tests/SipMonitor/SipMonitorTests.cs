@@ -1,0 +1,189 @@
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Telvirex.TWS.Server.SIP;
+using TWS_Constants;
+using TWS_Context;
+using TWS_Database;
+using Xunit;
+using static TWS_Server.Tests.SipTestData;
+
+namespace TWS_Server.Tests
+{
+    /// <summary>The SIP domain monitor (001) from the program's start: the user's virtual SIP phone registers with the registrar
+    /// (SipTestPeer on 127.0.0.1), takes calls on its lines and diverts them, is stopped and started from the web, and stopped by Shutdown.</summary>
+    public class SipMonitorTests
+    {
+        private static CMonitor Monitor => TWS_Server_Console.Program.SipMonitors.Single(m => m.m_domain.Guid == Domain);
+
+        [Fact]
+        public void Start_RegistersTheVirtualPhone_ACallReachesALineWithItsCallEvent_DivertCallRedirectsIt()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                Write(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
+                    {
+                        Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)), "the virtual phone did not register");
+
+                        string callId = peer.Invite(Phone, "0611223344");
+                        Assert.StartsWith("SIP/2.0 180", peer.WaitResponse(callId, 180));
+                        JObject callEvent = events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == Phone);
+                        Assert.Equal(User, (string)callEvent["userGuid"]);
+                        JToken connection = callEvent["genericCallEvent"][0]["m_Connections"][0];
+                        Assert.Equal(callId, (string)connection["m_connectionId"]);
+                        Assert.Equal("0611223344", (string)connection["p_genericSpeakers"][0]["m_publicUserNumber"]);
+                        Assert.Equal((int)EConnectionState.Alerting, (int)connection["m_currentState"]);
+
+                        Assert.Equal(EError.ErrorNone, Monitor.GetDevice(Phone).DivertCall(callId, "700"));
+                        string redirect = peer.WaitResponse(callId, 300);
+                        Assert.StartsWith("SIP/2.0 302", redirect);
+                        Assert.Contains("sip:700@127.0.0.1:" + peer.Port, SipTestPeer.Header(redirect, "Contact"));
+                        Assert.Matches(@"^<sip:601@127\.0\.0\.1:\d+>$", SipTestPeer.Header(redirect, "Diversion"));
+                    }
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    Remove();
+                }
+            }
+        }
+
+        [Fact]
+        public void DivertCall_ByRefer_AnswersAndRefersToTheDestination_ATransferNotify200EndsTheCall()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                Write(peer.Port, (CRule)null, new CParameter { Name = "DivertMethod", Value = "1", OwnerGuid = User });
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+                    string callId = peer.Invite(Phone, "0611223344");
+                    Assert.NotNull(peer.WaitResponse(callId, 180));
+
+                    Monitor.GetDevice(Phone).DivertCall(callId, "700");
+                    Assert.StartsWith("SIP/2.0 200", peer.WaitResponse(callId, 200));
+                    string refer = peer.WaitRequest("REFER");
+                    Assert.NotNull(refer);
+                    Assert.Equal("sip:700@127.0.0.1:" + peer.Port, SipTestPeer.Header(refer, "Refer-To").Trim('<', '>'));
+                    Assert.Matches(@"^<sip:601@127\.0\.0\.1:\d+>$", SipTestPeer.Header(refer, "Diversion"));
+
+                    peer.SendInDialogue(callId, "NOTIFY", "Event: refer\r\nContent-Type: message/sipfrag\r\n", "SIP/2.0 200 OK\r\n");
+                    Assert.NotNull(peer.WaitRequest("BYE"));
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    Remove();
+                }
+            }
+        }
+
+        [Fact]
+        public void RequestsOutsideADialog_AFourthCallIsBusy_OptionsAnswered_InfoRefused()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                Write(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+                    for (int line = 0; line < 3; line++)
+                    {
+                        Assert.StartsWith("SIP/2.0 180", peer.WaitResponse(peer.Invite(Phone, "061122334" + line), 180));
+                    }
+
+                    Assert.StartsWith("SIP/2.0 486", peer.WaitResponse(peer.Invite(Phone, "0611223349"), 200));
+                    Assert.StartsWith("SIP/2.0 200", peer.WaitResponse(peer.Request(Phone, "OPTIONS", "0611223349"), 200));
+                    Assert.StartsWith("SIP/2.0 405", peer.WaitResponse(peer.Request(Phone, "INFO", "0611223349"), 200));
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    Remove();
+                }
+            }
+        }
+
+        [Fact]
+        public void Start_AConnectedUsersPhoneIsLeftToTheUser_NoVirtualPhoneIsRegistered()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                Write(peer.Port);
+                CContact user = CContext.Database.Queryable<CContact>().Single(c => c.Guid == User);
+                user.Presences = new List<CPresence> { new CPresence { Type = EPresenceType.Connection } };
+                CContext.Database.Save(user);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.DoesNotContain(Phone, Monitor.virtualSipDevice);
+                    Assert.False(peer.Registered.ContainsKey(Phone));
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    Remove();
+                }
+            }
+        }
+
+        [Fact]
+        public void WebUnRegisterThenWebRegister_StopAndStartTheUsersVirtualPhone()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                Write(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+
+                    Assert.Equal(EError.NoError, Monitor.WebUnRegisterVirtualSip("TWS", Phone));
+                    Assert.True(WaitFor(() => !peer.Registered.ContainsKey(Phone)), "still registered");
+                    Assert.DoesNotContain(Phone, Monitor.virtualSipDevice);
+
+                    Assert.Equal(EError.NoError, Monitor.WebRegisterVirtualSip("TWS", Phone));
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)), "not registered again");
+                    Assert.Contains(Phone, Monitor.virtualSipDevice);
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    Remove();
+                }
+            }
+        }
+
+        [Fact]
+        public void ProgramStop_ShutsTheMonitorDown_WhichUnregistersTheVirtualPhone()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                Write(peer.Port);
+                TWS_Server_Console.Program.Start();
+                CMonitor monitor;
+                try
+                {
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+                    monitor = Monitor;
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    Remove();
+                }
+
+                Assert.True(WaitFor(() => !peer.Registered.ContainsKey(Phone)), "still registered");
+                Assert.Equal(EServerStatus.Disconnected, monitor.m_Status);
+                Assert.Equal(EServerError.MONITOR_DISABLED, monitor.GetDevice(Phone).m_LastError);
+            }
+        }
+    }
+}
