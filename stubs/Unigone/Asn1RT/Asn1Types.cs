@@ -18,7 +18,8 @@ namespace Unigone.Asn1RT.Type
         public IEnumerable<PropertyInfo> Members()
         {
             return GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.Name != nameof(PrintableValue))
+                .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.Name != nameof(PrintableValue)
+                            && !p.IsDefined(typeof(NotEncodedAttribute), true))
                 .OrderBy(p => p.MetadataToken);
         }
 
@@ -82,6 +83,13 @@ namespace Unigone.Asn1RT.Type
         {
             return PrintableValue ?? GetType().Name;
         }
+    }
+
+    /// <summary>Marks a property that is another view of a member (for example a byte[] view of an octet string): it is neither encoded
+    /// nor copied.</summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public sealed class NotEncodedAttribute : Attribute
+    {
     }
 
     /// <summary>A primitive value (INTEGER, ENUMERATED, BOOLEAN, strings): Value is null until set.</summary>
