@@ -14,14 +14,14 @@ namespace Telvirex.TWS.Server.SIP
             this.Add((System.Object)newDev);
         }
 
-        public IGenericDevice createDevice(string szDevice, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication)
+        public override IGenericDevice createDevice(string szDevice, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication)
         {
             Device newDev = new Device(szDevice, domain, deviceType, ref genericApplication);
             this.Add((System.Object)newDev);
             return newDev;
         }
 
-        public IGenericDevice createDevice(CContact user, CDevice device, CDomain domain, ref CGenericApplication genericApplication)
+        public override IGenericDevice createDevice(CContact user, CDevice device, CDomain domain, ref CGenericApplication genericApplication)
         {
             Device newDev = new Device(user, device, domain, ref genericApplication);
             this.Add((System.Object)newDev);

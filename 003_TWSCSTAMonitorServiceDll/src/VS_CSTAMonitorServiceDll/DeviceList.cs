@@ -28,7 +28,7 @@ namespace Telvirex.TWS.Server.CTI
             this.Add((System.Object)newDev);
         }
 
-        public IGenericDevice createDevice(string szDevice, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication)
+        public override IGenericDevice createDevice(string szDevice, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication)
         {
             Device newDev = new Device(szDevice, domain, deviceType, ref genericApplication);
 
@@ -37,7 +37,7 @@ namespace Telvirex.TWS.Server.CTI
             return newDev;
         }
 
-        public IGenericDevice createDevice(CContact user, CDevice device, CDomain domain, ref CGenericApplication genericApplication)
+        public override IGenericDevice createDevice(CContact user, CDevice device, CDomain domain, ref CGenericApplication genericApplication)
         {
             Device newDev = new Device(user, device, domain, ref genericApplication);
 

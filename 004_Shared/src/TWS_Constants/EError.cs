@@ -19,5 +19,7 @@ namespace TWS_Constants
         ErrorConnectionCTIid,
         /// <summary>The PBX did not answer the request in time.</summary>
         ProviderResponseTimeout,
+        /// <summary>The number is not a device the monitor monitors.</summary>
+        Error_Missing_Device,
     }
 }

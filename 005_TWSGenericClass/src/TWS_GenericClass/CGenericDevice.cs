@@ -46,6 +46,8 @@ namespace Telvirex.TWS.GenericClass
         public bool m_autoClearedOnDisconnect;
         /// <summary>The number whose calls the device answers by itself.</summary>
         public string m_autoAnswerFrom;
+        /// <summary>The caller whose calls from m_autoAnswerFrom the device answers by itself.</summary>
+        public string m_autoAnswerFromCaller;
 
         /// <summary>The device's calls and connections by id; the active call and connection.</summary>
         public Hashtable p_genericCCos = new Hashtable();
@@ -209,6 +211,233 @@ namespace Telvirex.TWS.GenericClass
         public virtual EError QueryDevice(short intFeature, ref long Id)
         {
             return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError AnswerCall(string szCco)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError AnswerCallQueued()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError AutoAnswerCallFrom(string szFrom)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ClearConnection(string szCall)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ClearConnectionActive()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ConferenceCall(string szCco, string szHeldCall)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ConferenceCallActive()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ConferenceClearConnection(string szCall, string szOtherDevice)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ConsultationCall(string szCco, string szTo, bool isTransfer = false)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ConsultationCallActive(string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError DivertCallActive(string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError DivertCallQueued(string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError AlternateCall(string szCco, string szHeldCall)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError AlternateCallActive()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError HoldCall(string szCco)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError HoldCallActive()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError RetrieveCall(string szCco)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError RetrieveCallHeld()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ReconnectCall(string szCco)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ReconnectCallActive()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError IntrudeConnection(string szCall)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError IntrudeConnectionActive()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError InterceptCall(string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError MakeCall(string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError MakeCallTovmNumber()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError MakeCallWithID(string szTo, string id)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError SingleStepTransfer(string szCco, string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError SingleStepTransferActive(string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError TransferCall(string szCco, string szHeldCall)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError TransferCallActive()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ParkCall(string szCco, string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ParkCallActive(string szTo)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError SendFacility(string prefix, string szArg)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError ActionSendDTMFCallActive(string szDTMF)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError SetMessageLight(bool bState)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError SnapshotDevice()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError AgentLogin(string agentDevice, string agentID, string agentGroup, string password)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError AgentLogout(string agentID, string password)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError SetAgentState(string agentID, int state)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        /// <summary>The agent's state at the PBX; -1: the device type does not know it.</summary>
+        public virtual int QueryAgentState()
+        {
+            return -1;
+        }
+
+        /// <summary>The device forgets its calls and is monitored again.</summary>
+        public virtual void ResetMonitor()
+        {
+            p_genericCCos.Clear();
+            p_genericConnections.Clear();
+            p_activeCCoId = null;
+            p_genericActiveConnection = null;
+            m_Delivered.Clear();
+            m_Held.Clear();
+            StartMonitor(true);
+        }
+
+        /// <summary>Checks that the device's calls are still at the PBX (a device type that can ask its PBX does).</summary>
+        public virtual void WatchDogCall()
+        {
+        }
+
+        /// <summary>The device's PBX link changed: a device type monitors it again on the new one.</summary>
+        public virtual void ChangeProviderMonitor()
+        {
+        }
+
+        public virtual void createFakeCall(string calling)
+        {
         }
 
         #endregion

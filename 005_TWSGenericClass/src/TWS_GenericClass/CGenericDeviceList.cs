@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using TWS_Database;
 
 namespace Telvirex.TWS.GenericClass
 {
@@ -15,6 +16,22 @@ namespace Telvirex.TWS.GenericClass
             {
                 this[device.m_Device] = device;
             }
+        }
+
+        /// <summary>Creates the device of that number in the domain and adds it (a monitor type's list creates its own device type).</summary>
+        public virtual IGenericDevice createDevice(string szDevice, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication)
+        {
+            CGenericDevice newDev = new CGenericDevice(szDevice, domain, deviceType, ref genericApplication);
+            this.Add((object)newDev);
+            return newDev;
+        }
+
+        /// <summary>Creates the user's device and adds it.</summary>
+        public virtual IGenericDevice createDevice(CContact user, CDevice device, CDomain domain, ref CGenericApplication genericApplication)
+        {
+            CGenericDevice newDev = new CGenericDevice(user, device, domain, ref genericApplication);
+            this.Add((object)newDev);
+            return newDev;
         }
     }
 }

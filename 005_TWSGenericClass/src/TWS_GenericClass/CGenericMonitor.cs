@@ -11,7 +11,7 @@ namespace Telvirex.TWS.GenericClass
 {
     /// <summary>Base of a domain's monitors (CMonitor): the domain, its PBX links (genericProvider, by PBX link guid), its
     /// devices (by number), the event hub its devices send to, and the thread that keeps the virtual SIP phones registered.</summary>
-    public class CGenericMonitor : MarshalByRefObject, IGenericMonitor
+    public partial class CGenericMonitor : MarshalByRefObject, IGenericMonitor
     {
         public CGenericDeviceList Devices;
         /// <summary>Numbers of the devices whose virtual SIP phone is started.</summary>
