@@ -10,7 +10,7 @@ using TWS_Logger;
 namespace Telvirex.TWS.Server.CTI
 {
     [Serializable]
-    public class CDeviceList : CGenericDeviceList
+    public class CDeviceList : CGenericDeviceList, IGenericDeviceList
     {
         [NonSerialized]
         private ConcurrentDictionary<string, Hashtable> providersCrossIds;

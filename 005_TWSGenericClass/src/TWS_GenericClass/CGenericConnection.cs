@@ -20,6 +20,8 @@ namespace Telvirex.TWS.GenericClass
         public string m_deviceNumber;
         public string m_connectionId;
         public string m_ccoId;
+        /// <summary>The action a client set to run on the call (SetNextActionCall).</summary>
+        public string m_NextActionCall = string.Empty;
         /// <summary>The call log document's guid (CDocument).</summary>
         public string m_callLogId;
         public string connectionRoot;

@@ -10,6 +10,8 @@ using TWS_Logger;
 
 namespace Telvirex.TWS.GenericClass
 {
+    public delegate void OnDeviceEventDelegate(CGenericCCo[] e);
+
     /// <summary>Base of the monitored devices (Device): the device's number, its database device and owner, its PBX link, its
     /// calls (CCos) and connections, and the events it sends to the event hub of its application.</summary>
     [Serializable]
@@ -48,6 +50,8 @@ namespace Telvirex.TWS.GenericClass
         public string m_autoAnswerFrom;
         /// <summary>The caller whose calls from m_autoAnswerFrom the device answers by itself.</summary>
         public string m_autoAnswerFromCaller;
+        /// <summary>The device's voice mail number.</summary>
+        public string m_vmNumber;
 
         /// <summary>The device's calls and connections by id; the active call and connection.</summary>
         public Hashtable p_genericCCos = new Hashtable();
@@ -59,8 +63,8 @@ namespace Telvirex.TWS.GenericClass
         public List<CGenericConnection> m_Delivered = new List<CGenericConnection>();
         public List<CGenericConnection> m_Held = new List<CGenericConnection>();
 
-        /// <summary>Called after each PBX event the device handled (while it has calls).</summary>
-        [NonSerialized] public Action<CGenericDevice> OnDeviceEvent;
+        /// <summary>Called with the device's calls after each PBX event the device handled (a call helper's script follows them).</summary>
+        [NonSerialized] public OnDeviceEventDelegate OnDeviceEvent;
 
         /// <summary>Expiry, in seconds, of the virtual SIP phones' registrations (parameter SIPRegisteringTimeout, 60 by default).</summary>
         public static int TimeoutSIPRegister => CContext.Controllers.Parameters.GetValue<int>("SIPRegisteringTimeout", 60);
@@ -404,6 +408,27 @@ namespace Telvirex.TWS.GenericClass
         }
 
         public virtual EError SetAgentState(string agentID, int state)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        /// <summary>Bridges the device's call to its ringing call (a device type whose PBX can do it does).</summary>
+        public virtual EError Bis()
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual string GetBisNumber()
+        {
+            return null;
+        }
+
+        public virtual EError CallbackConnection(string szCall)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError CallbackConnectionActive()
         {
             return EError.ErrorFunctionFailed;
         }

@@ -282,6 +282,113 @@ namespace Telvirex.TWS.GenericClass
             return MakeCall(device, szTo);
         }
 
+        public EMonitorType MonitorType
+        {
+            get { return m_monitorType; }
+            set { m_monitorType = value; }
+        }
+
+        public virtual EError AlternateCall(string szActiveCall, string szActiveDev, string szHeldCall, string szHeldDev)
+        {
+            return onDevice(szActiveDev, device => device.AlternateCall(szActiveCall, szHeldCall));
+        }
+
+        public virtual EError AlternateCallActive(string szDevice)
+        {
+            return onDevice(szDevice, device => device.AlternateCallActive());
+        }
+
+        /// <summary>Answers a call ringing at the device during another call.</summary>
+        public virtual EError AcceptOfferingCall(string szCall, string szDevice)
+        {
+            return onDevice(szDevice, device => device.AnswerCall(szCall));
+        }
+
+        /// <summary>Lets the offered call ring; still ringing after delay seconds, it is diverted to szForwardNumber.</summary>
+        public virtual EError AcceptOfferingCallWithForwardInfo(string szCall, string szDevice, string szForwardNumber, int delay)
+        {
+            return onDevice(szDevice, device =>
+            {
+                System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(delay)).ContinueWith(_ =>
+                {
+                    if (device.m_Delivered.Exists(c => c.m_connectionId == szCall))
+                    {
+                        device.DivertCall(szCall, szForwardNumber);
+                    }
+                });
+                return EError.None;
+            });
+        }
+
+        public virtual EError Bis(string szDevice)
+        {
+            return onDevice(szDevice, device => device.Bis());
+        }
+
+        public virtual string GetBisNumber(string szDevice)
+        {
+            return (Devices?[szDevice] as CGenericDevice)?.GetBisNumber();
+        }
+
+        public virtual EError CallbackConnection(string szCall, string szDevice)
+        {
+            return onDevice(szDevice, device => device.CallbackConnection(szCall));
+        }
+
+        public virtual EError CallbackConnectionActive(string szDevice)
+        {
+            return onDevice(szDevice, device => device.CallbackConnectionActive());
+        }
+
+        /// <summary>Asks the PBX for the device's forwarding again (QueryDevice feature 2); the answer updates its forwarding.</summary>
+        public virtual EError ForwardUpdate(string szDevice)
+        {
+            long id = 0;
+            return onDevice(szDevice, device => device.QueryDevice(2, ref id));
+        }
+
+        public virtual string GetDevicevmNumber(string szDevice)
+        {
+            return (Devices?[szDevice] as CGenericDevice)?.m_vmNumber;
+        }
+
+        /// <summary>The action to run on the device's call (CGenericConnection.m_NextActionCall), as the client sets it.</summary>
+        public virtual EError SetNextActionCall(string szCall, string szDevice, string szAction)
+        {
+            return onDevice(szDevice, device => setNextAction(device.p_genericConnections[szCall] as CGenericConnection, szAction));
+        }
+
+        public virtual EError SetNextActionCallActive(string szDevice, string szAction)
+        {
+            return onDevice(szDevice, device => setNextAction(device.p_genericActiveConnection, szAction));
+        }
+
+        public virtual string GetNextActionCall(string szCall, string szDevice)
+        {
+            return ((Devices?[szDevice] as CGenericDevice)?.p_genericConnections[szCall] as CGenericConnection)?.m_NextActionCall;
+        }
+
+        public virtual string GetNextActionCallActive(string szDevice)
+        {
+            return (Devices?[szDevice] as CGenericDevice)?.p_genericActiveConnection?.m_NextActionCall;
+        }
+
+        private static EError setNextAction(CGenericConnection connection, string szAction)
+        {
+            if (connection == null)
+            {
+                return EError.ErrorConnectionCTIid;
+            }
+
+            connection.m_NextActionCall = szAction;
+            return EError.None;
+        }
+
+        /// <summary>Starts the intercom groups' devices (a monitor type that has intercoms does).</summary>
+        public virtual void AutoStartDevicesForIntercomGroup()
+        {
+        }
+
         #region monitoring
 
         /// <summary>Monitors the device: it joins the monitor's devices, is bound to its PBX link and asks the PBX to monitor it.</summary>

@@ -102,6 +102,89 @@ namespace Telvirex.TWS.GenericClass
             return -1;
         }
 
+        #region what a link type sends, each returning the invoke id (-1: the base has no link)
+
+        public virtual long SendPDU(byte[] pduEnc)
+        {
+            return -1;
+        }
+
+        public virtual long SendPDUFromLCS(object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long SendAdminPDU(object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long SendXmlEd3PDU(object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long SendXmlEd4PDU(object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long SendXmlEd5PDU(object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long TranslateAndSendPDU(object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long SendHTTPPDU(string device, object objPdu, string user, string password)
+        {
+            return -1;
+        }
+
+        public virtual long SendSipInfoPDU(string device, object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long SendSipInvitePDU(string device, object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long SendSipReInvitePDU(string device, object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long OpenSipSession(string device, object objPdu)
+        {
+            return -1;
+        }
+
+        public virtual long OpenSipSessionToEndPoint(string device, object objPdu, IPEndPoint endPoint)
+        {
+            return -1;
+        }
+
+        public virtual long CloseSipSession(string device, object objPdu)
+        {
+            return -1;
+        }
+
+        /// <summary>Reads the PDUs the PBX sends (a link type reads its own transport).</summary>
+        public virtual void ReceivePdu()
+        {
+        }
+
+        public virtual void ReceivePduFormEndPoint(object _tcpClient)
+        {
+        }
+
+        #endregion
+
         public virtual void Login()
         {
         }

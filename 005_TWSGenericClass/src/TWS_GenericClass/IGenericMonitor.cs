@@ -84,5 +84,21 @@ namespace Telvirex.TWS.GenericClass
         EError StopMonitor(string genericDevice);
         EError WebResetDeviceMonitor(string szDevice);
         void Shutdown();
+
+        EMonitorType MonitorType { get; set; }
+        EError AlternateCall(string szActiveCall, string szActiveDev, string szHeldCall, string szHeldDev);
+        EError AlternateCallActive(string szDevice);
+        EError AcceptOfferingCall(string szCall, string szDevice);
+        EError AcceptOfferingCallWithForwardInfo(string szCall, string szDevice, string szForwardNumber, int delay);
+        EError Bis(string szDevice);
+        string GetBisNumber(string szDevice);
+        EError CallbackConnection(string szCall, string szDevice);
+        EError CallbackConnectionActive(string szDevice);
+        EError ForwardUpdate(string szDevice);
+        string GetDevicevmNumber(string szDevice);
+        EError SetNextActionCall(string szCall, string szDevice, string szAction);
+        EError SetNextActionCallActive(string szDevice, string szAction);
+        string GetNextActionCall(string szCall, string szDevice);
+        string GetNextActionCallActive(string szDevice);
     }
 }
