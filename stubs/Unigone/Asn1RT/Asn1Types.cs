@@ -1,6 +1,8 @@
 // Stand-in for Unigone's Asn1RT (the ASN.1 runtime), namespace Unigone.Asn1RT.Type: the value classes that the generated CSTA classes
 // are made of. A constructed value (SEQUENCE, SET, CHOICE) is a class whose public properties are its members; a member is present
-// when it is not empty, so HasX() / IsX() of the generated classes are !X.IsEmpty(). SetValue(other) copies another value into this one.
+// when it is not empty, so HasX() / IsX() of the generated classes are !X.IsEmpty() (a C# value-type member at its default value does not
+// make its container non-empty, so an eager CHOICE alternative holding only an int stays absent until set). SetValue(other) copies
+// another value into this one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,7 +19,13 @@ namespace Unigone.Asn1RT.Type
         /// <summary>The members of a constructed value, in their declaration order (public read/write instance properties).</summary>
         public IEnumerable<PropertyInfo> Members()
         {
-            return GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            return MembersOf(GetType());
+        }
+
+        /// <summary>The members of a class (an Asn1Type or a plain class), as Members() gives them.</summary>
+        public static IEnumerable<PropertyInfo> MembersOf(System.Type type)
+        {
+            return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.Name != nameof(PrintableValue)
                             && !p.IsDefined(typeof(NotEncodedAttribute), true))
                 .OrderBy(p => p.MetadataToken);
@@ -42,7 +50,9 @@ namespace Unigone.Asn1RT.Type
                 case Asn1Type asn1: return asn1.IsEmpty();
                 case string s: return false;
                 case Array a: return false;
-                default: return false;
+                case IList list: return list.Count == 0;
+                case ValueType v: return v.Equals(Activator.CreateInstance(v.GetType()));
+                default: return MembersOf(value.GetType()).All(p => IsEmptyValue(p.GetValue(value)));
             }
         }
 
@@ -70,6 +80,14 @@ namespace Unigone.Asn1RT.Type
                     copy.SetValue(asn1);
                     return copy;
                 case Array a: return a.Clone();
+                case IList list:
+                    var listCopy = (IList)Activator.CreateInstance(list.GetType());
+                    foreach (object element in list)
+                    {
+                        listCopy.Add(CopyOf(element));
+                    }
+
+                    return listCopy;
                 default: return value;
             }
         }
@@ -254,9 +272,21 @@ namespace Unigone.Asn1RT.Type
         }
     }
 
-    /// <summary>SEQUENCE OF / SET OF.</summary>
-    public class Asn1SequenceOf<T> : Asn1Type, IEnumerable<T> where T : new()
+    /// <summary>What the codecs see of a SEQUENCE OF: its elements and their declared class.</summary>
+    internal interface ISequenceOf
     {
+        IList Items { get; }
+
+        System.Type ElementType { get; }
+    }
+
+    /// <summary>SEQUENCE OF / SET OF.</summary>
+    public class Asn1SequenceOf<T> : Asn1Type, IEnumerable<T>, ISequenceOf where T : new()
+    {
+        IList ISequenceOf.Items => Elements;
+
+        System.Type ISequenceOf.ElementType => typeof(T);
+
         public List<T> Elements { get; set; } = new List<T>();
 
         public int Count => Elements.Count;
@@ -315,6 +345,17 @@ namespace Unigone.Asn1RT.Util
         public static string ByteArrayToHexString(byte[] bytes)
         {
             return BitConverter.ToString(bytes).Replace("-", "");
+        }
+
+        /// <summary>The hex of the first length bytes (all when length is -1), separator (none when null) between bytes.</summary>
+        public static string ByteArrayToHexString(byte[] bytes, string separator, int length)
+        {
+            if (bytes == null)
+            {
+                return string.Empty;
+            }
+
+            return BitConverter.ToString(bytes, 0, length < 0 ? bytes.Length : Math.Min(length, bytes.Length)).Replace("-", separator ?? "");
         }
     }
 
