@@ -1,5 +1,5 @@
 // Stand-in for Unigone's CSTAp3V3 (the generated classes of CSTA phase III, ECMA-285, BER): the ACSE association request (ISO 8650)
-// and the CSTA user information it carries; namespaces CSTAp3V3.ACSE_1, CSTAp3V3.CSTA_application_context_information,
+// and the CSTA user information it carries, the association response (AARE); namespaces CSTAp3V3.ACSE_1, CSTAp3V3.CSTA_application_context_information,
 // CSTAp3V3.CSTA_application_context_information_csta3.
 using Unigone.Asn1RT.Type;
 
@@ -47,10 +47,21 @@ namespace CSTAp3V3.ACSE_1
         public Association_information User_information { get; set; } = new Association_information();
     }
 
-    /// <summary>ACSE-apdu ::= CHOICE { aarq AARQ-apdu, aare, rlrq, rlre, abrt }.</summary>
+    /// <summary>AARE-apdu ::= [APPLICATION 1] SEQUENCE { protocol-version, application-context-name, result Associate-result
+    /// (accepted 0, rejected-permanent 1, rejected-transient 2), ... }: the PBX's answer to an AARQ.</summary>
+    public class AARE_apdu : Asn1Type
+    {
+        public int[] Application_context_name { get; set; }
+
+        public long Result { get; set; }
+    }
+
+    /// <summary>ACSE-apdu ::= CHOICE { aarq AARQ-apdu, aare AARE-apdu, rlrq, rlre, abrt }.</summary>
     public class ACSE_apdu : Asn1Type
     {
         public AARQ_apdu Aarq { get; set; } = new AARQ_apdu();
+
+        public AARE_apdu Aare { get; set; } = new AARE_apdu();
     }
 }
 

@@ -152,8 +152,10 @@ namespace CSTAp3V3.CSTA_make_call
         public int AutoOriginate { get; set; }
     }
 
+    /// <summary>MakeCallResult ::= SEQUENCE { callingDevice ConnectionID, ... }.</summary>
     public class MakeCallResult : Asn1Type
     {
+        public ConnectionID CallingDevice { get; set; } = new ConnectionID();
     }
 
     public static class makeCall_object

@@ -144,6 +144,22 @@ namespace CSTAp3V3.CSTA_message_waiting_event
     }
 }
 
+namespace CSTAp3V3.CSTA_originated_event
+{
+    public class OriginatedEvent : Asn1Type
+    {
+        public ConnectionID OriginatedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID CallingDevice { get; set; } = new SubjectDeviceID();
+
+        public CalledDeviceID CalledDevice { get; set; } = new CalledDeviceID();
+
+        public int LocalConnectionInfo { get; set; }
+
+        public int Cause { get; set; }
+    }
+}
+
 namespace CSTAp3V3.CSTA_queued_event
 {
     public class QueuedEvent : Asn1Type
@@ -219,12 +235,13 @@ namespace CSTAp3V3.CSTA_event_report_definitions
     using CSTAp3V3.CSTA_established_event;
     using CSTAp3V3.CSTA_failed_event;
     using CSTAp3V3.CSTA_held_event;
+    using CSTAp3V3.CSTA_originated_event;
     using CSTAp3V3.CSTA_queued_event;
     using CSTAp3V3.CSTA_retrieved_event;
     using CSTAp3V3.CSTA_service_initiated_event;
     using CSTAp3V3.CSTA_transferred_event;
 
-    /// <summary>CallControlEvents ::= CHOICE { conferenced, connectionCleared, delivered, ... }. SetValue of an event selects the
+    /// <summary>CallControlEvents ::= CHOICE { conferenced, connectionCleared, delivered, ..., held, originated, queued, ... }. SetValue of an event selects the
     /// alternative of its class.</summary>
     public class CallControlEvents : Asn1Type
     {
@@ -241,6 +258,8 @@ namespace CSTAp3V3.CSTA_event_report_definitions
         public FailedEvent Failed { get; set; } = new FailedEvent();
 
         public HeldEvent Held { get; set; } = new HeldEvent();
+
+        public OriginatedEvent Originated { get; set; } = new OriginatedEvent();
 
         public QueuedEvent Queued { get; set; } = new QueuedEvent();
 
