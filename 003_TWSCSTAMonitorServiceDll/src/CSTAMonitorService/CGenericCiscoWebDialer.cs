@@ -2,12 +2,10 @@ using System;
 using TWS_Constants;
 
 using Telvirex.TWS.GenericClass;
-using TWS_Sockets;
 using TWS_Context;
 using System.Data.SqlClient;
 using TWS_Database;
 
-using Telvirex.TWS.Server.Calls;
 
 using Telvirex.TWS.Server.TWS_CiscoWebDialer;
 

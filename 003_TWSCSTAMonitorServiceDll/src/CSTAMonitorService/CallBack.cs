@@ -2,7 +2,6 @@ using Telvirex.TWS.GenericClass;
 
 using TWS_Constants;
 using System.Threading;
-using Telvirex.TWS.Constants;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -1,4 +1,3 @@
-using Telvirex.TWS.Constants;
 
 using Telvirex.TWS.GenericClass;
 using System.Threading;

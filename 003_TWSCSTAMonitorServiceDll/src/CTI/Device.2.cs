@@ -5,32 +5,20 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Threading;
 
-using ABSTools;
-using ABSPub;
-using ABSPubMulti;
-using ABSMulti;
 using TWS_Constants;
 
-using Telvirex.TWS.GenericServices;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Logger;
+using TWS_Logger;
 
-using Bcsi3PCCsta_1_4_R02.bcsiCSTAXmlMessages;
-using ObjectLibrary;
 
-using Asn1RT.Asn1Types;
-using Asn1RT.Asn1Encoding;
 
 using Unigone.Asn1RT.Type;
-using Unigone.Asn1RT.Encoding;
 
 
 using System.Collections.Generic;
 
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Interfaces;
-using Telvirex.TWS.Database;
-using sipAPI;
+using TWS_Context;
+using TWS_Database;
 
 
 namespace  Telvirex.TWS.Server.CTI

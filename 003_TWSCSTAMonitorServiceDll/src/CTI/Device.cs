@@ -7,20 +7,14 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Timers;
 
-using sipAPI;
 
 using TWS_Logger;
-using TWS_GenericClass;
 using TWS_Constants;
 using Telvirex.TWS.GenericClass;
 
 using Unigone.Asn1RT.Type;
-using Unigone.Asn1RT.Codec.T400.ECN;
-using Unigone.Asn1RT.Error;
-using Unigone.Utils;
 
 using CSTAp3V3;
-using TWS_GenericServicesClass;
 
 
 namespace Telvirex.TWS.Server.CTI

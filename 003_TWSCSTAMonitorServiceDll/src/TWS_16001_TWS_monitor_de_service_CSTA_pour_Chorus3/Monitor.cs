@@ -1,7 +1,7 @@
 using System;
 
-using CSTAp3XMLEd3;
-using CSTAp3XMLEd4;
+using Ed3 = CSTAp3XMLEd3.Ed3;
+using Ed4 = CSTAp3XMLEd4.Ed4;
 
 using TWS_Constants;
 using TWS_Logger;

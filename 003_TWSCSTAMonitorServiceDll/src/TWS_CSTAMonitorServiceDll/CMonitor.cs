@@ -6,7 +6,6 @@ namespace Telvirex.TWS.Server.CTI
 
     using TWS_Constants;
     using TWS_Database;
-    using TWS_GenericServicesClass;
     using TWS_Interfaces;
     using TWS_Logger;
     using Unigone.Asn1RT.Type;

@@ -9,21 +9,11 @@ using TWS_Interfaces;
 
 // Pdu Only Payload
 
-using CSTAp1V3.TPKT;
-using CSTAp1V3.COTP;
 using CSTAp1V3.Remote_Operations_Generic_ROS_PDUs;
-using CSTAp1V3.Remote_Operations_APDUs;
-using CSTAp1V3.CSTA_generic_operations;
 
-using CSTAp2V3.TPKT;
-using CSTAp2V3.COTP;
 using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs;
-using CSTAp2V3.Remote_Operations_APDUs;
-using CSTAp2V3.CSTA_generic_operations;
 
 using CSTAp3V3.Remote_Operations_Generic_ROS_PDUs;
-using CSTAp3V3.Remote_Operations_APDUs;
-using CSTAp3V3.CSTA_generic_operations;
 
 using System.Threading;
 

@@ -1,23 +1,16 @@
 using System;
 using Unigone.Asn1RT.Type; 
 
-using Telvirex.TWS.Constants;
-using Telvirex.TWS.Logger;
+using TWS_Constants;
+using TWS_Logger;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Database;
+using TWS_Database;
 
 
 using CSTAp2V3.Remote_Operations_Information_Objects;  
 using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs;  
-using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.Invoke;  
-using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.ReturnResult;  
-using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.ReturnError;  
-using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.Reject;  
 using CSTAp2V3.CSTA_device_identifiers;  
 using CSTAp2V3.CSTA_extension_types;  
-using CSTAp2V3.CSTA_switching_function_parameters;  
-using CSTAp2V3.CSTA_private_data;  
-using CSTAp2V3.CSTA_statusCode;
 using Telvirex.TWS.Server.CTI;
 using System.IO;
 

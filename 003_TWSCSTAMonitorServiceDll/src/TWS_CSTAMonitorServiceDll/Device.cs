@@ -3,85 +3,40 @@ using System.Collections;
 using System.ServiceModel.Web;
 using System.Text;
 
-using Telvirex.TWS.Interfaces;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Constants;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Errors;
-using Telvirex.TWS.Database;
-using Telvirex.TWS.Context;
-using Telvirex.TWS.XmlClass;
+using TWS_Constants;
+using TWS_Logger;
+using TWS_Database;
+using TWS_Context;
 using Microsoft.Win32;
 using System.Xml.Linq;
 
 using CSTAp1V3;
-using CSTAp1V3.CSTA_call_handling_services;
 using CSTAp1V3.CSTA_device_identifiers;
 using CSTAp1V3.CSTA_extension_types;
-using CSTAp1V3.CSTA_error;
 using CSTAp1V3.CSTA_monitor_start;
-using CSTAp1V3.CSTA_single_step_conference_call;
 using CSTAp1V3.CSTA_answer_call;
-using CSTAp1V3.CSTA_device_monitoring_services;
-using CSTAp1V3.CSTA_calls_events;
-using CSTAp1V3.Remote_Operations_Error_PDUs;
 using CSTAp1V3.Remote_Operations_Generic_ROS_PDUs;
 using CSTAp1V3.Remote_Operations_Information_Objects;
-using Twilight.NPack;
 
 using CSTAp2V3;
-using CSTAp2V3.CSTA_call_handling_services;
 using CSTAp2V3.CSTA_device_identifiers;
-using CSTAp2V3.CSTA_network_services;
-using CSTAp2V3.CSTA_device_feature_services;
-using CSTAp2V3.CSTA_device_service_discovery_services;
-using CSTAp2V3.CSTA_gateway_services;
-using CSTAp2V3.CSTA_general_management_services;
-using CSTAp2V3.CSTA_non_call_associated_services;
-using CSTAp2V3.CSTA_switching_functions;
-using CSTAp2V3.CSTA_switching_function_objects;
-using CSTAp2V3.CSTA_switching_function_event_types;
-using CSTAp2V3.CSTA_call_control_capability_flags;
-using CSTAp2V3.CSTA_switching_function_event_causes;
-using CSTAp2V3.CSTA_switching_function_specific_states;
 using CSTAp2V3.CSTA_extension_types;
-using CSTAp2V3.CSTA_error;
 
 using CSTAp3V3;
-using CSTAp3V3.CSTA_call_handling_services;
 using CSTAp3V3.CSTA_device_identifiers;
-using CSTAp3V3.CSTA_network_services;
-using CSTAp3V3.CSTA_device_feature_services;
-using CSTAp3V3.CSTA_device_service_discovery_services;
-using CSTAp3V3.CSTA_gateway_services;
-using CSTAp3V3.CSTA_general_management_services;
-using CSTAp3V3.CSTA_non_call_associated_services;
-using CSTAp3V3.CSTA_switching_functions;
-using CSTAp3V3.CSTA_switching_function_objects;
-using CSTAp3V3.CSTA_switching_function_event_types;
-using CSTAp3V3.CSTA_call_control_capability_flags;
-using CSTAp3V3.CSTA_switching_function_event_causes;
-using CSTAp3V3.CSTA_switching_function_specific_states;
 using CSTAp3V3.CSTA_extension_types;
-using CSTAp3V3.CSTA_error;
 
 using CSTAp3XMLEd3;
 using CSTAp3XMLEd3.Ed3;
-using CSTAp3XMLEd4;
+using Ed4 = CSTAp3XMLEd4.Ed4;
 using CSTAp3XMLEd4.Ed4;
 using CSTAp3XMLEd5;
-using CSTAp3XMLEd5.Ed5p1;
-using CSTAp3XMLEd5.Ed5p4_1;
 
-using Telvirex.TWS.Server.Interfaces;
-using Telvirex.TWS.Server.Sockets;
 using System.Diagnostics;
-using Unigone.Asn1RT.CoDec;
 using Unigone.SipAPI.Sdp;
 using Unigone.SipAPI.Sdp.Fields;
-using System.Reactive.Subjects;
 using Unigone.Asn1RT.Type;
-using Information_Object_Set_vc2;
 
 namespace Telvirex.TWS.Server.CTI
 {

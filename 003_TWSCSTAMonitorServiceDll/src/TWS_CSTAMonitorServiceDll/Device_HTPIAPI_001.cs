@@ -5,10 +5,9 @@ using System.Text;
 
 #region TWS/Framework
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Database;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Sockets;
+using TWS_Context;
+using TWS_Database;
+using TWS_Logger;
 #endregion TWS/Framework
 
 namespace Telvirex.TWS.Server.CTI

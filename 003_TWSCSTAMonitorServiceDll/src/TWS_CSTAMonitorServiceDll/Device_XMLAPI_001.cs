@@ -4,17 +4,14 @@ using System.Xml.Serialization;
 using System.Xml.XPath;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using System.Reactive.Concurrency;
-using System.Reactive.Linq;
 #endregion System
 
 #region TWS/Framework
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Interfaces;
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Database;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Constants;
+using TWS_Context;
+using TWS_Database;
+using TWS_Logger;
+using TWS_Constants;
 #endregion TWS/Framework
 
 namespace Telvirex.TWS.Server.CTI

@@ -8,8 +8,6 @@ using TWS_Constants;
 using TWS_Database;
 using TWS_Interfaces;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.ClientInterface;
-using Telvirex.TWS.Provider;
 
 using CSTAp2V3;
 using CSTAp3V3;

@@ -2,11 +2,8 @@ using Telvirex.TWS.GenericClass;
 using System;
 using System.Collections.Generic;
 
-using asnbuffer;
 using TWS_Constants;
 using TWS_Logger;
-using TWSLib;
-using TWS_GenericServicesClass;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
-using System.Reactive;
-using System.Reactive.Linq;
-using System.Reactive.Concurrency;
-using System.Reactive.Subjects;
 
 using System.Threading;
 using System.Diagnostics;

@@ -12,7 +12,6 @@ using Telvirex.TWS.GenericClass;
 
 using Unigone.Asn1RT;
 using Unigone.Asn1RT.Type;
-using Unigone.Asn1RT.Runtime;
 
 namespace Telvirex.TWS.Server.CTI
 {

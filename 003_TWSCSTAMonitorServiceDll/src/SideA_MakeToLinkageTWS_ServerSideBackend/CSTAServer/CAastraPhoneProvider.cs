@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reactive.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 
-using Telvirex.TWS.CstaToPbxProvider;
 
 using TWS_Logger;
-using TWS_GenericClass;
 using TWS_Database;
-using TWS_GenericServices;
 using TWS_Constants;
 using Telvirex.TWS.GenericClass;
 

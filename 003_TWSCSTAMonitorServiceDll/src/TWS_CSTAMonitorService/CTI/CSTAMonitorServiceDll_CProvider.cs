@@ -14,28 +14,17 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Web.Services;
-using CSTAGeneric;
-using CSTAp1;
-using CSTAGeneric.CSTAp2;
-using CSTAp3;
 using TWS_Context;
 using TWS_Constants;
-using TWS_Environment;
-using TWS_GenericDeviceHostServices;
-using TWS_GenericInterfaceServices;
 using TWS_Logger;
-using TWS_GenericServicesClass;
+using Telvirex.TWS.GenericClass;
 using TWS_Database;
-using TWS_Sockets;
 using Unigone.SipAPI.Sip;
 using Unigone.SipAPI.Sip.Message;
 using Unigone.SipAPI.Sip.Header;
 using Unigone.SipAPI.Sip.Parser;
 using Unigone.Asn1RT;
-using Unigone.Asn1RT.ASN1Formatters;
 using System.Diagnostics.Eventing.Reader;
-using TWS_Arguments;
-using System.Reactive.Linq;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -1,20 +1,13 @@
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Net;
-using Telvirex.TWS.Server.Net;
-using Telvirex.TWS.TMS;
-using Telvirex.TWS.TMS.CSTA.Base;
-using Telvirex.TWS.TMS.CSTA.Version3;
+using TWS_Logger;
+using CPbx = TWS_Database.CPbxLink;
 using CSTAp3V3;
-using CSTAV3CP;
-using FSL.SDK;
+using ACSE_1 = CSTAp3V3.ACSE_1;
+using CSTA_application_context_information_csta3 = CSTAp3V3.CSTA_application_context_information_csta3;
 using System;
 using System.Data;
 using System.Diagnostics;
-using System.Reactive.Linq;
 using System.Text;
-using static Telvirex.TWS.Server.CTI.CStatus;
-using static Telvirex.TWS.TMS.CSTA.Version3.CV3Delegates;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace Telvirex.TWS.Server.CTI

@@ -5,13 +5,8 @@ using System.Threading;
 using System.Linq;
 using System.Xml.Linq;
 
-using Telvirex.TWS.Sockets;
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Constants;
+using TWS_Context;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Database;
-using Telvirex.TWS.ClientsServices;
-using Telvirex.TWS.Interfaces;
 using TWS_Constants;
 using TWS_Database;
 using TWS_Logger;
@@ -20,8 +15,6 @@ using Unigone.Asn1RT;
 using AASN1 = Unigone.Asn1RT.Type;
 using S = Unigone.SipAPI.Sip;
 using System.Net;
-using System.Reactive.Linq;
-using System.Reactive.Concurrency;
 
 namespace Telvirex.TWS.Server.CTI
 {

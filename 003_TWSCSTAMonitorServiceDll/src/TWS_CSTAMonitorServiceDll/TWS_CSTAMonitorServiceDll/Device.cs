@@ -3,63 +3,29 @@ using System.Collections.Generic;
 
 
 using CSTAp1V3;
-using CSTAp1V3.CSTA_Event_Report;
-using CSTAp1V3.CSTA_query_device_info;
-using CSTAp1V3.CSTA_call_information;
 using CSTAp1V3.CSTA_call_connection_identifiers;
 using CSTAp1V3.CSTA_clear_connection;
 using CSTAp1V3.CSTA_device_identifiers;
-using CSTAp1V3.CSTA_registration;
-using CSTAp1V3.CSTA_release_call;
-using CSTAp1V3.CSTA_disconnect_connection;
-using CSTAp1V3.CSTA_conferecnce_connection;
 using CSTAp1V3.CSTA_connection_states;
 using CSTAp1V3.CSTA_answer_call;
-using CSTAp1V3.CSTA_transfer_connection;
-using CSTAp1V3.CSTA_call_control;
-using CSTAp1V3.CSTA_make_predictive_call;
 using CSTAp1V3.CSTA_alternate_call;
 
 using CSTAp2V3;
-using CSTAp2V3.CSTA_Event_Report;
 using CSTAp2V3.CSTA_call_connection_identifiers;
 using CSTAp2V3.CSTA_clear_connection;
 using CSTAp2V3.CSTA_device_identifiers;
-using CSTAp2V3.CSTA_registration;
-using CSTAp2V3.CSTA_held_call_state;
-using CSTAp2V3.CSTA_release_call;
 using CSTAp2V3.CSTA_answer_call;
-using CSTAp2V3.CSTA_conferecnce_connection;
 using CSTAp2V3.CSTA_alternate_call;
-using CSTAp2V3.CSTA_disconnect_connection;
 using CSTAp2V3.CSTA_connection_states;
-using CSTAp2V3.CSTA_transfer_connection;
-using CSTAp2V3.CSTA_merge_connection;
-using CSTAp2V3.CSTA_call_control;
-using CSTAp2V3.CSTA_predictive_call;
-using CSTAp2V3.CSTA_single_step_transfer_call;
-using CSTAp2V3.CSTA_make_predictive_call;
-using CSTAp2V3.CSTA_monitorip;
 
 using CSTAp3V3;
-using CSTAp3V3.CSTA_Event_Report;
 using CSTAp3V3.CSTA_call_connection_identifiers;
 using CSTAp3V3.CSTA_clear_connection;
 using CSTAp3V3.CSTA_device_identifiers;
-using CSTAp3V3.CSTA_registration;
-using CSTAp3V3.CSTA_held_call_state;
-using CSTAp3V3.CSTA_release_call;
 using CSTAp3V3.CSTA_answer_call;
-using CSTAp3V3.CSTA_conferecnce_connection;
 using CSTAp3V3.CSTA_alternate_call;
-using CSTAp3V3.CSTA_disconnect_connection;
 using CSTAp3V3.CSTA_connection_states;
-using CSTAp3V3.CSTA_transfer_connection;
 using CSTAp3V3.CSTA_call_control;
-using CSTAp3V3.CSTA_predictive_call;
-using CSTAp3V3.CSTA_single_step_transfer_call;
-using CSTAp3V3.CSTA_make_predictive_call;
-using CSTAp3V3.CSTA_monitorip;
 
 using CSTAp3XMLEd3;
 using Ed3 = CSTAp3XMLEd3.Ed3;
@@ -72,13 +38,11 @@ using CSTAp3XMLEd5;
 using Ed5 = CSTAp3XMLEd5.Ed5;
 using CSTAp3XMLEd5.PDUS;
 
-using sipAPI;
 
 using TWS_Constants;
 using Telvirex.TWS.GenericClass;
 using TWS_Database;
 using TWS_Logger;
-using TWS_Sockets;
 using TWS_Interfaces;
 
 

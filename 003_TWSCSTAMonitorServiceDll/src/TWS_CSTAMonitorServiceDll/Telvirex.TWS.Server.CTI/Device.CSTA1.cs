@@ -3,14 +3,12 @@ using System.Collections.Generic;
 
 using Telvirex.TWS.Server;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Main;
-using Telvirex.TWS.Constants;
+using TWS_Constants;
 
 using TWS_Logger;
 
 using CSTAp1V3;
 using CSTAp1V3.CSTA_call_connection_identifiers;
-using CSTAp1V3.CSTA_switching_function_types;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -4,22 +4,18 @@ using Telvirex.TWS.GenericClass;
 using CSTAp3V3;
 using CSTAp2V3;
 using CSTAp1V3;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Database;
-using Telvirex.TWS.Constants;
+using TWS_Logger;
+using TWS_Database;
+using TWS_Constants;
 
 using Unigone.SipAPI;
 
 using System.Collections;
-using Telvirex.TWS.Sockets;
 using Unigone.Asn1RT.Type;
 using Unigone.Asn1RT.Util;
 using Unigone.SipAPI.Sdp;
 using System.Net.Sockets;
-using CSTAp3V3.CSTA_device_information_class_types;
-using Unigone.SipAPI.Sdp.Attributes;
 using Unigone.SipAPI.Sdp.Fields;
-using CSTAp3V3.Private;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -3,11 +3,10 @@ using System;
 using TWS_Logger;
 using TWS_Interfaces;
 
-using TWS_GenericClass;
 using TWS_Context;
 using TWS_Database;
 
-using Telvirex.TWS.TSIAdaptorBase;
+using Telvirex.TWS.Server.VTI;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -4,16 +4,10 @@ using System.Collections;
 using System.Net.Sockets;
 using Unigone.Asn1RT;
 using Unigone.Asn1RT.Type;
-using Unigone.Asn1RT.Coding;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Interfaces;
-using Telvirex.TWS.Interfaces.CSTAIn;
 using TWS_Constants;
 using TWS_Logger;
-using Telvirex.TWS.Library.Stats;
-using ASN1Parseferr;
-using Telvirex.TWS.GenericClass.CSTAQueries;
-using Telvirex.TWS.Database;
+using TWS_Database;
 
 namespace Telvirex.TWS.Server.CTI
 {

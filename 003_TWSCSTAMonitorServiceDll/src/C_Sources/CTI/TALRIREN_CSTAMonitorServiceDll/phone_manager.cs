@@ -15,14 +15,11 @@ using System.ServiceModel.Dispatcher;
 using TWS_Context;
 using TWS_Logger;
 using TWS_Interfaces;
-using TWS_GenericServicesClass;
 using TWS_Constants;
-using TWS_Sockets;
 
 using Unigone.Asn1RT;
 using Unigone.Asn1RT.Type;
 
-using System.Reactive.Linq;
 
 using Telvirex.TWS.Server.CTI;
 

@@ -22,8 +22,6 @@ using System.ServiceModel.Channels;
 using TWS_Context;
 using TWS_Logger;
 using TWS_Interfaces;
-using TWS_Sockets;
-using TWS_GenericServicesClass;
 using TWS_Constants;
 using TWS_Database;
 using Telvirex.TWS.GenericClass;
@@ -39,9 +37,6 @@ using CSTAp3XMLEd3.Ed3;
 using Unigone.Asn1RT;
 using Unigone.Asn1RT.Type;
 
-using System.Reactive;
-using System.Reactive.Linq;
-using System.Reactive.Subjects;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -16,13 +16,10 @@ using CSTAp3V3;
 using Ed3 = CSTAp3XMLEd3.Ed3;
 
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Sockets;
 using TWS_Constants;
 using TWS_Logger;
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Interfaces;
+using TWS_Context;
 using TWS_Database;
-using Unigone.Asn1RT.Helpers;
 using Unigone.Asn1RT.Type;
 
 namespace Telvirex.TWS.Server.CTI

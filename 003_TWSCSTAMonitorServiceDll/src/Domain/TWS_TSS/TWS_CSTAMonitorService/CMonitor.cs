@@ -12,59 +12,25 @@ using TWS_Constants;
 using TWS_Context;
 using TWS_Interfaces;
 using TWS_Database;
-using TWS_GenericClass;
 using Telvirex.TWS.GenericClass;
 
 using CSTAp1V3;
 
 using CSTAp2V3;
-using CSTAp2V3.ACSE_type_definition;
 using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs;
-using CSTAp2V3.CSTA_Application_Program_Interface;
-using CSTAp2V3.CSTA_association_control;
-using CSTAp2V3.CSTA_monitoring_services;
-using CSTAp2V3.CSTA_basic_call_control;
-using CSTAp2V3.CSTA_advanced_call_control;
-using CSTAp2V3.CSTA_routing_services;
-using CSTAp2V3.CSTA_messages;
-using CSTAp2V3.CSTA_CSTA_specific_information_elements;
-using CSTAp2V3.CSTA_general_information_elements;
-using CSTAp2V3.CSTA_private_data;
-using CSTAp2V3.CSTA_switching_function_information_elements;
-using CSTAp2V3.CSTA_Association_Release_APDUs;
 
 
 using CSTAp3V3;
 
-using CSTAp3V3.ACSE_type_definition;
 using CSTAp3V3.Remote_Operations_Generic_ROS_PDUs;
-using CSTAp3V3.CSTA_Application_Program_Interface;
-using CSTAp3V3.CSTA_association_control;
-using CSTAp3V3.CSTA_monitoring_services;
-using CSTAp3V3.CSTA_basic_call_control;
-using CSTAp3V3.CSTA_advanced_call_control;
-using CSTAp3V3.CSTA_routing_services;
-using CSTAp3V3.CSTA_messages;
-using CSTAp3V3.CSTA_CSTA_specific_information_elements;
-using CSTAp3V3.CSTA_general_information_elements;
-using CSTAp3V3.CSTA_private_data;
-using CSTAp3V3.CSTA_switching_function_information_elements;
-using CSTAp3V3.CSTA_Association_Release_APDUs;
 
 using CSTAp3XMLEd3;
-using CSTAp3XMLEd3.Base.Ed3;
 using CSTAp3XMLEd3.Ed3;
-using CSTAp3XMLEd3.Private.Ed3;
-using CSTAp3XMLEd3.CSTAMessages;
 using CSTAp3XMLEd3.PDUS;
 
 
-using ECMA323Ed4p3;
-using ECMA323Ed4p3.MakeCallSuppServices;
 
 
-using ECMA323Ed5p3;
-using ECMA323Ed5p3.MakeCallSuppServices;
 
 
 

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Net;
 using System.Text;
 using Telvirex.TWS.GenericClass;
-using GenericServiceClass;
 using TWS_Constants;
 using TWS_Interfaces;
 using TWS_Logger;

@@ -6,7 +6,6 @@ using System.Threading;
 using TWS_Constants;
 using TWS_Logger;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Server.Lib;
 using TWS_Interfaces;
 using TWS_Database;
 using System.Linq;

@@ -7,12 +7,6 @@ using System.Linq;
 using System.IO;
 using TWS_Logger;
 using TWS_Constants;
-using Telvirex.TWS.AsyncServer.Sockets;
-using Telvirex.TWS.Server.TAPI;
-using Telvirex.TWS.Server.CSTA;
-using Telvirex.TWS.Server.Interface;
-using Telvirex.TWS.Server.Context;
-using Telvirex.TWS.GeneriqueServices;
 
 using CSTAp3XMLEd3;
 using CSTAp3XMLEd3.Ed3;

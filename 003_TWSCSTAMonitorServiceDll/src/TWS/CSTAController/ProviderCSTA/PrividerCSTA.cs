@@ -1,18 +1,11 @@
 using System.IO;
 using System;
-using System.Reactive.Linq;
 using System.Threading;
-using Telvirex.TWS.Constants;
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Database;
+using TWS_Constants;
+using TWS_Context;
+using TWS_Database;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServiceClass;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Server.Manager;
-using TWS.CSTA.APDU;
-using TWS.CSTA.Event;
-using TWS.CSTA.PModel.Pbx;
-using TWS_CSTAMonitorServiceDll;
+using TWS_Logger;
 
 namespace Telvirex.TWS.Server.CTI
 {
@@ -26,14 +19,11 @@ namespace Telvirex.TWS.Server.CTI
     using System.Threading;
     using System.Linq;
     using System.Xml;
-    using TWS.CSTA;
-    using TWS.CSTA.APDU;
     using Unigone.Asn1RT;
     using Unigone.Asn1RT.Type;
     using Unigone.SipAPI;
     using Unigone.SipAPI.Sip.Address;
     using Unigone.SipAPI.Sip.Header;
-    using Unigone.SipAPI.Sip.HeaderValue;
     using Unigone.SipAPI.Sip.Message;
     using Unigone.SipAPI.Sip.Parser;
 

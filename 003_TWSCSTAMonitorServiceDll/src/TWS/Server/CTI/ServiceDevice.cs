@@ -1,7 +1,4 @@
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServicesClass;
-using Telvirex.TWS.GenericServicesClass.CSTA;
-using Telvirex.TWS.Server.Context;
 using CSTAp1V3.CSTA_device_identifiers;
 using CSTAp2V3.CSTA_device_identifiers;
 using CSTAp3V3.CSTA_device_identifiers;
@@ -10,8 +7,6 @@ using CSTAp3XMLEd4.Ed4;
 using System.Collections.Generic;
 using TWS_Constants;
 using TWS_Logger;
-using TWS_Sockets;
-using TWS_Sockets.Sockets;
 using Unigone.Asn1RT.Type;
 using Constants = TWS_Constants.Constants;
 

@@ -4,11 +4,11 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using Telvirex.TWS.GenericClass;
 
 using Unigone.SipAPI.Sip.Header;
 using Unigone.SipAPI.Sip.Method;
 using Unigone.SipAPI.Sip.Message;
-using Unigone.SipAPI.Xml.NameSpace;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -1,6 +1,5 @@
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Server.Constants;
+using TWS_Logger;
 using CSTAp3XMLEd3.Ed3;
 using System;
 using System.Collections.Concurrent;
@@ -8,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Reactive.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -16,11 +14,9 @@ using System.Xml.Linq;
 using Unigone.Asn1RT;
 using Unigone.Asn1RT.Type;
 using Unigone.SipAPI;
-using Unigone.SipAPI.Sdp.Field;
 using Unigone.SipAPI.Sip.Address;
 using Unigone.SipAPI.Sip.Header;
 using Unigone.SipAPI.Sip.Message;
-using Unigone.STDAPI;
 
 namespace Telvirex.TWS.Server.CTI
 {

@@ -6,13 +6,6 @@ using System.IO;
 using TWS_Constants;
 using TWS_Logger;
 
-using CSTAp1V3 = Unigone.Cti.Csta.P1.V3;
-using CSTAp2V3 = Unigone.Cti.Csta.P2.V3;
-using CSTAp3V3 = Unigone.Cti.Csta.P3.V3;
-using CSTAp3V3xml = Unigone.Cti.Csta.P3.V3.Xml;
-using CSTAp3XMLEd3 = Unigone.Cti.Csta.Xml.Ed3;
-using CSTAp3XMLEd4 = Unigone.Cti.Csta.Xml.Ed4;
-using CSTAp3XMLEd5 = Unigone.Cti.Csta.Xml.Ed5;
 using Telvirex.TWS.GenericClass;
 
 namespace Telvirex.TWS.Server.CTI

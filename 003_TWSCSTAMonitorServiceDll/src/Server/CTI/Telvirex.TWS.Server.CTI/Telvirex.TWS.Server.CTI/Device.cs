@@ -10,7 +10,6 @@ using System.Text;
 using System.Net.Sockets;
 
 using TWS_Logger;
-using TWS_Sockets;
 using TWS_Constants;
 using Telvirex.TWS.GenericClass;
 using TWS_Interfaces;

@@ -8,35 +8,24 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Unigone.Asn1RT;
-using Unigone.Asn1RT.Codec.Uper;
-using Unigone.Asn1RT.Codec.CanonicalXer;
-using Unigone.Asn1RT.Codec.ExtendedXer;
-using Unigone.Asn1RT.Codec.Xer;
-using Unigone.Asn1RT.Helper;
 using Unigone.Asn1RT.Type;
 
 
-using Telvirex.TWS.Constants;
+using TWS_Constants;
 
 
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Context;
+using TWS_Logger;
+using TWS_Context;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericClass.Collections;
 
 
-using Telvirex.TWS.Servers.Sockets;
-using Telvirex.TWS.Server.Database;
-using Telvirex.TWS.Context.Controller;
+using TWS_Database;
 
 using Unigone.SipAPI.Sip;
 using Unigone.SipAPI.Sip.Header;
 using Unigone.SipAPI.Sip.Parser;
 using Unigone.SipAPI.Sdp;
-using Unigone.SipAPI.WebSocket;
 
-using Unigone.CSTAv3.ISDN_BEARER_SERVICE;
-using Unigone.CSTAv3.LOGICAL_ELEMENTS;
 
 
 

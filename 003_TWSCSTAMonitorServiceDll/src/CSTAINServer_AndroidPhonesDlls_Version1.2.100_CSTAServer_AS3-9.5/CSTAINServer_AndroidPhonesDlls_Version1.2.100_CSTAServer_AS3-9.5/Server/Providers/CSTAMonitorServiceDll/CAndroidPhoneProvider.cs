@@ -1,13 +1,10 @@
 using System;
-using System.Reactive.Linq;
 using System.Collections.Generic;
 using TWS_Logger;
 using TWS_Interfaces;
-using TWS_GenericClass;
 using Telvirex.TWS.GenericClass;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
-using CSTAp1;
 using System.Net.Sockets;
 using System.ServiceModel.Web;
 using System.Linq;

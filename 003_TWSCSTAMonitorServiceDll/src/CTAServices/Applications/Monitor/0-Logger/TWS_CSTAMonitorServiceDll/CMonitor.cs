@@ -7,23 +7,14 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Sockets;
+using TWS_Logger;
+using TWS_Context;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Constants;
-using Telvirex.TWS.Interface;
-using Telvirex.TWS.Database;
+using TWS_Constants;
+using TWS_Database;
 
 
-using CSTApdu = CSTAp3V3.APDUs;
 using AssnPdu = CSTAp3V3.ACSE_1;
-using CSTAError = CSTAp3V3.Common.CSTAError;
-using CSTALib = CSTAp3V3.Lib;
-using EVT = CSTAp3V3.Events;
-using CSTAPrivateEvt = CSTAp3V3.Events.CSTAPrivate;
-using CSTARqs = CSTAp3V3.Requests;
-using CSTARsp = CSTAp3V3.Responses;
 
 namespace Telvirex.TWS.Server.CTI
 {

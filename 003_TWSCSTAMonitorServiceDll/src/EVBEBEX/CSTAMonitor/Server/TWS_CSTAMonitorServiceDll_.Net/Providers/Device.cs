@@ -3,7 +3,7 @@ using System.Collections;
 using Telvirex.TWS.GenericClass;
 using TWS_Constants;
 using TWS_Interfaces;
-using Telvirex.TWS.Logger;
+using TWS_Logger;
 using CSTAp1V3;
 using CSTAp2V3;
 using CSTAp3V3;

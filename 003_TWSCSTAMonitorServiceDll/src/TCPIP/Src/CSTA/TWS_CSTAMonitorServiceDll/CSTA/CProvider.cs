@@ -6,27 +6,16 @@ using System.Net.Sockets;
 using System.Collections.Concurrent;
 using System.IO;
 
-using Telvirex.TWS.TcpipInfo;
-using Telvirex.TWS.Server.CSTAEvent;
 using TWS_Constants;
 using TWS_Logger;
-using TWS_Socket;
 using TWS_Context;
 using TWS_Database;
-using CSTAp1V3.Common_object;
 using CSTAp2V3.CSTA_escape_service;
 using CSTAp3V3.CSTA_escape_service;
-using CSTAp3XMLEd4.Ed4;
 using CSTAp3XMLEd3.Ed3;
-using CSTAp3XMLEd5.ed5;
-using Telvirex.TWS.Server.CSTAEvent.CSTAEventp1;
-using Telvirex.TWS.Server.CSTAEvent.CSTAEventp2;
-using Telvirex.TWS.Server.CSTAEvent.CSTAEventp3;
 using Unigone.SipAPI.Sip.Parser;
-using Unigone.SipAPI.Toolbox.Util;
 using Unigone.SipAPI.Sip.Message;
 using Unigone.SipAPI.Sip.Header;
-using Telvirex.TWS.General.GClass;
 
 namespace Telvirex.TWS.Server.CTI
 {
