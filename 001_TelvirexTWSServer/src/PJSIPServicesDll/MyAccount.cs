@@ -30,6 +30,8 @@ namespace Telvirex.TWS.Server.SIP
     using static CSTAp3XMLEd3.Ed3.Empty_derivations;
 
     using ISocketConnection = SocketsEx.ISocketConnection;
+    using AnswerCall = PlugIn.AnswerCall;
+    using MakeCall = PlugIn.MakeCall;
 
     public class MyAccount : Account
     {

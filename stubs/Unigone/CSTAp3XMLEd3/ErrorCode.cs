@@ -1,7 +1,0 @@
-// Stand-in for Unigone's CSTAp3XMLEd3 (the generated classes of CSTA phase III XML, ECMA-323 edition 3), namespace CSTAp3XMLEd3.Ed3: a CSTA error answer.
-namespace CSTAp3XMLEd3.Ed3
-{
-    public class ErrorCode
-    {
-    }
-}

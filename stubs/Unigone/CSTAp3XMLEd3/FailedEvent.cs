@@ -1,8 +1,0 @@
-// Stand-in for Unigone's CSTAp3XMLEd3 (the generated classes of CSTA phase III XML, ECMA-323 edition 3), namespace CSTAp3XMLEd3.Ed3: the Failed event (a call cannot go through).
-namespace CSTAp3XMLEd3.Ed3
-{
-    public class FailedEvent
-    {
-        public string MonitorCrossRefID { get; set; }
-    }
-}
