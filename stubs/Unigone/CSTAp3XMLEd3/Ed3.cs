@@ -72,6 +72,12 @@ namespace CSTAp3XMLEd3.Ed3
         public const int NewCall = 22;
     }
 
+    public static class OutOfServiceCause
+    {
+        public const int ServiceBusy = 57;
+        public const int Network = 99;
+    }
+
     public static class Cause
     {
         public const int normalCallClearing = 78;
@@ -87,6 +93,12 @@ namespace CSTAp3XMLEd3.Ed3
         public static implicit operator LocalConnectionInfo(long value) => new LocalConnectionInfo { Value = value };
 
         public static implicit operator int(LocalConnectionInfo info) => (int)info.Value;
+    }
+
+    /// <summary>A CSTA boolean; reads as a bool.</summary>
+    public class CSTABoolean : Asn1BooleanType
+    {
+        public static implicit operator bool(CSTABoolean value) => value.Value;
     }
 
     public class DeviceID : Asn1Type
@@ -535,6 +547,14 @@ namespace CSTAp3XMLEd3.Ed3
     public class DivertedEvent : Asn1Type
     {
         public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID Connection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID DivertingDevice { get; set; } = new SubjectDeviceID();
+
+        public SubjectDeviceID NewDestination { get; set; } = new SubjectDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
     }
 
     public class EstablishedEvent : Asn1Type
@@ -597,6 +617,7 @@ namespace CSTAp3XMLEd3.Ed3
 
     public class MessageWaitingEvent : Asn1Type
     {
+        public CSTABoolean MessageWaitingOn { get; set; } = new CSTABoolean();
     }
 
     public class OfferedEvent : Asn1Type

@@ -1,0 +1,481 @@
+// Stand-in for Unigone's CSTAp3XMLEd4 (the generated classes of CSTA phase III XML, ECMA-323 edition 4), namespace CSTAp3XMLEd4.Ed4:
+// the requests, answers, events and their parts that the CTI part uses, shaped as their edition 3 namesakes (CSTAp3XMLEd3.Ed3), with
+// only the members used here. A member is present when it is not empty; a CHOICE's IsX() tells which alternative holds a value.
+using Unigone.Asn1RT.Type;
+
+namespace CSTAp3XMLEd4.Ed4
+{
+    /// <summary>An event's cause (ECMA-269 / Q.850 numbers); reads as an int.</summary>
+    public class EventCause : Asn1EnumeratedType
+    {
+        public static implicit operator int(EventCause cause) => (int)cause.Value;
+    }
+
+    /// <summary>The state of a connection at the event's device (ECMA-269 LocalConnectionState); reads as an int.</summary>
+    public class LocalConnectionInfo : Asn1EnumeratedType
+    {
+        public static implicit operator int(LocalConnectionInfo info) => (int)info.Value;
+    }
+
+    /// <summary>A CSTA boolean; reads as a bool.</summary>
+    public class CSTABoolean : Asn1BooleanType
+    {
+        public static implicit operator bool(CSTABoolean value) => value.Value;
+    }
+
+    public class DeviceID : Asn1Type
+    {
+        public string Number { get; set; }
+    }
+
+    /// <summary>A device as the switch numbers it locally.</summary>
+    public class LocalDeviceID : Asn1Type
+    {
+        public string Number { get; set; }
+    }
+
+    /// <summary>A connection (a call at a device): the call's id and the device.</summary>
+    public class ConnectionID : Asn1Type
+    {
+        public ChoiceType Choice { get; set; } = new ChoiceType();
+
+        public class ChoiceType : Asn1Type
+        {
+            public SequenceType Sequence { get; set; } = new SequenceType();
+        }
+
+        public class SequenceType : Asn1Type
+        {
+            public string CallID { get; set; }
+
+            public LocalDeviceID DeviceID { get; set; } = new LocalDeviceID();
+        }
+    }
+
+    public class SubjectDeviceID : Asn1Type
+    {
+        public ChoiceType Choice { get; set; } = new ChoiceType();
+
+        public class ChoiceType : Asn1Type
+        {
+            public DeviceID DeviceIdentifier { get; set; } = new DeviceID();
+        }
+    }
+
+    public class CallingDeviceID : Asn1Type
+    {
+        public ChoiceType Choice { get; set; } = new ChoiceType();
+
+        public class ChoiceType : Asn1Type
+        {
+            public DeviceID DeviceIdentifier { get; set; } = new DeviceID();
+        }
+    }
+
+    public class CalledDeviceID : Asn1Type
+    {
+        public ChoiceType Choice { get; set; } = new ChoiceType();
+
+        public class ChoiceType : Asn1Type
+        {
+            public DeviceID DeviceIdentifier { get; set; } = new DeviceID();
+        }
+    }
+
+    /// <summary>The device a call was last redirected from, or not known.</summary>
+    public class RedirectionDeviceID : Asn1Type
+    {
+        public ChoiceType Choice { get; set; } = new ChoiceType();
+
+        public class ChoiceType : Asn1Type
+        {
+            public DeviceID NumberDialed { get; set; } = new DeviceID();
+
+            public bool IsNumberDialed() => !NumberDialed.IsEmpty();
+        }
+    }
+
+    public class CSTACommonArguments : Asn1Type
+    {
+    }
+
+    public class MonitorStart : Asn1Type
+    {
+        public MonitorObjectType MonitorObject { get; set; } = new MonitorObjectType();
+
+        public int MonitorType { get; set; }
+
+        public class MonitorObjectType : Asn1Type
+        {
+            public ChoiceType Choice { get; set; } = new ChoiceType();
+        }
+
+        public class ChoiceType : Asn1Type
+        {
+            public DeviceID DeviceObject { get; set; } = new DeviceID();
+        }
+    }
+
+    public class RequestSystemStatus : Asn1Type
+    {
+    }
+
+    /// <summary>A system status (ECMA-269 values, e.g. normal = 2).</summary>
+    public class EnumSystemStatus : Asn1EnumeratedType
+    {
+        public static implicit operator EnumSystemStatus(long value) => new EnumSystemStatus { Value = value };
+    }
+
+    public class SystemStatus : Asn1Type
+    {
+        public EnumSystemStatus SystemStatus_ { get; set; } = new EnumSystemStatus();
+    }
+
+    public class SystemStatusResponse : Asn1Type
+    {
+    }
+
+    public class MakeCall : Asn1Type
+    {
+        public DeviceID CallingDevice { get; set; } = new DeviceID();
+
+        public DeviceID CalledDirectoryNumber { get; set; } = new DeviceID();
+
+        public int AutoOriginate { get; set; }
+    }
+
+    public class ClearConnection : Asn1Type
+    {
+        public ConnectionID ConnectionToBeCleared { get; set; } = new ConnectionID();
+    }
+
+    public class AnswerCall : Asn1Type
+    {
+        public ConnectionID CallToBeAnswered { get; set; } = new ConnectionID();
+    }
+
+    public class HoldCall : Asn1Type
+    {
+        public ConnectionID CallToBeHeld { get; set; } = new ConnectionID();
+    }
+
+    public class RetrieveCall : Asn1Type
+    {
+        public ConnectionID CallToBeRetrieved { get; set; } = new ConnectionID();
+    }
+
+    public class ConsultationCall : Asn1Type
+    {
+        public ConnectionID ExistingCall { get; set; } = new ConnectionID();
+
+        public DeviceID ConsultedDevice { get; set; } = new DeviceID();
+    }
+
+    public class TransferCall : Asn1Type
+    {
+        public ConnectionID HeldCall { get; set; } = new ConnectionID();
+
+        public ConnectionID ActiveCall { get; set; } = new ConnectionID();
+    }
+
+    public class ConferenceCall : Asn1Type
+    {
+        public ConnectionID HeldCall { get; set; } = new ConnectionID();
+
+        public ConnectionID ActiveCall { get; set; } = new ConnectionID();
+    }
+
+    public class AlternateCall : Asn1Type
+    {
+        public ConnectionID HeldCall { get; set; } = new ConnectionID();
+
+        public ConnectionID ActiveCall { get; set; } = new ConnectionID();
+    }
+
+    public class ReconnectCall : Asn1Type
+    {
+        public ConnectionID ActiveCall { get; set; } = new ConnectionID();
+
+        public ConnectionID HeldCall { get; set; } = new ConnectionID();
+    }
+
+    public class DeflectCall : Asn1Type
+    {
+        public ConnectionID CallToBeDiverted { get; set; } = new ConnectionID();
+
+        public DeviceID NewDestination { get; set; } = new DeviceID();
+    }
+
+    public class SingleStepTransferCall : Asn1Type
+    {
+        public ConnectionID ActiveCall { get; set; } = new ConnectionID();
+
+        public DeviceID TransferredTo { get; set; } = new DeviceID();
+    }
+
+    public class DirectedPickupCall : Asn1Type
+    {
+        public ConnectionID CallToBePickedUp { get; set; } = new ConnectionID();
+
+        public DeviceID RequestingDevice { get; set; } = new DeviceID();
+    }
+
+    public class ConnectionList : Asn1Type
+    {
+        public Asn1SequenceOf<ConnectionListItem> ConnectionListItem_list { get; set; } = new Asn1SequenceOf<ConnectionListItem>();
+    }
+
+    public class ConnectionListItem : Asn1Type
+    {
+        public ConnectionID NewConnection { get; set; } = new ConnectionID();
+
+        public EndpointType Endpoint { get; set; } = new EndpointType();
+
+        public bool HasEndpoint() => !Endpoint.IsEmpty();
+
+        public class EndpointType : Asn1Type
+        {
+            public ChoiceType Choice { get; set; } = new ChoiceType();
+        }
+
+        public class ChoiceType : Asn1Type
+        {
+            public DeviceID DeviceID { get; set; } = new DeviceID();
+        }
+    }
+
+    public class MonitorStartResponse : Asn1Type
+    {
+        public Asn1StringType MonitorCrossRefID { get; set; } = new Asn1StringType();
+
+        public Asn1Type monitorCrossRefID() => MonitorCrossRefID;
+    }
+
+    public class MonitorStopResponse : Asn1Type
+    {
+        public CSTACommonArguments Extensions { get; set; } = new CSTACommonArguments();
+    }
+
+    public class MakeCallResponse : Asn1Type
+    {
+    }
+
+    public class ConsultationCallResponse : Asn1Type
+    {
+        public ConnectionID InitiatedCall { get; set; } = new ConnectionID();
+
+        public CSTACommonArguments Extensions { get; set; } = new CSTACommonArguments();
+    }
+
+    public class ForwardListItem : Asn1Type
+    {
+        /// <summary>The forwarding's type (ECMA-269 ForwardingType value).</summary>
+        public long ForwardingType { get; set; }
+
+        public bool ForwardStatus { get; set; }
+
+        public DeviceID ForwardDN { get; set; } = new DeviceID();
+    }
+
+    public class ForwardList : Asn1Type
+    {
+        public Asn1SequenceOf<ForwardListItem> ForwardListItem_list { get; set; } = new Asn1SequenceOf<ForwardListItem>();
+
+        public int Length => ForwardListItem_list.Count;
+    }
+
+    public class GetForwardingResponse : Asn1Type
+    {
+        public CSTACommonArguments Extensions { get; set; } = new CSTACommonArguments();
+
+        public ForwardList ForwardingList { get; set; } = new ForwardList();
+    }
+
+    public class DeliveredEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID Connection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID AlertingDevice { get; set; } = new SubjectDeviceID();
+
+        public CallingDeviceID CallingDevice { get; set; } = new CallingDeviceID();
+
+        public CalledDeviceID CalledDevice { get; set; } = new CalledDeviceID();
+
+        public RedirectionDeviceID LastRedirectionDevice { get; set; } = new RedirectionDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class ConnectionClearedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+    }
+
+    public class OutOfServiceEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+    }
+
+    public class BackInServiceEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+    }
+
+    public class CallClearedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+    }
+
+    public class OfferedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+    }
+
+    public class OriginatedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+    }
+
+    public class ConferencedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID PrimaryOldCall { get; set; } = new ConnectionID();
+
+        public ConnectionID SecondaryOldCall { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID ConferencingDevice { get; set; } = new SubjectDeviceID();
+
+        public SubjectDeviceID AddedParty { get; set; } = new SubjectDeviceID();
+
+        public ConnectionList ConferenceConnections { get; set; } = new ConnectionList();
+
+        public EventCause Cause { get; set; } = new EventCause();
+
+        public bool HasSecondaryOldCall() => !SecondaryOldCall.IsEmpty();
+    }
+
+    public class DivertedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID Connection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID DivertingDevice { get; set; } = new SubjectDeviceID();
+
+        public SubjectDeviceID NewDestination { get; set; } = new SubjectDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class EstablishedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID EstablishedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID AnsweringDevice { get; set; } = new SubjectDeviceID();
+
+        public CallingDeviceID CallingDevice { get; set; } = new CallingDeviceID();
+
+        public CalledDeviceID CalledDevice { get; set; } = new CalledDeviceID();
+
+        public RedirectionDeviceID LastRedirectionDevice { get; set; } = new RedirectionDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class FailedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID FailedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID FailingDevice { get; set; } = new SubjectDeviceID();
+
+        public CalledDeviceID CalledDevice { get; set; } = new CalledDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class HeldEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID HeldConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID HoldingDevice { get; set; } = new SubjectDeviceID();
+
+        public LocalConnectionInfo LocalConnectionInfo { get; set; } = new LocalConnectionInfo();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class QueuedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID QueuedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID Queue { get; set; } = new SubjectDeviceID();
+
+        public CallingDeviceID CallingDevice { get; set; } = new CallingDeviceID();
+
+        public CalledDeviceID CalledDevice { get; set; } = new CalledDeviceID();
+
+        public RedirectionDeviceID LastRedirectionDevice { get; set; } = new RedirectionDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class RetrievedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID RetrievedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID RetrievingDevice { get; set; } = new SubjectDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class ServiceInitiatedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID InitiatedConnection { get; set; } = new ConnectionID();
+
+        public EventCause Cause { get; set; } = new EventCause();
+    }
+
+    public class TransferedEvent : Asn1Type
+    {
+        public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID PrimaryOldCall { get; set; } = new ConnectionID();
+
+        public ConnectionID SecondaryOldCall { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID TransferringDevice { get; set; } = new SubjectDeviceID();
+
+        public SubjectDeviceID TransferredToDevice { get; set; } = new SubjectDeviceID();
+
+        public ConnectionList TransferredConnections { get; set; } = new ConnectionList();
+
+        public EventCause Cause { get; set; } = new EventCause();
+
+        public bool HasSecondaryOldCall() => !SecondaryOldCall.IsEmpty();
+    }
+
+    public class ForwardingEvent : Asn1Type
+    {
+        public SubjectDeviceID Device { get; set; } = new SubjectDeviceID();
+    }
+
+    public class MessageWaitingEvent : Asn1Type
+    {
+        public CSTABoolean MessageWaitingOn { get; set; } = new CSTABoolean();
+    }
+}
