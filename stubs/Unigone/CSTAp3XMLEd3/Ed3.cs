@@ -119,9 +119,10 @@ namespace CSTAp3XMLEd3.Ed3
         public Asn1StringType number() => Number == null ? null : new Asn1StringType { StringValue = Number };
     }
 
+    /// <summary>An empty CSTA element (a choice that carries no value).</summary>
     public class Empty_derivations : Asn1Type
     {
-        public object Empty { get; set; }
+        public Asn1NullType Empty { get; set; } = new Asn1NullType();
     }
 
     /// <summary>A connection (a call at a device): the call's id and the device.</summary>
@@ -133,7 +134,13 @@ namespace CSTAp3XMLEd3.Ed3
         {
             public SequenceType Sequence { get; set; } = new SequenceType();
 
-            public LocalDeviceID DeviceID { get; set; } = new LocalDeviceID();
+            /// <summary>The connection's device: the device of Sequence (callers write it here and read it there).</summary>
+            [NotEncoded]
+            public LocalDeviceID DeviceID
+            {
+                get { return Sequence.DeviceID; }
+                set { Sequence.DeviceID = value; }
+            }
 
             public LocalDeviceID deviceID() => DeviceID;
         }
