@@ -32,9 +32,12 @@ namespace Unigone.Asn1RT.Type
         }
 
         /// <summary>True when no member holds a value.</summary>
+        /// <summary>Set by the decoders on a value they read: a value that was there is present even with no member.</summary>
+        internal bool m_present;
+
         public virtual bool IsEmpty()
         {
-            if (PrintableValue != null && GetType() == typeof(Asn1Type))
+            if (m_present || (PrintableValue != null && GetType() == typeof(Asn1Type)))
             {
                 return false;
             }
@@ -78,6 +81,7 @@ namespace Unigone.Asn1RT.Type
                 case Asn1Type asn1:
                     var copy = (Asn1Type)Activator.CreateInstance(asn1.GetType());
                     copy.SetValue(asn1);
+                    copy.m_present = asn1.m_present;
                     return copy;
                 case Array a: return a.Clone();
                 case IList list:

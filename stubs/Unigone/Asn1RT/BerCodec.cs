@@ -317,6 +317,11 @@ namespace Unigone.Asn1RT
 
                     break;
                 case ValueKind.Constructed:
+                    if (value is Asn1Type read)
+                    {
+                        read.m_present = true;
+                    }
+
                     PropertyInfo[] members = Asn1Type.MembersOf(value.GetType()).ToArray();
                     int first = value.GetType().Name == "ACSE_apdu" ? 0 : 1;
                     foreach (Tlv tlv in Tlvs(data, offset, length))

@@ -58,6 +58,7 @@ namespace Unigone.Asn1RT
 
         public static ValueKind KindOf(System.Type type)
         {
+            type = Nullable.GetUnderlyingType(type) ?? type;
             if (type == typeof(byte[]) || typeof(Asn1OctetStringType).IsAssignableFrom(type)) return ValueKind.Octets;
             if (type == typeof(string)) return ValueKind.Text;
             if (type == typeof(bool)) return ValueKind.Boolean;
@@ -111,6 +112,7 @@ namespace Unigone.Asn1RT
         /// <summary>A new value of type made from a scalar in its canonical form.</summary>
         public static object Make(System.Type type, object scalar)
         {
+            type = Nullable.GetUnderlyingType(type) ?? type;
             if (type.IsEnum) return Enum.ToObject(type, (long)scalar);
             if (!typeof(Asn1Type).IsAssignableFrom(type)) return type.IsValueType ? Convert.ChangeType(scalar, type) : scalar;
             object value = New(type);

@@ -1,7 +1,8 @@
 // Stand-in for Unigone's Asn1RT (the ASN.1 runtime), namespace Unigone.Asn1RT: the extended XER encoder and decoder, which write and
 // read CSTA XML the way ECMA-323 writes it:
 // - The root element is the class name (<MakeCall>, <DeliveredEvent>), with the encoder's xmlns (if any) as its default namespace.
-//   Data holds no XML declaration (callers that want one put it in front, as the CTI's uaprovider does).
+//   Data holds the XML declaration only when IsEncodingXMLDeclaration is set (the CTI's uaprovider puts its own in front).
+// - A value the decoder read is present even when it has no member (an empty response such as <MakeCallResponse/>).
 // - A present member (see Asn1Values.IsPresent) is a child element named after its property with the first letter lower-cased
 //   (CallingDevice -> <callingDevice>). Primitives are text: integers in decimal, C# enums by their member name, booleans
 //   true/false, octet strings and byte[] in hex, bit strings as 0/1 digits, object identifiers dotted, NULL an empty element.
@@ -51,6 +52,9 @@ namespace Unigone.Asn1RT
         /// <summary>False: characters beyond ASCII are written as character references (&amp;#NNN;); true: as they are, in Encoding.</summary>
         public bool EncodeUnicodeStringsInUtf8 { get; set; }
 
+        /// <summary>Data starts with the XML declaration (version and Encoding's name).</summary>
+        public bool IsEncodingXMLDeclaration { get; set; }
+
         /// <summary>Kept as set; the stand-in writes no comments.</summary>
         public bool IsEncodingCommentInComponentVal { get; set; }
 
@@ -77,6 +81,11 @@ namespace Unigone.Asn1RT
                 }
 
                 xml = ascii.ToString();
+            }
+
+            if (IsEncodingXMLDeclaration)
+            {
+                xml = $"<?xml version=\"1.0\" encoding=\"{Encoding.WebName}\"?>" + xml;
             }
 
             Data = Encoding.GetBytes(xml);
@@ -273,6 +282,11 @@ namespace Unigone.Asn1RT
 
                     break;
                 case ValueKind.Constructed:
+                    if (value is Asn1Type read)
+                    {
+                        read.m_present = true;
+                    }
+
                     FillMembers(element, value);
                     break;
                 default:
