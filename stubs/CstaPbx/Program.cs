@@ -6,8 +6,8 @@
 //   ECMA-323's 8-byte header: 2 bytes 0, the message length header included on 2 bytes (big endian), the invoke id in 4 ASCII digits
 //   (an answer repeats its request's; events carry 9999).
 // It keeps a plain call model (Switch.cs), answers MonitorStart, MakeCall, AnswerCall, ClearConnection, HoldCall, RetrieveCall and the
-// system status audit, and sends the events that follow to the monitors of the devices involved. Console: `call <from> <to>` makes a
-// number call a device; `quit` ends it.
+// system status audit (other requests get an error), and sends the events that follow to the monitors of the devices involved.
+// Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
 // Usage: CstaPbx.exe --port 3000 --flavour p3|ed3
 using System;
 using System.IO;
@@ -29,7 +29,7 @@ namespace CstaPbx
                 else if (args[i] == "--flavour") flavour = args[i + 1];
             }
 
-            if (flavour != "p3")
+            if (flavour != "p3" && flavour != "ed3")
             {
                 Console.Error.WriteLine("Usage: CstaPbx.exe --port <port> --flavour p3|ed3");
                 return 1;
@@ -101,7 +101,7 @@ namespace CstaPbx
                 while (true)
                 {
                     TcpClient client = m_listener.AcceptTcpClient();
-                    Link link = new Phase3Link(m_switch, client);
+                    Link link = m_flavour == "p3" ? (Link)new Phase3Link(m_switch, client) : new Ed3Link(m_switch, client);
                     new Thread(link.Run) { IsBackground = true }.Start();
                 }
             }
