@@ -174,7 +174,7 @@ namespace CstaPbx
             }
 
             var ros = new ROS();
-            ros.Invoke.InvokeId.Present = ++m_lastInvokeId;
+            ros.Invoke.InvokeId.Present = System.Threading.Interlocked.Increment(ref m_lastInvokeId);
             ros.Invoke.Opcode.Local = EventReport;
             ros.Invoke.Argument = report;
             Console.WriteLine($"-> {e.Kind} call {e.Call.Id} at {e.Connection.Device} to monitor {delivery.CrossRef}");

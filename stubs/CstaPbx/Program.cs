@@ -10,6 +10,7 @@
 // Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
 // Usage: CstaPbx.exe --port 3000 --flavour p3|ed3
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -89,7 +90,7 @@ namespace CstaPbx
         /// <summary>A number calls a device, as if it dialled it.</summary>
         public void Call(string from, string to)
         {
-            var events = new System.Collections.Generic.List<Delivery>();
+            var events = new List<Delivery>();
             m_switch.MakeCall(from, to, events);
             Link.Deliver(events);
         }
@@ -129,7 +130,7 @@ namespace CstaPbx
             m_stream = client.GetStream();
         }
 
-        public static void Deliver(System.Collections.Generic.List<Delivery> events)
+        public static void Deliver(List<Delivery> events)
         {
             foreach (Delivery delivery in events)
             {
@@ -137,7 +138,7 @@ namespace CstaPbx
                 {
                     delivery.Link.Report(delivery);
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                 {
                     // that link has gone; it drops its monitors as it ends
                 }
@@ -153,8 +154,12 @@ namespace CstaPbx
                 {
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            catch (Exception e)
             {
+                if (!(e is IOException || e is ObjectDisposedException))
+                {
+                    Console.WriteLine($"link dropped: {e.Message}"); // a message it cannot read: a PBX drops such a link
+                }
             }
             finally
             {
