@@ -26,6 +26,7 @@ namespace Telvirex.TWS.GenericClass
         public EServiceDeviceType m_DeviceType;
         /// <summary>The device as the database holds it (SIP settings, protocol).</summary>
         public CDevice m_CDevice;
+        public string m_DeviceGuid => m_CDevice?.Guid;
         /// <summary>The owner: the user, or the phone queue of a queue's device.</summary>
         public string m_UserGuid;
         public string m_domainGuid;
@@ -36,7 +37,14 @@ namespace Telvirex.TWS.GenericClass
         /// <summary>The monitoring's cross reference id at the PBX.</summary>
         public string m_CrossId;
         public CForwardInfo m_forwardInfo;
+        /// <summary>The device's forwardings as the PBX's last forwarding event or answer gave them (the same object as m_forwardInfo).</summary>
+        public CForwardInfo m_ForwardInfo
+        {
+            get { return m_forwardInfo ?? (m_forwardInfo = new CForwardInfo()); }
+            set { m_forwardInfo = value; }
+        }
         [NonSerialized] public CGenericApplication m_genericApplication;
+        public CGenericApplication p_genericApplication => m_genericApplication;
         /// <summary>The PBX link the device is on, and what the link says of the PBX.</summary>
         [NonSerialized] public IGenericProvider m_provider;
         public string m_cpNumber;
@@ -50,8 +58,29 @@ namespace Telvirex.TWS.GenericClass
         public string m_autoAnswerFrom;
         /// <summary>The caller whose calls from m_autoAnswerFrom the device answers by itself.</summary>
         public string m_autoAnswerFromCaller;
-        /// <summary>The device's voice mail number.</summary>
+        /// <summary>The device's voice mail number, and the messages waiting there.</summary>
         public string m_vmNumber;
+        public int m_vmNumberOfMessage;
+        /// <summary>The owner's name.</summary>
+        public string m_UserName;
+        /// <summary>How the device is reached (CSTA link, direct SMDR ...).</summary>
+        public EProtocol m_ProtocolType;
+        /// <summary>The request the device sent last, and what it waits for.</summary>
+        public EDeviceAction m_currentAction;
+        [NonSerialized] public object m_lastCtiRequest;
+        /// <summary>The call the PBX created for the device's last consultation or make call.</summary>
+        public string m_CCORef;
+        /// <summary>The device's call number (CCo) on a voice-over-IP link, and the wait, in ms, before it answers by itself.</summary>
+        public string m_ccoNumber;
+        public int m_waitBeforeAutoAnswer;
+        /// <summary>The agent's group and state (an EPresenceAgent value) at the PBX.</summary>
+        public string m_agentGroup;
+        public int m_agentState;
+        /// <summary>The call id the PBX gives for "no call"; whether the PBX changes the device's dynamic id within a call.</summary>
+        public string m_invalidCSTAID;
+        public bool m_changeDynamicID;
+        /// <summary>The intercom devices of the device, by number.</summary>
+        public Hashtable m_Intercoms = new Hashtable();
 
         /// <summary>The device's calls and connections by id; the active call and connection.</summary>
         public Hashtable p_genericCCos = new Hashtable();
@@ -132,6 +161,24 @@ namespace Telvirex.TWS.GenericClass
                 m_UserGuid = queueGuid = queue.Guid;
                 m_CDevice = queue.Device;
             }
+        }
+
+        /// <summary>Reads again the device of that guid (a device read back from a file): its number, owner and database device.</summary>
+        public void getMyProperties(string deviceGuid)
+        {
+            CContact user = CContext.Database.Queryable<CContact>()
+                .FirstOrDefault(c => c.IsUser && c.Devices != null && c.Devices.Any(d => d != null && d.Guid == deviceGuid));
+            CPhoneQueue queue = user != null ? null : CContext.Database.Queryable<CPhoneQueue>().FirstOrDefault(q => q.Device != null && q.Device.Guid == deviceGuid);
+            if (user == null && queue == null)
+            {
+                throw new InvalidOperationException("no device " + deviceGuid);
+            }
+
+            m_CDevice = user != null ? user.Devices.First(d => d != null && d.Guid == deviceGuid) : queue.Device;
+            m_Device = m_CDevice.Number;
+            m_UserGuid = user != null ? user.Guid : queue.Guid;
+            queueGuid = queue?.Guid;
+            findMyProvider();
         }
 
         /// <summary>The application's monitor binds the device to its PBX link; a device the database does not hold has none.</summary>
@@ -442,13 +489,36 @@ namespace Telvirex.TWS.GenericClass
         /// <summary>The device forgets its calls and is monitored again.</summary>
         public virtual void ResetMonitor()
         {
+            ResetConnections();
+            StartMonitor(true);
+        }
+
+        /// <summary>The device forgets its calls (its clients are told it has none).</summary>
+        public void ResetConnections()
+        {
             p_genericCCos.Clear();
             p_genericConnections.Clear();
             p_activeCCoId = null;
             p_genericActiveConnection = null;
             m_Delivered.Clear();
             m_Held.Clear();
-            StartMonitor(true);
+            sendGenericEvent(getGenericCCos());
+        }
+
+        /// <summary>Sends DTMF digits on the call (a device type whose PBX can do it does).</summary>
+        public virtual EError ActionSendDTMF(string szCall, string szDTMF)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError setMyActiveDeviceSet(string szId)
+        {
+            return EError.ErrorFunctionFailed;
+        }
+
+        public virtual EError setMyActiveDeviceSetByName(string szName)
+        {
+            return EError.ErrorFunctionFailed;
         }
 
         /// <summary>Checks that the device's calls are still at the PBX (a device type that can ask its PBX does).</summary>
@@ -472,8 +542,65 @@ namespace Telvirex.TWS.GenericClass
         /// <summary>The device's calls now (genericCCos, refreshed from p_genericCCos) and the active one.</summary>
         public CGenericCCo getGenericActiveCco()
         {
-            genericCCos = p_genericCCos.Values.Cast<CGenericCCo>().ToArray();
+            getGenericCCos();
             return p_activeCCoId != null ? p_genericCCos[p_activeCCoId] as CGenericCCo : null;
+        }
+
+        private CGenericCCo[] getGenericCCos()
+        {
+            return genericCCos = p_genericCCos.Values.Cast<CGenericCCo>().ToArray();
+        }
+
+        /// <summary>The call whose connection is in conversation, which becomes the active call; null when none is.</summary>
+        public CGenericCCo getGenericEstablishedCco()
+        {
+            CGenericCCo cco = getGenericCCos().FirstOrDefault(c => c.m_Connections != null && c.m_Connections.Any(isEstablished));
+            if (cco != null)
+            {
+                p_activeCCoId = cco.m_ccoId;
+            }
+
+            return cco;
+        }
+
+        public CGenericConnection getGenericConnection(string connectionId)
+        {
+            return connectionId == null ? null : p_genericConnections[connectionId] as CGenericConnection;
+        }
+
+        public CGenericConnection getGenericActiveConnection()
+        {
+            return p_genericActiveConnection;
+        }
+
+        /// <summary>The connection in conversation.</summary>
+        public CGenericConnection getGenericEstablishedConnection()
+        {
+            return p_genericConnections.Values.Cast<CGenericConnection>().FirstOrDefault(isEstablished);
+        }
+
+        /// <summary>The call the device makes that rings at the other party.</summary>
+        public CGenericConnection getGenericDeliveredOutConnection()
+        {
+            return p_genericConnections.Values.Cast<CGenericConnection>()
+                .FirstOrDefault(c => c.m_currentState == EConnectionState.CsAlerting && c.m_connectionDirection == EConnectionDirection.Outgoing);
+        }
+
+        /// <summary>The call that rings at the device (the oldest first, as a queue serves them).</summary>
+        public CGenericConnection getQueueDeliveredConnection()
+        {
+            return m_Delivered.FirstOrDefault();
+        }
+
+        /// <summary>The call the device held last.</summary>
+        public CGenericConnection getLastHeldConnection()
+        {
+            return m_Held.LastOrDefault();
+        }
+
+        private static bool isEstablished(CGenericConnection connection)
+        {
+            return connection != null && connection.m_currentState == EConnectionState.CsConnected;
         }
 
         /// <summary>Puts the connection's parties in its call log speakers (the conversation's open call log).</summary>
@@ -551,6 +678,46 @@ namespace Telvirex.TWS.GenericClass
                 m_Connections = connection == null ? new CGenericConnection[0] : new[] { connection },
             };
             send(new CGenericEvent { eventType = "WebConnectionEvent", genericCallEvent = new[] { cco } });
+        }
+
+        /// <summary>An event of another kind (agent, forwarding, message, RTP ...): sent as is when it is a CGenericEvent, else as the
+        /// payload of an event named after its class (CGenericAgentEvent: AgentEvent).</summary>
+        public void sendGenericEvent(object genericEvent)
+        {
+            send(genericEvent as CGenericEvent ?? new CGenericPayloadEvent(genericEvent.GetType().Name.Replace("CGeneric", ""), genericEvent));
+        }
+
+        /// <summary>The event for the given user (the device's owner when empty) and object.</summary>
+        public void sendGenericEvent(string userGuid, string objectGuid, object genericEvent)
+        {
+            CGenericEvent ev = genericEvent as CGenericEvent ?? new CGenericPayloadEvent(genericEvent.GetType().Name.Replace("CGeneric", ""), genericEvent);
+            ev.userGuid = string.IsNullOrEmpty(userGuid) ? null : userGuid;
+            ev.objectGuid = string.IsNullOrEmpty(objectGuid) ? null : objectGuid;
+            send(ev);
+        }
+
+        /// <summary>A text for the device's clients of that application (UdpMessage).</summary>
+        public void WebClientSendUdpMessage(string device, string message, string application)
+        {
+            send(new CGenericPayloadEvent("UdpMessage", new { application, message }) { objectName = device });
+        }
+
+        /// <summary>Traces a PDU the device sends or received.</summary>
+        public void DevicePrintPdu(object pdu, string text)
+        {
+            ClTrace.WriteLine("cid={0} ({1}) {2} {3}", m_countId, m_Device, text, pdu?.GetType().FullName ?? "null");
+        }
+
+        /// <summary>An event whose content is an object of its own class.</summary>
+        private class CGenericPayloadEvent : CGenericEvent
+        {
+            public object genericObjectEvent;
+
+            public CGenericPayloadEvent(string type, object payload)
+            {
+                eventType = type;
+                genericObjectEvent = payload;
+            }
         }
 
         /// <summary>The device's state for its web clients (ServerEvent).</summary>
