@@ -293,7 +293,7 @@ namespace Telvirex.TWS.Server.CTI
         /// <param name="connection">The connection.</param>
         /// <param name="remoteUser">The remote user.</param>
         /// <param name="remoteUser2">The remote user2.</param>
-        private void updateConnectionInfo(ref CGenericConnection connection, string remoteUser, string remoteUser2)
+        private void updateConnectionInfo(ref CGenericConnection connection, string remoteUser = null, string remoteUser2 = null)
         {
             /* gestion diverted: delivered user */
             if (connection.m_currentState != EConnectionState.ecsDelivered && m_Delivered.Contains(connection) == true)

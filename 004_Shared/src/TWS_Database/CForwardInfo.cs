@@ -14,5 +14,7 @@ namespace TWS_Database
         public string Busy { get; set; }
         public string BusyInt { get; set; }
         public string BusyExt { get; set; }
+        /// <summary>The personal number the device's calls go to (a PBX feature of its own).</summary>
+        public string PersonnalNumber { get; set; }
     }
 }

@@ -29,6 +29,10 @@ namespace Telvirex.TWS.GenericClass
         public string connectionChild;
         /// <summary>The call's id at the PBX (CSTA).</summary>
         public string m_cstaId;
+        /// <summary>The id that links the call's connections across devices (the PBX's correlator data), and the PBX's time stamp of
+        /// the call's last event (file time, UTC).</summary>
+        public string m_correlatorId;
+        public string m_eventTimeStamp;
         public EConnectionDirection m_connectionDirection;
         public EConnectionState m_currentState;
         public EConnectionState m_currentSubState;
@@ -131,6 +135,12 @@ namespace Telvirex.TWS.GenericClass
             if (string.IsNullOrWhiteSpace(name)) name = user.m_PbxName;
             if (string.IsNullOrWhiteSpace(name)) name = user.m_publicUserNumber;
             return name;
+        }
+
+        /// <summary>Saves the connection's call log, sending no mail.</summary>
+        public static void save(CGenericConnection connection)
+        {
+            save(connection, false);
         }
 
         /// <summary>Stores, in the saved call log of a queued call that ended, the speakers known now (the one who took the call).</summary>

@@ -8,8 +8,9 @@ namespace Telvirex.TWS.GenericClass
     {
         /// <summary>The number in public (dialable) form.</summary>
         public string m_publicUserNumber;
-        /// <summary>The number as the PBX gave it.</summary>
+        /// <summary>The number as the PBX gave it, and as the domain's own numbers are written (to compare with a device's number).</summary>
         public string m_rawUserNumber;
+        public string m_internalPublicUserNumber;
         /// <summary>The party hides its number.</summary>
         public bool m_IsRedList;
         /// <summary>The contact card is still to be looked up.</summary>
@@ -37,6 +38,7 @@ namespace Telvirex.TWS.GenericClass
             DomainGuid = domainGuid;
             m_publicUserNumber = number;
             m_rawUserNumber = number;
+            m_internalPublicUserNumber = number;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unigone's CSTAp2V3 (the generated classes of CSTA phase II, ECMA-218): the event report (CSTA_event_report_definitions)
 // and the event modules (CSTA_delivered_event, CSTA_established_event, the agent state events ...). An event's Cause is its EventCause
-// number.
+// number. The event report's CallEvent holds the call or feature event (connection cleared, forwarding ...) that was reported.
 using CSTAp2V3.CSTA_agent_busy_event;
 using CSTAp2V3.CSTA_call_connection_identifiers;
 using CSTAp2V3.CSTA_connection_states;
@@ -53,7 +53,11 @@ namespace CSTAp2V3.CSTA_event_report_definitions
 
         public Asn1Type MaintenanceEvent { get; set; }
 
+        public CSTAp2V3.CSTA_private_event.PrivateEvent PrivateEvent { get; set; } = new CSTAp2V3.CSTA_private_event.PrivateEvent();
+
         public bool IsMaintenanceEvent() { return MaintenanceEvent != null; }
+
+        public bool IsPrivateEvent() { return !PrivateEvent.IsEmpty(); }
     }
 
     /// <summary>CSTAEventReportArgument ::= SEQUENCE { crossRefIdentifier MonitorCrossRefID, eventSpecificInfo EventSpecificInfo }.</summary>
@@ -106,6 +110,18 @@ namespace CSTAp2V3.CSTA_conferenced_event
         public bool HasSecondaryOldCall() { return !SecondaryOldCall.IsEmpty(); }
 
         public bool HasCorrelatorData() { return CorrelatorData != null; }
+    }
+}
+
+namespace CSTAp2V3.CSTA_connection_cleared_event
+{
+    public class ConnectionClearedEvent : Asn1Type
+    {
+        public ConnectionID DroppedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID ReleasingDevice { get; set; } = new SubjectDeviceID();
+
+        public int Cause { get; set; }
     }
 }
 

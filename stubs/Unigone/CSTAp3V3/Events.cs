@@ -140,7 +140,23 @@ namespace CSTAp3V3.CSTA_message_waiting_event
 {
     public class MessageWaitingEvent : Asn1Type
     {
+        public SubjectDeviceID TargetDevice { get; set; } = new SubjectDeviceID();
+
         public bool MessageWaitingOn { get; set; }
+    }
+}
+
+namespace CSTAp3V3.CSTA_originated_event
+{
+    public class OriginatedEvent : Asn1Type
+    {
+        public ConnectionID OriginatedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID CallingDevice { get; set; } = new SubjectDeviceID();
+
+        public CalledDeviceID CalledDevice { get; set; } = new CalledDeviceID();
+
+        public int Cause { get; set; }
     }
 }
 
@@ -218,7 +234,10 @@ namespace CSTAp3V3.CSTA_event_report_definitions
     using CSTAp3V3.CSTA_diverted_event;
     using CSTAp3V3.CSTA_established_event;
     using CSTAp3V3.CSTA_failed_event;
+    using CSTAp3V3.CSTA_forwarding_event;
     using CSTAp3V3.CSTA_held_event;
+    using CSTAp3V3.CSTA_message_waiting_event;
+    using CSTAp3V3.CSTA_originated_event;
     using CSTAp3V3.CSTA_queued_event;
     using CSTAp3V3.CSTA_retrieved_event;
     using CSTAp3V3.CSTA_service_initiated_event;
@@ -242,6 +261,8 @@ namespace CSTAp3V3.CSTA_event_report_definitions
 
         public HeldEvent Held { get; set; } = new HeldEvent();
 
+        public OriginatedEvent Originated { get; set; } = new OriginatedEvent();
+
         public QueuedEvent Queued { get; set; } = new QueuedEvent();
 
         public RetrievedEvent Retrieved { get; set; } = new RetrievedEvent();
@@ -261,6 +282,18 @@ namespace CSTAp3V3.CSTA_event_report_definitions
 
             ((Asn1Type)alternative.GetValue(this)).SetValue(value);
         }
+    }
+
+    /// <summary>PhysicalDeviceFeatureEvents ::= CHOICE { ..., messageWaiting, ... }.</summary>
+    public class PhysicalDeviceFeatureEvents : Asn1Type
+    {
+        public MessageWaitingEvent MessageWaiting { get; set; } = new MessageWaitingEvent();
+    }
+
+    /// <summary>LogicalDeviceFeatureEvents ::= CHOICE { ..., forwarding, ... }.</summary>
+    public class LogicalDeviceFeatureEvents : Asn1Type
+    {
+        public ForwardingEvent Forwarding { get; set; } = new ForwardingEvent();
     }
 
     /// <summary>VendorSpecEvents ::= SEQUENCE { privateEvent ... }: the private event of the PBX (its security challenge).</summary>
@@ -293,6 +326,10 @@ namespace CSTAp3V3.CSTA_event_report_definitions
         public class _eventSpecificInfo : Asn1Type
         {
             public CallControlEvents CallControlEvents { get; set; } = new CallControlEvents();
+
+            public PhysicalDeviceFeatureEvents PhysicalDeviceFeatureEvents { get; set; } = new PhysicalDeviceFeatureEvents();
+
+            public LogicalDeviceFeatureEvents LogicalDeviceFeatureEvents { get; set; } = new LogicalDeviceFeatureEvents();
 
             public VendorSpecEvents VendorSpecEvents { get; set; } = new VendorSpecEvents();
 

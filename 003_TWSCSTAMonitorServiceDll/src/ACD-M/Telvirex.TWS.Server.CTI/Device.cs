@@ -314,7 +314,7 @@ namespace Telvirex.TWS.Server.CTI
 
             if (confController == base.m_Device)
             {
-                long ccoId = secConnection.m_connectionId;
+                string ccoId = secConnection.m_connectionId;
 
                 primConnection.m_currentState = EConnectionState.CONNECTED;
                 secConnection.m_currentState = EConnectionState.CONNECTED;
