@@ -8,6 +8,17 @@ namespace Telvirex.TWS.Server.CTI
 {
     public partial class Device : CGenericDevice, IDevice
     {
+        /// <summary>The state reason of a phase I or II event cause given as its enumerated value.</summary>
+        private EStateReason getStateReason(CSTAp1V3.CSTA_connection_states.EventCause cause)
+        {
+            return getStateReason((int)cause);
+        }
+
+        private EStateReason getStateReason(CSTAp2V3.CSTA_connection_states.EventCause cause)
+        {
+            return getStateReason((int)cause);
+        }
+
         #region deliveredEvent
 
         public void onCSTAp1deliveredEvent(CSTAp1V3.CSTA_delivered_event.DeliveredEventInfo e)

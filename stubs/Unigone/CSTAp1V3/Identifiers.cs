@@ -158,9 +158,16 @@ namespace CSTAp1V3.CSTA_extension_types
     /// <summary>CSTAPrivateData ::= SEQUENCE { manufacturer OBJECT IDENTIFIER, data CHOICE { string OCTET STRING, private ANY } }.</summary>
     public class CSTAPrivateData : Asn1Type
     {
+        /// <summary>data ::= an open type: the vendor's encoded octets, also written as a byte array.</summary>
+        public class _data : Asn1OpenType
+        {
+            [NotEncoded]
+            public byte[] ByteArrayValue { get { return Data; } set { SetValue(value); } }
+        }
+
         public Asn1ObjectIdentifierType ManufacturerValue { get; set; } = new Asn1ObjectIdentifierType();
 
-        public Asn1OctetStringType Data { get; set; } = new Asn1OctetStringType();
+        public _data Data { get; set; } = new _data();
 
         [NotEncoded]
         public int[] Manufacturer { get { return ManufacturerValue.IntArrayValue; } set { ManufacturerValue.IntArrayValue = value; } }
