@@ -157,7 +157,7 @@ namespace Telvirex.TWS.Server.CTI
         /// <summary>
         /// A party left the device's call. When the device itself left (or the releasing party is unknown, or the device's calls end
         /// with the other party's: auto clear, a queue), its connection ends: the call log is saved and the connection leaves its call.
-        /// When another party left a conference, it leaves the conversation; when the other party of a plain call left, the connection
+        /// When another party left a conference, it leaves the conference; when the other party of a plain call left, the connection
         /// waits for the device to hang up.
         /// </summary>
         private void connectionClearedEvent(CGenericConnection connection, string releasingDevice, EStateReason reason)
@@ -179,10 +179,9 @@ namespace Telvirex.TWS.Server.CTI
                 bool otherParty = !String.IsNullOrEmpty(releasingDevice) && releasingDevice != m_Device;
                 connection.m_currentReason = reason;
 
-                if (otherParty && connection.getSpeakersLength() > 1)
+                if (otherParty && cco.m_ccoType == ECCoType.CONFERENCE && connection.getSpeakersLength() > 1)
                 {
                     connection.removeSpeaker(releasingDevice);
-                    updateCCo(ref connection, ref cco);
                     updateConversationSpeakers(connection);
                     connection.updateGenericUser();
                     getGenericActiveCco();
