@@ -87,7 +87,7 @@ namespace Telvirex.TWS.Server.CTI
 
                 connection.m_currentState = EConnectionState.ecsOriginator;
                 connection.m_currentSubState = EConnectionState.ecsOriginator;
-                connection.m_connectionDirection = EConnectionDirection.OUTBOUND;
+                connection.m_connectionDirection = EConnectionDirection.ecnOut;
                 connection.m_currentReason = reason;
                 if (queueGuid != null)
                 {
