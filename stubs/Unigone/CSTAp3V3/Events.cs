@@ -140,6 +140,8 @@ namespace CSTAp3V3.CSTA_message_waiting_event
 {
     public class MessageWaitingEvent : Asn1Type
     {
+        public SubjectDeviceID TargetDevice { get; set; } = new SubjectDeviceID();
+
         public bool MessageWaitingOn { get; set; }
     }
 }
@@ -234,7 +236,9 @@ namespace CSTAp3V3.CSTA_event_report_definitions
     using CSTAp3V3.CSTA_diverted_event;
     using CSTAp3V3.CSTA_established_event;
     using CSTAp3V3.CSTA_failed_event;
+    using CSTAp3V3.CSTA_forwarding_event;
     using CSTAp3V3.CSTA_held_event;
+    using CSTAp3V3.CSTA_message_waiting_event;
     using CSTAp3V3.CSTA_originated_event;
     using CSTAp3V3.CSTA_queued_event;
     using CSTAp3V3.CSTA_retrieved_event;
@@ -282,6 +286,18 @@ namespace CSTAp3V3.CSTA_event_report_definitions
         }
     }
 
+    /// <summary>PhysicalDeviceFeatureEvents ::= CHOICE { ..., messageWaiting, ... }.</summary>
+    public class PhysicalDeviceFeatureEvents : Asn1Type
+    {
+        public MessageWaitingEvent MessageWaiting { get; set; } = new MessageWaitingEvent();
+    }
+
+    /// <summary>LogicalDeviceFeatureEvents ::= CHOICE { ..., forwarding, ... }.</summary>
+    public class LogicalDeviceFeatureEvents : Asn1Type
+    {
+        public ForwardingEvent Forwarding { get; set; } = new ForwardingEvent();
+    }
+
     /// <summary>VendorSpecEvents ::= SEQUENCE { privateEvent ... }: the private event of the PBX (its security challenge).</summary>
     public class VendorSpecEvents : Asn1Type
     {
@@ -312,6 +328,10 @@ namespace CSTAp3V3.CSTA_event_report_definitions
         public class _eventSpecificInfo : Asn1Type
         {
             public CallControlEvents CallControlEvents { get; set; } = new CallControlEvents();
+
+            public PhysicalDeviceFeatureEvents PhysicalDeviceFeatureEvents { get; set; } = new PhysicalDeviceFeatureEvents();
+
+            public LogicalDeviceFeatureEvents LogicalDeviceFeatureEvents { get; set; } = new LogicalDeviceFeatureEvents();
 
             public VendorSpecEvents VendorSpecEvents { get; set; } = new VendorSpecEvents();
 
