@@ -86,7 +86,7 @@ namespace TWS_Server.Tests
         public void Mail_DeletesOldMailsBeyondToKeepWithTheirMediaFiles()
         {
             Set("Cleaning.DaysToKeepMail", 10); Set("Cleaning.NbToKeepMail", 1);
-            string dir = Path.Combine(CContext.DataPath, "media");
+            string dir = Path.Combine(CContext.DataPath, "Media"); // paths are case-sensitive here
             Directory.CreateDirectory(dir);
             string File_(string name) { string f = Path.Combine(dir, name); File.WriteAllText(f, "x"); return f; }
             Doc("kept", 5, 20, File_("kept.mp4"));

@@ -65,17 +65,17 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
                                 }
                                 if (ext == "") continue;
 
-                                if (System.IO.File.Exists(doc.MediaFile.Path.ToLower().Replace(ext, ".jpg")))
+                                if (System.IO.File.Exists(System.IO.Path.ChangeExtension(doc.MediaFile.Path, ".jpg")))
                                 {
-                                    System.IO.File.Delete(doc.MediaFile.Path.ToLower().Replace(ext, ".jpg"));
+                                    System.IO.File.Delete(System.IO.Path.ChangeExtension(doc.MediaFile.Path, ".jpg"));
                                 }
-                                if (System.IO.File.Exists(doc.MediaFile.Path.ToLower().Replace(ext, ".mp4")))
+                                if (System.IO.File.Exists(System.IO.Path.ChangeExtension(doc.MediaFile.Path, ".mp4")))
                                 {
-                                    System.IO.File.Delete(doc.MediaFile.Path.ToLower().Replace(ext, ".mp4"));
+                                    System.IO.File.Delete(System.IO.Path.ChangeExtension(doc.MediaFile.Path, ".mp4"));
                                 }
-                                if (System.IO.File.Exists(doc.MediaFile.Path.ToLower().Replace(ext, ".wav")))
+                                if (System.IO.File.Exists(System.IO.Path.ChangeExtension(doc.MediaFile.Path, ".wav")))
                                 {
-                                    System.IO.File.Delete(doc.MediaFile.Path.ToLower().Replace(ext, ".wav"));
+                                    System.IO.File.Delete(System.IO.Path.ChangeExtension(doc.MediaFile.Path, ".wav"));
                                 }
                             }
                         }
