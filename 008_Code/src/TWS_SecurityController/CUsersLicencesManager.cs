@@ -32,6 +32,8 @@ namespace TWS_SecurityController
                 }
                 if(result)
                     save_users_licences();
+                else
+                    update_db_records(); // a refused application does not stay in the users' licences
                 return result;
             }
             catch (Exception e)
@@ -56,6 +58,8 @@ namespace TWS_SecurityController
                     bool ret = check_if_application_already_licenced(application);
                     if (ret)
                         save_users_licences();
+                    else
+                        update_db_records();
                     return ret;
                 }
                 return true;

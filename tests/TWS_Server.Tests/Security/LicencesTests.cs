@@ -13,7 +13,7 @@ namespace TWS_Server.Tests
     /// <summary>Without a valid licence every product has 0 licences: the controller answers from that state.</summary>
     public class LicencesTests
     {
-        private const string User = "user-1", OtherUser = "user-2", Group = "group-1";
+        private const string User = "user-1", Group = "group-1";
 
         public LicencesTests() => TestContext.Fresh();
 
@@ -31,7 +31,9 @@ namespace TWS_Server.Tests
 
             Assert.False(controller.CanAddUsersToGroup(new[] { User }, Group));
             Assert.Empty(CContext.Database.Queryable<CUserLicence>());
-            Assert.Equal(new[] { CTwsApplicationsGuids.RUL }, controller.DropUnauthorizedApplications(OtherUser, new[] { CTwsApplicationsGuids.VIS, CTwsApplicationsGuids.RUL }));
+            Assert.Equal(new[] { CTwsApplicationsGuids.RUL }, controller.DropUnauthorizedApplications(User, new[] { CTwsApplicationsGuids.VIS, CTwsApplicationsGuids.RUL }));
+            Assert.False(controller.CanAddSomeonesToApplication(new[] { User }, CTwsApplicationsGuids.VIS));
+            Assert.Equal(new[] { CTwsApplicationsGuids.RUL }, controller.DropUnauthorizedApplications(User, new[] { CTwsApplicationsGuids.VIS, CTwsApplicationsGuids.RUL }));
             Assert.Equal(-2, controller.GetFreeAudioChannelLicences());
             Assert.Equal(0, controller.GetFreeVideoChannelLicences());
         }
