@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using TWS_Constants;
 using TWS_Context;
 using TWS_Database;
@@ -58,6 +60,27 @@ namespace TWS_Server.Tests
             var status = controller.GetLicencesStatus();
             Assert.All(status.Take(status.Length - 1), product => Assert.Equal(0, product.AvailableLicences));
             Assert.Contains(new DateTime(2001, 1, 1).ToString("d"), status.Last().ApplicationName);
+        }
+
+        [Fact]
+        public void SaveLicenceFile_OfAnUnreadableFile_AnswersMinus10AndTheGuardsMonitorLivesOnWithNoLicence()
+        {
+            var controller = new CSecurityController();
+            Assert.Equal(-10, controller.SaveLicenceFile("not a licence"));
+
+            // One round of the guard's monitor, which reloads the file each minute, on a thread standing as the monitor.
+            var guard = typeof(CSecurityController).Assembly.GetType("Licensing.LicenseGuard");
+            var monitorThread = guard.GetField("monitorThread", BindingFlags.NonPublic | BindingFlags.Static);
+            object monitor = monitorThread.GetValue(null);
+            Exception failure = null;
+            var round = new Thread(() => { try { guard.GetMethod("MonitorDongle").Invoke(null, null); } catch (TargetInvocationException e) { failure = e.InnerException; } }) { IsBackground = true };
+            monitorThread.SetValue(null, round);
+            round.Start();
+            Assert.False(round.Join(3000)); // it waits for its next round
+            Assert.Null(failure);
+            monitorThread.SetValue(null, monitor);
+            round.Interrupt();
+            Assert.All(new CSecurityManagerSvc().GetAvailableLicences(), available => Assert.Equal(0, available));
         }
 
         [Fact]

@@ -41,9 +41,10 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void ManagerLoop_OnMoreLicencesUsedThanAvailable_SignalsALogonUpdate()
+        public void ManagerLoop_EvenWithAnUnreadableLicenceFile_SignalsALogonUpdateOnMoreLicencesUsedThanAvailable()
         {
             TestContext.Fresh();
+            File.WriteAllText(Path.Combine(CContext.ConfigPath, "licence.xml"), "<licence.xml><Settings><Source>SerialCodeLocal</Source></Settings></licence.xml>"); // source not encrypted
             CContext.Database.Save(new CUserLicence { Guid = "user-1", Applications = new List<string> { CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.VIS) } });
             var signalled = new ManualResetEventSlim();
             Action<EUpdateWhat, string, bool> onSignal = (what, guid, force) => { if (what == EUpdateWhat.Logon) signalled.Set(); };

@@ -595,7 +595,7 @@ namespace Licensing
                 else if (dongleType == CDongle.DgType.DgTypeNoDongle)
                 {
                     CLogger.Info(Literals.mPL1auOhl4(1712), dongleType, failureCount);
-                    Reload();
+                    try { Reload(); } catch (Exception ex) { CLogger.Error(ex); } // an unreadable licence file must not end the monitor
                     if (dongleType != CDongle.DgType.DgTypeSWCode)
                     {
                         if (failureCount >= 3)

@@ -63,7 +63,7 @@ namespace TWS_SecurityController
                 _Cycle = true;
 
                 // Initialise le dongle
-                Licensing.LicenseGuard.ariteo2K5();
+                try { Licensing.LicenseGuard.ariteo2K5(); } catch (Exception ex) { CLogger.Error(ex); } // an unreadable licence file gives no licence
 
                 while (_Cycle)
                 {
