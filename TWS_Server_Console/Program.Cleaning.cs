@@ -1,3 +1,4 @@
+using System.Threading;
 using Telvirex.TWS.Server.TWS_GenericServices.Lib;
 using TWS_Logger;
 
@@ -8,11 +9,26 @@ namespace TWS_Server_Console
         /// <summary>The polling manager: service checks and cleaning tasks (002). Its timers cannot be stopped.</summary>
         private static CPollingManager s_pollingManager;
 
+#pragma warning disable CS0612 // CPollingManagerSvc is obsolete, but its loop holds the only media purge (DeleteDocuments, each minute)
+        /// <summary>The media purge's loop and its thread.</summary>
+        private static CPollingManagerSvc s_mediaPurge;
+        private static Thread s_mediaPurgeThread;
+
         static partial void StartCleaning()
         {
             s_pollingManager = new CPollingManager();
             s_pollingManager.Start();
-            CLogger.Info("Polling manager started: service checks and cleaning tasks (call log, stats, tokens, mails, presence, chat)");
+            s_mediaPurge = new CPollingManagerSvc();
+            s_mediaPurgeThread = new Thread(s_mediaPurge.Start) { IsBackground = true, Name = "CPollingManagerSvc" };
+            s_mediaPurgeThread.Start();
+            CLogger.Info("Polling manager started: service checks and cleaning tasks (call log, stats, tokens, mails, presence, chat, media purge)");
         }
+
+        static partial void StopCleaning()
+        {
+            s_mediaPurge.Stop();
+            s_mediaPurgeThread.Interrupt(); // ends its minute's wait
+        }
+#pragma warning restore CS0612
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -32,6 +33,24 @@ namespace TWS_Server.Tests
                 Assert.Contains("Polling manager started", File.ReadAllText(Path.Combine(CContext.DataPath, "TWS_Server.log")));
             }
             finally { TWS_Server_Console.Program.Stop(); }
+        }
+
+        [Fact]
+        public void ProgramStart_RunsTheMediaPurgeOnABackgroundThreadThatStopsWithTheProgram()
+        {
+            string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
+            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            TWS_Server_Console.Program.Start();
+            var purge = (Thread)typeof(TWS_Server_Console.Program).GetField("s_mediaPurgeThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            try
+            {
+                Assert.True(purge.IsBackground);
+                Assert.True(SecurityStartTests.WaitFor(() => File.ReadAllText(log).Substring((int)before).Contains("CPollingManagerSvc.Start()")));
+            }
+            finally { TWS_Server_Console.Program.Stop(); }
+            Assert.True(purge.Join(5000));
+            Thread.Sleep(1); // the stop left the caller's thread uninterrupted
+            Assert.DoesNotContain("ThreadInterruptedException", File.ReadAllText(log).Substring((int)before));
         }
 
         [Fact]

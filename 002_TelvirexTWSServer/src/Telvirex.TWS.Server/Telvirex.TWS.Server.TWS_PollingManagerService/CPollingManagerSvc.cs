@@ -87,6 +87,7 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
                     CheckDiskSpace();
                 }
             }
+            catch (ThreadInterruptedException) { } // the wait ends with the program's stop
             catch (Exception ex)
             {
                 CLogger.Error(ex, true);
@@ -105,7 +106,6 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
             {
                 ClTrace.WriteLine("CPollingManagerSvc.Stop() executé");
                 g_bRunning = false;
-                Thread.CurrentThread.Interrupt();
             }
             catch (Exception ex)
             {
