@@ -1,8 +1,12 @@
 // Stand-in for System.ServiceProcess (ServiceController, ServiceControllerStatus, ServiceStartMode): the Windows service
 // control manager, which these machines lack (Mono's ServiceController throws NotImplementedException). It keeps the
 // services installed on this machine and their states; Start and Stop change a service's state at once.
+// The installed services are read from the file that appSettings "ServicesFile" names, beside the program: one service a
+// line, "<name> <start mode>" (lines starting with # are comments); each is stopped until started.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
 
 namespace System.ServiceProcess
 {
@@ -22,7 +26,21 @@ namespace System.ServiceProcess
 
     public class ServiceController
     {
-        private static readonly List<ServiceController> s_installed = new List<ServiceController>();
+        private static readonly List<ServiceController> s_installed = ReadInstalled(ConfigurationManager.AppSettings["ServicesFile"]);
+
+        private static List<ServiceController> ReadInstalled(string file)
+        {
+            var installed = new List<ServiceController>();
+            if (string.IsNullOrEmpty(file) || !File.Exists(file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file))) return installed;
+            foreach (string line in File.ReadAllLines(file))
+            {
+                string[] fields = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 0 || fields[0].StartsWith("#")) continue;
+                var startType = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), fields[1], true);
+                installed.Add(new ServiceController { ServiceName = fields[0], DisplayName = fields[0], StartType = startType, Status = ServiceControllerStatus.Stopped });
+            }
+            return installed;
+        }
 
         public string ServiceName { get; private set; }
         public string DisplayName { get; private set; }

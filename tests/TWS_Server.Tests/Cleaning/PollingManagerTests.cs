@@ -25,11 +25,12 @@ namespace TWS_Server.Tests
         [Fact]
         public void ProgramStart_StartsThePollingManagerWhoseServiceCheckRunsAtOnce()
         {
-            var database = ServiceController.Install(CTwsWindowsServices.Database, "TWS Database", ServiceStartMode.Automatic);
+            var installed = ServiceController.GetServices(); // the services of the shipped list (Data/TWS_Services.txt)
             TWS_Server_Console.Program.Start();
             try
             {
-                Assert.True(BecomesRunning(database, 30));
+                Assert.True(BecomesRunning(installed.Single(s => s.ServiceName == CTwsWindowsServices.Database), 30));
+                Assert.Equal(ServiceControllerStatus.Stopped, installed.Single(s => s.ServiceName == CTwsWindowsServices.Telenor).Status);
                 Assert.Contains("Polling manager started", File.ReadAllText(Path.Combine(CContext.DataPath, "TWS_Server.log")));
             }
             finally { TWS_Server_Console.Program.Stop(); }
