@@ -40,18 +40,18 @@ namespace TWS_Server.Tests
         public void ProgramStart_RunsTheMediaPurgeOnABackgroundThreadThatStopsWithTheProgram()
         {
             string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
-            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            int before = File.Exists(log) ? File.ReadAllText(log).Length : 0; // in characters: the log holds accented ones
             TWS_Server_Console.Program.Start();
             var purge = (Thread)typeof(TWS_Server_Console.Program).GetField("s_mediaPurgeThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             try
             {
                 Assert.True(purge.IsBackground);
-                Assert.True(SecurityStartTests.WaitFor(() => File.ReadAllText(log).Substring((int)before).Contains("CPollingManagerSvc.Start()")));
+                Assert.True(SecurityStartTests.WaitFor(() => File.ReadAllText(log).Substring(before).Contains("CPollingManagerSvc.Start()")));
             }
             finally { TWS_Server_Console.Program.Stop(); }
             Assert.True(purge.Join(5000));
             Thread.Sleep(1); // the stop left the caller's thread uninterrupted
-            Assert.DoesNotContain("ThreadInterruptedException", File.ReadAllText(log).Substring((int)before));
+            Assert.DoesNotContain("ThreadInterruptedException", File.ReadAllText(log).Substring(before));
         }
 
         [Fact]
