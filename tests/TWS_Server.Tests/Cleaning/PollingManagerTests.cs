@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -24,14 +25,33 @@ namespace TWS_Server.Tests
         [Fact]
         public void ProgramStart_StartsThePollingManagerWhoseServiceCheckRunsAtOnce()
         {
-            var database = ServiceController.Install(CTwsWindowsServices.Database, "TWS Database", ServiceStartMode.Automatic);
+            var installed = ServiceController.GetServices(); // the services of the shipped list (Data/TWS_Services.txt)
             TWS_Server_Console.Program.Start();
             try
             {
-                Assert.True(BecomesRunning(database, 30));
+                Assert.True(BecomesRunning(installed.Single(s => s.ServiceName == CTwsWindowsServices.Database), 30));
+                Assert.Equal(ServiceControllerStatus.Stopped, installed.Single(s => s.ServiceName == CTwsWindowsServices.Telenor).Status);
                 Assert.Contains("Polling manager started", File.ReadAllText(Path.Combine(CContext.DataPath, "TWS_Server.log")));
             }
             finally { TWS_Server_Console.Program.Stop(); }
+        }
+
+        [Fact]
+        public void ProgramStart_RunsTheMediaPurgeOnABackgroundThreadThatStopsWithTheProgram()
+        {
+            string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
+            int before = File.Exists(log) ? File.ReadAllText(log).Length : 0; // in characters: the log holds accented ones
+            TWS_Server_Console.Program.Start();
+            var purge = (Thread)typeof(TWS_Server_Console.Program).GetField("s_mediaPurgeThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            try
+            {
+                Assert.True(purge.IsBackground);
+                Assert.True(SecurityStartTests.WaitFor(() => File.ReadAllText(log).Substring(before).Contains("CPollingManagerSvc.Start()")));
+            }
+            finally { TWS_Server_Console.Program.Stop(); }
+            Assert.True(purge.Join(5000));
+            Thread.Sleep(1); // the stop left the caller's thread uninterrupted
+            Assert.DoesNotContain("ThreadInterruptedException", File.ReadAllText(log).Substring(before));
         }
 
         [Fact]

@@ -26,12 +26,12 @@ namespace TWS_Server.Tests
         public void ProgramStart_RunsTheLicenceLoopAndAnswersRemotingTestThroughAProxy()
         {
             string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
-            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            int before = File.Exists(log) ? File.ReadAllText(log).Length : 0; // in characters: the log holds accented ones
             TWS_Server_Console.Program.Start();
             try
             {
                 // No controller exists yet: the guard was started by the manager's loop.
-                Assert.True(WaitFor(() => File.ReadAllText(log).Substring((int)before).Contains("Licence guard")));
+                Assert.True(WaitFor(() => File.ReadAllText(log).Substring(before).Contains("Licence guard")));
 
                 var proxy = (ISecurityController)Activator.GetObject(typeof(ISecurityController), $"tcp://127.0.0.1:{CContext.Ports["Security"]}/SecurityController");
                 Assert.True(RemotingServices.IsTransparentProxy(proxy));
@@ -41,9 +41,10 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void ManagerLoop_OnMoreLicencesUsedThanAvailable_SignalsALogonUpdate()
+        public void ManagerLoop_EvenWithAnUnreadableLicenceFile_SignalsALogonUpdateOnMoreLicencesUsedThanAvailable()
         {
             TestContext.Fresh();
+            File.WriteAllText(Path.Combine(CContext.ConfigPath, "licence.xml"), "<licence.xml><Settings><Source>SerialCodeLocal</Source></Settings></licence.xml>"); // source not encrypted
             CContext.Database.Save(new CUserLicence { Guid = "user-1", Applications = new List<string> { CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.VIS) } });
             var signalled = new ManualResetEventSlim();
             Action<EUpdateWhat, string, bool> onSignal = (what, guid, force) => { if (what == EUpdateWhat.Logon) signalled.Set(); };
