@@ -29,5 +29,20 @@ namespace TWS_Constants
         ucdRandomCco = 7,
         /// <summary>A queued call left the queue unanswered or ended (queue event).</summary>
         ucdAbortedCco = 8,
+        ACTIVE = Active,
+        cctConnected = Active,
+        eccAppel = Active,
+        ALERTING = CCoAlerting,
+        CCO_STATE_ALERTING = CCoAlerting,
+        eccSonnerie = CCoAlerting,
+        cctHeld = CCoHold,
+        eccMisEnAttente = CCoHold,
+        CCO_STATE_FAILED = ECCoState_Destroyed,
+        CallNull = ECCoState_Destroyed,
+        Terminate = ECCoState_Destroyed,
+        cctReleased = ECCoState_Destroyed,
+        eccLibre = Idle,
+        NOT_ACTIVE = Idle,
+        CallInactive = Idle,
     }
 }

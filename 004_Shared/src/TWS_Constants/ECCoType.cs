@@ -17,5 +17,13 @@ namespace TWS_Constants
         ucdRequest = 6,
         /// <summary>A queue event: the queued call's end is confirmed.</summary>
         ucdConfirm = 7,
+        CONFERENCE = 8,
+        cctSupervised = 9,
+        AlerT4 = 10,
+        eccSimple = CCoDialing,
+        eccMonoconversation = CCoDialing,
+        eccDuale = CCoTransfering,
+        cctConsult = CCoTransfering,
+        eccInactive = CCoTerminated,
     }
 }

@@ -16,5 +16,12 @@ namespace TWS_Constants
         UCDKINTERNALNUMBER_OUTBOUND = Incoming,
         /// <summary>A call out to an external number.</summary>
         EXTERNAL_OUT = 4,
+        CONNECTION_STATE_EVENT_FORWARD = 5,
+        IN = Incoming,
+        ecnIn = Incoming,
+        OUT = Outgoing,
+        OUTBOUND = Outgoing,
+        OUT_BOUND = Outgoing,
+        ecnOut = Outgoing,
     }
 }

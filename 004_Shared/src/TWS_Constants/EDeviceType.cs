@@ -14,5 +14,18 @@ namespace TWS_Constants
         DtStaticQueue,
         /// <summary>An Avaya AES 8500 set.</summary>
         DtAesOn8500,
+        E_NONE = 5,
+        E_AGENT = 6,
+        E_AGENT_WITH_VIDEO = 7,
+        E_FAX = 8,
+        Gateway = 9,
+        LOCATION = 10,
+        SPEAKER = 11,
+        Supervision = 12,
+        TELECOMSWITCHEXTENSION = 13,
+        outbondLine = 14,
+        Phone = DT_HARDIP,
+        Service_Device_Phone = DT_HARDIP,
+        servicedevicetypeVoIP_User = DT_SOFTIP,
     }
 }

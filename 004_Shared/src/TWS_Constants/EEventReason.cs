@@ -6,5 +6,7 @@ namespace TWS_Constants
         ERUnknown = 0,
         /// <summary>The call was answered.</summary>
         EREstablished,
+        NEW_CALL = 2,
+        settingup = 3,
     }
 }

@@ -5,5 +5,7 @@ namespace TWS_Constants
     {
         /// <summary>The monitor of a domain's devices.</summary>
         EMonitorType_Primary,
+        EMonitorType_Secondary = 1,
+        E_Admin_Monitor = 2,
     }
 }

@@ -7,5 +7,6 @@ namespace TWS_Constants
         Connection,
         /// <summary>The user works from home, reached by a VoIP client.</summary>
         Telecommuting,
+        PhoneAvailability = 2,
     }
 }

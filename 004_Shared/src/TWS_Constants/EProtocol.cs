@@ -10,5 +10,12 @@ namespace TWS_Constants
         PROTOCOL_EXTERN_SERCTI,
         /// <summary>A device whose calls an outside CTI client reports.</summary>
         PROTOCOL_EXTERN_CLIENTCTI,
+        E_CSTA = 5,
+        E_GENERIC = 6,
+        PROTOCOL_CORBA = 7,
+        protocolDirectSMDR = 8,
+        E_SIP = PJSIP,
+        protocolCSTA = E_CSTA,
+        CSTAP2 = E_CSTA,
     }
 }

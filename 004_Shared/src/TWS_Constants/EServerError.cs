@@ -13,5 +13,12 @@ namespace TWS_Constants
         MONITOR_DISABLED,
         /// <summary>No PBX link serves the device.</summary>
         DESTINATION_UNKNOWN,
+        errConfigError = 4,
+        SERVER_MAX_DEVICE_REACH = 5,
+        EOK = ServerErrorConnected,
+        E_OK = ServerErrorConnected,
+        Active = ServerErrorConnected,
+        SERVER_READY = ServerErrorConnected,
+        NORMAL = ServerErrorConnected,
     }
 }

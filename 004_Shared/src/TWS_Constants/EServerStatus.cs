@@ -10,5 +10,10 @@ namespace TWS_Constants
         Running,
         /// <summary>Shut down.</summary>
         Disconnected,
+        Starting = 4,
+        StopPending = 5,
+        Started = Running,
+        SSStop = Disconnected,
+        E_CLOSING = StopPending,
     }
 }

@@ -26,7 +26,8 @@ namespace TWS_Server.Tests
                 serializer.deserializeByteToGenericEvent(serializer.serializeGenericEventFromObject(callEvent)),
             };
 
-            Assert.All(back, e => Assert.Equal("CallEvent|user1|Idle|201", e.eventType + "|" + e.userGuid + "|" + e.genericCallEvent[0].m_ccoState + "|" + e.genericCallEvent[0].m_Connections[0].m_deviceNumber));
+            // compared by value: the enum's other spellings of Idle share its value, so its name may print as any of them
+            Assert.All(back, e => Assert.Equal("CallEvent|user1|" + (int)ECCoState.Idle + "|201", e.eventType + "|" + e.userGuid + "|" + (int)e.genericCallEvent[0].m_ccoState + "|" + e.genericCallEvent[0].m_Connections[0].m_deviceNumber));
             Assert.Null(serializer.deserializeByteToGenericEvent(new byte[] { 1, 2, 3 }));
             Assert.Null(serializer.deserializeByteJSONToGenericEvent(new byte[] { 1, 2, 3 }));
         }
