@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using TWS_Context;
 
 namespace TWS_Logger
@@ -39,13 +42,46 @@ namespace TWS_Logger
                         File.AppendAllText(Path.Combine(CContext.DataPath, "TWS_Server.log"), line + Environment.NewLine);
                 }
                 catch (IOException) { }
+                ClTrace.SendSysLog(level, line);
             }
         }
     }
 
-    public static class ClTrace
+    public static partial class ClTrace
     {
+        private static UdpClient s_sysLog;
+        private static string s_sysLogName;
+
         public static void WriteLine(string format, params object[] args) => CLogger.Write("TRACE", format, args);
+
+        /// <summary>From now on each log line also goes by UDP to the syslog server at ip (port 514), tagged with name.</summary>
+        public static void StartSysLog(string ip, string name)
+        {
+            var client = new UdpClient();
+            client.Connect(ip, 514);
+            lock (typeof(ClTrace)) { s_sysLog?.Close(); s_sysLog = client; s_sysLogName = string.IsNullOrEmpty(name) ? "TWS_Server" : name; }
+        }
+
+        public static void StopSysLog()
+        {
+            lock (typeof(ClTrace)) { s_sysLog?.Close(); s_sysLog = null; }
+        }
+
+        /// <summary>The mail to the site's operators: there is no mail host here, so it is logged.</summary>
+        public static void SendMail(string format, params object[] args) => CLogger.Info("Mail: " + CLogger.Format(format, args));
+
+        // RFC 3164 line: <facility user * 8 + severity> timestamp host tag: message
+        internal static void SendSysLog(string level, string line)
+        {
+            lock (typeof(ClTrace))
+            {
+                if (s_sysLog == null) return;
+                int severity = level == "ERROR" ? 3 : level == "WARN" ? 4 : level == "DEBUG" ? 7 : 6;
+                byte[] data = Encoding.UTF8.GetBytes($"<{8 + severity}>{DateTime.Now.ToString("MMM dd HH:mm:ss", CultureInfo.InvariantCulture)} {Environment.MachineName} {s_sysLogName}: {line}");
+                try { s_sysLog.Send(data, data.Length); }
+                catch (SocketException) { }
+            }
+        }
     }
 
     public static class ClTraceEvt

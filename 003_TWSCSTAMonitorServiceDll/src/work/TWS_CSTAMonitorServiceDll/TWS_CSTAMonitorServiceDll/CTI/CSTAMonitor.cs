@@ -247,16 +247,16 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception ex)
             {
-                CLogger.ClTrace.WriteLine("CSTAMonitor.CSTAMonitor {0} Exception {1}", m_szId, ex.Message);
-                CLogger.ClTraceEvt.WriteEvt("CSTAMonitor.SipParse {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, ex.Message, ex.Source, ex.StackTrace);
+                ClTrace.WriteLine("CSTAMonitor.CSTAMonitor {0} Exception {1}", m_szId, ex.Message);
+                ClTraceEvt.WriteEvt("CSTAMonitor.SipParse {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, ex.Message, ex.Source, ex.StackTrace);
             }
         }
 
 
         private void LogTraceHandler(Exception e, string source)
         {
-            CLogger.ClTrace.WriteLine("CSTAMonitor." + source + " {0} Exception {1}", m_szId, e.Message);
-            CLogger.ClTraceEvt.WriteEvt("CSTAMonitor." + source + " {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, e.Message, e.Source, e.StackTrace);
+            ClTrace.WriteLine("CSTAMonitor." + source + " {0} Exception {1}", m_szId, e.Message);
+            ClTraceEvt.WriteEvt("CSTAMonitor." + source + " {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, e.Message, e.Source, e.StackTrace);
         }
 
         public override bool IsMyProvider(object m_providerKey)
@@ -277,7 +277,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception exc)
             {
-                CLogger.CLogger.Error(exc, true);
+                CLogger.Error(exc, true);
             }
         }
 
@@ -292,7 +292,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception exc)
             {
-                CLogger.CLogger.Error(exc, true);
+                CLogger.Error(exc, true);
             }
         }
 
@@ -308,7 +308,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception exc)
             {
-                CLogger.CLogger.Error(exc, true);
+                CLogger.Error(exc, true);
             }
         }
 
@@ -359,7 +359,7 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP2(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -397,7 +397,7 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP1(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -435,14 +435,14 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP3(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp2V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv2 ASCE apdu");
+                ClTrace.WriteLine("CSTAv2 ASCE apdu");
 
                 CSTAp2V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -456,14 +456,14 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp1V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv1 ASCE apdu");
+                ClTrace.WriteLine("CSTAv1 ASCE apdu");
 
                 CSTAp1V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -477,14 +477,14 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp3V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv3 ASCE apdu");
+                ClTrace.WriteLine("CSTAv3 ASCE apdu");
 
                 CSTAp3V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -503,7 +503,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -538,7 +538,7 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP2(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -565,14 +565,14 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP1(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp2V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv1 ASCE apdu");
+                ClTrace.WriteLine("CSTAv1 ASCE apdu");
 
                 CSTAp2V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -586,7 +586,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -608,7 +608,7 @@ namespace Telvirex.TWS.Server.CTI
 
                 while (requestQueue.Count > 0)
                 {
-                    CLogger.ClTrace.WriteLine("SendPduThread wait to send PDU requestQueue.Count {0} intTest {1}", requestQueue.Count, nReqSend);
+                    ClTrace.WriteLine("SendPduThread wait to send PDU requestQueue.Count {0} intTest {1}", requestQueue.Count, nReqSend);
 
                     QueuedRequest request = requestQueue.Dequeue() as QueuedRequest;
 
@@ -623,7 +623,7 @@ namespace Telvirex.TWS.Server.CTI
                         else
                         {
                             int waitMs = 1000 - (int)Math.Max(0, elapsed.TotalMilliseconds);
-                            CLogger.ClTrace.WriteLine("SendPduThread wait {0} ms to send", waitMs);
+                            ClTrace.WriteLine("SendPduThread wait {0} ms to send", waitMs);
                             System.Threading.Thread.Sleep(waitMs);
                             SendPDUToPbx(request.pduEnc);
                         }
