@@ -65,6 +65,7 @@ namespace TWS_Constants
     /// <summary>State of the monitored device's connection, as an int.</summary>
     public static class LOCAL_CONNECTION_STATE_CHOICE
     {
+        public const int @null = (int)ELocalConnectionInfo.connectionCleared;
         public const int connected = (int)ELocalConnectionInfo.connected;
         public const int held = (int)ELocalConnectionInfo.holding;
     }

@@ -11,5 +11,16 @@ namespace TWS_Constants
         {
             return string.Equals(Path.GetExtension(fileName), ext, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>True when data holds the first length bytes of pattern from offset on.</summary>
+        public static bool CompareByteArrays(byte[] data, byte[] pattern, int offset, int length)
+        {
+            if (data == null || pattern == null || offset < 0 || length > pattern.Length || offset + length > data.Length) return false;
+            for (int i = 0; i < length; i++)
+            {
+                if (data[offset + i] != pattern[i]) return false;
+            }
+            return true;
+        }
     }
 }

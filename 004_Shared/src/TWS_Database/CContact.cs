@@ -22,6 +22,8 @@ namespace TWS_Database
         public List<CPhoneNumber> PhoneNumbers { get; set; }
         public CDevice DefaultDevice { get; set; }
         public List<CPresence> Presences { get; set; }
+        /// <summary>The user's account, for a contact that is a user.</summary>
+        public CUserInfos UserInfos { get; set; }
 
         /// <summary>Where a contact card comes from.</summary>
         public enum ESource { Local, Iris, XivoPersonalWebServices, Xivo, Outlook, Ldap }

@@ -14,5 +14,7 @@ namespace TWS_Database
         public string Busy { get; set; }
         public string BusyInt { get; set; }
         public string BusyExt { get; set; }
+        /// <summary>The personal number the PBX rings besides the device (MITEL MCD).</summary>
+        public string PersonnalNumber { get; set; }
     }
 }

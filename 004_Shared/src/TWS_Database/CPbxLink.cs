@@ -16,5 +16,10 @@ namespace TWS_Database
         public string PbxDomain { get; set; }
         /// <summary>Seconds between two audits of the link.</summary>
         public int Audit { get; set; }
+        /// <summary>The account the server logs in to the PBX with (CTI link, phone HTTP API).</summary>
+        public string Username { get; set; }
+        public string Password { get; set; }
+        /// <summary>The link's users may log in a softphone (the CTI monitor then also starts their SIP devices).</summary>
+        public bool LoginSoftPhoneEnabled { get; set; }
     }
 }

@@ -10,6 +10,8 @@ namespace Telvirex.TWS.GenericClass
         public string m_publicUserNumber;
         /// <summary>The number as the PBX gave it.</summary>
         public string m_rawUserNumber;
+        /// <summary>The number in the PBX's internal form (an extension as dialled inside the PBX); auto-answer compares it.</summary>
+        public string m_internalPublicUserNumber;
         /// <summary>The party hides its number.</summary>
         public bool m_IsRedList;
         /// <summary>The contact card is still to be looked up.</summary>
@@ -37,6 +39,7 @@ namespace Telvirex.TWS.GenericClass
             DomainGuid = domainGuid;
             m_publicUserNumber = number;
             m_rawUserNumber = number;
+            m_internalPublicUserNumber = number;
         }
     }
 }

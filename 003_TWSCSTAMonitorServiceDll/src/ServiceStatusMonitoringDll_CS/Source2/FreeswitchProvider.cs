@@ -15,7 +15,7 @@ using TWS_Logger;
 
 namespace Telvirex.TWS.Server.CTI
 {
-    public class FreeswitchProvider
+    public partial class FreeswitchProvider
     {
         SocketClient agentClient;
         FreeswitchSocketService agentSocketService;

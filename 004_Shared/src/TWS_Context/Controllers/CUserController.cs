@@ -23,6 +23,13 @@ namespace TWS_Context
         }
 
         /// <summary>The user's profiles, the default one made first when the user has none.</summary>
+        /// <summary>The user (the contact whose Guid is userGuid) with its devices; null when there is no such user.</summary>
+        public CUserProfile GetProfile(string userGuid)
+        {
+            CContact user = CContext.Database.Queryable<CContact>().FirstOrDefault(c => c.Guid == userGuid && c.IsUser);
+            return user == null ? null : new CUserProfile { User = user };
+        }
+
         /// <summary>The number the user's calls go out to now: the active profile's OutNumber (null when none).</summary>
         public string GetActualOutNumber(string userGuid)
         {
