@@ -20,9 +20,21 @@ namespace Telvirex.TWS.GenericClass
         [DataMember] public CGenericSoundEvent genericSoundEvent;
         /// <summary>A device's or the server's state (eventType "ServerEvent").</summary>
         [DataMember] public TWS_Constants.EServerError genericServerEvent;
+        /// <summary>The text of a text event (e.g. voicemailUpdated).</summary>
+        [DataMember] public string genericTextEvent;
 
         public CGenericEvent()
         {
+        }
+
+        /// <summary>A text event about a user's device (objectGuid, objectName: the device's id and number).</summary>
+        public CGenericEvent(TWS_Constants.EEventType eventType, string userGuid, string objectGuid, string objectName, string text)
+        {
+            this.eventType = eventType.ToString();
+            this.userGuid = userGuid;
+            this.objectGuid = objectGuid;
+            this.objectName = objectName;
+            genericTextEvent = text;
         }
 
         /// <summary>A phone queue's event (CallQueueEvent) about its calls.</summary>
