@@ -29,7 +29,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100486, m_Device);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100486, m_Device);
 
                 CSTAp3V3.CSTA_get_agent_state.GetAgentStateArgument arg = new CSTAp3V3.CSTA_get_agent_state.GetAgentStateArgument();
                 ((CSTAp3V3.CSTA_device_identifiers.DeviceID)arg.Device).DeviceIdentifier.DialingNumber = m_Device;
@@ -42,11 +42,11 @@ namespace Telvirex.TWS.Server.CTI
 
                     m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -68,7 +68,7 @@ namespace Telvirex.TWS.Server.CTI
             Id = 0;
             TWS_Constants.EError _RetVal = TWS_Constants.EError.EOK;
 
-            TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100488, m_Device, intFeature);
+            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100488, m_Device, intFeature);
 
             lock (this)
             {
@@ -108,7 +108,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100379, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100379, m_Device, intFeature);
 
 
                 CSTAp1V3.CSTA_query_device.QueryDeviceArgument arg = new CSTAp1V3.CSTA_query_device.QueryDeviceArgument();
@@ -124,11 +124,11 @@ namespace Telvirex.TWS.Server.CTI
 
                     this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap1pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap1pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap1pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap1pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -146,7 +146,7 @@ namespace Telvirex.TWS.Server.CTI
 
         private long CSTAp2QueryDevice(Int16 intFeature)
         {
-            TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100696, m_Device, intFeature);
+            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100696, m_Device, intFeature);
 
             if (m_pbxType == TWS_Constants.EPbxType.SIP_TserverGeneric)
                 return 0;
@@ -167,7 +167,7 @@ namespace Telvirex.TWS.Server.CTI
         private long CSTAp3QueryDevice(Int16 intFeature)
         {
             bool isMonitoredByServer = (m_CDevice != null && m_CDevice.SipConfiguration != null && m_CDevice.SipConfiguration.IsMonitoredByServer);
-            TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100703, m_Device, intFeature, m_LastError.ToString(), m_DeviceType.ToString(), isMonitoredByServer ? TWS_Constants.MSG202048 : TWS_Constants.MSG202047, m_pbxType, m_CDevice.Protocole);
+            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100703, m_Device, intFeature, m_LastError.ToString(), m_DeviceType.ToString(), isMonitoredByServer ? TWS_Constants.Constants.MSG202048 : TWS_Constants.Constants.MSG202047, m_pbxType, m_CDevice.Protocole);
 
             CSTAp3QueryDeviceAll(intFeature);
 
@@ -178,7 +178,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100822, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100822, m_Device, intFeature);
 
                 if (m_LastError != TWS_Constants.EServerError.EOK)
                 {
@@ -206,11 +206,11 @@ namespace Telvirex.TWS.Server.CTI
                         }
                         m_currentAction = TWS_Constants.EDeviceAction.EGetDeviceMessagesWaiting;
 
-                        DevicePrintPdu(arg, TWS_Constants.MSG100375);
+                        DevicePrintPdu(arg, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(arg, TWS_Constants.MSG100734);
+                            DevicePrintPdu(arg, TWS_Constants.Constants.MSG100734);
                         }
                     }
 
@@ -235,11 +235,11 @@ namespace Telvirex.TWS.Server.CTI
                                 break;
                         }
                         m_currentAction = TWS_Constants.EDeviceAction.EGetDeviceMessagesWaiting;
-                        DevicePrintPdu(arg, TWS_Constants.MSG100375);
+                        DevicePrintPdu(arg, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(arg, TWS_Constants.MSG100734);
+                            DevicePrintPdu(arg, TWS_Constants.Constants.MSG100734);
                         }
                     }
                 }
@@ -265,11 +265,11 @@ namespace Telvirex.TWS.Server.CTI
                         this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
                         m_currentAction = TWS_Constants.EDeviceAction.EGetDeviceMessagesWaiting;
 
-                        DevicePrintPdu(arg, TWS_Constants.MSG100375);
+                        DevicePrintPdu(arg, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(arg, TWS_Constants.MSG100734);
+                            DevicePrintPdu(arg, TWS_Constants.Constants.MSG100734);
                         }
                     }
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -278,7 +278,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 else
                 {
-                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101038, m_Device, intFeature);
+                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101038, m_Device, intFeature);
                 }
 
             }
@@ -296,7 +296,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100998, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100998, m_Device, intFeature);
 
                 #region Pre conditions
                 if (m_LastError != TWS_Constants.EServerError.EOK)
@@ -317,11 +317,11 @@ namespace Telvirex.TWS.Server.CTI
 
                     m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -340,7 +340,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101076, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101076, m_Device, intFeature);
 
                 if (intFeature == 0)
                 {
@@ -356,11 +356,11 @@ namespace Telvirex.TWS.Server.CTI
 
                         m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                         }
                     }
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -379,11 +379,11 @@ namespace Telvirex.TWS.Server.CTI
 
                         m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                         }
                     }
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -396,7 +396,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 else
                 {
-                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101038, m_Device, intFeature);
+                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101038, m_Device, intFeature);
                 }
             }
             catch (Exception e)
@@ -444,11 +444,11 @@ namespace Telvirex.TWS.Server.CTI
                     CRequestQueue req = new CRequestQueue(m_currentInvId, this, null, TWS_Constants.EDeviceAction.EFeatureRings);
                     m_genericApplication.m_genericMonitor.addDeviceRequest(req);
 
-                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -483,7 +483,7 @@ namespace Telvirex.TWS.Server.CTI
             CForwardInfo cur = new CForwardInfo();
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101077, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101077, m_Device, intFeature);
 
 
                 CSTAp2V3.CSTA_query_device.QueryDeviceArgument arg = new CSTAp2V3.CSTA_query_device.QueryDeviceArgument();
@@ -507,11 +507,11 @@ namespace Telvirex.TWS.Server.CTI
                     m_currentInvId = m_provider.SendPDU(m_cstap2pdu);
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -530,11 +530,11 @@ namespace Telvirex.TWS.Server.CTI
                     m_currentInvId = m_provider.SendPDU(m_cstap2pdu);
                     this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
 
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -555,11 +555,11 @@ namespace Telvirex.TWS.Server.CTI
                     m_currentInvId = m_provider.SendPDU(m_cstap2pdu);
                     this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
 
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);

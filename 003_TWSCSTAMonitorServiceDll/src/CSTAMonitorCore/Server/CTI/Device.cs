@@ -193,7 +193,7 @@ namespace Telvirex.TWS.Server.CTI
 				catch (System.Exception e)
 				{					
 					TWS_Logger.ClTrace.WriteLine("<{0}> m_distantRTPTsapId({1})", m_Device, e.Message);
-					TWS_Logger.ClTraceEvt.WriteEvt(TWS_Constants.kEventGeneral, System.Diagnostics.EventLogEntryType.Error, m_Device, e.Message, e.Source, e.StackTrace);
+					TWS_Logger.ClTraceEvt.WriteEvt(TWS_Constants.Constants.kEventGeneral, System.Diagnostics.EventLogEntryType.Error, m_Device, e.Message, e.Source, e.StackTrace);
 				}
 				return string.Empty;
 			}
