@@ -22,7 +22,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100486, m_Device);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100486, m_Device);
 
                 CSTAp3V3.CSTA_get_agent_state.GetAgentStateArgument arg = new CSTAp3V3.CSTA_get_agent_state.GetAgentStateArgument();
                 ((CSTAp3V3.CSTA_device_identifiers.DeviceID)arg.Device).DeviceIdentifier.DialingNumber = m_Device;
@@ -35,11 +35,11 @@ namespace Telvirex.TWS.Server.CTI
 
                     m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -61,7 +61,7 @@ namespace Telvirex.TWS.Server.CTI
             Id = 0;
             TWS_Constants.EError _RetVal = TWS_Constants.EError.EOK;
 
-            TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100488, m_Device, intFeature);
+            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100488, m_Device, intFeature);
 
             lock (this)
             {
@@ -101,7 +101,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100379, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100379, m_Device, intFeature);
 
 
                 CSTAp1V3.CSTA_query_device.QueryDeviceArgument arg = new CSTAp1V3.CSTA_query_device.QueryDeviceArgument();
@@ -117,11 +117,11 @@ namespace Telvirex.TWS.Server.CTI
 
                     this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap1pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap1pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap1pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap1pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -139,7 +139,7 @@ namespace Telvirex.TWS.Server.CTI
 
         private long CSTAp2QueryDevice(Int16 intFeature)
         {
-            TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100696, m_Device, intFeature);
+            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100696, m_Device, intFeature);
 
             if (m_pbxType == TWS_Constants.EPbxType.SIP_TserverGeneric)
                 return 0;
@@ -160,7 +160,7 @@ namespace Telvirex.TWS.Server.CTI
         private long CSTAp3QueryDevice(Int16 intFeature)
         {
             bool isMonitoredByServer = (m_CDevice != null && m_CDevice.SipConfiguration != null && m_CDevice.SipConfiguration.IsMonitoredByServer);
-            TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100703, m_Device, intFeature, m_LastError.ToString(), m_DeviceType.ToString(), isMonitoredByServer ? TWS_Constants.MSG202048 : TWS_Constants.MSG202047, m_pbxType, m_CDevice.Protocole);
+            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100703, m_Device, intFeature, m_LastError.ToString(), m_DeviceType.ToString(), isMonitoredByServer ? TWS_Constants.Constants.MSG202048 : TWS_Constants.Constants.MSG202047, m_pbxType, m_CDevice.Protocole);
 
             CSTAp3QueryDeviceAll(intFeature);
 
@@ -171,7 +171,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100822, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100822, m_Device, intFeature);
 
                 if (m_LastError != TWS_Constants.EServerError.EOK)
                 {
@@ -199,11 +199,11 @@ namespace Telvirex.TWS.Server.CTI
                         }
                         m_currentAction = TWS_Constants.EDeviceAction.EGetDeviceMessagesWaiting;
 
-                        DevicePrintPdu(arg, TWS_Constants.MSG100375);
+                        DevicePrintPdu(arg, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(arg, TWS_Constants.MSG100734);
+                            DevicePrintPdu(arg, TWS_Constants.Constants.MSG100734);
                         }
                     }
 
@@ -228,11 +228,11 @@ namespace Telvirex.TWS.Server.CTI
                                 break;
                         }
                         m_currentAction = TWS_Constants.EDeviceAction.EGetDeviceMessagesWaiting;
-                        DevicePrintPdu(arg, TWS_Constants.MSG100375);
+                        DevicePrintPdu(arg, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(arg, TWS_Constants.MSG100734);
+                            DevicePrintPdu(arg, TWS_Constants.Constants.MSG100734);
                         }
                     }
                 }
@@ -258,11 +258,11 @@ namespace Telvirex.TWS.Server.CTI
                         this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
                         m_currentAction = TWS_Constants.EDeviceAction.EGetDeviceMessagesWaiting;
 
-                        DevicePrintPdu(arg, TWS_Constants.MSG100375);
+                        DevicePrintPdu(arg, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(arg, TWS_Constants.MSG100734);
+                            DevicePrintPdu(arg, TWS_Constants.Constants.MSG100734);
                         }
                     }
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -271,7 +271,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 else
                 {
-                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101038, m_Device, intFeature);
+                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101038, m_Device, intFeature);
                 }
 
             }
@@ -289,7 +289,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG100998, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100998, m_Device, intFeature);
 
                 #region Pre conditions
                 if (m_LastError != TWS_Constants.EServerError.EOK)
@@ -310,11 +310,11 @@ namespace Telvirex.TWS.Server.CTI
 
                     m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -333,7 +333,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101076, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101076, m_Device, intFeature);
 
                 if (intFeature == 0)
                 {
@@ -349,11 +349,11 @@ namespace Telvirex.TWS.Server.CTI
 
                         m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                         }
                     }
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -372,11 +372,11 @@ namespace Telvirex.TWS.Server.CTI
 
                         m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                         if (m_currentInvId == -1)
                         {
-                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                            DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                         }
                     }
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -389,7 +389,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 else
                 {
-                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101038, m_Device, intFeature);
+                    TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101038, m_Device, intFeature);
                 }
             }
             catch (Exception e)
@@ -437,11 +437,11 @@ namespace Telvirex.TWS.Server.CTI
                     CRequestQueue req = new CRequestQueue(m_currentInvId, this, null, TWS_Constants.EDeviceAction.EFeatureRings);
                     m_genericApplication.m_genericMonitor.addDeviceRequest(req);
 
-                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap3pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -476,7 +476,7 @@ namespace Telvirex.TWS.Server.CTI
             CForwardInfo cur = new CForwardInfo();
             try
             {
-                TWS_Logger.ClTrace.WriteLine(TWS_Constants.MSG101077, m_Device, intFeature);
+                TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG101077, m_Device, intFeature);
 
 
                 CSTAp2V3.CSTA_query_device.QueryDeviceArgument arg = new CSTAp2V3.CSTA_query_device.QueryDeviceArgument();
@@ -500,11 +500,11 @@ namespace Telvirex.TWS.Server.CTI
                     m_currentInvId = m_provider.SendPDU(m_cstap2pdu);
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
 
@@ -523,11 +523,11 @@ namespace Telvirex.TWS.Server.CTI
                     m_currentInvId = m_provider.SendPDU(m_cstap2pdu);
                     this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
 
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
@@ -548,11 +548,11 @@ namespace Telvirex.TWS.Server.CTI
                     m_currentInvId = m_provider.SendPDU(m_cstap2pdu);
                     this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
 
-                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100375);
+                    DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
                     if (m_currentInvId == -1)
                     {
-                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.MSG100734);
+                        DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
 
                     m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);

@@ -12,12 +12,14 @@ namespace TWS_Database
         /// <summary>Where the PBX is.</summary>
         public string Ip { get; set; }
         public int Port { get; set; }
-        /// <summary>The account the server logs in with at the PBX or its phones (HTTP, CTI).</summary>
-        public string Username { get; set; }
-        public string Password { get; set; }
         /// <summary>The PBX's SIP domain; links of one SIP domain share one SIP provider.</summary>
         public string PbxDomain { get; set; }
         /// <summary>Seconds between two audits of the link.</summary>
         public int Audit { get; set; }
+        /// <summary>The account the server logs in to the PBX with (CTI link, phone HTTP API).</summary>
+        public string Username { get; set; }
+        public string Password { get; set; }
+        /// <summary>The link's users may log in a softphone (the CTI monitor then also starts their SIP devices).</summary>
+        public bool LoginSoftPhoneEnabled { get; set; }
     }
 }

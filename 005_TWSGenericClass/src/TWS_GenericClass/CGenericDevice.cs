@@ -10,7 +10,6 @@ using TWS_Logger;
 
 namespace Telvirex.TWS.GenericClass
 {
-    public delegate void OnDeviceEventDelegate(CGenericCCo[] e);
 
     /// <summary>Base of the monitored devices (Device): the device's number, its database device and owner, its PBX link, its
     /// calls (CCos) and connections, and the events it sends to the event hub of its application.</summary>

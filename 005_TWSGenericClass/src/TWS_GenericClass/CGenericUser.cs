@@ -8,8 +8,9 @@ namespace Telvirex.TWS.GenericClass
     {
         /// <summary>The number in public (dialable) form.</summary>
         public string m_publicUserNumber;
-        /// <summary>The number as the PBX gave it, and as the domain's own numbers are written (to compare with a device's number).</summary>
+        /// <summary>The number as the PBX gave it.</summary>
         public string m_rawUserNumber;
+        /// <summary>The number in the PBX's internal form (an extension as dialled inside the PBX); auto-answer compares it.</summary>
         public string m_internalPublicUserNumber;
         /// <summary>The party hides its number.</summary>
         public bool m_IsRedList;

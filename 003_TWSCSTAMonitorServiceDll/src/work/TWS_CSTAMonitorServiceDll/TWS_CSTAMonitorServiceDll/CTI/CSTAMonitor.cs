@@ -236,16 +236,16 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception ex)
             {
-                CLogger.ClTrace.WriteLine("CSTAMonitor.CSTAMonitor {0} Exception {1}", m_szId, ex.Message);
-                CLogger.ClTraceEvt.WriteEvt("CSTAMonitor.SipParse {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, ex.Message, ex.Source, ex.StackTrace);
+                ClTrace.WriteLine("CSTAMonitor.CSTAMonitor {0} Exception {1}", m_szId, ex.Message);
+                ClTraceEvt.WriteEvt("CSTAMonitor.SipParse {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, ex.Message, ex.Source, ex.StackTrace);
             }
         }
 
 
         private void LogTraceHandler(Exception e, string source)
         {
-            CLogger.ClTrace.WriteLine("CSTAMonitor." + source + " {0} Exception {1}", m_szId, e.Message);
-            CLogger.ClTraceEvt.WriteEvt("CSTAMonitor." + source + " {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, e.Message, e.Source, e.StackTrace);
+            ClTrace.WriteLine("CSTAMonitor." + source + " {0} Exception {1}", m_szId, e.Message);
+            ClTraceEvt.WriteEvt("CSTAMonitor." + source + " {0} Exception {1}{2}{3}", EventLogEntryType.Error, m_szId, e.Message, e.Source, e.StackTrace);
         }
 
         public override bool IsMyProvider(object m_providerKey)
@@ -266,7 +266,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception exc)
             {
-                CLogger.CLogger.Error(exc, true);
+                CLogger.Error(exc, true);
             }
         }
 
@@ -281,7 +281,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception exc)
             {
-                CLogger.CLogger.Error(exc, true);
+                CLogger.Error(exc, true);
             }
         }
 
@@ -297,7 +297,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception exc)
             {
-                CLogger.CLogger.Error(exc, true);
+                CLogger.Error(exc, true);
             }
         }
 
@@ -348,7 +348,7 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP2(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -386,7 +386,7 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP1(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -424,14 +424,14 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP3(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp2V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv2 ASCE apdu");
+                ClTrace.WriteLine("CSTAv2 ASCE apdu");
 
                 CSTAp2V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -445,14 +445,14 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp1V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv1 ASCE apdu");
+                ClTrace.WriteLine("CSTAv1 ASCE apdu");
 
                 CSTAp1V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -466,14 +466,14 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp3V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv3 ASCE apdu");
+                ClTrace.WriteLine("CSTAv3 ASCE apdu");
 
                 CSTAp3V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -492,7 +492,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -527,7 +527,7 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP2(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -554,14 +554,14 @@ namespace Telvirex.TWS.Server.CTI
                 catch (Exception exc)
                 {
                     SaveCSTASentPDUInFileCSTAP1(ref rosObj, m_InvokeID - 1, "\\CSTAP2");
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
 
             else if (objPdu is CSTAp2V3.ACSE_1.ACSE_apdu)
             {
-                CLogger.ClTrace.WriteLine("CSTAv1 ASCE apdu");
+                ClTrace.WriteLine("CSTAv1 ASCE apdu");
 
                 CSTAp2V3.ACSE_1.ACSE_apdu aSCEapduObj = null;
                 try
@@ -575,7 +575,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 catch (Exception exc)
                 {
-                    CLogger.CLogger.Error(exc, true);
+                    CLogger.Error(exc, true);
                     return -1;
                 }
             }
@@ -597,7 +597,7 @@ namespace Telvirex.TWS.Server.CTI
 
                 while (requestQueue.Count > 0)
                 {
-                    CLogger.ClTrace.WriteLine("SendPduThread wait to send PDU requestQueue.Count {0} intTest {1}", requestQueue.Count, nReqSend);
+                    ClTrace.WriteLine("SendPduThread wait to send PDU requestQueue.Count {0} intTest {1}", requestQueue.Count, nReqSend);
 
                     QueuedRequest request = requestQueue.Dequeue() as QueuedRequest;
 
@@ -612,7 +612,7 @@ namespace Telvirex.TWS.Server.CTI
                         else
                         {
                             int waitMs = 1000 - (int)Math.Max(0, elapsed.TotalMilliseconds);
-                            CLogger.ClTrace.WriteLine("SendPduThread wait {0} ms to send", waitMs);
+                            ClTrace.WriteLine("SendPduThread wait {0} ms to send", waitMs);
                             System.Threading.Thread.Sleep(waitMs);
                             SendPDUToPbx(request.pduEnc);
                         }
