@@ -83,7 +83,7 @@ namespace CstaPbx
             Console.WriteLine($"<- {name} #{invokeId}: {(done ? "done" : "refused")}");
             if (!done)
             {
-                answer = new ErrorCode();
+                answer = new CSTAErrorCode();
             }
 
             if (answer != null)

@@ -40,19 +40,6 @@ namespace TWS_Constants
         public const int normalClearing = (int)ETypeOfEventCause.normalClearing;
     }
 
-    /// <summary>Cause of an out-of-service event, as an int.</summary>
-    public static class OutOfServiceCause
-    {
-        public const int Network = (int)ETypeOfEventCause.networkNotObtainable;
-        public const int ServiceBusy = (int)ETypeOfEventCause.trunksBusy;
-    }
-
-    /// <summary>Cause of a back-in-service event, as an int.</summary>
-    public static class BackInServiceCause
-    {
-        public const int NewCall = (int)ETypeOfEventCause.newCall;
-    }
-
     /// <summary>State of the monitored device's connection (ECMA-269 LocalConnectionState).</summary>
     public enum ELocalConnectionInfo
     {

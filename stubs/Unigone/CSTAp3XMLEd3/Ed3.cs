@@ -417,6 +417,11 @@ namespace CSTAp3XMLEd3.Ed3
     {
     }
 
+    /// <summary>The CSTA error answer as ECMA-323 names it (&lt;CSTAErrorCode&gt;).</summary>
+    public class CSTAErrorCode : ErrorCode
+    {
+    }
+
     public class MonitorStartResponse : Asn1Type
     {
         public Asn1StringType MonitorCrossRefID { get; set; } = new Asn1StringType();

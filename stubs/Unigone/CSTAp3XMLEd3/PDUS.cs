@@ -34,7 +34,7 @@ namespace CSTAp3XMLEd3.PDUS
 
     public class ServiceResponsePDU : Asn1Type
     {
-        public ErrorCode CSTAErrorCode { get; set; } = new ErrorCode();
+        public CSTAErrorCode CSTAErrorCode { get; set; } = new CSTAErrorCode();
 
         public bool IsCSTAErrorCode() => !CSTAErrorCode.IsEmpty();
 

@@ -311,6 +311,12 @@ namespace CSTAp3XMLEd4.Ed4
     public class ConnectionClearedEvent : Asn1Type
     {
         public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID DroppedConnection { get; set; } = new ConnectionID();
+
+        public SubjectDeviceID ReleasingDevice { get; set; } = new SubjectDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
     }
 
     public class OutOfServiceEvent : Asn1Type
@@ -336,6 +342,12 @@ namespace CSTAp3XMLEd4.Ed4
     public class OriginatedEvent : Asn1Type
     {
         public string MonitorCrossRefID { get; set; }
+
+        public ConnectionID OriginatedConnection { get; set; } = new ConnectionID();
+
+        public CalledDeviceID CalledDevice { get; set; } = new CalledDeviceID();
+
+        public EventCause Cause { get; set; } = new EventCause();
     }
 
     public class ConferencedEvent : Asn1Type
