@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using TWS_Constants;
+using TWS_Context;
 using TWS_Database;
 using TWS_Logger;
 
@@ -516,6 +518,35 @@ namespace Telvirex.TWS.GenericClass
         public virtual EError WebResetDeviceMonitor(string szDevice)
         {
             return ResetMonitor(Devices?[szDevice] as IGenericDevice);
+        }
+
+        /// <summary>The user's device whose guid is the token, and its user; null when no user of the domain has it.</summary>
+        private CDevice deviceByToken(string tokenGuid, out CContact user)
+        {
+            user = CContext.Database.Queryable<CContact>().ToList()
+                .FirstOrDefault(contact => contact.DomainGuid == m_domain?.Guid && contact.Devices != null && contact.Devices.Any(d => d.Guid == tokenGuid));
+            return user?.Devices.First(d => d.Guid == tokenGuid);
+        }
+
+        public virtual EError WebStartCTIMonitorByToken(string szApp, string tokenGuid)
+        {
+            CContact user;
+            CDevice device = deviceByToken(tokenGuid, out user);
+            return device == null ? EError.Error_Missing_Device : WebStartCTIMonitorUserOneDevice(user, device);
+        }
+
+        public virtual EError WebStopCTIMonitorByToken(string szApp, string tokenGuid)
+        {
+            CContact user;
+            CDevice device = deviceByToken(tokenGuid, out user);
+            return device == null ? EError.Error_Missing_Device : WebStopCTIMonitor(szApp, device.Number);
+        }
+
+        public virtual EError WebResetCTIMonitorByToken(string szApp, string tokenGuid)
+        {
+            CContact user;
+            CDevice device = deviceByToken(tokenGuid, out user);
+            return device == null ? EError.Error_Missing_Device : WebResetDeviceMonitor(device.Number);
         }
 
         #endregion

@@ -154,9 +154,9 @@ namespace Telvirex.TWS.GenericClass
                 device.StopMonitor();
             }
 
-            foreach (IGenericProvider provider in genericProvider.Values.OfType<IGenericProvider>().ToArray())
+            foreach (CGenericProvider provider in genericProvider.Values.OfType<CGenericProvider>().ToArray())
             {
-                provider.Stop();
+                provider.Shutdown();
             }
 
             m_callLogQueue.CompleteAdding();
@@ -166,6 +166,11 @@ namespace Telvirex.TWS.GenericClass
         public virtual void writeException(Exception ex, string source)
         {
             CLogger.Error(ex, "({0})->" + source + "->Exception: {1}", m_domain?.Name, ex.Message);
+        }
+
+        public void TraceException(Exception ex, string source)
+        {
+            writeException(ex, source);
         }
     }
 }

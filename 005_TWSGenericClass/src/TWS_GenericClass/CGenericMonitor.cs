@@ -27,6 +27,33 @@ namespace Telvirex.TWS.GenericClass
         /// <summary>Set when the PBX answered a monitor start.</summary>
         public AutoResetEvent m_evtServiceCx = new AutoResetEvent(false);
         public EMonitorType m_monitorType;
+        /// <summary>Set when a PBX link accepted the association the monitor asked for, and once the monitor is started.</summary>
+        public ManualResetEvent m_evtProviderStarted = new ManualResetEvent(false);
+        public ManualResetEvent m_evtMonitorStarted = new ManualResetEvent(false);
+        /// <summary>A PBX link was restarted (its id).</summary>
+        public RestartEvent m_RestartEvent;
+        /// <summary>The file where the monitored devices are saved, to be monitored again at the next start.</summary>
+        public string m_SerFileName;
+        public bool m_Init;
+        public bool m_bCallGuidGenerator;
+        public bool m_autoResetConnection;
+        public bool m_restoreMonitoredDevice;
+        public Thread m_thAudit;
+        /// <summary>PDU traces: whether they are written, the devices traced (numbers separated by ';', null or "0": all), how many
+        /// were written, and the number of the next raw PDU file.</summary>
+        public bool bPduTrace;
+        public bool bRawPduTrace;
+        public string m_pduDeviceToTrace;
+        public int m_Trace;
+        public int iRawPduCounter;
+        /// <summary>The monitors' cross reference ids (the PBX's) that the monitor knows, and the last one a monitor start got.</summary>
+        public CAssocList m_dicAssoc
+        {
+            get { return new CAssocList(Devices); }
+        }
+        public string CrossId;
+        /// <summary>The device whose monitor start is under way.</summary>
+        public string currentStartMonitor;
         private Thread m_virtualSipRegisterThread;
 
         public CGenericMonitor(EMonitorType monitorType)
@@ -41,10 +68,29 @@ namespace Telvirex.TWS.GenericClass
             m_Status = EServerStatus.Ready;
         }
 
+        /// <summary>Starts the monitor's PBX links.</summary>
         public virtual bool Start(bool restore, string pbxLinkGuid = "")
         {
+            foreach (CGenericProvider provider in genericProvider.Values.OfType<CGenericProvider>().ToArray())
+            {
+                StartOneProvider(provider);
+            }
+
             m_Status = EServerStatus.Running;
+            m_evtMonitorStarted.Set();
             return true;
+        }
+
+        public void StartOneProvider(CGenericProvider provider)
+        {
+            try
+            {
+                provider.Start();
+            }
+            catch (Exception ex)
+            {
+                TraceException(ex, "StartOneProvider(" + provider.m_Id + ")");
+            }
         }
 
         /// <summary>Binds the device to the monitor's first PBX link (a monitor type chooses its links by its own rules).</summary>
@@ -176,5 +222,24 @@ namespace Telvirex.TWS.GenericClass
         }
 
         #endregion
+    }
+
+    /// <summary>The cross reference ids (the PBX's monitor ids) that the monitor's devices hold.</summary>
+    public class CAssocList
+    {
+        private readonly CGenericDeviceList m_devices;
+
+        public CAssocList(CGenericDeviceList devices)
+        {
+            m_devices = devices;
+        }
+
+        public bool Has_Key(string crossRefId)
+        {
+            lock (m_devices.SyncRoot)
+            {
+                return m_devices.Values.OfType<CGenericDevice>().Any(device => device.m_CrossId == crossRefId);
+            }
+        }
     }
 }

@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using TWS_Constants;
 using TWS_Database;
 using TWS_Logger;
@@ -11,13 +14,13 @@ namespace Telvirex.TWS.GenericClass
 {
     /// <summary>Base of the links to a PBX (CProvider): the PBX link of the database, where the PBX is, the devices monitored
     /// over the link, the audit counters and the events the monitor follows.</summary>
-    public class CGenericProvider : IGenericProvider
+    public partial class CGenericProvider : IGenericProvider
     {
         /// <summary>The link's name in the logs.</summary>
         public string m_szId;
         public CDomain m_domain;
+        public string m_szDomain;
         public CPbxLink m_pbxLink;
-        public string m_sipDomain;
         public EProtocol m_ProtocolType;
         public string remoteIp;
         public int remotePort;
@@ -26,6 +29,26 @@ namespace Telvirex.TWS.GenericClass
         public int m_AuditLost;
         /// <summary>Numbers of the devices monitored over the link.</summary>
         public List<string> m_devices = new List<string>();
+        /// <summary>Restarts the link once it is lost (null while none runs).</summary>
+        public CRestartProvider m_restarter;
+        /// <summary>The PBX's TCP link (s is its socket) and, for the links over UDP, the UDP client.</summary>
+        public TcpClient tcpClient;
+        public Socket s;
+        public UdpClient udpClient;
+        /// <summary>Listens to the uaCSTA clients (phones) of the links the PBX's phones connect to; its clients by remote end point.</summary>
+        public TcpListener tcpUaCSTAListener;
+        public Hashtable m_uaCSTAEndPoint = new Hashtable();
+        public IPEndPoint localEndPoint;
+        /// <summary>The frame being sent: m_bwOut writes into m_msOut, whose buffer is m_PduOut.</summary>
+        public byte[] m_PduOut;
+        public MemoryStream m_msOut;
+        public BinaryWriter m_bwOut;
+        /// <summary>The thread that reads the PDUs the PBX sends (ReceivePdu).</summary>
+        public Thread oThRead;
+        public int m_DeconnexionNumber;
+        /// <summary>Raw PDUs received are written to writeBinaryTrace when bBinaryPduTrace is set.</summary>
+        public bool bBinaryPduTrace;
+        public BinaryWriter writeBinaryTrace;
 
         /// <summary>A PDU (event or response) came from the PBX.</summary>
         public event ProviderEventHandler ProviderEvent;
@@ -37,6 +60,10 @@ namespace Telvirex.TWS.GenericClass
             m_Id = m_szId = id;
             m_pbxLink = pbxLink;
             m_domain = domain;
+            m_szDomain = domain?.Name;
+            m_PduOut = new byte[65536];
+            m_msOut = new MemoryStream(m_PduOut);
+            m_bwOut = new BinaryWriter(m_msOut);
             remoteIp = pbxLink.Ip;
             remotePort = pbxLink.Port;
             endPoint = ToEndPoint(pbxLink.Ip, pbxLink.Port);
@@ -49,6 +76,15 @@ namespace Telvirex.TWS.GenericClass
         public EProcoleSubType m_ProtocolSubType { get; set; }
         /// <summary>Where the PBX is (null when its address cannot be found).</summary>
         public IPEndPoint endPoint { get; set; }
+        public string m_sipDomain { get; set; }
+        /// <summary>Whether the link to the PBX is up.</summary>
+        public bool m_Connected { get; set; }
+        /// <summary>How many devices the link may monitor, and how many it monitors.</summary>
+        public int m_maxDevices { get; set; } = ushort.MaxValue;
+        public int m_curDevices
+        {
+            get { return m_devices.Count; }
+        }
 
         private static IPEndPoint ToEndPoint(string host, int port)
         {
@@ -83,6 +119,12 @@ namespace Telvirex.TWS.GenericClass
                     m_devices.Add(szDevice);
                 }
             }
+        }
+
+        /// <summary>A PDU came from the PBX: the monitor gets it.</summary>
+        public void OnEvent(ProviderEventArgs e)
+        {
+            ProviderEvent?.Invoke(this, e);
         }
 
         /// <summary>Whether the PDU's key names this link.</summary>
@@ -193,13 +235,56 @@ namespace Telvirex.TWS.GenericClass
         {
         }
 
+        /// <summary>Opens the TCP link to the PBX, logs in and reads what the PBX sends on its own thread.</summary>
         public virtual void Start()
         {
-            Login();
+            if (Connect())
+            {
+                Login();
+                oThRead = new Thread(ReceivePdu) { IsBackground = true, Name = "ReceivePdu " + m_szId };
+                oThRead.Start();
+            }
         }
 
+        /// <summary>Opens the TCP link to the PBX (endPoint); false when the PBX cannot be reached.</summary>
+        public virtual bool Connect()
+        {
+            try
+            {
+                tcpClient = new TcpClient();
+                tcpClient.Connect(endPoint);
+                s = tcpClient.Client;
+                localEndPoint = (IPEndPoint)s.LocalEndPoint;
+                m_Connected = true;
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ArgumentNullException)
+            {
+                CLogger.Warn("PBX link {0} ({1}): {2}", m_szId, endPoint, ex.Message);
+                tcpClient?.Close();
+                tcpClient = null;
+                s = null;
+                m_Connected = false;
+            }
+
+            return m_Connected;
+        }
+
+        /// <summary>Closes the link to the PBX; its reading thread ends.</summary>
         public virtual void Stop()
         {
+            m_Connected = false;
+            tcpClient?.Close();
+            udpClient?.Close();
+            tcpClient = null;
+            udpClient = null;
+            s = null;
+        }
+
+        /// <summary>The link stops for good (its monitor removes it or shuts down).</summary>
+        public virtual void Shutdown()
+        {
+            m_restarter?.Shutdown();
+            Stop();
         }
 
         public virtual void Restart()

@@ -4,7 +4,7 @@ using TWS_Database;
 namespace Telvirex.TWS.GenericClass
 {
     /// <summary>A CTI monitor as the devices of an application use it (CGenericApplication.m_genericMonitor).</summary>
-    public interface IGenericMonitor
+    public partial interface IGenericMonitor
     {
         /// <summary>Binds the device to the monitor's PBX link that serves it (m_provider); returns the link's guid, null when none does.</summary>
         string GetMyProvider(IGenericDevice genericDevice, bool bInit);
@@ -83,6 +83,10 @@ namespace Telvirex.TWS.GenericClass
         EError WebStopVTIMonitor(string szApp, string szDevice, string szIpClient, int iPort);
         EError StopMonitor(string genericDevice);
         EError WebResetDeviceMonitor(string szDevice);
+        /// <summary>The same three for the user's device named by its guid (CDevice.Guid).</summary>
+        EError WebStartCTIMonitorByToken(string szApp, string tokenGuid);
+        EError WebStopCTIMonitorByToken(string szApp, string tokenGuid);
+        EError WebResetCTIMonitorByToken(string szApp, string tokenGuid);
         void Shutdown();
 
         EMonitorType MonitorType { get; set; }
