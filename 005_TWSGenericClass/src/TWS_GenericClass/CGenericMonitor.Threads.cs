@@ -168,6 +168,11 @@ namespace Telvirex.TWS.GenericClass
             CLogger.Error(ex, "({0})->" + source + "->Exception: {1}", m_domain?.Name, ex.Message);
         }
 
+        public void writeException(Exception ex, string format, params object[] args)
+        {
+            writeException(ex, string.Format(format, args));
+        }
+
         public void TraceException(Exception ex, string source)
         {
             writeException(ex, source);

@@ -235,12 +235,17 @@ namespace Telvirex.TWS.GenericClass
         {
         }
 
-        /// <summary>Opens the TCP link to the PBX, logs in and reads what the PBX sends on its own thread.</summary>
         public virtual void Start()
+        {
+            Start(Login);
+        }
+
+        /// <summary>Opens the TCP link to the PBX, logs in with the link type's login and reads what the PBX sends on its own thread.</summary>
+        protected void Start(Action login)
         {
             if (Connect())
             {
-                Login();
+                login();
                 oThRead = new Thread(ReceivePdu) { IsBackground = true, Name = "ReceivePdu " + m_szId };
                 oThRead.Start();
             }

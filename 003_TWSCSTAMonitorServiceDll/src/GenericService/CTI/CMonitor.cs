@@ -242,7 +242,7 @@ namespace Telvirex.TWS.Server.CTI
                         bool hasImaUser = false;
                         if (theUser.Devices != null && theUser.Devices.Count > 0 && theUser.Devices[0] != null)
                         {
-                            if (TWS_Context.CContext.Database.Queryable<CPhoneQueue>().Where(d => d.DomainGuid == base.m_domain.Guid && d.Device != null && d.Device.Number == theUser.Devices[0].Number).FirstOrDefault() != null)
+                            if (TWS_Context.CContext.Database.Queryable<CPhoneQueue>().Where(d => d.DomainGuid == m_domain.Guid && d.Device != null && d.Device.Number == theUser.Devices[0].Number).FirstOrDefault() != null)
                                 hasImaUser = true;
                         }
 
@@ -260,7 +260,7 @@ namespace Telvirex.TWS.Server.CTI
 
                         if (presenceInfo == null && hasImaUser == false) continue;
 
-                        var dbPbxLinks = TWS_Context.CContext.Database.Queryable<CPbxLink>().Where(d => d.DomainGuid == base.m_domain.Guid && ((EProtocol)d.Protocol == EProtocol.E_SIP || (EProtocol)d.Protocol == EProtocol.E_CSTA)).ToList();
+                        var dbPbxLinks = TWS_Context.CContext.Database.Queryable<CPbxLink>().Where(d => d.DomainGuid == m_domain.Guid && ((EProtocol)d.Protocol == EProtocol.E_SIP || (EProtocol)d.Protocol == EProtocol.E_CSTA)).ToList();
                         bool loginSoftphoneEnabled = false;
                         if (dbPbxLinks != null && dbPbxLinks.Count > 0)
                         {

@@ -416,7 +416,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return true;
 		}
-		public long CSTAp1_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp1_SystemStatusArg( CProvider provider )
 		{
 			long error;
 			try
@@ -445,7 +445,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp2_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp2_SystemStatusArg( CProvider provider )
 		{
 			long error;
 			try
@@ -475,7 +475,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3_SystemStatusArg( CProvider provider )
 		{
 			long error;
 			try
@@ -505,7 +505,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3Ed3Xml_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3Ed3Xml_SystemStatusArg( CProvider provider )
 		{
 			long error = 0;
 			try
@@ -537,7 +537,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3Ed3XmlPbx_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3Ed3XmlPbx_SystemStatusArg( CProvider provider )
 		{
 			long error = 0;
 			try
@@ -564,7 +564,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3Ed4Xml_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3Ed4Xml_SystemStatusArg( CProvider provider )
 		{
 			long error = 0;
 			try
