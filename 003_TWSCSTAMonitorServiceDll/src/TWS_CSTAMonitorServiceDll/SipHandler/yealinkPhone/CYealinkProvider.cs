@@ -357,7 +357,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             HeaderFactory sipHeaderFactory = new HeaderFactory();
 
-            GenericURI deviceURI = getDeviceURI(device);
+            GenericURI deviceURI = new GenericURI(getDeviceURI(device));
             CSipCSTADialog dialog = getSipRegisterDialogByDevice(device);
             if (dialog == null)
             {
