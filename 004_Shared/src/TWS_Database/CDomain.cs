@@ -5,5 +5,7 @@ namespace TWS_Database
     {
         public string Guid { get; set; }
         public string Name { get; set; }
+        /// <summary>How the domain's CSTA phase I links read the PBX's values.</summary>
+        public CProviderMonitor ProviderCSTA1_Monitor { get; set; } = new CProviderMonitor();
     }
 }
