@@ -114,6 +114,12 @@ namespace Telvirex.TWS.Server.CTI
             return booConnected;
         }
 
+        /// <summary>Connects to the link's Freeswitch event socket, again every minute until connected or the link stops.</summary>
+        public Task EventDispatcher()
+        {
+            return myPBXProvider.ConnectFreeswitch();
+        }
+
         public void Stop()
         {
         }
