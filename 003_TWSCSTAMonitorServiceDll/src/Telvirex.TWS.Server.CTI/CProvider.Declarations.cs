@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using Telvirex.TWS.GenericClass;
 using TWS_Constants;
 using TWS_Database;
@@ -120,11 +119,6 @@ namespace Telvirex.TWS.Server.CTI
         private CancellationTokenSource NghOpL8Mle
         {
             get { return _source; }
-        }
-
-        internal Task ConnectFreeswitch()
-        {
-            return doConnectt();
         }
         #endregion
 

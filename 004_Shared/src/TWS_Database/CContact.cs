@@ -7,7 +7,6 @@ namespace TWS_Database
     {
         public string Guid { get; set; }
         public bool IsUser { get; set; }
-        public CUserInfos UserInfos { get; set; } = new CUserInfos();
         public List<CDevice> Devices { get; set; }
         public string DomainGuid { get; set; }
         /// <summary>The person this contact card is of (one person can have cards in several directories).</summary>

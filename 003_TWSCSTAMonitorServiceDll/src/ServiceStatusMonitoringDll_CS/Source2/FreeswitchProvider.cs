@@ -114,12 +114,6 @@ namespace Telvirex.TWS.Server.CTI
             return booConnected;
         }
 
-        /// <summary>Connects to the link's Freeswitch event socket, again every minute until connected or the link stops.</summary>
-        public Task EventDispatcher()
-        {
-            return myPBXProvider.ConnectFreeswitch();
-        }
-
         public void Stop()
         {
         }

@@ -26,12 +26,6 @@ namespace TWS_Context
                 .ToArray();
         }
 
-        /// <summary>The contact cards of the domain; only users' cards when usersOnly.</summary>
-        public CContact[] GetByDomain(string domainGuid, bool usersOnly)
-        {
-            return CContext.Database.Queryable<CContact>().Where(c => c.DomainGuid == domainGuid && (!usersOnly || c.IsUser)).ToArray();
-        }
-
         /// <summary>The contact cards of a person (its cards in every directory).</summary>
         /// <summary>Ok when the user is connected (has a Connection or Telecommuting presence); Result: that presence, the
         /// Telecommuting one first.</summary>

@@ -13,22 +13,9 @@ namespace TWS_Context
         }
     }
 
-    /// <summary>A user as the SIP registrations name it (by its guid): the user's contact card with its devices.</summary>
-    public class CUserProfile
-    {
-        public CContact User { get; set; }
-    }
-
     /// <summary>A user's profiles.</summary>
     public class CUserController
     {
-        /// <summary>The user of that guid with its devices; null when there is no such user or it has no device.</summary>
-        public CUserProfile GetProfile(string userGuid)
-        {
-            CContact user = CContext.Database.Queryable<CContact>().FirstOrDefault(c => c.Guid == userGuid && c.IsUser);
-            return user?.Devices == null || user.Devices.Count == 0 ? null : new CUserProfile { User = user };
-        }
-
         /// <summary>The user's active profile, null when none is active.</summary>
         public CProfile GetActiveProfile(string userGuid)
         {
