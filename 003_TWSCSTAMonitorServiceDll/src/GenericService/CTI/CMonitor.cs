@@ -135,8 +135,8 @@ namespace Telvirex.TWS.Server.CTI
                     {
                         theDevice = (Device)theDevEntry.Value;
 
-                        theDevice.m_Delivered = new ArrayList();
-                        theDevice.m_Held = new ArrayList();
+                        theDevice.m_Delivered = new List<CGenericConnection>();
+                        theDevice.m_Held = new List<CGenericConnection>();
                         theDevice.m_Intercoms = new Hashtable();
 
                         theDevice.m_CSTAConnectionIDs = new Hashtable();
