@@ -152,7 +152,7 @@ namespace Telvirex.TWS.Server.CTI
         #endregion
 
         /// <summary>Every audit period (m_AuditTimer ms, 60 s when unset), a lost PBX link (not connected, not stopped) is restarted
-        /// by a CRestartProvider; once it is up again, Restart(id) asks the PBX for the association again.</summary>
+        /// by a CRestartProvider, again at each period until it is up; then Restart(id) asks the PBX for the association again.</summary>
         public void StartReconnectThread()
         {
             if (m_reconnectThread != null && m_reconnectThread.IsAlive)
@@ -169,12 +169,12 @@ namespace Telvirex.TWS.Server.CTI
                     {
                         try
                         {
-                            if (provider.m_restarter == null && !provider.m_Connected && provider.m_Status != EProviderStatus.eStopped)
+                            if (!provider.m_Connected && provider.m_Status != EProviderStatus.eStopped)
                             {
                                 provider.m_restarter = new CRestartProvider(provider);
                                 provider.m_restarter.Restart();
                             }
-                            else if (provider.m_restarter != null && provider.m_Connected)
+                            else if (provider.m_restarter != null)
                             {
                                 Restart(provider.m_Id);
                             }

@@ -167,6 +167,7 @@ namespace Telvirex.TWS.Server.CTI
             m_Status = EProviderStatus.eRunning;
             tcpUaCSTAListener = new TcpListener(IPAddress.Any, m_pbxLink.Port);
             tcpUaCSTAListener.Start();
+            m_Connected = true;
             new Thread(() =>
             {
                 try
@@ -189,6 +190,7 @@ namespace Telvirex.TWS.Server.CTI
 
         private void Stop_UACSTA()
         {
+            m_Connected = false;
             tcpUaCSTAListener?.Stop();
             m_uaCSTAEndPoint.Clear();
         }
