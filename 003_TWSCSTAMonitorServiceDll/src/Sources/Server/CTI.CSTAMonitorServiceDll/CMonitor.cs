@@ -415,7 +415,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return true;
 		}
-		public long CSTAp1_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp1_SystemStatusArg( CProvider provider )
 		{
 			long error;
 			try
@@ -444,7 +444,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp2_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp2_SystemStatusArg( CProvider provider )
 		{
 			long error;
 			try
@@ -474,7 +474,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3_SystemStatusArg( CProvider provider )
 		{
 			long error;
 			try
@@ -504,7 +504,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3Ed3Xml_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3Ed3Xml_SystemStatusArg( CProvider provider )
 		{
 			long error = 0;
 			try
@@ -536,7 +536,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3Ed3XmlPbx_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3Ed3XmlPbx_SystemStatusArg( CProvider provider )
 		{
 			long error = 0;
 			try
@@ -563,7 +563,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			return error;
 		}
-		public long CSTAp3Ed4Xml_SystemStatusArg( Telvirex.TWS.Server.Lib.CProvider provider )
+		public long CSTAp3Ed4Xml_SystemStatusArg( CProvider provider )
 		{
 			long error = 0;
 			try
