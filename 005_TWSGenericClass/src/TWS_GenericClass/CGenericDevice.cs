@@ -479,6 +479,12 @@ namespace Telvirex.TWS.GenericClass
             return EError.ErrorFunctionFailed;
         }
 
+        /// <summary>The device's sets (the phones a user's number rings); a device type whose PBX has sets lists them.</summary>
+        public virtual CGenericDeviceSet[] getMyDeviceSetList()
+        {
+            return new CGenericDeviceSet[0];
+        }
+
         /// <summary>The agent's state at the PBX; -1: the device type does not know it.</summary>
         public virtual int QueryAgentState()
         {

@@ -45,6 +45,12 @@ namespace Telvirex.TWS.GenericClass
             }
         }
 
+        /// <summary>The event is sent at once, as every event is.</summary>
+        public void sendGenericEvent(CGenericEvent genericEvent, bool bSendNow)
+        {
+            sendGenericEvent(genericEvent);
+        }
+
         public void sendGenericEvent(CGenericEvent genericEvent)
         {
             byte[] message = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(genericEvent)).Concat(CDelimiter.STATICDELIMITER).ToArray();

@@ -4,5 +4,6 @@ namespace Telvirex.TWS.GenericClass
     public interface IGenericEventProvider
     {
         void sendGenericEvent(CGenericEvent genericEvent);
+        void sendGenericEvent(CGenericEvent genericEvent, bool bSendNow);
     }
 }

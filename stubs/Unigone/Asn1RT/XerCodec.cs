@@ -52,6 +52,14 @@ namespace Unigone.Asn1RT
         /// <summary>False: characters beyond ASCII are written as character references (&amp;#NNN;); true: as they are, in Encoding.</summary>
         public bool EncodeUnicodeStringsInUtf8 { get; set; }
 
+        private readonly Dictionary<string, string> m_namespaces = new Dictionary<string, string>();
+
+        /// <summary>Declares a namespace prefix on the root element (xmlns:prefix="uri").</summary>
+        public void AddOverriddenNamespaceUri(string prefix, string uri)
+        {
+            m_namespaces[prefix] = uri;
+        }
+
         /// <summary>Data starts with the XML declaration (version and Encoding's name).</summary>
         public bool IsEncodingXMLDeclaration { get; set; }
 
@@ -63,6 +71,10 @@ namespace Unigone.Asn1RT
             XNamespace ns = Xmlns ?? string.Empty;
             var root = new XElement(ns + value.GetType().Name);
             Write(root, value, ns);
+            foreach (KeyValuePair<string, string> prefix in m_namespaces)
+            {
+                root.Add(new XAttribute(XNamespace.Xmlns + prefix.Key, prefix.Value));
+            }
             string xml = root.ToString(SaveOptions.DisableFormatting);
             if (!EncodeUnicodeStringsInUtf8)
             {

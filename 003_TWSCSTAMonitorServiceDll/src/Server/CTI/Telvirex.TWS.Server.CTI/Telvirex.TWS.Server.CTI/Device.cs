@@ -329,7 +329,7 @@ namespace Telvirex.TWS.Server.CTI
                     break;
             }
 
-            CDevice cDeviceDestination = this.m_genericApplication.m_genericMonitor.getDeviceByNumber(szTo);
+            object cDeviceDestination = this.m_genericApplication.m_genericMonitor.getDeviceByNumber(szTo);
             if (cDeviceDestination != null)
             {
                 Device asteriskDestination = cDeviceDestination as Device;

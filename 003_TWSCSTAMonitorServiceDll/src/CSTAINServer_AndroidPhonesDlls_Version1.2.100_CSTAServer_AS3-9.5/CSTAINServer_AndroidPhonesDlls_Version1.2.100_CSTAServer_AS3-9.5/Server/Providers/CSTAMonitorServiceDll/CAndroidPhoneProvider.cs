@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TWS_Constants;
 using TWS_Logger;
 using TWS_Interfaces;
 using Telvirex.TWS.GenericClass;
