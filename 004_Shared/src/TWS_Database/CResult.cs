@@ -6,6 +6,7 @@ namespace TWS_Database
     {
         public string ErrorMessage { get; set; }
         public bool Ok => string.IsNullOrEmpty(ErrorMessage);
+        public string InfoMessage { get; set; }
         public int AffectedDocuments { get; set; }
     }
 

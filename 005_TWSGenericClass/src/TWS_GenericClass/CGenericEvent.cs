@@ -19,9 +19,16 @@ namespace Telvirex.TWS.GenericClass
         [DataMember] public CGenericQueuedCCo[] genericCallQueueEvent;
         [DataMember] public CGenericSoundEvent genericSoundEvent;
         /// <summary>A device's or the server's state (eventType "ServerEvent").</summary>
-        [DataMember] public TWS_Constants.EServerError genericServerEvent;
+        [DataMember] public CGenericServerEvent genericServerEvent;
         /// <summary>The text of a text event (e.g. voicemailUpdated).</summary>
         [DataMember] public string genericTextEvent;
+        [DataMember] public System.DateTime creationDate = System.DateTime.UtcNow;
+        /// <summary>A rule activated or deactivated (eventType "RuleActivationEvent").</summary>
+        [DataMember] public TWS_Database.CRule genericRuleEvent;
+        /// <summary>A notification for the user (eventType "NotificationEvent").</summary>
+        [DataMember] public TWS_Database.CNotification genericNotificationEvent;
+        /// <summary>A message for the user's client (eventType "MessageEvent").</summary>
+        [DataMember] public CGenericMessageEvent genericMessageEvent;
 
         public CGenericEvent()
         {
@@ -46,5 +53,13 @@ namespace Telvirex.TWS.GenericClass
             this.objectName = objectName;
             genericCallQueueEvent = queuedCCos;
         }
+    }
+
+    /// <summary>A device's or the server's state (ServerEvent), with its text for the clients.</summary>
+    public class CGenericServerEvent
+    {
+        public string message;
+
+        public static implicit operator CGenericServerEvent(TWS_Constants.EServerError serverError) => new CGenericServerEvent { message = serverError.ToString() };
     }
 }

@@ -13,7 +13,9 @@ using TWS_Logger;
 namespace Telvirex.TWS.GenericClass
 {
     /// <summary>The server's event hub: the services hand it their events (sendGenericEvent), and it sends each one as JSON,
-    /// one message ending with the static delimiter, to every client connected to the event service's port (Ports "JSON").</summary>
+    /// one message ending with the static delimiter, to every client connected to the event service's port (Ports "JSON").
+    /// The clients send their own events the same way (CEventManager.SendGenericEvent): each message with an eventType goes on to
+    /// every client; the others (a client's first message, which announces it) are logged.</summary>
     public class CGenericEventProvider : IGenericEventProvider
     {
         private readonly List<Socket> m_clients = new List<Socket>();
@@ -53,7 +55,12 @@ namespace Telvirex.TWS.GenericClass
 
         public void sendGenericEvent(CGenericEvent genericEvent)
         {
-            byte[] message = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(genericEvent)).Concat(CDelimiter.STATICDELIMITER).ToArray();
+            Send(JsonConvert.SerializeObject(genericEvent));
+        }
+
+        private void Send(string json)
+        {
+            byte[] message = Encoding.UTF8.GetBytes(json).Concat(CDelimiter.STATICDELIMITER).ToArray();
             lock (m_clients)
             {
                 foreach (var client in m_clients.ToArray())
@@ -83,12 +90,57 @@ namespace Telvirex.TWS.GenericClass
                     {
                         m_clients.Add(client);
                     }
+                    new Thread(() => Receive(client)) { IsBackground = true, Name = "CGenericEventProvider client" }.Start();
                 }
             }
             catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
             {
                 // the provider was stopped
             }
+        }
+
+        private void Receive(Socket client)
+        {
+            var message = new List<byte>();
+            var buffer = new byte[8192];
+            try
+            {
+                int read;
+                while ((read = client.Receive(buffer)) > 0)
+                {
+                    for (int i = 0; i < read; i++)
+                    {
+                        if (buffer[i] != CDelimiter.STATICDELIMITER[0])
+                        {
+                            message.Add(buffer[i]);
+                            continue;
+                        }
+                        Relay(Encoding.UTF8.GetString(message.ToArray()));
+                        message.Clear();
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            {
+                // the client has gone
+            }
+        }
+
+        private void Relay(string json)
+        {
+            string eventType = null;
+            try
+            {
+                eventType = (string)Newtonsoft.Json.Linq.JObject.Parse(json)["eventType"];
+            }
+            catch (JsonException)
+            {
+            }
+
+            if (eventType != null)
+                Send(json);
+            else
+                CLogger.Info("CGenericEventProvider: a client says {0}", json);
         }
     }
 }

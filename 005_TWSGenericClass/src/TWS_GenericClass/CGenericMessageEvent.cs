@@ -8,6 +8,10 @@ namespace Telvirex.TWS.GenericClass
         public string m_name;
         public string m_text;
 
+        /// <summary>What the message is for the client (its type, e.g. "PictureChanged", "IPAddress", "PlugIn", "SyncMyUI").</summary>
+        public string Class => m_type;
+        public string Message => m_text;
+
         public CGenericMessageEvent()
         {
         }

@@ -10,9 +10,8 @@ using TWS_Models;
 using TWS_Models.Extensions;
 using TWS_Models.Interfaces;
 using TWS_Models.Messenger;
-using TWS_Models.Tools;
+using CTools = TWS_Models.Tools.CTools; // TWS_Constants has a CTools too
 using TWS_Manager.Manager.libs;
-using TWS_Manager.Notification;
 using GalaSoft.MvvmLight.Ioc;
 
 namespace TWS_Manager.Manager.libs

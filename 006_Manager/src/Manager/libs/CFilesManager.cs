@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using LiteDB;
+using LiteFileInfo = LiteDB.LiteFileInfo<string>; // LiteDB 5: file ids typed
 using TWS_Database;
 
 namespace TWS_Manager.Manager.libs

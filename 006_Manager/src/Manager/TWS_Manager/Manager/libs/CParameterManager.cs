@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using TWS_Database;
-using TWS_Localizing;
 using TWS_Logger;
 using TWS_Models;
 using TWS_Models.Extensions;
