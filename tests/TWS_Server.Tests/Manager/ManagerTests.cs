@@ -86,7 +86,7 @@ namespace TWS_Server.Tests
             }
             finally
             {
-                CMessengerManager.GENERICEVENT_CALL.Unregister(recipient);
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister(recipient);
                 TWS_Server_Console.Program.Stop();
             }
         }
@@ -114,7 +114,7 @@ namespace TWS_Server.Tests
             }
             finally
             {
-                CMessengerManager.GENERICEVENT_SERVER.Unregister(recipient);
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister(recipient);
                 listener.Stop();
             }
         }
@@ -158,7 +158,7 @@ namespace TWS_Server.Tests
             finally
             {
                 CListenerParameters.Reset();
-                CMessengerManager.PREFERENCECHANGED.Unregister(recipient);
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister(recipient);
                 web.Stop();
             }
         }

@@ -36,8 +36,6 @@ namespace TWS_Models.Messenger
 
         public void Register<T>(object recipient, Action<T> action, string token = null) => GalaSoft.MvvmLight.Messaging.Messenger.Default.Register(recipient, Token(token), action);
 
-        public void Unregister(object recipient) => GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister(recipient);
-
         private string Token(string token) => token == null ? m_name : m_name + ":" + token;
     }
 }
