@@ -1,9 +1,11 @@
+using System;
 using System.Collections.Generic;
 using LiteDB;
 
 namespace TWS_Database
 {
     /// <summary>A user's profile (forwarding set); the user's active one has IsActive set, OutSet "0" when calls go out through no set.</summary>
+    [Serializable]
     public class CProfile
     {
         public string Guid { get; set; }

@@ -17,6 +17,13 @@ namespace TWS_Server.Tests
                 var proxy = (IRulesController)Activator.GetObject(typeof(IRulesController), $"tcp://127.0.0.1:{CContext.Ports["Rules"]}/RulesController");
                 Assert.True(RemotingServices.IsTransparentProxy(proxy));
                 Assert.Equal(0, proxy.RemotingTest());
+
+                var rules = (RalvaNex.CRulesController)Activator.GetObject(typeof(RalvaNex.CRulesController), $"tcp://127.0.0.1:{CContext.Ports["Rules"]}/RulesController");
+                var saved = rules.SaveProfile("user1", new TWS_Database.CProfile { OutNumber = "0600" });
+                Assert.True(saved.Ok, saved.ErrorMessage);
+                Assert.True(rules.SetActiveProfile("user1", saved.Result.Guid).Ok);
+                Assert.Equal("0600", rules.GetActiveProfile("user1").Result.OutNumber);
+                Assert.Equal(2, rules.GetProfiles("user1").Result.Length);
             }
             finally { TWS_Server_Console.Program.Stop(); }
         }
