@@ -9,6 +9,10 @@ namespace Telvirex.TWS.GenericClass
         public CGenericUser m_Users;
         public CGenericUser genericLastRedirectedUser;
 
+        public CGenericQueueConnection()
+        {
+        }
+
         public CGenericQueueConnection(ref CGenericConnection connection)
         {
             m_deviceNumber = connection.m_deviceNumber;

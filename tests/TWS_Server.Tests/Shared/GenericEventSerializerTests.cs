@@ -18,15 +18,20 @@ namespace TWS_Server.Tests
                 genericCallEvent = new[] { new CGenericCCo { m_ccoState = ECCoState.Idle, m_Connections = new[] { new CGenericConnection("dom1", "user1", "conn1") { m_deviceNumber = "201" } } } },
             };
 
-            var back = new[]
+            CGenericEvent[] RoundTrips(CGenericEvent ev) => new[]
             {
-                serializer.deserializeXmlToGenericEvent(serializer.serializeGenericEventToXmlFromObject(callEvent)),
-                serializer.deserializeJSONToGenericEvent(serializer.serializeGenericEventToJSONFromObject(callEvent)),
-                serializer.deserializeByteJSONToGenericEvent(serializer.serializeGenericEventToJSONBytesFromObject(callEvent)),
-                serializer.deserializeByteToGenericEvent(serializer.serializeGenericEventFromObject(callEvent)),
+                serializer.deserializeXmlToGenericEvent(serializer.serializeGenericEventToXmlFromObject(ev)),
+                serializer.deserializeJSONToGenericEvent(serializer.serializeGenericEventToJSONFromObject(ev)),
+                serializer.deserializeByteJSONToGenericEvent(serializer.serializeGenericEventToJSONBytesFromObject(ev)),
+                serializer.deserializeByteToGenericEvent(serializer.serializeGenericEventFromObject(ev)),
             };
 
-            Assert.All(back, e => Assert.Equal("CallEvent|user1|Idle|201", e.eventType + "|" + e.userGuid + "|" + e.genericCallEvent[0].m_ccoState + "|" + e.genericCallEvent[0].m_Connections[0].m_deviceNumber));
+            // A queue call as CQueueManager sends it (CallQueueEvent).
+            var queued = new CGenericConnection("dom1", "queue1", "conn2") { m_deviceNumber = "660" };
+            var queueEvent = new CGenericEvent("queue1", "queue1", "660", new[] { new CGenericQueuedCCo { m_ccoId = "conn2", m_QueueConnections = new CGenericQueueConnection(ref queued) } });
+            Assert.All(RoundTrips(queueEvent), e => Assert.Equal("CallQueueEvent|conn2|660", e.eventType + "|" + e.genericCallQueueEvent[0].m_ccoId + "|" + e.genericCallQueueEvent[0].m_QueueConnections.m_deviceNumber));
+
+            Assert.All(RoundTrips(callEvent), e => Assert.Equal("CallEvent|user1|Idle|201", e.eventType + "|" + e.userGuid + "|" + e.genericCallEvent[0].m_ccoState + "|" + e.genericCallEvent[0].m_Connections[0].m_deviceNumber));
             Assert.Null(serializer.deserializeByteToGenericEvent(new byte[] { 1, 2, 3 }));
             Assert.Null(serializer.deserializeByteJSONToGenericEvent(new byte[] { 1, 2, 3 }));
         }
