@@ -906,7 +906,7 @@ namespace Telvirex.TWS.Server.SIP
             SIPClient connection = null;
             if (!string.IsNullOrEmpty(user) && AllSipClients.ContainsKey(user) && AllSipClients[user].Count > 0)
             {
-                connection = AllSipClients[user].FirstOrDefault(vals => vals.genericConnection.m_connectionId == callId);
+                connection = AllSipClients[user].FirstOrDefault(vals => vals.genericConnection?.m_connectionId == callId);
             }
 
             return connection;

@@ -37,12 +37,22 @@ namespace TWS_Server.Tests
                         Assert.Equal(callId, (string)connection["m_connectionId"]);
                         Assert.Equal("0611223344", (string)connection["p_genericSpeakers"][0]["m_publicUserNumber"]);
                         Assert.Equal((int)EConnectionState.Alerting, (int)connection["m_currentState"]);
+                        string secondCallId = peer.Invite(Phone, "0611223345");
+                        Assert.StartsWith("SIP/2.0 180", peer.WaitResponse(secondCallId, 180));
 
                         Assert.Equal(EError.ErrorNone, Monitor.GetDevice(Phone).DivertCall(callId, "700"));
                         string redirect = peer.WaitResponse(callId, 300);
                         Assert.StartsWith("SIP/2.0 302", redirect);
                         Assert.Contains("sip:700@127.0.0.1:" + peer.Port, SipTestPeer.Header(redirect, "Contact"));
                         Assert.Matches(@"^<sip:601@127\.0\.0\.1:\d+>$", SipTestPeer.Header(redirect, "Diversion"));
+
+                        // The second call is diverted past the first call's line, now idle; both lines are free again for three calls.
+                        Assert.Equal(EError.ErrorNone, Monitor.GetDevice(Phone).DivertCall(secondCallId, "700"));
+                        Assert.StartsWith("SIP/2.0 302", peer.WaitResponse(secondCallId, 300));
+                        for (int line = 0; line < 3; line++)
+                        {
+                            Assert.StartsWith("SIP/2.0 180", peer.WaitResponse(peer.Invite(Phone, "061122335" + line), 180));
+                        }
                     }
                 }
                 finally

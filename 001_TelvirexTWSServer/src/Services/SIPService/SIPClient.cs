@@ -245,6 +245,7 @@ namespace Telvirex.TWS.Server.SIP.sipsorcery
             if (m_pendingIncomingCall != null)
             {
                 m_pendingIncomingCall.Redirect(SIPResponseStatusCodesEnum.MovedTemporarily, SIPURI.ParseSIPURIRelaxed(destination + "@" + m_proxySIP), new string[] { "Diversion: <sip:" + m_device.m_CDevice.Number + "@" + m_userAgent.ContactURI.HostAddress + ">" });
+                CallFinished(null);
             }
         }
 
