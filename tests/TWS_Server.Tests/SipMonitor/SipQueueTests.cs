@@ -138,7 +138,7 @@ namespace TWS_Server.Tests
                     Write(port, new[] { QueueRule(EForwardType.TYPE_dPCV, "661", 1), QueueRule(EForwardType.TYPE_UNCONDITIONAL, ETWSGlobalName.EndUser.ToString(), 2) });
                     CContext.Database.Save(new CAuthorization { SomethingGuid = Queue, UserGuid = User, UserType = EGuidType.User });
                     CContact user = CContext.Database.Queryable<CContact>().Single(c => c.Guid == User);
-                    user.Presences = new System.Collections.Generic.List<CPresence> { new CPresence { Type = EPresenceType.Connection, StatusBusy = busy ? EConnectionState.CONNECTED.ToString() : "" } };
+                    user.Presences = new System.Collections.Generic.List<CPresence> { new CPresence { Type = EPresenceType.Connection, StatusBusy = busy ? "CONNECTED" : "" } };
                     CContext.Database.Save(user);
                 }, (events, caller, agent) =>
                 {

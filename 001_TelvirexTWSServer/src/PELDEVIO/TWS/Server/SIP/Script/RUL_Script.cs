@@ -342,7 +342,7 @@ namespace Telvirex.TWS.Server.SIP.Script
                         bool busy = false;
                         foreach (var c in TWS_Context.CContext.Database.Queryable<CContact>().Where(c2 => userGuids.Contains(c2.Guid)).ToList())
                         {
-                            busy = c.Presences != null && c.Presences.Where(p => p.Type == EPresenceType.Connection).Any() ? c.Presences.Where(p => p.Type == EPresenceType.Connection).FirstOrDefault().StatusBusy == EConnectionState.CONNECTED.ToString() : false;
+                            busy = c.Presences != null && c.Presences.Where(p => p.Type == EPresenceType.Connection).Any() ? c.Presences.Where(p => p.Type == EPresenceType.Connection).FirstOrDefault().StatusBusy == nameof(EConnectionState.CONNECTED) : false;
                             if (busy == false)
                                 break;
                         }
