@@ -28,7 +28,7 @@ namespace TWS_Server.Tests
             return client;
         }
 
-        /// <summary>A PCM WAV of silence, 8 kHz 16 bits mono.</summary>
+        /// <summary>A PCM WAV of a constant level (every sample 0x2020), 8 kHz 16 bits mono.</summary>
         private static byte[] Wav(int seconds)
         {
             var wav = new MemoryStream();
@@ -37,7 +37,7 @@ namespace TWS_Server.Tests
                 int size = 16000 * seconds;
                 writer.Write("RIFF".ToCharArray()); writer.Write(36 + size); writer.Write("WAVEfmt ".ToCharArray());
                 writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(8000); writer.Write(16000); writer.Write((short)2); writer.Write((short)16);
-                writer.Write("data".ToCharArray()); writer.Write(size); writer.Write(new byte[size]);
+                writer.Write("data".ToCharArray()); writer.Write(size); writer.Write(Enumerable.Repeat((byte)0x20, size).ToArray());
             }
 
             return wav.ToArray();
@@ -112,17 +112,23 @@ namespace TWS_Server.Tests
             });
         }
 
+        /// <summary>The queue answers the call and plays its announcement to the caller until the rule forwards it.</summary>
         [Fact]
-        public void NoAnswerRule_ForwardsOnlyAfterTheWait()
+        public void NoAnswerRule_TheCallerHearsTheAnnouncement_ForwardedOnlyAfterTheWait()
         {
             var wait = new CParameter { Name = "WAITTIMENOREPLY", Value = "3", OwnerGuid = Queue, Application = CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.RUL) };
             QueueCall(QueueRule(EForwardType.TYPE_IFNOANSWER, "661"), (events, caller, agent) =>
             {
                 var clock = Stopwatch.StartNew();
-                caller.Next(CallEvent(EConnectionState.Connected));
+                string cid = (string)caller.Next(CallEvent(EConnectionState.Connected))["objectGuid"];
+                string heard = Path.Combine(CContext.DataPath, "heard.wav");
+                caller.Send(new { Command = "RecordStart", AccountId = "QC", Cid = cid, FileName = heard });
                 JObject forwarded = agent.Next(CallEvent(EConnectionState.Alerting));
                 Assert.InRange(clock.ElapsedMilliseconds, 2500, 8000);
                 Assert.Equal("660", (string)Connection(forwarded)["m_Users"][0]["m_publicUserNumber"]);
+                caller.Send(new { Command = "RecordStop", AccountId = "QC", Cid = cid });
+                caller.Next(m => (string)m["Command"] == "RecordStop");
+                Assert.Contains((byte)0x20, File.ReadAllBytes(heard).Skip(44));
             }, wait);
         }
 

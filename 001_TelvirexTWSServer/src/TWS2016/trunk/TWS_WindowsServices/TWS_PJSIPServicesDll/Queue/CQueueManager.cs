@@ -70,7 +70,7 @@ namespace Telvirex.TWS.Server.SIP
 			}
 		}
 
-		private void AnswerCallForQueueToPlaySound(CGenericConnection gc)
+		private void AnswerCallForQueueToPlaySound(CGenericConnection gc, PlugIn.PlayFileSendStart announce = null)
 		{
 			Task.Run(async () =>
 			{
@@ -82,6 +82,7 @@ namespace Telvirex.TWS.Server.SIP
 				await Task.Delay(2000);
 
 				PJSIPService.Instance.OnAnswerCall(null, _answerCall);
+				if (announce != null) PJSIPService.Instance.OnPlayFile(null, announce); // the announcement plays on the answered call
 
 				CLogger.Debug("OnAnswerCall done - qGuid=" + phoneQueue.Guid + " device=" + phoneQueue.Device.Number + " id=" + gc.m_connectionId);
 
@@ -131,6 +132,7 @@ namespace Telvirex.TWS.Server.SIP
 						$"state={GenericCCo[0].m_ccoState} mediaId={resultRule.Result?.ForwardMediaFileGuid}");
 
 					string fileAnnounce = "";
+					PlugIn.PlayFileSendStart pFsStart = null;
 
 					if (String.IsNullOrEmpty(resultRule.Result?.ForwardMediaFileGuid))
 					{
@@ -138,18 +140,18 @@ namespace Telvirex.TWS.Server.SIP
 
 						if (!string.IsNullOrEmpty(fileAnnounce))
 						{
-							PlugIn.PlayFileSendStart pFsStart = new PlugIn.PlayFileSendStart();
+							pFsStart = new PlugIn.PlayFileSendStart();
 							pFsStart.AccountId = gc.m_deviceNumber;
 							pFsStart.cid = gc.m_connectionId;
 							pFsStart.FileName = fileAnnounce;
 							pFsStart.Loop = true;  //If this argument is set to true, soft phone will play the file in loop mode until stopped via @ref OnPlayFileSendStop.
 
 							CLogger.Debug("send playfile device=" + gc.m_deviceNumber + " id=" + gc.m_connectionId + " file to play=" + fileAnnounce + " loop=true");
-							PJSIPService.Instance.OnPlayFile(null, pFsStart);
 
 							if (resultRule != null && (resultRule.Result?.ForwardTypeShort == TWS_Constants.EForwardTypeShort.SIPSHORT_SIP))
 							{
-								this.AnswerCallForQueueToPlaySound(gc);
+								this.AnswerCallForQueueToPlaySound(gc, pFsStart);
+								pFsStart = null;
 							}
 						}
 					}
@@ -178,7 +180,7 @@ namespace Telvirex.TWS.Server.SIP
 						// play queue PlayQueueAnnouncement
 						if (!string.IsNullOrEmpty(rule.ForwardMediaFileGuid) || (!string.IsNullOrEmpty(fileAnnounce)))
 						{
-							this.AnswerCallForQueueToPlaySound(gc);
+							this.AnswerCallForQueueToPlaySound(gc, pFsStart);
 						}
 					}
 					else
@@ -187,7 +189,7 @@ namespace Telvirex.TWS.Server.SIP
 
 						if ((!string.IsNullOrEmpty(fileAnnounce)) && (resultRule == null || resultRule.Result?.ForwardTypeShort != TWS_Constants.EForwardTypeShort.SIPSHORT_SIP))
 						{
-							this.AnswerCallForQueueToPlaySound(gc);
+							this.AnswerCallForQueueToPlaySound(gc, pFsStart);
 						}
 					}
 				});
