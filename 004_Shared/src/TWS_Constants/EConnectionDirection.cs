@@ -5,7 +5,6 @@ namespace TWS_Constants
     {
         Incoming = 0,
         Outgoing = 1,
-        EConnectionDirection_UNKNOWN = 2,
         Incomming = Incoming,
         /// <summary>A call the device made (the SIP service marks its outgoing calls so).</summary>
         EConnectionDirection_Bidirectional = 3,

@@ -99,7 +99,7 @@ namespace TWS_Server.Tests
             {
                 m_queueGuid = queueGuid,
                 m_deviceNumber = "300",
-                m_connectionDirection = EConnectionDirection.EConnectionDirection_UNKNOWN,
+                m_connectionDirection = EConnectionDirection.UCDKINTERNALNUMBER_OUTBOUND,
                 m_Users = new[] { caller },
                 p_genericSpeakers = new[] { caller },
             };

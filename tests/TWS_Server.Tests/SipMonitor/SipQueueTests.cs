@@ -88,9 +88,14 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void ImmediateRule_TheCallIsQueuedAnsweredAndForwarded_ItsLogSavedWhenTheAgentAnswers()
+        public void ImmediateRule_TheCallIsQueuedAnsweredAndForwarded_ItsLogSavedWithTheCallersCardWhenTheAgentAnswers()
         {
-            QueueCall(QueueRule(EForwardType.TYPE_UNCONDITIONAL, "661"), (events, caller, agent) =>
+            QueueCall(port =>
+            {
+                Write(port, QueueRule(EForwardType.TYPE_UNCONDITIONAL, "661"));
+                CContext.Database.Save(new CContact { Guid = "contact-660", PersonGuid = "person-660", DomainGuid = Domain, Firstname = "Ana", Lastname = "Caller",
+                    PhoneNumbers = new System.Collections.Generic.List<CPhoneNumber> { new CPhoneNumber { PhoneNumberReverse = CContext.Controllers.DialingPlan.NormalizeNumberForReverse(Domain, "660") } } });
+            }, (events, caller, agent) =>
             {
                 JObject queued = events.Next(m => (string)m["eventType"] == "CallQueueEvent");
                 Assert.Equal(new[] { Queue, QueueNumber }, new[] { (string)queued["userGuid"], (string)queued["objectName"] });
@@ -109,6 +114,7 @@ namespace TWS_Server.Tests
                 CDocument document = CContext.Database.Queryable<CDocument>().Single(d => d.OwnerGuid == Queue);
                 Assert.False(document.IsOpen);
                 Assert.Equal(QueueNumber, document.Call.Device);
+                Assert.Contains(document.Call.Speakers, sp => sp.PersonGuid == "person-660" && sp.Lastname == "Caller" && sp.Phone == "660");
             });
         }
 

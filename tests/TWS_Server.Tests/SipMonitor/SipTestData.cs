@@ -72,6 +72,7 @@ namespace TWS_Server.Tests
             CContext.Database.Delete<CDomain>(Domain);
             CContext.Database.Delete<CPbxLink>("pbxlink-sip-test");
             CContext.Database.Delete<CContact>(User);
+            CContext.Database.Delete<CContact>("contact-660");
             CContext.Database.Delete<CPhoneQueue>(Queue);
             CContext.Database.Delete<CRule>(CContext.Database.Queryable<CRule>().Where(r => r.UserGuid == Queue).Select(r => r.Guid).ToList(), 100);
             CContext.Database.Delete<CAuthorization>(CContext.Database.Queryable<CAuthorization>().Where(a => a.SomethingGuid == Queue).Select(a => a.Guid).ToList(), 100);

@@ -28,7 +28,7 @@ namespace Telvirex.TWS.GenericClass
                 }
 
                 if (genericConnexion != null &&
-                    (Equals(genericConnexion.m_connectionDirection, TWS_Constants.EConnectionDirection.EConnectionDirection_UNKNOWN)) &&
+                    (Equals(genericConnexion.m_connectionDirection, TWS_Constants.EConnectionDirection.UCDKINTERNALNUMBER_OUTBOUND)) &&
                     (genericConnexion.m_queueGuid != null && genericConnexion.m_queueGuid != String.Empty))
                 {
 

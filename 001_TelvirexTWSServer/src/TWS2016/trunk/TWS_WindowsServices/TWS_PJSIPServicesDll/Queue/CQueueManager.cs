@@ -107,6 +107,7 @@ namespace Telvirex.TWS.Server.SIP
 
 					// Ajout du nom de la personne appelée dans l'arbre d'appel °v°
 					gc.setSpeaker(0, phoneQueue.Device.DomainGuid, gc.m_connectionDirection, gc.m_Users[0].m_publicUserNumber);
+					gc.p_genericQueueSpeakers = gc.m_Users;
 
 					CGenericConnection.updateQueueSpeakerInfo(gc);
 
