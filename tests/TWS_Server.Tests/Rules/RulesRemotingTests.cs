@@ -18,12 +18,13 @@ namespace TWS_Server.Tests
                 Assert.True(RemotingServices.IsTransparentProxy(proxy));
                 Assert.Equal(0, proxy.RemotingTest());
 
+                string user = Guid.NewGuid().ToString();
                 var rules = (RalvaNex.CRulesController)Activator.GetObject(typeof(RalvaNex.CRulesController), $"tcp://127.0.0.1:{CContext.Ports["Rules"]}/RulesController");
-                var saved = rules.SaveProfile("user1", new TWS_Database.CProfile { OutNumber = "0600" });
+                var saved = rules.SaveProfile(user, new TWS_Database.CProfile { OutNumber = "0600" });
                 Assert.True(saved.Ok, saved.ErrorMessage);
-                Assert.True(rules.SetActiveProfile("user1", saved.Result.Guid).Ok);
-                Assert.Equal("0600", rules.GetActiveProfile("user1").Result.OutNumber);
-                Assert.Equal(2, rules.GetProfiles("user1").Result.Length);
+                Assert.True(rules.SetActiveProfile(user, saved.Result.Guid).Ok);
+                Assert.Equal("0600", rules.GetActiveProfile(user).Result.OutNumber);
+                Assert.Equal(2, rules.GetProfiles(user).Result.Length);
             }
             finally { TWS_Server_Console.Program.Stop(); }
         }
