@@ -37,6 +37,9 @@ namespace Telvirex.TWS.Server.SIP
         private static readonly object _locker = new object();
         public Endpoint endpoint;
 
+        /// <summary>A monitor's account: the SIP provider of its device, which its CSTA events go through to the monitor (null for the other accounts).</summary>
+        public CProvider provider;
+
         public InitAccount myInitAccount;
 
         public ConcurrentDictionary<int, MyCall> myCalls;
@@ -342,6 +345,7 @@ namespace Telvirex.TWS.Server.SIP
         public void UpdateGenericCCo(MyCall call)
         {
             this.UpdateGenericCCoConnexion(call);
+            if (this.provider != null) this.UpdateCstaEvent(call);
         }
 
         public void UpdateCstaEvent(MyCall call)
@@ -383,6 +387,7 @@ namespace Telvirex.TWS.Server.SIP
 
                 ((DeliveredEvent)csta.DeliveredEvent).LocalConnectionInfo = 1;
                 ((DeliveredEvent)csta.DeliveredEvent).Cause = 77;
+                this.provider.OnEvent(new ProviderEventArgs(this.provider.m_Id, this.provider.m_pbxType, this.provider.m_pbxLink.Ip, this.myInitAccount.AccountId, 0L, csta));
             });
         }
 
@@ -393,7 +398,7 @@ namespace Telvirex.TWS.Server.SIP
                 EventPDU csta = new EventPDU();
 
                 ((ConnectionClearedEvent)csta.ConnectionClearedEvent).MonitorCrossRefID = this.myInitAccount.UserName;
-                ((ConnectionID)((ConnectionClearedEvent)csta.ConnectionClearedEvent).DroppedConnection).Choice.Sequence.CallID = call.ccoId.ToString();
+                ((ConnectionID)((ConnectionClearedEvent)csta.ConnectionClearedEvent).DroppedConnection).Choice.Sequence.CallID = call.getId().ToString();
                 ((LocalDeviceID)((ConnectionID)((ConnectionClearedEvent)csta.ConnectionClearedEvent).DroppedConnection).Choice.DeviceID).TypeOfNumber = 1;
                 ((LocalDeviceID)((ConnectionID)((ConnectionClearedEvent)csta.ConnectionClearedEvent).DroppedConnection).Choice.DeviceID).Number = this.myInitAccount.UserName;
 
@@ -402,6 +407,7 @@ namespace Telvirex.TWS.Server.SIP
 
                 ((ConnectionClearedEvent)csta.ConnectionClearedEvent).LocalConnectionInfo = 5;
                 ((ConnectionClearedEvent)csta.ConnectionClearedEvent).Cause = 78;
+                this.provider.OnEvent(new ProviderEventArgs(this.provider.m_Id, this.provider.m_pbxType, this.provider.m_pbxLink.Ip, this.myInitAccount.AccountId, 0L, csta));
             });
         }
 

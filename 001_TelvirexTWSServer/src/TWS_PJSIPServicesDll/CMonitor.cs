@@ -136,6 +136,32 @@ namespace Telvirex.TWS.Server.SIP
             return true;
         }
 
+        /// <summary>The domain's users' devices on the server's SIP stack (protocol PJSIP): each gets its device, bound to its SIP
+        /// provider, and a PJSIP account of the monitor, registered, whose calls come back as CSTA events through that provider.</summary>
+        private void StartPJSIPMonitor()
+        {
+            var users = CContext.Database.Queryable<TWS_Database.CContact>()
+                .Where(c => c.IsUser && c.DomainGuid == this.m_domain.Guid && c.Devices != null).ToList();
+            foreach (var user in users)
+            {
+                foreach (TWS_Database.CDevice dbDevice in user.Devices.Where(d => d != null && d.Protocole == EProtocol.PJSIP))
+                {
+                    CGenericApplication appGeneric = new CGenericApplication(this, m_genericEventProvider);
+                    Device device = Devices.createDevice(user, dbDevice, m_domain, ref appGeneric) as Device;
+                    device.initAccount = new PlugIn.InitAccount
+                    {
+                        AccountId = dbDevice.Number,
+                        userGuid = user.Guid,
+                        UserName = dbDevice.Number,
+                        Proxy = dbDevice.SipConfiguration?.Proxy,
+                        Password = CHelps.Uncrypt(dbDevice.SipConfiguration?.Password),
+                    };
+                    PJSIPService.Instance.OnInitAccountForMonitorService(device.initAccount, device.m_provider as CProvider);
+                    PJSIPService.Instance.OnRegister(null, new PlugIn.Register { AccountId = dbDevice.Number });
+                }
+            }
+        }
+
         public EError StopUserSIPMonitor(string szUserGuid, bool update = false)
         {
             EError res = EError.NoError;
@@ -275,6 +301,7 @@ namespace Telvirex.TWS.Server.SIP
             {
                 base.StartVirtualSipRegisterThread(false);
                 AutoStartSIPMonitor();
+                StartPJSIPMonitor();
                 m_Status = ((genericProvider.Count > 0) ? EServerStatus.Running : EServerStatus.Inhibited);
             }
             catch (Exception ex)

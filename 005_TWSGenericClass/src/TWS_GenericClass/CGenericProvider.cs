@@ -74,6 +74,12 @@ namespace Telvirex.TWS.GenericClass
             }
         }
 
+        /// <summary>Raises ProviderEvent: a PDU came from the PBX.</summary>
+        public void OnEvent(ProviderEventArgs e)
+        {
+            ProviderEvent?.Invoke(this, e);
+        }
+
         public void AddDevice(string szDevice)
         {
             lock (m_devices)

@@ -146,30 +146,6 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void EventPort_ReceivesTheCallEventsOfAnAccountWithoutSocket()
-        {
-            TWS_Server_Console.Program.Start();
-            try
-            {
-                using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
-                {
-                    PJSIPService.Instance.OnInitAccountForMonitorService(new PlugIn.InitAccount { AccountId = "M", userGuid = "guid-M", UserName = "400", Proxy = "127.0.0.1", Password = "pw" });
-                    PJSIPService.Instance.OnRegister(null, new PlugIn.Register { AccountId = "M" });
-                    using (var a = Account("A", "401"))
-                    {
-                        a.Send(new { Command = "MakeCall", AccountId = "A", Number = "400", resa_id = "" });
-                        var received = events.Next();
-                        Assert.True(CallEvent(EConnectionState.Alerting)(received), received.ToString());
-                        Assert.Equal("400", (string)received["objectName"]);
-                        Assert.Equal("guid-M", (string)received["userGuid"]);
-                        Assert.Equal("401", Caller(Connection(received)));
-                    }
-                }
-            }
-            finally { TWS_Server_Console.Program.Stop(); }
-        }
-
-        [Fact]
         public void Commands_UnknownAccountIsIgnored_FailedRegistrationAnswersKO()
         {
             TWS_Server_Console.Program.Start();

@@ -14,6 +14,8 @@ namespace TWS_Server.Tests
     /// (SipTestPeer on 127.0.0.1), takes calls on its lines and diverts them, is stopped and started from the web, and stopped by Shutdown.</summary>
     public class SipMonitorTests
     {
+        public SipMonitorTests() => TestEntryAssembly.Ensure();
+
         private static CMonitor Monitor => TWS_Server_Console.Program.SipMonitors.Single(m => m.m_domain.Guid == Domain);
 
         [Fact]
@@ -59,6 +61,56 @@ namespace TWS_Server.Tests
                 {
                     TWS_Server_Console.Program.Stop();
                     Remove();
+                }
+            }
+        }
+
+        /// <summary>A user's device on the server's SIP stack (protocol PJSIP) is monitored through a PJSIP account of the monitor:
+        /// a call to it reaches the event clients (the account's CallEvent and, through the SIP provider, the device's) and its
+        /// call log is saved when it ends.</summary>
+        [Fact]
+        public void Start_APJSIPDevicesCall_ReachesTheEventClientsThroughTheMonitor_ItsCallLogSavedWhenItEnds()
+        {
+            const string pjsipUser = "user-pjsip-test";
+            using (var peer = new SipTestPeer())
+            {
+                Write(peer.Port);
+                CContext.Database.Save(new CContact
+                {
+                    Guid = pjsipUser, IsUser = true, DomainGuid = Domain,
+                    Devices = new List<CDevice> { new CDevice { Guid = "device-pjsip-test", Number = "602", DomainGuid = Domain, Type = EDeviceType.DT_SOFTIP, Protocole = EProtocol.PJSIP,
+                        SipConfiguration = new CSipConfiguration { Proxy = "127.0.0.1", ProxyPort = peer.Port, Username = "602" } } },
+                });
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
+                    using (var caller = SipQueueTests.Account("MC", "660"))
+                    {
+                        caller.Send(new { Command = "MakeCall", AccountId = "MC", Number = "602", resa_id = "" });
+                        JObject ofAccount = events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == "602" && (string)m["objectGuid"] != "device-pjsip-test");
+                        Assert.Equal(pjsipUser, (string)ofAccount["userGuid"]);
+                        JObject ofDevice = events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectGuid"] == "device-pjsip-test");
+                        Assert.Equal(pjsipUser, (string)ofDevice["userGuid"]);
+                        JToken connection = ofDevice["genericCallEvent"][0]["m_Connections"][0];
+                        Assert.Equal((int)EConnectionState.Alerting, (int)connection["m_currentState"]);
+                        Assert.Equal("660", (string)connection["m_Users"][0]["m_publicUserNumber"]);
+
+                        string cid = (string)caller.Next(m => (string)m["eventType"] == "CallEvent")["objectGuid"];
+                        caller.Send(new { Command = "ClearCall", AccountId = "MC", Cid = cid });
+                        Assert.True(WaitFor(() => CContext.Database.Queryable<CCallHistory>().Any(h => h.UserGuid == pjsipUser)), "no call log");
+                        CDocument document = CContext.Database.Queryable<CDocument>().Single(d => d.OwnerGuid == pjsipUser);
+                        Assert.False(document.IsOpen);
+                        Assert.Equal("660", document.Call.Speakers.Single().Phone);
+                    }
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    Remove();
+                    CContext.Database.Delete<CContact>(pjsipUser);
+                    CContext.Database.Delete<CDocument>(CContext.Database.Queryable<CDocument>().Where(d => d.OwnerGuid == pjsipUser).Select(d => d.Guid).ToList(), 100);
+                    CContext.Database.Delete<CCallHistory>(CContext.Database.Queryable<CCallHistory>().Where(h => h.UserGuid == pjsipUser).Select(h => h.Guid).ToList(), 100);
                 }
             }
         }

@@ -17,7 +17,7 @@ namespace TWS_Server.Tests
     {
         public SipQueueTests() => TestEntryAssembly.Ensure();
 
-        private static JsonSocketClient Account(string accountId, string number)
+        internal static JsonSocketClient Account(string accountId, string number)
         {
             var client = new JsonSocketClient(CContext.Ports[EPortsName.TWS_PJSIPServices.ToString()]);
             Assert.Equal("Init", (string)client.Next()["Command"]);

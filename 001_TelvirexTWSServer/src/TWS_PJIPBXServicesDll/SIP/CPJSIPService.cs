@@ -293,11 +293,12 @@ namespace Telvirex.TWS.Server.SIP
 
         }
 
-        public void OnInitAccountForMonitorService(InitAccount obj)
+        public void OnInitAccountForMonitorService(InitAccount obj, CProvider provider)
         {
             try
             {
                 MyAccount acc = new MyAccount(ep, obj);
+                acc.provider = provider;
                 acc.useGenericEventProvider = true;
                 if (!myAccounts.ContainsKey(obj.AccountId)) // if new account
                     myAccounts.TryAdd(obj.AccountId, acc);
