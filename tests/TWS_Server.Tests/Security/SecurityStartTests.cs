@@ -26,7 +26,7 @@ namespace TWS_Server.Tests
         public void ProgramStart_RunsTheLicenceLoopAndAnswersRemotingTestThroughAProxy()
         {
             string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
-            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            long before = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             TWS_Server_Console.Program.Start();
             try
             {
