@@ -98,7 +98,9 @@ namespace TWS_Server.Tests
 
                         string cid = (string)caller.Next(m => (string)m["eventType"] == "CallEvent")["objectGuid"];
                         caller.Send(new { Command = "ClearCall", AccountId = "MC", Cid = cid });
-                        Assert.True(WaitFor(() => CContext.Database.Queryable<CCallHistory>().Any(h => h.UserGuid == pjsipUser)), "no call log");
+                        // A missed call: the log is saved, then the user's missed calls are counted (the save's last write).
+                        Assert.True(WaitFor(() => CContext.Database.Queryable<CNotification>().Any(n => n.OwnerGuid == pjsipUser)), "no missed call");
+                        Assert.True(CContext.Database.Queryable<CCallHistory>().Any(h => h.UserGuid == pjsipUser), "no call log");
                         CDocument document = CContext.Database.Queryable<CDocument>().Single(d => d.OwnerGuid == pjsipUser);
                         Assert.False(document.IsOpen);
                         Assert.Equal("660", document.Call.Speakers.Single().Phone);
@@ -111,6 +113,7 @@ namespace TWS_Server.Tests
                     CContext.Database.Delete<CContact>(pjsipUser);
                     CContext.Database.Delete<CDocument>(CContext.Database.Queryable<CDocument>().Where(d => d.OwnerGuid == pjsipUser).Select(d => d.Guid).ToList(), 100);
                     CContext.Database.Delete<CCallHistory>(CContext.Database.Queryable<CCallHistory>().Where(h => h.UserGuid == pjsipUser).Select(h => h.Guid).ToList(), 100);
+                    CContext.Database.Delete<CNotification>(CContext.Database.Queryable<CNotification>().Where(n => n.OwnerGuid == pjsipUser).Select(n => n.Guid).ToList(), 100);
                 }
             }
         }
