@@ -110,6 +110,12 @@ namespace Telvirex.TWS.GenericClass
             }
         }
 
+        /// <summary>Raises ProviderEvent: a PDU came from the PBX.</summary>
+        public void OnEvent(ProviderEventArgs e)
+        {
+            ProviderEvent?.Invoke(this, e);
+        }
+
         public void AddDevice(string szDevice)
         {
             lock (m_devices)
@@ -119,12 +125,6 @@ namespace Telvirex.TWS.GenericClass
                     m_devices.Add(szDevice);
                 }
             }
-        }
-
-        /// <summary>A PDU came from the PBX: the monitor gets it.</summary>
-        public void OnEvent(ProviderEventArgs e)
-        {
-            ProviderEvent?.Invoke(this, e);
         }
 
         /// <summary>Whether the PDU's key names this link.</summary>

@@ -55,7 +55,7 @@ namespace TWS_Server.Tests
                 Assert.True(manager.IsConnected);
                 Assert.Equal("127.0.0.1", manager.LocalIp);
 
-                PJSIPService.Instance.OnInitAccountForMonitorService(new PlugIn.InitAccount { AccountId = "M", userGuid = "guid-M", UserName = "400", Proxy = "127.0.0.1", Password = "pw" });
+                PJSIPService.Instance.OnInitAccountForMonitorService(new PlugIn.InitAccount { AccountId = "M", userGuid = "guid-M", UserName = "400", Proxy = "127.0.0.1", Password = "pw" }, null);
                 PJSIPService.Instance.OnRegister(null, new PlugIn.Register { AccountId = "M" });
                 using (var a = new JsonSocketClient(CContext.Ports[EPortsName.TWS_PJSIPServices.ToString()]))
                 {

@@ -17,7 +17,7 @@ namespace TWS_Server.Tests
     {
         public SipQueueTests() => TestEntryAssembly.Ensure();
 
-        private static JsonSocketClient Account(string accountId, string number)
+        internal static JsonSocketClient Account(string accountId, string number)
         {
             var client = new JsonSocketClient(CContext.Ports[EPortsName.TWS_PJSIPServices.ToString()]);
             Assert.Equal("Init", (string)client.Next()["Command"]);
@@ -28,7 +28,7 @@ namespace TWS_Server.Tests
             return client;
         }
 
-        /// <summary>A PCM WAV of silence, 8 kHz 16 bits mono.</summary>
+        /// <summary>A PCM WAV of a constant level (every sample 0x2020), 8 kHz 16 bits mono.</summary>
         private static byte[] Wav(int seconds)
         {
             var wav = new MemoryStream();
@@ -37,7 +37,7 @@ namespace TWS_Server.Tests
                 int size = 16000 * seconds;
                 writer.Write("RIFF".ToCharArray()); writer.Write(36 + size); writer.Write("WAVEfmt ".ToCharArray());
                 writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(8000); writer.Write(16000); writer.Write((short)2); writer.Write((short)16);
-                writer.Write("data".ToCharArray()); writer.Write(size); writer.Write(new byte[size]);
+                writer.Write("data".ToCharArray()); writer.Write(size); writer.Write(Enumerable.Repeat((byte)0x20, size).ToArray());
             }
 
             return wav.ToArray();
@@ -88,9 +88,14 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void ImmediateRule_TheCallIsQueuedAnsweredAndForwarded_ItsLogSavedWhenTheAgentAnswers()
+        public void ImmediateRule_TheCallIsQueuedAnsweredAndForwarded_ItsLogSavedWithTheCallersCardWhenTheAgentAnswers()
         {
-            QueueCall(QueueRule(EForwardType.TYPE_UNCONDITIONAL, "661"), (events, caller, agent) =>
+            QueueCall(port =>
+            {
+                Write(port, QueueRule(EForwardType.TYPE_UNCONDITIONAL, "661"));
+                CContext.Database.Save(new CContact { Guid = "contact-660", PersonGuid = "person-660", DomainGuid = Domain, Firstname = "Ana", Lastname = "Caller",
+                    PhoneNumbers = new System.Collections.Generic.List<CPhoneNumber> { new CPhoneNumber { PhoneNumberReverse = CContext.Controllers.DialingPlan.NormalizeNumberForReverse(Domain, "660") } } });
+            }, (events, caller, agent) =>
             {
                 JObject queued = events.Next(m => (string)m["eventType"] == "CallQueueEvent");
                 Assert.Equal(new[] { Queue, QueueNumber }, new[] { (string)queued["userGuid"], (string)queued["objectName"] });
@@ -109,20 +114,27 @@ namespace TWS_Server.Tests
                 CDocument document = CContext.Database.Queryable<CDocument>().Single(d => d.OwnerGuid == Queue);
                 Assert.False(document.IsOpen);
                 Assert.Equal(QueueNumber, document.Call.Device);
+                Assert.Contains(document.Call.Speakers, sp => sp.PersonGuid == "person-660" && sp.Lastname == "Caller" && sp.Phone == "660");
             });
         }
 
+        /// <summary>The queue answers the call and plays its announcement to the caller until the rule forwards it.</summary>
         [Fact]
-        public void NoAnswerRule_ForwardsOnlyAfterTheWait()
+        public void NoAnswerRule_TheCallerHearsTheAnnouncement_ForwardedOnlyAfterTheWait()
         {
             var wait = new CParameter { Name = "WAITTIMENOREPLY", Value = "3", OwnerGuid = Queue, Application = CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.RUL) };
             QueueCall(QueueRule(EForwardType.TYPE_IFNOANSWER, "661"), (events, caller, agent) =>
             {
                 var clock = Stopwatch.StartNew();
-                caller.Next(CallEvent(EConnectionState.Connected));
+                string cid = (string)caller.Next(CallEvent(EConnectionState.Connected))["objectGuid"];
+                string heard = Path.Combine(CContext.DataPath, "heard.wav");
+                caller.Send(new { Command = "RecordStart", AccountId = "QC", Cid = cid, FileName = heard });
                 JObject forwarded = agent.Next(CallEvent(EConnectionState.Alerting));
                 Assert.InRange(clock.ElapsedMilliseconds, 2500, 8000);
                 Assert.Equal("660", (string)Connection(forwarded)["m_Users"][0]["m_publicUserNumber"]);
+                caller.Send(new { Command = "RecordStop", AccountId = "QC", Cid = cid });
+                caller.Next(m => (string)m["Command"] == "RecordStop");
+                Assert.Contains((byte)0x20, File.ReadAllBytes(heard).Skip(44));
             }, wait);
         }
 
@@ -138,7 +150,7 @@ namespace TWS_Server.Tests
                     Write(port, new[] { QueueRule(EForwardType.TYPE_dPCV, "661", 1), QueueRule(EForwardType.TYPE_UNCONDITIONAL, ETWSGlobalName.EndUser.ToString(), 2) });
                     CContext.Database.Save(new CAuthorization { SomethingGuid = Queue, UserGuid = User, UserType = EGuidType.User });
                     CContact user = CContext.Database.Queryable<CContact>().Single(c => c.Guid == User);
-                    user.Presences = new System.Collections.Generic.List<CPresence> { new CPresence { Type = EPresenceType.Connection, StatusBusy = busy ? EConnectionState.CONNECTED.ToString() : "" } };
+                    user.Presences = new System.Collections.Generic.List<CPresence> { new CPresence { Type = EPresenceType.Connection, StatusBusy = busy ? "CONNECTED" : "" } };
                     CContext.Database.Save(user);
                 }, (events, caller, agent) =>
                 {
