@@ -6,6 +6,7 @@ using TWS_Constants;
 using TWS_Context;
 using TWS_Database;
 using TWS_Logger;
+using TWS_ToolkitWebSvc;
 
 namespace TWS_Server_Console
 {
@@ -35,6 +36,7 @@ namespace TWS_Server_Console
 
                 monitor.Start(false);
                 SipMonitors.Add(monitor);
+                CToolkitWebSvc.Monitors.Add(monitor);
                 CLogger.Info("SIP monitor started: domain {0}, {1} PBX link(s)", domain.Name, links.Length);
             }
         }
@@ -43,6 +45,7 @@ namespace TWS_Server_Console
         {
             foreach (CMonitor monitor in SipMonitors)
             {
+                CToolkitWebSvc.Monitors.Remove(monitor);
                 monitor.Shutdown();
             }
 

@@ -35,12 +35,14 @@ namespace TWS_Server_Console
             StartRules();
             StartPjSip();
             StartSipMonitor();
+            StartToolkit();
             CLogger.Info("TWS Server is up (data {0}, config {1})", CContext.DataPath, CContext.ConfigPath);
         }
 
         public static void Stop()
         {
             CLogger.Info("TWS Server is stopping");
+            StopToolkit();
             StopSipMonitor();
             StopPjSip();
             StopRules();
@@ -63,6 +65,8 @@ namespace TWS_Server_Console
         static partial void StopPjSip();
         static partial void StartSipMonitor();
         static partial void StopSipMonitor();
+        static partial void StartToolkit();
+        static partial void StopToolkit();
 
         /// <summary>Fills an empty database from the shipped configuration: { "Collection": [ {document}, ... ], ... }.</summary>
         private static void LoadSeed(string seedFile)

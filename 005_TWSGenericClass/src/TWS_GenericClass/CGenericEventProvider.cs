@@ -19,6 +19,9 @@ namespace Telvirex.TWS.GenericClass
         private readonly List<Socket> m_clients = new List<Socket>();
         private TcpListener m_listener;
 
+        /// <summary>Raised with each event sent, for the server's own listeners (the toolkit's event clients).</summary>
+        public event Action<CGenericEvent> GenericEventSent;
+
         public void Start()
         {
             int port = CContext.Ports[EPortsName.JSON.ToString()];
@@ -53,6 +56,7 @@ namespace Telvirex.TWS.GenericClass
 
         public void sendGenericEvent(CGenericEvent genericEvent)
         {
+            GenericEventSent?.Invoke(genericEvent);
             byte[] message = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(genericEvent)).Concat(CDelimiter.STATICDELIMITER).ToArray();
             lock (m_clients)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using TWS_Constants;
 using TWS_Database;
@@ -33,6 +34,19 @@ namespace TWS_Context
             };
             CContext.Database.Save(key);
             return key;
+        }
+
+        /// <summary>The company's keys.</summary>
+        public CApiKey[] GetByCompany(string companyGuid)
+        {
+            return CContext.Database.Queryable<CApiKey>().Where(k => k.CompanyGuid == companyGuid).ToArray();
+        }
+
+        /// <summary>Deletes the key; an error when there is no key of that guid.</summary>
+        public CResult Delete(string apiKeyGuid)
+        {
+            if (!CContext.Database.Queryable<CApiKey>().Any(k => k.Guid == apiKeyGuid)) return new CResult { ErrorMessage = "No API key " + apiKeyGuid };
+            return CContext.Database.Delete<CApiKey>(apiKeyGuid);
         }
     }
 }
