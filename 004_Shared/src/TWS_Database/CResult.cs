@@ -1,17 +1,21 @@
+using System.Runtime.Serialization;
+
 namespace TWS_Database
 {
     /// <summary>Outcome of a controller or database call: Ok unless an error message was set.</summary>
     [System.Serializable]
+    [DataContract]
     public class CResult
     {
-        public string ErrorMessage { get; set; }
+        [DataMember] public string ErrorMessage { get; set; }
         public bool Ok => string.IsNullOrEmpty(ErrorMessage);
-        public int AffectedDocuments { get; set; }
+        [DataMember] public int AffectedDocuments { get; set; }
     }
 
     [System.Serializable]
+    [DataContract]
     public class CResult<T> : CResult
     {
-        public T Result { get; set; }
+        [DataMember] public T Result { get; set; }
     }
 }

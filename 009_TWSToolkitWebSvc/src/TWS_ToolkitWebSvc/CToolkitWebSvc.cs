@@ -474,11 +474,11 @@ namespace TWS_ToolkitWebSvc
             return TWS_SetForwardOnByDevice(tokenGuid, defaultDevice(t_user)?.Number, szTo, intType);
         }
 
-        /// <summary>Sets the forward of that type (EForwardTypeShort) to szTo: the feature "forward on" (1).</summary>
+        /// <summary>Sets the forward of that type (EForwards) to szTo, as the monitors' own callers do (feature PfImmediateForward).</summary>
         public int TWS_SetForwardOnByDevice(string tokenGuid, string szDevice, string szTo, short intType)
         {
             long id;
-            return onDevice(tokenGuid, szDevice, (m, d) => m.SetForward(d, 1, intType, szTo, out id));
+            return onDevice(tokenGuid, szDevice, (m, d) => m.SetForward(d, (short)EProductFeatures.PfImmediateForward, intType, szTo, out id));
         }
 
         public int TWS_SetForwardOff(string tokenGuid, string userGuid, short intType)
@@ -487,11 +487,11 @@ namespace TWS_ToolkitWebSvc
             return TWS_SetForwardOffByDevice(tokenGuid, defaultDevice(t_user)?.Number, intType);
         }
 
-        /// <summary>Cancels the forward of that type: the feature "forward off" (0).</summary>
+        /// <summary>Cancels the forward of that type (EForwards, e.g. a ...Delete one): no destination.</summary>
         public int TWS_SetForwardOffByDevice(string tokenGuid, string szDevice, short intType)
         {
             long id;
-            return onDevice(tokenGuid, szDevice, (m, d) => m.SetForward(d, 0, intType, null, out id));
+            return onDevice(tokenGuid, szDevice, (m, d) => m.SetForward(d, (short)EProductFeatures.PfImmediateForward, intType, null, out id));
         }
 
         public CForwardInfo TWS_SetAllForwards(string tokenGuid, string userGuid, CForwardInfo fwdToDelete, CForwardInfo fwdToSet)
