@@ -51,6 +51,143 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
+        public void WebUnRegisterAndRegisterVirtualSip_WebStopAndStartMonitor()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                WriteToolkit(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+                    Assert.Equal(0, GetInt("TWS_WebUnRegisterVirtualSip", Q(Phone) + "&szApp=TWS"));
+                    Assert.True(WaitFor(() => !peer.Registered.ContainsKey(Phone)), "still registered");
+                    Assert.Equal(0, GetInt("TWS_WebRegisterVirtualSip", Q(Phone) + "&szApp=TWS"));
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)), "not registered again");
+
+                    Assert.Equal(0, GetInt("TWS_WebStopMonitor", Q(Phone) + "&szApp=TWS"));
+                    Assert.Equal(0, GetInt("TWS_WebStartMonitor", Q(Phone) + "&szApp=TWS"));
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    RemoveToolkit();
+                }
+            }
+        }
+
+        [Fact]
+        public void CallControl_DivertCallRedirectsTheRingingCall_HoldIsNotASipPhonesJob()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                WriteToolkit(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+                    string callId = peer.Invite(Phone, "0611223344");
+                    Assert.NotNull(peer.WaitResponse(callId, 180));
+
+                    Assert.Equal((int)EError.ErrorFunctionFailed, GetInt("TWS_HoldCall", Q(Phone) + "&szCall=" + callId));
+                    Assert.Equal(0, GetInt("TWS_DivertCall", Q(Phone) + "&szCall=" + callId + "&szTo=700"));
+                    string redirect = peer.WaitResponse(callId, 300);
+                    Assert.StartsWith("SIP/2.0 302", redirect);
+                    Assert.Contains("sip:700@127.0.0.1:" + peer.Port, SipTestPeer.Header(redirect, "Contact"));
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    RemoveToolkit();
+                }
+            }
+        }
+
+        [Fact]
+        public void Forwards_SetQueriedAndAllSetByPost_AgentStateAndDeviceSetsFromTheMonitor()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                WriteToolkit(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.Equal(0, GetInt("TWS_SetForwardOnByDevice", Q(Phone) + "&szTo=700&intType=0"));
+                    Assert.Equal("700", Get("TWS_QueryDeviceForwardInfoByDevice", Q(Phone)).Field("Imm").Value);
+                    var all = Post("TWS_SetAllForwards", $"{{\"tokenGuid\":\"{Token}\",\"userGuid\":\"{User}\",\"fwdToDelete\":{{\"Imm\":\"700\"}},\"fwdToSet\":{{\"Busy\":\"710\"}}}}");
+                    Assert.Equal("710", all.Field("Busy").Value);
+                    Assert.Equal(0, GetInt("TWS_SetForwardOffByDevice", Q(Phone) + "&intType=2"));
+                    Assert.Equal("true", Get("TWS_QueryDeviceForwardInfoByDevice", Q(Phone)).Field("Busy").Attributes().Single(a => a.Name.LocalName == "nil").Value);
+
+                    Assert.Equal(-1, GetInt("TWS_QueryAgentState", Q(Phone)));
+                    Assert.Empty(Get("TWS_GetMyDeviceSetList", Q(Phone)).Elements());
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    RemoveToolkit();
+                }
+            }
+        }
+
+        [Fact]
+        public void EventService_ACallsEventComesBackFromGetEventAndWaitForGenericEvent()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                WriteToolkit(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+                    string eventId = Get("TWS_ConnectToEventService", "tokenGuid=" + Token).Value;
+                    Task<System.Xml.Linq.XElement> waiting = Task.Run(() => Post("TWs_WaitForGenricEvent", "{}"));
+                    System.Threading.Thread.Sleep(500);
+                    string callId = peer.Invite(Phone, "0611223344");
+
+                    var callEvent = Get("TWS_GetEvent", "eventId=" + eventId);
+                    Assert.Equal("CTLKCallEvent", callEvent.Attributes().Single(a => a.Name.LocalName == "type").Value.Split(':').Last());
+                    Assert.Equal(Phone, callEvent.Field("objectName").Value);
+                    Assert.Equal(callId, callEvent.Field("m_connectionId").Value);
+                    Assert.Equal("CallEvent", waiting.Result.Field("eventType").Value);
+                    Assert.Equal(0, GetInt("TWS_DisconnectFromEventService", "eventId=" + eventId));
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    RemoveToolkit();
+                }
+            }
+        }
+
+        [Fact]
+        public void CallData_SetGetChangeKey_ApiKeys_CreateListDelete()
+        {
+            using (var peer = new SipTestPeer())
+            {
+                WriteToolkit(peer.Port);
+                TWS_Server_Console.Program.Start();
+                try
+                {
+                    Assert.Equal(0, GetInt("TWS_SetCallData", "key=call-1&data=order 42&add=true"));
+                    Assert.Equal(-1, GetInt("TWS_SetCallData", "key=call-1&data=other&add=true"));
+                    Assert.Equal(0, GetInt("TWS_ChangeKeyCallData", "oldkey=call-1&newkey=call-2"));
+                    Assert.Equal("order 42", Get("TWS_GetCallData", "key=call-2").Value);
+
+                    string keyGuid = Get("TWS_CreateApiKey", "servername=garant&guidCompany=company-toolkit-test&ownerguid=" + User).Field("Guid").Value;
+                    Assert.Equal(keyGuid, Get("TWS_GetApiKeys", "guidCompany=company-toolkit-test").Field("Guid").Value);
+                    Assert.True(Get("TWS_DeleteApiKey", "apiKeyGuid=" + keyGuid).Field("ErrorMessage").Attributes().Any(a => a.Name.LocalName == "nil"));
+                    Assert.Null(Get("TWS_GetApiKeys", "guidCompany=company-toolkit-test").Field("CApiKey"));
+                }
+                finally
+                {
+                    TWS_Server_Console.Program.Stop();
+                    RemoveToolkit();
+                }
+            }
+        }
+
+        [Fact]
         public void UnknownTokenOrDeviceOrKey_AnswerTheDocumentedErrors()
         {
             using (var peer = new SipTestPeer())
