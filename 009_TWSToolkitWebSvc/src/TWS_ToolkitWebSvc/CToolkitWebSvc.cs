@@ -567,9 +567,7 @@ namespace TWS_ToolkitWebSvc
         public int TWS_DisconnectFromEventService(string eventId)
         {
             CEventClient client;
-            if (eventId == null || !m_eventClients.TryRemove(eventId, out client)) return -1;
-            client.Events.Dispose();
-            return 0;
+            return eventId != null && m_eventClients.TryRemove(eventId, out client) ? 0 : -1;
         }
 
         /// <summary>The client's next event that the toolkit's event kinds carry (waits for one a while); null when none came.</summary>
