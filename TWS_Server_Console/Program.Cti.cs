@@ -29,6 +29,7 @@ namespace TWS_Server_Console
                 var monitor = new CMonitor(EMonitorType.EMonitorType_Primary);
                 monitor.Init(ref eventProvider, domain, links);
                 CtiMonitors.Add(monitor);
+                TWS_ToolkitWebSvc.CToolkitWebSvc.Monitors.Add(monitor);
                 // The monitor's start waits for its links and restores its devices (seconds): it runs beside the program's start.
                 new Thread(() =>
                 {
@@ -42,6 +43,7 @@ namespace TWS_Server_Console
         {
             foreach (CMonitor monitor in CtiMonitors)
             {
+                TWS_ToolkitWebSvc.CToolkitWebSvc.Monitors.Remove(monitor);
                 ((IGenericMonitor)monitor).Shutdown();
             }
 

@@ -36,12 +36,14 @@ namespace TWS_Server_Console
             StartPjSip();
             StartSipMonitor();
             StartCti();
+            StartToolkit();
             CLogger.Info("TWS Server is up (data {0}, config {1})", CContext.DataPath, CContext.ConfigPath);
         }
 
         public static void Stop()
         {
             CLogger.Info("TWS Server is stopping");
+            StopToolkit();
             StopCti();
             StopSipMonitor();
             StopPjSip();
@@ -67,6 +69,8 @@ namespace TWS_Server_Console
         static partial void StopSipMonitor();
         static partial void StartCti();
         static partial void StopCti();
+        static partial void StartToolkit();
+        static partial void StopToolkit();
 
         /// <summary>Fills an empty database from the shipped configuration: { "Collection": [ {document}, ... ], ... }.</summary>
         private static void LoadSeed(string seedFile)
