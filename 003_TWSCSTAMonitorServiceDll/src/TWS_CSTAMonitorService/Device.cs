@@ -643,6 +643,12 @@ namespace Telvirex.TWS.Server.CTI
                 return;  // utile plus les loop sur les allcated exclues les nok.
             }
 
+            if (m_pbxType == EPbxType.PBX_FREESWITCH)
+            {
+                monitorStarted(m_provider.m_Id, m_Device); // Freeswitch's events name the device itself: nothing to ask the PBX
+                return;
+            }
+
             if (m_ProtocolType != EProtocol.protocolCSTA &&
                 m_ProtocolType != EProtocol.protocolDirectSMDR)
             {

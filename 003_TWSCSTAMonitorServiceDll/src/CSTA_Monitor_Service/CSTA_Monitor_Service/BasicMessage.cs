@@ -28,7 +28,7 @@ namespace Telvirex.TWS.Server.CTI
 
         public void AddHeader(string line)
         {
-            var s = line.Split(':');
+            var s = line.Split(new[] { ':' }, 2);
             if ((s.Length == 2) && (!Headers.ContainsKey(s[0])))
             {
                 this.Headers.Add(s[0], s[1].Trim());

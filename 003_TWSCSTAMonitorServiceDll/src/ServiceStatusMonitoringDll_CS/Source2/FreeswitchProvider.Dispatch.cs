@@ -6,7 +6,8 @@ namespace Telvirex.TWS.Server.CTI
     public partial class FreeswitchProvider
     {
         /// <summary>Connects to the event socket of the link's Freeswitch (address, port, password; the PBX domain is the dialplan
-        /// context whose calls it follows) and tries again every minute until it is in; its events then come in by themselves.</summary>
+        /// context whose calls it follows) and tries again every minute until it is in; its events then come in by themselves, and
+        /// the link is up.</summary>
         public async Task EventDispatcher()
         {
             while (!booConnected)
@@ -18,6 +19,8 @@ namespace Telvirex.TWS.Server.CTI
                     await Task.Delay(60000);
                 }
             }
+
+            myPBXProvider.m_Connected = true;
         }
     }
 }

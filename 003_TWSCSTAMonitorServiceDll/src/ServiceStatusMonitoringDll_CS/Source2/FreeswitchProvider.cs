@@ -63,9 +63,9 @@ namespace Telvirex.TWS.Server.CTI
             agentClient = new SocketClient(agentSocketService, DelimiterType.Bytes, PacketDelimiter, headerSize, 65536, 1200000, -1);
             agentClient.AddConnector("PBXClient", new IPEndPoint(IPAddress.Parse(ip), port), EncryptType.None, CompressionType.None, null, 65000, 30000);
 
-            agentClient.Start();
-
             var responseMsg = MessageSourceObservable.Where(x => x.ContenType == "auth/request" || x.ContenType == "text/rude-rejection").FirstAsync().GetAwaiter();
+
+            agentClient.Start();
 
             var vhrd = await responseMsg;
             MessageObservable.Remove(vhrd);
@@ -116,6 +116,7 @@ namespace Telvirex.TWS.Server.CTI
 
         public void Stop()
         {
+            agentClient?.Stop();
         }
 
 
@@ -223,7 +224,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                String strDevice = GetDeviceNumber(message.GetEventheader("Unique-ID"));
+                String strDevice = message.Device;
                 CSTAp3XMLEd3.PDUS.EventPDU oPkg = new CSTAp3XMLEd3.PDUS.EventPDU();
 
                 ((CSTAp3XMLEd3.Ed3.ConnectionClearedEvent)(oPkg.ConnectionClearedEvent)).MonitorCrossRefID = strDevice;
@@ -254,8 +255,9 @@ namespace Telvirex.TWS.Server.CTI
 
             StringBuilder ApiOrigination = new StringBuilder();
             ApiOrigination.Append("api originate " + myOriginationValue);
-            ApiOrigination.Append("\n\n");
+            ApiOrigination.Append("\n");
             ApiOrigination.Append(string.Format("Job-UUID: {0}", Guid.NewGuid().ToString()));
+            ApiOrigination.Append("\n\n");
 
             byte[] bytesPacket = Encoding.ASCII.GetBytes(ApiOrigination.ToString());
             conn1.BeginSend(bytesPacket);

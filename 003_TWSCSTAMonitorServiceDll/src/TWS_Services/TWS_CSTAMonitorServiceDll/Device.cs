@@ -102,6 +102,7 @@ namespace Telvirex.TWS.Server.CTI
                             break;
                         }
                         case EPbxType.PbxTypeMitel:
+                        case EPbxType.PBX_FREESWITCH:
                         {
                             m_currentInvId = m_provider.TranslateAndSendPDU(mycall);
                             break;

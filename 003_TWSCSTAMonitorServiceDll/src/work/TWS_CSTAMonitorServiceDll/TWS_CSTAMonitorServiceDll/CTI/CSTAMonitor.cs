@@ -198,6 +198,7 @@ namespace Telvirex.TWS.Server.CTI
                     //new WS CSTA ecma323 - p3 XML ed4 UK
                     case EPbxType.PBX_UNIIP_UK:
                     case EPbxType.PBX_SAMCO_UK:
+                    case EPbxType.PBX_FREESWITCH:
                         m_ProtocolSubType = EProcoleSubType.CSTAECMAWS;
                         break;
 

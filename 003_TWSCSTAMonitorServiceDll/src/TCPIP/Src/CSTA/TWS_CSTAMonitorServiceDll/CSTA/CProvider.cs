@@ -531,6 +531,11 @@ namespace Telvirex.TWS.Server.CTI
                         Stop_Osv();
                         break;
                     }
+                case EPbxType.PBX_FREESWITCH:
+                    {
+                        IRproxyStop();
+                        break;
+                    }
                 default:
                     {
                         base.Stop();
@@ -562,6 +567,11 @@ namespace Telvirex.TWS.Server.CTI
                 case EPbxType.SIEMENSV9:
                     {
                         Start_SiemensHipath();
+                        break;
+                    }
+                case EPbxType.PBX_FREESWITCH:
+                    {
+                        StartFSProxy();
                         break;
                     }
 
