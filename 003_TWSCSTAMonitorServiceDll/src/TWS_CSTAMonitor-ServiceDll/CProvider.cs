@@ -31,7 +31,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             SIPRequest sipRequest = sipMessage as SIPRequest;
             string callId = sipMessage.getCallId().getCallId();
-            CSipCSTADialog sipRegisterDialog = getSipDialogByCallId(callId);
+            CSipCSTADialog sipRegisterDialog = getSipRegisterDialogByCallId(callId);
 
             CSipCSTADialog cSipCstaDialog = null;
             if (sipRegisterDialog == null)

@@ -119,7 +119,7 @@ namespace Telvirex.TWS.Server.CTI
                                 if (String.IsNullOrWhiteSpace(cti))
                                 {
                                     String toUserAtDomain = sR.getTo().getAddress().getUserAtHostPort().ToString();
-                                    string[] userSplitted = toUserAtDomain.Split(toUserAtDomain[0]);
+                                    string[] userSplitted = toUserAtDomain.Split(':');
 
                                     if ((userSplitted[0].IndexOf('-') > 0))
                                     {

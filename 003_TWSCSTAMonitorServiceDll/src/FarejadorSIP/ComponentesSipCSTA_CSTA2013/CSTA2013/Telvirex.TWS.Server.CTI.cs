@@ -16,25 +16,25 @@ namespace Telvirex.TWS.Server.CTI
 {
 	internal static class CProviderText
 	{
-		public static string OpenSessionTrace;
-		public static string OpenSessionToEndPointTrace;
-		public static string RegisterTrace;
-		public static string MissingDialogTrace;
-		public static string ServerUser;
-		public static string TransportParameter;
-		public static string TransportValue;
-		public static string Transport;
-		public static string UdpTransport;
-		public static string UserAgentName;
-		public static string CallIdSuffix;
-		public static string RegisterMethod;
-		public static string InviteMethod;
-		public static string ApplicationHeader;
-		public static string SentLabel;
-		public static string InviteDevice;
-		public static string ContentDisposition;
-		public static string ContentSubType;
-		public static string ContentPrefix;
+		public static string OpenSessionTrace = "OpenSipSession: device {0}";
+		public static string OpenSessionToEndPointTrace = "OpenSipSessionToEndPoint: device {0}";
+		public static string RegisterTrace = "SendSipRegister: application {0}";
+		public static string MissingDialogTrace = "Device : {0} has no CSTA SIP dialog";
+		public static string ServerUser = "csta";
+		public static string TransportParameter = "transport";
+		public static string TransportValue = "tcp";
+		public static string Transport = "TCP";
+		public static string UdpTransport = "UDP";
+		public static string UserAgentName = "Telvirex TWS Server";
+		public static string CallIdSuffix = "@tws";
+		public static string RegisterMethod = "REGISTER";
+		public static string InviteMethod = "INVITE";
+		public static string ApplicationHeader = "X-UnaUserInfo";
+		public static string SentLabel = "Sent";
+		public static string InviteDevice = "TWS";
+		public static string ContentDisposition = "by-away";
+		public static string ContentSubType = "csta+xml";
+		public static string ContentPrefix = CSipRequestFactory.MULTIPART_BOUNDARY;
 	}
 
 	public partial class CProvider : CGenericProvider, IGenericProvider, IProvider
