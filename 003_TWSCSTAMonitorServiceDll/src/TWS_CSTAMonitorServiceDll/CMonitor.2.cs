@@ -327,6 +327,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.Nortel:
                             case TWS_Constants.EPbxType.GenericACSE:
                             case TWS_Constants.EPbxType.Epicenter:
+                            case TWS_Constants.EPbxType.Aastra:
                                 {
                                     ACSE_apdu m_pdu = new ACSE_apdu();
                                     zQVvIsnjQH.Decode(e.Pdu, m_pdu);
@@ -339,6 +340,7 @@ namespace Telvirex.TWS.Server.CTI
                                             case TWS_Constants.EPbxType.Ericsson:
                                             case TWS_Constants.EPbxType.Nortel:
                                             case TWS_Constants.EPbxType.Lucent:
+                                            case TWS_Constants.EPbxType.Aastra:
                                                 aH4vLJEoNa(e.Id);
                                                 m_evtProviderStarted.Set();
                                                 break;
@@ -422,6 +424,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.Nortel:
                             case TWS_Constants.EPbxType.GenericACSE:
                             case TWS_Constants.EPbxType.Epicenter:
+                            case TWS_Constants.EPbxType.Aastra:
                                 {
                                     CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu10 = new CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.ROS();
                                     zQVvIsnjQH.Decode(e.Pdu, m_pdu10);

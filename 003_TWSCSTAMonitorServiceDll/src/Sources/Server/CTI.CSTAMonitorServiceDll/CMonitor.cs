@@ -635,7 +635,6 @@ namespace Telvirex.TWS.Server.CTI
 						if (( provider.m_pbxType == EPbxType.MITEL ) || 
                             ( provider.m_pbxType == EPbxType.SHORTEL ) || 
                             ( provider.m_pbxType == EPbxType.ASTERISKACS ) || 
-                            ( provider.m_pbxType == EPbxType.AASTRA ) ||
                             ( provider.m_pbxType == EPbxType.PCC_TAPI ) ||
                             ( provider.m_pbxType == EPbxType.SIEMENS_HICOM ) ||
                             ( provider.m_pbxType == EPbxType.SIMULATION ) ||

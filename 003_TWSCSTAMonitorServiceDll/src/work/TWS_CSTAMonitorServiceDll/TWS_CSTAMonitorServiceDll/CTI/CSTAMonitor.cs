@@ -126,6 +126,7 @@ namespace Telvirex.TWS.Server.CTI
                     case EPbxType.PBX_POXYCUBE:
                     case EPbxType.PBX_QEK:
                     case EPbxType.PBX_CISCOUNITYCM:
+                    case EPbxType.PBX_AASTRA:
                         m_ProtocolSubType = EProcoleSubType.CSTAV8;
                         break;
 
