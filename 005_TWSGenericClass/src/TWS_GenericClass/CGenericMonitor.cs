@@ -59,6 +59,7 @@ namespace Telvirex.TWS.GenericClass
         public CGenericMonitor(EMonitorType monitorType)
         {
             m_monitorType = monitorType;
+            m_RestartEvent = onProviderRestarted;
         }
 
         public void Init(ref CGenericEventProvider genericEventProvider, CDomain domain)
@@ -212,6 +213,15 @@ namespace Telvirex.TWS.GenericClass
             if (provider != null)
             {
                 new CRestartProvider(provider).Restart();
+            }
+        }
+
+        /// <summary>A PBX link is back (the monitor restarted it): its devices are monitored again on it.</summary>
+        private void onProviderRestarted(string providerId)
+        {
+            foreach (CGenericDevice device in Devices.Values.OfType<CGenericDevice>().Where(d => d.m_cpNumber == providerId).ToArray())
+            {
+                device.ChangeProviderMonitor();
             }
         }
 

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Telvirex.TWS.GenericClass;
+using Telvirex.TWS.Server.CTI;
+using TWS_Constants;
+using TWS_Context;
+using TWS_Database;
+using Xunit;
+using static TWS_Server.Tests.SipTestData;
+
+namespace TWS_Server.Tests
+{
+    /// <summary>The CTI monitor of the seed's phase III domain CTI_P3 (PBX type Aastra, link 127.0.0.1:3000, users 301 and 302) from
+    /// the program's start, against the PBX stand-in (stubs/CstaPbx) in its p3 flavour, run in this process.</summary>
+    public class CtiPhase3Tests
+    {
+        private const string Domain = "domain-cti-p3";
+
+        private static CMonitor Monitor => TWS_Server_Console.Program.CtiMonitors.Single(m => m.m_domain.Guid == Domain);
+        private static CGenericProvider Link => (CGenericProvider)Monitor.genericProvider["pbxlink-cti-p3"];
+
+        private static Device Phone(string number) => (Device)Monitor.Devices[number];
+
+        private static CGenericConnection Connection(string number) => Phone(number).p_genericConnections.Values.OfType<CGenericConnection>().SingleOrDefault();
+
+        [Fact]
+        public void Start_AssociatesTheLink_MonitorsItsDevices_AuditsIt_AndTheLinkComesBackWithThePbx()
+        {
+            var pbx = new CstaPbx.Pbx(3000, "p3");
+            pbx.Start();
+            Start(new CParameter { Guid = "cti-p3-audit", Name = "CTI_AUDIT_TIMER", Value = "1000" });
+            try
+            {
+                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+                Assert.True(WaitFor(() => Monitor.m_Status == EServerStatus.Started), "the monitor did not start");
+                Assert.True(Link.m_Connected);
+                Assert.Equal("00000001", Phone("301").m_CrossId);
+                Assert.Equal("00000002", Phone("302").m_CrossId);
+                Assert.True(WaitFor(() => Link.m_RecvAudit > 0), "no system status answered");
+
+                pbx.Stop();
+                Assert.True(WaitFor(() => !Link.m_Connected), "the link is still up");
+                pbx = new CstaPbx.Pbx(3000, "p3");
+                pbx.Start();
+                Assert.True(WaitFor(() => Link.m_Connected && Phone("301").m_CrossId == "00000001"), "the link did not come back");
+                pbx.Call("0612345678", "301");
+                Assert.True(WaitFor(() => Connection("301")?.m_currentState == EConnectionState.Alerting), "no call on the link that came back");
+            }
+            finally
+            {
+                Stop(pbx);
+            }
+        }
+
+        [Fact]
+        public void IncomingCall_DevicesCalls_AndABusyDevice_GiveTheirEventsToTheEventPort_AnEndedCallIsLogged()
+        {
+            var pbx = new CstaPbx.Pbx(3000, "p3");
+            pbx.Start();
+            Start();
+            try
+            {
+                using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
+                {
+                    Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+
+                    pbx.Call("0612345678", "301");
+                    JToken delivered = CallEvent(events, "301");
+                    Assert.Equal((int)EConnectionState.Alerting, (int)delivered["m_currentState"]);
+                    Assert.Equal("0612345678", (string)delivered["p_genericSpeakers"][0]["m_publicUserNumber"]);
+
+                    pbx.Call("302", "0699887766");
+                    Assert.Equal((int)EConnectionState.EConnectionState_Calling, (int)CallEvent(events, "302")["m_currentState"]);
+                    Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Connected), "302's call is not connected");
+                }
+            }
+            finally
+            {
+                Stop(pbx);
+            }
+        }
+
+        [Fact]
+        public void MakeAnswerHoldRetrieveClear_ReachThePbx_TheConnectionsEndInTheStatesItsEventsSet()
+        {
+            var pbx = new CstaPbx.Pbx(3000, "p3");
+            pbx.Start();
+            Start();
+            try
+            {
+                IGenericMonitor monitor = Monitor;
+                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+
+                Assert.Equal(EError.Success, monitor.MakeCall("301", "302"));
+                Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "302 does not ring");
+                string call = Connection("302").m_connectionId;
+
+                Assert.Equal(EError.Success, monitor.AnswerCall(call, "302"));
+                Assert.True(WaitFor(() => Connection("301")?.m_currentState == EConnectionState.Connected && Connection("302").m_currentState == EConnectionState.Connected), "not answered");
+
+                monitor.HoldCall(call, "301");
+                Assert.True(WaitFor(() => Connection("301").m_currentState == EConnectionState.Hold), "not held");
+                monitor.RetrieveCall(call, "301");
+                Assert.True(WaitFor(() => Connection("301").m_currentState == EConnectionState.Connected), "not retrieved");
+
+                monitor.ClearConnection(call, "301");
+                Assert.True(WaitFor(() => Connection("301") == null && Connection("302") == null), "not cleared");
+            }
+            finally
+            {
+                Stop(pbx);
+            }
+        }
+
+        [Fact]
+        public void MakeCall_FromANumberTheMonitorDoesNotMonitor_IsRefused()
+        {
+            var pbx = new CstaPbx.Pbx(3000, "p3");
+            pbx.Start();
+            Start();
+            try
+            {
+                Assert.Equal(EError.Error_Missing_Device, ((IGenericMonitor)Monitor).MakeCall("399", "302"));
+            }
+            finally
+            {
+                Stop(pbx);
+            }
+        }
+
+        /// <summary>The seed's CTI_P3 domain, its PBX link and users in the program's database, the parameters given, and the program started.</summary>
+        private static void Start(params CParameter[] parameters)
+        {
+            var settings = ConfigurationManager.AppSettings;
+            CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
+            var seed = LiteDB.JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings["SeedFile"]))).AsDocument;
+            foreach (var collection in seed)
+                foreach (var document in collection.Value.AsArray.Select(d => d.AsDocument).Where(d => d["Guid"] == Domain || d["DomainGuid"] == Domain))
+                    CContext.Database.Insert(collection.Key, document);
+            foreach (CParameter parameter in parameters) CContext.Database.Save(parameter);
+            TWS_Server_Console.Program.Start();
+        }
+
+        private static void Stop(CstaPbx.Pbx pbx)
+        {
+            TWS_Server_Console.Program.Stop();
+            pbx.Stop();
+            var settings = ConfigurationManager.AppSettings;
+            CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
+            CContext.Database.Delete<CParameter>("cti-p3-audit");
+        }
+
+        /// <summary>The device's first connection in its next call event on the event port.</summary>
+        private static JToken CallEvent(JsonSocketClient events, string device)
+        {
+            return events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == device)["genericCallEvent"][0]["m_Connections"][0];
+        }
+    }
+}
