@@ -20,12 +20,16 @@ namespace TWS_Server.Tests
     {
         private const string Domain = "domain-cti-p3";
 
+        public CtiPhase3Tests() => TestEntryAssembly.Ensure();
+
         private static CMonitor Monitor => TWS_Server_Console.Program.CtiMonitors.Single(m => m.m_domain.Guid == Domain);
         private static CGenericProvider Link => (CGenericProvider)Monitor.genericProvider["pbxlink-cti-p3"];
 
         private static Device Phone(string number) => (Device)Monitor.Devices[number];
 
-        private static CGenericConnection Connection(string number) => Phone(number).p_genericConnections.Values.OfType<CGenericConnection>().SingleOrDefault();
+        private static CGenericConnection[] Connections(string number) => Phone(number).p_genericConnections.Values.OfType<CGenericConnection>().ToArray();
+
+        private static CGenericConnection Connection(string number) => Connections(number).SingleOrDefault();
 
         [Fact]
         public void Start_AssociatesTheLink_MonitorsItsDevices_AuditsIt_AndTheLinkComesBackWithThePbx()
@@ -44,9 +48,14 @@ namespace TWS_Server.Tests
 
                 pbx.Stop();
                 Assert.True(WaitFor(() => !Link.m_Connected), "the link is still up");
-                pbx = new CstaPbx.Pbx(3000, "p3");
-                pbx.Start();
-                Assert.True(WaitFor(() => Link.m_Connected && Phone("301").m_CrossId == "00000001"), "the link did not come back");
+                using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
+                {
+                    pbx = new CstaPbx.Pbx(3000, "p3");
+                    pbx.Start();
+                    JObject monitored = events.Next(m => (string)m["eventType"] == "ServerEvent" && (string)m["objectName"] == "302");
+                    Assert.Equal((int)EServerError.ServerErrorConnected, (int)monitored["genericServerEvent"]);
+                }
+
                 pbx.Call("0612345678", "301");
                 Assert.True(WaitFor(() => Connection("301")?.m_currentState == EConnectionState.Alerting), "no call on the link that came back");
             }
@@ -68,14 +77,22 @@ namespace TWS_Server.Tests
                 {
                     Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
 
+                    pbx.Call("302", "0699887766");
+                    Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "302's call does not ring at the number it called");
+                    string call = Connection("302").m_connectionId;
+
                     pbx.Call("0612345678", "301");
                     JToken delivered = CallEvent(events, "301");
                     Assert.Equal((int)EConnectionState.Alerting, (int)delivered["m_currentState"]);
-                    Assert.Equal("0612345678", (string)delivered["p_genericSpeakers"][0]["m_publicUserNumber"]);
+                    Assert.Equal("0612345678", (string)delivered["m_Users"][0]["m_publicUserNumber"]);
 
-                    pbx.Call("302", "0699887766");
-                    Assert.Equal((int)EConnectionState.EConnectionState_Calling, (int)CallEvent(events, "302")["m_currentState"]);
-                    Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Connected), "302's call is not connected");
+                    // 302 is busy: 301's call fails; the failed event leaves it the originator's state, with the busy cause's reason.
+                    pbx.Call("301", "302");
+                    Assert.True(WaitFor(() => Connections("301").Any(c => c.m_currentState == EConnectionState.ecsOriginator && c.m_currentReason == EStateReason.ESR_Hooked)), "301's call did not fail");
+
+                    ((IGenericMonitor)Monitor).ClearConnection(call, "302");
+                    Assert.True(WaitFor(() => Connection("302") == null), "302's call is not cleared");
+                    Assert.True(WaitFor(() => CContext.Database.Queryable<CCallHistory>().Any(h => h.UserGuid == "user-cti-302")), "302's call is not logged");
                 }
             }
             finally
@@ -105,7 +122,7 @@ namespace TWS_Server.Tests
                 monitor.HoldCall(call, "301");
                 Assert.True(WaitFor(() => Connection("301").m_currentState == EConnectionState.Hold), "not held");
                 monitor.RetrieveCall(call, "301");
-                Assert.True(WaitFor(() => Connection("301").m_currentState == EConnectionState.Connected), "not retrieved");
+                Assert.True(WaitFor(() => Connection("301").m_currentState == EConnectionState.Retrieved), "not retrieved");
 
                 monitor.ClearConnection(call, "301");
                 Assert.True(WaitFor(() => Connection("301") == null && Connection("302") == null), "not cleared");
@@ -152,6 +169,8 @@ namespace TWS_Server.Tests
             var settings = ConfigurationManager.AppSettings;
             CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
             CContext.Database.Delete<CParameter>("cti-p3-audit");
+            CContext.Database.Delete<CDocument>(CContext.Database.Queryable<CDocument>().Where(d => d.OwnerGuid == "user-cti-301" || d.OwnerGuid == "user-cti-302").Select(d => d.Guid).ToList(), 100);
+            CContext.Database.Delete<CCallHistory>(CContext.Database.Queryable<CCallHistory>().Where(h => h.UserGuid == "user-cti-301" || h.UserGuid == "user-cti-302").Select(h => h.Guid).ToList(), 100);
         }
 
         /// <summary>The device's first connection in its next call event on the event port.</summary>
