@@ -22,6 +22,8 @@ using CSTAp3V3.CSTA_originated_event;
 using CSTAp3V3.CSTA_retrieve_call;
 using CSTAp3V3.CSTA_retrieved_event;
 using CSTAp3V3.CSTA_service_initiated_event;
+using CSTAp3V3.CSTA_snapshot_device;
+using CSTAp3V3.CSTA_status_reporting;
 using CSTAp3V3.CSTA_system_status;
 using CSTAp3V3.Remote_Operations_Generic_ROS_PDUs;
 using Unigone.Asn1RT;
@@ -102,6 +104,18 @@ namespace CstaPbx
                     break;
                 case RetrieveCallArgument retrieve:
                     done = Switch.Retrieve(CallOf(retrieve.CallToBeRetrieved), DeviceOf(retrieve.CallToBeRetrieved), events);
+                    break;
+                case SnapshotDeviceArgument snapshot:
+                    string snapshotDevice = Number(snapshot.SnapshotObject);
+                    var snapshotResult = new SnapshotDeviceResult();
+                    foreach (int callId in Switch.CallsOf(snapshotDevice))
+                    {
+                        SnapshotDeviceData._element_ item = snapshotResult.CrossRefIDorSnapshotData.SnapshotData.NewElement();
+                        item.ConnectionIdentifier = ConnectionOf(callId, snapshotDevice);
+                        snapshotResult.CrossRefIDorSnapshotData.SnapshotData.Add(item);
+                    }
+
+                    result = snapshotResult;
                     break;
                 case SystemStatusArg _:
                     var status = new SystemStatusRes();

@@ -5,8 +5,9 @@
 // - ed3: CSTA XML (ECMA-323 edition 3) with the CSTAp3XMLEd3 stand-in classes and the extended XER codec; each message framed by
 //   ECMA-323's 8-byte header: 2 bytes 0, the message length header included on 2 bytes (big endian), the invoke id in 4 ASCII digits
 //   (an answer repeats its request's; events carry 9999).
-// It keeps a plain call model (Switch.cs), answers MonitorStart, MakeCall, AnswerCall, ClearConnection, HoldCall, RetrieveCall and the
-// system status audit (other requests get an error), and sends the events that follow to the monitors of the devices involved.
+// It keeps a plain call model (Switch.cs), answers MonitorStart, MakeCall, AnswerCall, ClearConnection, HoldCall, RetrieveCall, the
+// system status audit and (p3) the snapshot of a device (other requests get an error), and sends the events that follow to the
+// monitors of the devices involved.
 // Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
 // Usage: CstaPbx.exe --port 3000 --flavour p3|ed3
 using System;

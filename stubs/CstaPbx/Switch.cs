@@ -110,6 +110,15 @@ namespace CstaPbx
             }
         }
 
+        /// <summary>The calls in which the device has a connection (a snapshot of the device).</summary>
+        public List<int> CallsOf(string device)
+        {
+            lock (m_lock)
+            {
+                return m_calls.Where(c => c.At(device) != null).Select(c => c.Id).ToList();
+            }
+        }
+
         /// <summary>The calling device goes off hook and dials: it is connected at once; the called device rings, or the call fails
         /// when the called device is busy in another call (or is the calling device).</summary>
         public Call MakeCall(string calling, string called, List<Delivery> events)
