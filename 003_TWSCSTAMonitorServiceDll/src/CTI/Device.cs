@@ -581,7 +581,7 @@ namespace Telvirex.TWS.Server.CTI
                             break;
 
                         case (TWS_Constants.EProcoleSubType.CSTAp3):
-                            CSTAp3MakeCall(szTo);
+                            result = CSTAp3MakeCall(szTo);
                             break;
 
                         case (TWS_Constants.EProcoleSubType.CSTAp3XMLEd3):
