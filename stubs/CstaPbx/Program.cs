@@ -5,8 +5,9 @@
 // - ed3: CSTA XML (ECMA-323 edition 3) with the CSTAp3XMLEd3 stand-in classes and the extended XER codec; each message framed by
 //   ECMA-323's 8-byte header: 2 bytes 0, the message length header included on 2 bytes (big endian), the invoke id in 4 ASCII digits
 //   (an answer repeats its request's; events carry 9999).
-// It keeps a plain call model (Switch.cs), answers MonitorStart, MakeCall, AnswerCall, ClearConnection, HoldCall, RetrieveCall and the
-// system status audit (other requests get an error), and sends the events that follow to the monitors of the devices involved.
+// It keeps a plain call model (Switch.cs), answers MonitorStart, MakeCall, AnswerCall, ClearConnection, HoldCall, RetrieveCall, the
+// system status audit and (p3) the snapshot of a device (other requests get an error), and sends the events that follow to the
+// monitors of the devices involved.
 // Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
 // Usage: CstaPbx.exe --port 3000 --flavour p3|ed3
 using System;
@@ -69,6 +70,7 @@ namespace CstaPbx
         private readonly TcpListener m_listener;
         private readonly string m_flavour;
         private readonly Switch m_switch = new Switch();
+        private readonly List<Link> m_links = new List<Link>();
 
         public Pbx(int port, string flavour)
         {
@@ -82,9 +84,14 @@ namespace CstaPbx
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
+        /// <summary>The PBX goes away: it stops listening and closes its CTI links.</summary>
         public void Stop()
         {
             m_listener.Stop();
+            lock (m_links)
+            {
+                m_links.ForEach(link => link.Close());
+            }
         }
 
         /// <summary>A number calls a device, as if it dialled it.</summary>
@@ -103,6 +110,11 @@ namespace CstaPbx
                 {
                     TcpClient client = m_listener.AcceptTcpClient();
                     Link link = m_flavour == "p3" ? (Link)new Phase3Link(m_switch, client) : new Ed3Link(m_switch, client);
+                    lock (m_links)
+                    {
+                        m_links.Add(link);
+                    }
+
                     new Thread(link.Run) { IsBackground = true }.Start();
                 }
             }
@@ -167,6 +179,11 @@ namespace CstaPbx
                 m_client.Close();
                 Console.WriteLine("link closed");
             }
+        }
+
+        public void Close()
+        {
+            m_client.Close();
         }
 
         /// <summary>Reads one request, answers it and reports the events that follow; false at the end of the link.</summary>
