@@ -643,7 +643,7 @@ namespace Telvirex.TWS.Server.CTI
                 return;  // utile plus les loop sur les allcated exclues les nok.
             }
 
-            if (m_ProtocolType != EProtocol.protocolCSTA &&
+            if (m_ProtocolType != EProtocol.protocolCSTA && m_ProtocolType != EProtocol.E_SIP &&
                 m_ProtocolType != EProtocol.protocolDirectSMDR)
             {
                 TWS_Logger.ClTrace.WriteLine("==== StartMonitor Device<{0}> Is allocated but Protocole is not CSTA or Direct SMDR", m_Device);

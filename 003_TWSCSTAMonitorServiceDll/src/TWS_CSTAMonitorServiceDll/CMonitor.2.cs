@@ -453,6 +453,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.IpModuleSipNat:
                             case TWS_Constants.EPbxType.StrideCTI:
                             case TWS_Constants.EPbxType.IpModuleSip3Cx:
+                            case TWS_Constants.EPbxType.eCSTAXmlTSAPI:
                                 {
                                     CSTAp3XMLEd3.PDUS.PDU m_pdu6 = new CSTAp3XMLEd3.PDUS.PDU();
                                     if (e.m_pbxType == TWS_Constants.EPbxType.Grandstream || e.m_pbxType == TWS_Constants.EPbxType.IpModuleSipNat)
@@ -500,7 +501,7 @@ namespace Telvirex.TWS.Server.CTI
                                         TWS_Logger.ClTraceEvt.WriteEvt(wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(69514), EventLogEntryType.Error, m_domain.Name, ex6.Message, ex6.Source, ex6.StackTrace);
                                         TWS_Logger.ClTraceEvt.WriteEvt(wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(69514), EventLogEntryType.Error, m_domain.Name, m_pdu6.ToString(), ex6.Source, ex6.StackTrace);
                                     }
-                                    if (e.m_pbxType == TWS_Constants.EPbxType.Calabrio || e.m_pbxType == TWS_Constants.EPbxType.StrideCTI || e.m_pbxType == TWS_Constants.EPbxType.Enghouse || e.m_pbxType == TWS_Constants.EPbxType.IpModuleSip3Cx)
+                                    if (e.m_pbxType == TWS_Constants.EPbxType.Calabrio || e.m_pbxType == TWS_Constants.EPbxType.StrideCTI || e.m_pbxType == TWS_Constants.EPbxType.Enghouse || e.m_pbxType == TWS_Constants.EPbxType.IpModuleSip3Cx || e.m_pbxType == TWS_Constants.EPbxType.eCSTAXmlTSAPI)
                                     {
                                         dev = DecodeCSTAp3Ed3Xml(e.Id, e.SipInvokeId, ref m_pdu6);
                                     }

@@ -393,6 +393,7 @@ namespace Telvirex.TWS.Server.CTI
                         case EPbxType.CSTAXMLED5_FREESWITCH:
                         case EPbxType.CSTAXMLED5_WAZO:
                         case EPbxType.CSTAXMLED5_KHOMP:
+                        case EPbxType.eCSTAXmlTSAPI:
                             m_currentInvId = m_provider.SendXmlEd3PDU(monitorStart);
                             break;
                         default:

@@ -92,7 +92,7 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     if (m_InvokeID > 9999)
                         m_InvokeID = 1;
-                    string appIDSTr = m_InvokeID.ToString("X2");
+                    string appIDSTr = m_InvokeID.ToString("D4");
                     byte[] appIDbytes = Encoding.ASCII.GetBytes(appIDSTr);
 
                     m_msOut.Position = 0;

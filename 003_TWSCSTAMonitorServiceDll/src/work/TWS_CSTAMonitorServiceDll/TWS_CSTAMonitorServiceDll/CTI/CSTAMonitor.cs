@@ -143,6 +143,7 @@ namespace Telvirex.TWS.Server.CTI
                         break;
 
                     case EPbxType.PBX_TELINTE:
+                    case EPbxType.eCSTAXmlTSAPI:
                         m_ProtocolSubType = EProcoleSubType.CSTAECMAWS;
                         break;
 
