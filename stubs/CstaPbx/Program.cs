@@ -69,6 +69,7 @@ namespace CstaPbx
         private readonly TcpListener m_listener;
         private readonly string m_flavour;
         private readonly Switch m_switch = new Switch();
+        private readonly List<Link> m_links = new List<Link>();
 
         public Pbx(int port, string flavour)
         {
@@ -82,9 +83,14 @@ namespace CstaPbx
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
+        /// <summary>The PBX goes away: it stops listening and closes its links.</summary>
         public void Stop()
         {
             m_listener.Stop();
+            lock (m_links)
+            {
+                m_links.ForEach(link => link.Close());
+            }
         }
 
         /// <summary>A number calls a device, as if it dialled it.</summary>
@@ -103,6 +109,11 @@ namespace CstaPbx
                 {
                     TcpClient client = m_listener.AcceptTcpClient();
                     Link link = m_flavour == "p3" ? (Link)new Phase3Link(m_switch, client) : new Ed3Link(m_switch, client);
+                    lock (m_links)
+                    {
+                        m_links.Add(link);
+                    }
+
                     new Thread(link.Run) { IsBackground = true }.Start();
                 }
             }
@@ -167,6 +178,11 @@ namespace CstaPbx
                 m_client.Close();
                 Console.WriteLine("link closed");
             }
+        }
+
+        public void Close()
+        {
+            m_client.Close();
         }
 
         /// <summary>Reads one request, answers it and reports the events that follow; false at the end of the link.</summary>

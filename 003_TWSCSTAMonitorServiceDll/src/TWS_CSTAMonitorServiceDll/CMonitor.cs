@@ -341,7 +341,7 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     MonitorStartResponse monitorStartResponse = m_pdu.MonitorStartResponse;
                     monitorStartResponse.monitorCrossRefID().PrintableValue.ToString();
-                    device = Devices.GetByInvIdProviderId(invokeID, providerId) as Device;
+                    lock (genericProvider[providerId]) device = Devices.GetByInvIdProviderId(invokeID, providerId) as Device; // the device keeps the link locked until it has the invoke id
                     if (device != null)
                     {
                         device.onCSTAp3Ed3XmlMonitorStartResult(providerId, monitorStartResponse);

@@ -395,6 +395,7 @@ namespace Telvirex.TWS.Server.CTI
                         case EPbxType.eLYNXTRAX_SIP:
                         case EPbxType.a4630_EMERALD:
                         case EPbxType.eLEGTRA:
+                        case EPbxType.eCSTAXmlTSAPI:
                             m_currentInvId = m_provider.SendXmlEd3PDU(answerCall);
                             break;
 

@@ -35,6 +35,7 @@ namespace Telvirex.TWS.Server.CTI
                         case TWS_Constants.EPbxType.PbxType_AastraEC500:
                         // pbx cisco
                         case TWS_Constants.EPbxType.PbxType_Cisco:
+                        case TWS_Constants.EPbxType.eCSTAXmlTSAPI:
                             m_currentInvId = m_provider.SendXmlEd3PDU(ackInitialized);
                         break;
 

@@ -190,6 +190,7 @@ namespace Telvirex.TWS.Server.CTI
                         case EPbxType.EPBX_OXESIPTSAPI:
                         case EPbxType.EPBX_QUINTUM:
                         case EPbxType.EPBX_OMNIPCXOFFICESIPTSAPI:
+                        case EPbxType.eCSTAXmlTSAPI:
                             m_currentInvId = this.m_provider.SendXmlEd3PDU(requestSystemStatus);
                             break;
 

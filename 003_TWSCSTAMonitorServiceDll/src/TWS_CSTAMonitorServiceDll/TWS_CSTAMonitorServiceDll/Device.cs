@@ -383,6 +383,7 @@ namespace Telvirex.TWS.Server.CTI
                   case EPbxType.E_Generic:
                   case EPbxType.E_GenericPbx:
                   case EPbxType.E_Infinitys:
+                  case EPbxType.eCSTAXmlTSAPI:
                      m_currentInvId = m_provider.SendXmlEd3PDU(clearConnectionArg);
                      break;
                   case EPbxType.E_SiprixSrvClient:

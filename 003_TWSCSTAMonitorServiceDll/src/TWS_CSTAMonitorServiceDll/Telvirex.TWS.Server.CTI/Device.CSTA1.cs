@@ -289,6 +289,7 @@ namespace Telvirex.TWS.Server.CTI
                         case TWS_Constants.EPbxType.AAVAYACC:
                         case TWS_Constants.EPbxType.OPENSCAPE:
                         case TWS_Constants.EPbxType.MIVOICE:
+                        case TWS_Constants.EPbxType.eCSTAXmlTSAPI:
                             m_currentInvId = m_provider.SendXmlEd3PDU(hold);
                             break;
                         case TWS_Constants.EPbxType.AVAYA_DIRECT_HTTP:

@@ -97,6 +97,7 @@ namespace Telvirex.TWS.Server.CTI
                         case TWS_Constants.EPbxType.PbxTypeXMLEd3V2:
                         case TWS_Constants.EPbxType.PbxTypeXMLEd3V3:
                         case TWS_Constants.EPbxType.PbxTypeE4TWS:
+                        case TWS_Constants.EPbxType.eCSTAXmlTSAPI:
                         {
                             m_currentInvId = m_provider.SendXmlEd3PDU(mycall);
                             break;

@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Telvirex.TWS.GenericClass;
+using Telvirex.TWS.Server.CTI;
+using TWS_Constants;
+using TWS_Context;
+using TWS_Database;
+using Xunit;
+using static TWS_Server.Tests.SipTestData;
+
+namespace TWS_Server.Tests
+{
+    /// <summary>The CTI monitor of the seed's CSTA XML ed3 domain (CTI_ED3: PBX link eCSTAXmlTSAPI on 127.0.0.1:3001, users 401 and
+    /// 402) from the program's start, against the PBX stand-in (stubs/CstaPbx, flavour ed3) run in this process.</summary>
+    public class CtiEd3Tests
+    {
+        private const string Domain = "domain-cti-ed3";
+        private const int Port = 3001;
+
+        private static CMonitor Monitor => TWS_Server_Console.Program.CtiMonitors.Single(m => m.m_domain.Guid == Domain);
+
+        private static CProvider Provider => (CProvider)Monitor.genericProvider["pbxlink-cti-ed3"];
+
+        private static Device Phone(string number) => (Device)Monitor.Devices[number];
+
+        private static EConnectionState[] States(string number) =>
+            Phone(number).p_genericConnections.Values.Cast<CGenericConnection>().Select(c => c.m_currentState).ToArray();
+
+        [Fact]
+        public void Start_LinksAndMonitorsTheDevices_AuditsEveryPeriod_ALostLinkComesBackWithThePbx()
+        {
+            var console = new StringWriter();
+            TextWriter output = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(console));
+            try
+            {
+                Run(pbx =>
+                {
+                    Assert.True(Provider.m_Connected);
+                    Assert.Equal(EServerStatus.Started, Monitor.m_Status);
+                    Assert.True(WaitFor(() => console.ToString().Split('\n').Count(l => l.StartsWith("<- RequestSystemStatus")) >= 4), "no audit");
+
+                    pbx.Stop();
+                    Assert.True(WaitFor(() => !Provider.m_Connected), "the link did not see the PBX go");
+                    var back = new CstaPbx.Pbx(Port, "ed3");
+                    back.Start();
+                    try
+                    {
+                        Assert.True(WaitFor(() => Provider.m_Connected && Provider.m_restarter == null), "the link did not come back");
+                    }
+                    finally
+                    {
+                        back.Stop();
+                    }
+                }, new CParameter { Name = "CTI_AUDIT_TIMER", Value = "1000" });
+            }
+            finally
+            {
+                Console.SetOut(output);
+            }
+        }
+
+        [Fact]
+        public void MakeCall_AnswerHoldRetrieveClear_TheConnectionsFollowThePbxEvents()
+        {
+            Run(pbx =>
+            {
+                IGenericMonitor monitor = Monitor;
+                Assert.Equal(EError.Success, monitor.MakeCall("401", "402"));
+                Expect("make call", EConnectionState.Alerting, EConnectionState.Alerting);
+                string call = Phone("402").p_genericConnections.Keys.Cast<string>().Single();
+
+                Assert.Equal(EError.Success, monitor.AnswerCall(call, "402"));
+                Expect("answer", EConnectionState.Connected, EConnectionState.Connected);
+                Assert.Equal(EError.Success, monitor.HoldCall(call, "401"));
+                Expect("hold", EConnectionState.Hold, EConnectionState.Connected);
+                Assert.Equal(EError.Success, monitor.RetrieveCall(call, "401"));
+                Expect("retrieve", EConnectionState.Retrieved, EConnectionState.Connected);
+                Assert.Equal(EError.Success, monitor.ClearConnection(call, "402"));
+                Expect("clear");
+            });
+        }
+
+        /// <summary>Waits until 401 and 402 have the connections in these states (none when no state is given).</summary>
+        private static void Expect(string step, params EConnectionState[] states)
+        {
+            Func<string> now = () => string.Join(",", States("401")) + "/" + string.Join(",", States("402"));
+            string expected = states.Length == 0 ? "/" : states[0] + "/" + states[1];
+            Assert.True(WaitFor(() => now() == expected), step + ": " + now());
+        }
+
+        /// <summary>Starts the stand-in on the seed's port and the program with the seed's CTI_ED3 domain (and the parameters),
+        /// waits until the monitor has started and monitors both devices, runs the job, then stops both.</summary>
+        private static void Run(Action<CstaPbx.Pbx> job, params CParameter[] parameters)
+        {
+            var settings = ConfigurationManager.AppSettings;
+            CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
+            var seed = LiteDB.JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "TWS_Data.json"))).AsDocument;
+            foreach (var collection in seed)
+                foreach (var document in collection.Value.AsArray.Select(d => d.AsDocument).Where(d => d["Guid"] == Domain || d["DomainGuid"] == Domain))
+                    CContext.Database.Insert(collection.Key, document);
+            foreach (CParameter parameter in parameters) CContext.Database.Save(parameter);
+
+            var pbx = new CstaPbx.Pbx(Port, "ed3");
+            pbx.Start();
+            TWS_Server_Console.Program.Start();
+            try
+            {
+                Assert.True(WaitFor(() => TWS_Server_Console.Program.CtiMonitors.Any(m => m.m_domain.Guid == Domain && m.m_Status == EServerStatus.Started)
+                    && Phone("401")?.m_CrossId != null && Phone("402")?.m_CrossId != null, 30), "the monitor did not start");
+                job(pbx);
+            }
+            finally
+            {
+                TWS_Server_Console.Program.Stop();
+                pbx.Stop();
+                CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
+                CContext.Database.Delete<CParameter>(parameters.Select(p => p.Guid), 100);
+            }
+        }
+    }
+}
