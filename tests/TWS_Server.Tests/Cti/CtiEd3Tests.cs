@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Telvirex.TWS.GenericClass;
 using Telvirex.TWS.Server.CTI;
@@ -18,6 +19,8 @@ namespace TWS_Server.Tests
     /// 402) from the program's start, against the PBX stand-in (stubs/CstaPbx, flavour ed3) run in this process.</summary>
     public class CtiEd3Tests
     {
+        public CtiEd3Tests() => TestEntryAssembly.Ensure();
+
         private const string Domain = "domain-cti-ed3";
         private const int Port = 3001;
 
@@ -46,6 +49,8 @@ namespace TWS_Server.Tests
 
                     pbx.Stop();
                     Assert.True(WaitFor(() => !Provider.m_Connected), "the link did not see the PBX go");
+                    Thread.Sleep(2500); // the link is tried again at each audit period while the PBX is away
+                    Assert.False(Provider.m_Connected);
                     var back = new CstaPbx.Pbx(Port, "ed3");
                     back.Start();
                     try
@@ -62,6 +67,32 @@ namespace TWS_Server.Tests
             {
                 Console.SetOut(output);
             }
+        }
+
+        [Fact]
+        public void Calls_FromTheNetworkAndFromADevice_UpdateTheConnectionsSendTheirCallEventsAndSaveTheCallLog()
+        {
+            Run(pbx =>
+            {
+                using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
+                {
+                    pbx.Call("0612345678", "401");
+                    JObject delivered = events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == "401");
+                    Assert.Equal("user-cti-401", (string)delivered["userGuid"]);
+                    JToken connection = delivered["genericCallEvent"][0]["m_Connections"][0];
+                    Assert.Equal((int)EConnectionState.Alerting, (int)connection["m_currentState"]);
+                    Assert.Equal("0612345678", (string)connection["p_genericSpeakers"][0]["m_publicUserNumber"]);
+                    string call = (string)connection["m_connectionId"];
+
+                    Assert.Equal(EError.Success, ((IGenericMonitor)Monitor).AnswerCall(call, "401"));
+                    Expect("established", EConnectionState.Connected);
+                    pbx.Call("402", "401"); // 401 is busy: originated, then failed (busy), which leaves the originated connection
+                    Expect("originated", EConnectionState.Connected, EConnectionState.ecsOriginator);
+                    Assert.Equal(EConnectionDirection.Outgoing, Phone("402").p_genericConnections.Values.Cast<CGenericConnection>().Single().m_connectionDirection);
+                    Assert.Equal(EError.Success, ((IGenericMonitor)Monitor).ClearConnection(call, "401"));
+                    Assert.True(WaitFor(() => CContext.Database.Queryable<CCallHistory>().Any(h => h.UserGuid == "user-cti-401")), "no call log");
+                }
+            });
         }
 
         [Fact]
@@ -85,11 +116,17 @@ namespace TWS_Server.Tests
             });
         }
 
-        /// <summary>Waits until 401 and 402 have the connections in these states (none when no state is given).</summary>
+        [Fact]
+        public void HoldCallActive_WithNoCall_IsRefusedWithNoActiveCall()
+        {
+            Run(pbx => Assert.Equal(EError.ERROR_NOACTIVECALL, ((IGenericMonitor)Monitor).HoldCallActive("401")));
+        }
+
+        /// <summary>Waits until 401 and 402 have their connection in these states (none when no state is given for a device).</summary>
         private static void Expect(string step, params EConnectionState[] states)
         {
             Func<string> now = () => string.Join(",", States("401")) + "/" + string.Join(",", States("402"));
-            string expected = states.Length == 0 ? "/" : states[0] + "/" + states[1];
+            string expected = states.Length == 0 ? "/" : states.Length == 1 ? states[0] + "/" : states[0] + "/" + states[1];
             Assert.True(WaitFor(() => now() == expected), step + ": " + now());
         }
 
