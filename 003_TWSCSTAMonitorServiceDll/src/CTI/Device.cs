@@ -586,7 +586,7 @@ namespace Telvirex.TWS.Server.CTI
 
                         case (TWS_Constants.EProcoleSubType.CSTAp3XMLEd3):
                         case (TWS_Constants.EProcoleSubType.CSTAp3XMLEd3NOSIP):
-                            CSTAp3Ed3XmlMakeCall(szTo);
+                            result = CSTAp3Ed3XmlMakeCall(szTo);
                             break;
 
                         case (TWS_Constants.EProcoleSubType.CSTAp3XMLEd4):

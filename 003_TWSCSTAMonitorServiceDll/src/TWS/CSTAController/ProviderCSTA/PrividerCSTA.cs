@@ -201,7 +201,7 @@ namespace Telvirex.TWS.Server.CTI
                   m_pbxType == TWS_Constants.EPbxType.eCSTAXmlCorba ||
                   m_pbxType == TWS_Constants.EPbxType.eESL3Asterisk)
                 {
-                    string appIDSTr = invID.ToString("X2");
+                    string appIDSTr = invID.ToString("D4");
                     byte[] appIDbytes = Encoding.ASCII.GetBytes(appIDSTr);
 
                     m_msOut.Position = 0;
