@@ -131,7 +131,7 @@ namespace TWS_Server.Tests
         }
 
         /// <summary>Starts the stand-in on the seed's port and the program with the seed's CTI_ED3 domain (and the parameters),
-        /// waits until the monitor has started and monitors both devices, runs the job, then stops both.</summary>
+        /// waits until the monitor has started and monitors both devices, runs the job, then stops both and removes the call logs.</summary>
         private static void Run(Action<CstaPbx.Pbx> job, params CParameter[] parameters)
         {
             var settings = ConfigurationManager.AppSettings;
@@ -157,6 +157,8 @@ namespace TWS_Server.Tests
                 pbx.Stop();
                 CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
                 CContext.Database.Delete<CParameter>(parameters.Select(p => p.Guid), 100);
+                CContext.Database.Delete<CCallHistory>(CContext.Database.Queryable<CCallHistory>().Where(h => h.UserGuid == "user-cti-401" || h.UserGuid == "user-cti-402").Select(h => h.Guid).ToList(), 100);
+                CContext.Database.Delete<CDocument>(CContext.Database.Queryable<CDocument>().Where(d => d.OwnerGuid == "user-cti-401" || d.OwnerGuid == "user-cti-402").Select(d => d.Guid).ToList(), 100);
             }
         }
     }
