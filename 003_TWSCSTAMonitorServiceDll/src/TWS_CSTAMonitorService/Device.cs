@@ -722,6 +722,11 @@ namespace Telvirex.TWS.Server.CTI
                         CSTAp3Ed4Xml_StartCTIMonitor(allwaysSend);
                         break;
 
+                    case EProcoleSubType.PROCOL_IP_YEALINK:
+                        m_CrossId = m_Device; // the phone's HTTP callbacks name the device: nothing to monitor at a PBX
+                        updateMyCrossId(m_provider.m_Id, null);
+                        break;
+
                     default:
                         break;
                 }

@@ -524,6 +524,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.Jstel3:
                             case TWS_Constants.EPbxType.Jstel3Securesip:
                             case TWS_Constants.EPbxType.Mock:
+                            case TWS_Constants.EPbxType.YEALINK:
                                 {
                                     if (e.objPDU is CSTAp3XMLEd3.PDUS.EventPDU)
                                     {

@@ -62,8 +62,8 @@ namespace Telvirex.TWS.GenericClass
         public int m_vmNumberOfMessage;
         /// <summary>The owner's name.</summary>
         public string m_UserName;
-        /// <summary>How the device is reached (CSTA link, direct SMDR ...), as its database device says.</summary>
-        public EProtocol m_ProtocolType => m_CDevice?.Protocole ?? default(EProtocol);
+        /// <summary>How the device is reached (CSTA link, direct SMDR ...): its PBX link's protocol, or its database device's before it has a link.</summary>
+        public EProtocol m_ProtocolType => (m_provider as CGenericProvider)?.m_ProtocolType ?? m_CDevice?.Protocole ?? default(EProtocol);
         /// <summary>The request the device sent last, and what it waits for.</summary>
         public EDeviceAction m_currentAction;
         [NonSerialized] public object m_lastCtiRequest;

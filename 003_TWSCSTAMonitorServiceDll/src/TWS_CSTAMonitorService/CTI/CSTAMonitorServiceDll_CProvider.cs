@@ -188,10 +188,9 @@ namespace Telvirex.TWS.Server.CTI
                 if (smd == null)
                 {
                     smd = new ServiceMetadataBehavior();
+                    _ServiceHostRest.Description.Behaviors.Add(smd);
                 }
                 smd.HttpGetEnabled = true;
-                smd.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
-                _ServiceHostRest.Description.Behaviors.Add(smd);
 
                 _ServiceHostRest.AddServiceEndpoint(
                    ServiceMetadataBehavior.MexContractName,
@@ -229,8 +228,8 @@ namespace Telvirex.TWS.Server.CTI
             {
                 base.m_ProtocolSubType = EProcoleSubType.PROCOL_IP_GET_XAML;
                 string baseAddress = "http://" + Environment.MachineName + ":" + m_pbxLink.Port.ToString() + "/TWSSipProvider/lp/rest/CAastraPhoneProvider";
-                _ServiceHostRest = new System.ServiceModel.ServiceHost(typeof(CYealinkProvider), new Uri(baseAddress));
-                ServiceEndpoint ep = _ServiceHostRest.AddServiceEndpoint(typeof(CYealinkProvider), new WebHttpBinding(), "");
+                _ServiceHostRest = new System.ServiceModel.ServiceHost(typeof(CAastraPhoneProvider), new Uri(baseAddress));
+                ServiceEndpoint ep = _ServiceHostRest.AddServiceEndpoint(typeof(CAastraPhoneProvider), new WebHttpBinding(), "");
                 ep.Behaviors.Add(new WebHttpBehavior()
                 {
                     HelpEnabled = true,
@@ -244,10 +243,9 @@ namespace Telvirex.TWS.Server.CTI
                 if (smd == null)
                 {
                     smd = new ServiceMetadataBehavior();
+                    _ServiceHostRest.Description.Behaviors.Add(smd);
                 }
                 smd.HttpGetEnabled = true;
-                smd.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
-                _ServiceHostRest.Description.Behaviors.Add(smd);
 
                 _ServiceHostRest.AddServiceEndpoint(
                    ServiceMetadataBehavior.MexContractName,
@@ -301,10 +299,9 @@ namespace Telvirex.TWS.Server.CTI
                 if (smd == null)
                 {
                     smd = new ServiceMetadataBehavior();
+                    _ServiceHostRest.Description.Behaviors.Add(smd);
                 }
                 smd.HttpGetEnabled = true;
-                smd.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
-                _ServiceHostRest.Description.Behaviors.Add(smd);
 
                 ServiceDebugBehavior sdb = _ServiceHostRest.Description.Behaviors.Find<ServiceDebugBehavior>();
                 if (sdb == null)

@@ -531,6 +531,11 @@ namespace Telvirex.TWS.Server.CTI
                         Stop_Osv();
                         break;
                     }
+                case EPbxType.PBX_IP_YEALINK:
+                    {
+                        stopYealinkProvider();
+                        break;
+                    }
                 default:
                     {
                         base.Stop();
@@ -562,6 +567,13 @@ namespace Telvirex.TWS.Server.CTI
                 case EPbxType.SIEMENSV9:
                     {
                         Start_SiemensHipath();
+                        break;
+                    }
+                case EPbxType.PBX_IP_YEALINK:
+                    {
+                        // the phones call the link's REST host; the link is up while it listens
+                        startYealinkProvider();
+                        m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
                         break;
                     }
 
