@@ -78,7 +78,7 @@ namespace  Telvirex.TWS.Server.CTI
                         
 
 
-                        string szTransferString = @"<?xml version"+"\"1.0\" encoding=\"utf-8\" ?>"
+                        string szTransferString = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>"
 + @"<AMIPacket Version=""1.1"" xmlns=""http://www.aastra.com/ami"">"
 + @"        <Request Type=""Action"" Name=""Transfer"">"
 + @"            <Transfer CallId=""login"" Consulted=""password""/>"
@@ -92,13 +92,12 @@ namespace  Telvirex.TWS.Server.CTI
 
                         szTransferString = szTransferString.Replace("login", (m_provider as CProvider).m_pbxLink.Username);
                         szTransferString = szTransferString.Replace("password", (m_provider as CProvider).m_pbxLink.Password);
-                        szTransferString = szTransferString.Replace("login", szUrlAddrSrc);                       
 
                         string szTransferStringLog = szTransferString;
 
                         if ((m_provider as CProvider).m_httpDirectRoot)
                         {
-                            szTransferString = szTransferString.Remove(8, 13);
+                            szTransferString = System.Text.RegularExpressions.Regex.Replace(szTransferString, "^http://[^/@]*@", "http://");
                         }
 
 
@@ -125,7 +124,7 @@ namespace  Telvirex.TWS.Server.CTI
 
                         MakeCall(szTo);
 
-                        szTransferString = @"<?xml version"+"\"1.0\" encoding=\"utf-8\" ?>"
+                        szTransferString = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>"
 + @"<AMIPacket Version=""1.1"" xmlns=""http://www.aastra.com/ami"">"
 + @"        <Request Type=""Action"" Name=""Transfer"">"
 + @"            <Transfer CallId=""login"" Consulted=""password""/>"
@@ -138,12 +137,11 @@ namespace  Telvirex.TWS.Server.CTI
 
                         if ((m_provider as CProvider).m_httpDirectRoot)
                         {
-                            szTransferString = szTransferString.Remove(8, 13);
+                            szTransferString = System.Text.RegularExpressions.Regex.Replace(szTransferString, "^http://[^/@]*@", "http://");
                         }
 
                         szTransferString = szTransferString.Replace("login", (m_provider as CProvider).m_pbxLink.Username);
                         szTransferString = szTransferString.Replace("password", (m_provider as CProvider).m_pbxLink.Password);
-                        szTransferString = szTransferString.Replace("login", szUrlAddrSrc);   
 
                         szTransferStringLog = szTransferString;
 
@@ -175,7 +173,7 @@ namespace  Telvirex.TWS.Server.CTI
 
 
 
-                        string szTransferString = @"<?xml version"+"\"1.0\" encoding=\"utf-8\" ?>"
+                        string szTransferString = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>"
 + @"<AMIPacket Version=""1.1"" xmlns=""http://www.aastra.com/ami"">"
 + @"        <Request Type=""Action"" Name=""Transfer"">"
 + @"            <Transfer CallId=""login"" Target=""useridyy"">"
@@ -188,12 +186,11 @@ namespace  Telvirex.TWS.Server.CTI
 
                         if ((m_provider as CProvider).m_httpDirectRoot)
                         {
-                            szTransferString = szTransferString.Remove(8, 13);
+                            szTransferString = System.Text.RegularExpressions.Regex.Replace(szTransferString, "^http://[^/@]*@", "http://");
                         }
 
                         szTransferString = szTransferString.Replace("login", (m_provider as CProvider).m_pbxLink.Username);
                         szTransferString = szTransferString.Replace("password", (m_provider as CProvider).m_pbxLink.Password);
-                        szTransferString = szTransferString.Replace("login", szUrlAddrSrc);
                         szTransferString = szTransferString.Replace("useridyy", szTo);
 
                         string szTransferStringLog = szTransferString;

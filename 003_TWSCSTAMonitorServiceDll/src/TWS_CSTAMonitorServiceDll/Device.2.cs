@@ -524,7 +524,7 @@ namespace Telvirex.TWS.Server.CTI
 
                     if ((m_provider as CProvider).m_httpDirectRoot)
                     {
-                        httpMessage = httpMessage.Remove(8, 13);
+                        httpMessage = System.Text.RegularExpressions.Regex.Replace(httpMessage, "^http://[^/@]*@", "http://");
                     }
                     httpMessage = httpMessage.Replace("%USER%", (m_provider as CProvider).m_pbxLink.Username);
                     httpMessage = httpMessage.Replace("%PASSWORD%", (m_provider as CProvider).m_pbxLink.Password);

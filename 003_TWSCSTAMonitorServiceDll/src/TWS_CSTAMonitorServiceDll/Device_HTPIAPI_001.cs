@@ -118,7 +118,7 @@ namespace Telvirex.TWS.Server.CTI
 					}
 					if (((CProvider)m_provider).m_httpDirectRoot)
 					{
-						sPhoneOrder = sPhoneOrder.Remove(8, 13);
+						sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 					}
 
 					sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);
@@ -157,7 +157,7 @@ namespace Telvirex.TWS.Server.CTI
 					}
 					if (((CProvider)m_provider).m_httpDirectRoot)
 					{
-						sPhoneOrder = sPhoneOrder.Remove(8, 13);
+						sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 					}
 
 					sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);
@@ -214,7 +214,7 @@ namespace Telvirex.TWS.Server.CTI
 						}
 						if (((CProvider)m_provider).m_httpDirectRoot)
 						{
-							sPhoneOrder = sPhoneOrder.Remove(8, 13);
+							sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 						}
 
 						sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);
@@ -252,7 +252,7 @@ namespace Telvirex.TWS.Server.CTI
 						}
 						if (((CProvider)m_provider).m_httpDirectRoot)
 						{
-							sPhoneOrder = sPhoneOrder.Remove(8, 13);
+							sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 						}
 
 						sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);

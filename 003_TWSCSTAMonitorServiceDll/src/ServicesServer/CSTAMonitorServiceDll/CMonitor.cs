@@ -222,7 +222,7 @@ namespace Telvirex.TWS.Server
 
                         if ((this.m_provider as CProvider).m_httpDirectRoot)
                         {
-                            xmltransfercall = xmltransfercall.Remove(8, 13);
+                            xmltransfercall = System.Text.RegularExpressions.Regex.Replace(xmltransfercall, "^http://[^/@]*@", "http://");
                         }
 
                         xmltransfercall = xmltransfercall.Replace(CStringCipher.Decrypt("FE2E4BB17CB77F80D049F354B5DE5630"), (this.m_provider as CProvider).m_pbxLink.Username);

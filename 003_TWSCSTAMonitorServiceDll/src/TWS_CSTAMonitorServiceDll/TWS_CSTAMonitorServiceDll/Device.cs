@@ -477,7 +477,7 @@ namespace Telvirex.TWS.Server.CTI
 
                if ((m_provider as CProvider).m_httpDirectRoot)
                {
-                  sCstaUserAgentUri = sCstaUserAgentUri.Remove(8, 13);
+                  sCstaUserAgentUri = System.Text.RegularExpressions.Regex.Replace(sCstaUserAgentUri, "^http://[^/@]*@", "http://");
                }
 
                sCstaUserAgentUri = sCstaUserAgentUri.Replace(URI_USERNAME_TAG, (m_provider as CProvider).m_pbxLink.Username);

@@ -372,7 +372,7 @@ namespace Telvirex.TWS.Server.CTI
 
                     if (((CProvider)m_provider).m_httpDirectRoot)
                     {
-                        szPDU = szPDU.Remove(8, 13);    // pour le HTTP Direct
+                        szPDU = System.Text.RegularExpressions.Regex.Replace(szPDU, "^http://[^/@]*@", "http://");    // pour le HTTP Direct
                     }
                     szPDU = szPDU.Replace("%USERNAME%", ((CProvider)m_provider).m_pbxLink.Username);
                     szPDU = szPDU.Replace("%PASSWORD%", ((CProvider)m_provider).m_pbxLink.Password);

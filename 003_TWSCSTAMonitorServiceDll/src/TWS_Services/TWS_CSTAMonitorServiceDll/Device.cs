@@ -203,7 +203,7 @@ namespace Telvirex.TWS.Server.CTI
                 if ((m_provider as CProvider).m_httpDirectRoot == true)
                 {
                     // Remove 
-                    uri = uri.Remove(8, 13);
+                    uri = System.Text.RegularExpressions.Regex.Replace(uri, "^http://[^/@]*@", "http://");
                 }
 
                 // replace username

@@ -135,7 +135,7 @@ namespace Telvirex.TWS.Server.CTI
 
                             if ((m_provider as CProvider).m_httpDirectRoot)
                             {
-                                httpContent = httpContent.Remove(8, 13);
+                                httpContent = System.Text.RegularExpressions.Regex.Replace(httpContent, "^http://[^/@]*@", "http://");
                             }
 
                             string httpRequest = httpContent;
@@ -165,7 +165,7 @@ namespace Telvirex.TWS.Server.CTI
                             string httpContent = Resource1.AlcatelT71CallEx;
                             if ((m_provider as CProvider).m_httpDirectRoot)
                             {
-                                httpContent = httpContent.Remove(8, 13);
+                                httpContent = System.Text.RegularExpressions.Regex.Replace(httpContent, "^http://[^/@]*@", "http://");
                             }
                             httpContent = httpContent.Replace("{USR}", (m_provider as CProvider).m_pbxLink.Username);
                             httpContent = httpContent.Replace("{PWD}", (m_provider as CProvider).m_pbxLink.Password);
