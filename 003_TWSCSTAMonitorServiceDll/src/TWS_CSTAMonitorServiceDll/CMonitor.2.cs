@@ -521,15 +521,16 @@ namespace Telvirex.TWS.Server.CTI
                                     }
                                     break;
                                 }
+                            case TWS_Constants.EPbxType.YEALINK:
                             case TWS_Constants.EPbxType.Jstel3:
                             case TWS_Constants.EPbxType.Jstel3Securesip:
                             case TWS_Constants.EPbxType.Mock:
-                            case TWS_Constants.EPbxType.YEALINK:
                                 {
                                     if (e.objPDU is CSTAp3XMLEd3.PDUS.EventPDU)
                                     {
                                         CSTAp3XMLEd3.PDUS.EventPDU m_pdu7 = e.objPDU as CSTAp3XMLEd3.PDUS.EventPDU;
-                                        DecodeCSTAp3Ed3XmlInvoke(e.Id, ref m_pdu7);
+                                        dev = DecodeCSTAp3Ed3XmlInvoke(e.Id, ref m_pdu7);
+                                        if (bPduTrace && dev != null) PrintPdu(dev.m_Device, m_pdu7, wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(67750), e.Ip);
                                         break;
                                     }
                                     break;

@@ -47,6 +47,8 @@ namespace Telvirex.TWS.Server.CTI
 
         private void OnProviderEvent(object sender, ProviderEventArgs e)
         {
+            // the raw PDU trace (TWS_StartRawPduTrace): each PDU as the PBX sent it, in a file of its own
+            if (bRawPduTrace && e.Pdu != null) WriteRawPdu(ref e.Pdu, e.lgPdu);
             onProviderDataReceived(sender, e);
         }
 

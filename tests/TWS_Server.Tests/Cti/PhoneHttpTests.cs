@@ -52,7 +52,7 @@ namespace TWS_Server.Tests
                 using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
                 {
                     // a call from a phone that has not announced itself (offkook): the link does not know its device, nothing reaches it
-                    Callback("incommingcall?device=551&ip=127.0.0.1:1&callid=c0&local=551&remote=0611223344");
+                    Callback("incommingcall?device=551&ip=127.0.0.9:1&callid=c0&local=551&remote=0611223344");
                     Assert.Contains("Could not found active dial", console.ToString());
 
                     Callback("offkook?device=551&ip=" + phoneIp + "&model=T46S&firmware=66.70");

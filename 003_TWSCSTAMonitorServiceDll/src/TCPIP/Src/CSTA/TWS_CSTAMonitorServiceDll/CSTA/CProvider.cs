@@ -516,6 +516,11 @@ namespace Telvirex.TWS.Server.CTI
 
             switch (m_pbxType)
             {
+                case EPbxType.PBX_IP_YEALINK:
+                    {
+                        stopYealinkProvider();
+                        break;
+                    }
                 case EPbxType.UA_CSTA_SERVICE:
                     {
                         Stop_UACSTA();
@@ -531,11 +536,6 @@ namespace Telvirex.TWS.Server.CTI
                         Stop_Osv();
                         break;
                     }
-                case EPbxType.PBX_IP_YEALINK:
-                    {
-                        stopYealinkProvider();
-                        break;
-                    }
                 default:
                     {
                         base.Stop();
@@ -549,6 +549,13 @@ namespace Telvirex.TWS.Server.CTI
         {
             switch (m_pbxType)
             {
+                case EPbxType.PBX_IP_YEALINK:
+                    {
+                        // the phones call the link's REST host; the link is up while it listens
+                        startYealinkProvider();
+                        m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
+                        break;
+                    }
                 case EPbxType.UA_CSTA_SERVICE:
                     {
                         Start_UACSTA();
@@ -567,13 +574,6 @@ namespace Telvirex.TWS.Server.CTI
                 case EPbxType.SIEMENSV9:
                     {
                         Start_SiemensHipath();
-                        break;
-                    }
-                case EPbxType.PBX_IP_YEALINK:
-                    {
-                        // the phones call the link's REST host; the link is up while it listens
-                        startYealinkProvider();
-                        m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
                         break;
                     }
 
