@@ -49,6 +49,7 @@ namespace Telvirex.TWS.Server.CTI
                     }
                 }
             }
+            TWS_Logger.ClTrace.WriteLine("CCiscoOpenCall.MakeCall {0} to {1}: device {2}", szFrom, szTo, userprofile.deviceName);
         }
 
     }
