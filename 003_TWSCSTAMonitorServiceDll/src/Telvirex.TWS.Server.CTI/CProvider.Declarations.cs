@@ -129,6 +129,9 @@ namespace Telvirex.TWS.Server.CTI
             get { return m_pbxType == EPbxType.PBX_IP_YEALINK; }
         }
 
+        /// <summary>The phones' REST host was stopped (the link shut down, maybe while it was starting): it is not opened again.</summary>
+        private bool m_httpHostStopped;
+
         /// <summary>The key the phone HTTP providers give the link.</summary>
         private object GWyOl2CyCR;
 

@@ -517,8 +517,11 @@ namespace Telvirex.TWS.Server.CTI
             switch (m_pbxType)
             {
                 case EPbxType.PBX_IP_YEALINK:
+                    lock (this)
                     {
+                        m_httpHostStopped = true;
                         stopYealinkProvider();
+                        m_Connected = false;
                         break;
                     }
                 case EPbxType.UA_CSTA_SERVICE:
@@ -550,9 +553,10 @@ namespace Telvirex.TWS.Server.CTI
             switch (m_pbxType)
             {
                 case EPbxType.PBX_IP_YEALINK:
+                    lock (this)
                     {
-                        // the phones call the link's REST host; the link is up while it listens
-                        startYealinkProvider();
+                        // the phones call the link's REST host; the link is up while it listens (a stopped link's host stays closed)
+                        if (!m_httpHostStopped) startYealinkProvider();
                         m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
                         break;
                     }
