@@ -119,7 +119,7 @@ namespace Telvirex.TWS.Server.CTI
 					}
 					if (((CProvider)m_provider).m_httpDirectRoot)
 					{
-						sPhoneOrder = sPhoneOrder.Remove(8, 13);
+						sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 					}
 
 					sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);
@@ -158,7 +158,7 @@ namespace Telvirex.TWS.Server.CTI
 					}
 					if (((CProvider)m_provider).m_httpDirectRoot)
 					{
-						sPhoneOrder = sPhoneOrder.Remove(8, 13);
+						sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 					}
 
 					sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);
@@ -215,7 +215,7 @@ namespace Telvirex.TWS.Server.CTI
 						}
 						if (((CProvider)m_provider).m_httpDirectRoot)
 						{
-							sPhoneOrder = sPhoneOrder.Remove(8, 13);
+							sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 						}
 
 						sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);
@@ -253,7 +253,7 @@ namespace Telvirex.TWS.Server.CTI
 						}
 						if (((CProvider)m_provider).m_httpDirectRoot)
 						{
-							sPhoneOrder = sPhoneOrder.Remove(8, 13);
+							sPhoneOrder = System.Text.RegularExpressions.Regex.Replace(sPhoneOrder, "^http://[^/@]*@", "http://");
 						}
 
 						sPhoneOrder = sPhoneOrder.Replace(T0165_HTTP_ACTIP.HTTP_ACTIP_USER, ((CProvider)m_provider).m_pbxLink.Username);

@@ -516,6 +516,14 @@ namespace Telvirex.TWS.Server.CTI
 
             switch (m_pbxType)
             {
+                case EPbxType.PBX_IP_YEALINK:
+                    lock (this)
+                    {
+                        m_httpHostStopped = true;
+                        stopYealinkProvider();
+                        m_Connected = false;
+                        break;
+                    }
                 case EPbxType.UA_CSTA_SERVICE:
                     {
                         Stop_UACSTA();
@@ -549,6 +557,14 @@ namespace Telvirex.TWS.Server.CTI
         {
             switch (m_pbxType)
             {
+                case EPbxType.PBX_IP_YEALINK:
+                    lock (this)
+                    {
+                        // the phones call the link's REST host; the link is up while it listens (a stopped link's host stays closed)
+                        if (!m_httpHostStopped) startYealinkProvider();
+                        m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
+                        break;
+                    }
                 case EPbxType.UA_CSTA_SERVICE:
                     {
                         Start_UACSTA();
