@@ -35,8 +35,9 @@ namespace TWS_Server_Console
             StartRules();
             StartPjSip();
             StartSipMonitor();
-            StartCti();
+            // the toolkit's web host first: Mono reads the WCF configuration once, and the CTI links' phone hosts start on their own threads
             StartToolkit();
+            StartCti();
             CLogger.Info("TWS Server is up (data {0}, config {1})", CContext.DataPath, CContext.ConfigPath);
         }
 

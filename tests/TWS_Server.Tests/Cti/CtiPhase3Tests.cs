@@ -53,7 +53,7 @@ namespace TWS_Server.Tests
                     pbx = new CstaPbx.Pbx(3000, "p3");
                     pbx.Start();
                     JObject monitored = events.Next(m => (string)m["eventType"] == "ServerEvent" && (string)m["objectName"] == "302");
-                    Assert.Equal((int)EServerError.ServerErrorConnected, (int)monitored["genericServerEvent"]);
+                    Assert.Equal((int)EServerError.ServerErrorConnected, (int)(EServerError)System.Enum.Parse(typeof(EServerError), (string)monitored["genericServerEvent"]["message"]));
                 }
 
                 pbx.Call("0612345678", "301");
