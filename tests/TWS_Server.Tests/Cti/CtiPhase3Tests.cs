@@ -150,6 +150,29 @@ namespace TWS_Server.Tests
         }
 
         /// <summary>The seed's CTI_P3 domain, its PBX link and users in the program's database, the parameters given, and the program started.</summary>
+        /// <summary>Issue 17: the toolkit web service's call control reaches the CTI monitor of the token's user.</summary>
+        [Fact]
+        public void Toolkit_MakeCallAndClearOverHttp_ReachTheCtiMonitorsPbx()
+        {
+            var pbx = new CstaPbx.Pbx(3000, "p3");
+            pbx.Start();
+            Start();
+            CContext.Database.Save(new CToken { Guid = "token-cti-301", UserGuid = "user-cti-301" });
+            try
+            {
+                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+                Assert.Equal(0, ToolkitTestClient.GetInt("TWS_MakeCall", "tokenGuid=token-cti-301&szDevice=301&szTo=302"));
+                Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "302 does not ring");
+                Assert.Equal(0, ToolkitTestClient.GetInt("TWS_ClearConnection", "tokenGuid=token-cti-301&szCall=" + Connection("301").m_connectionId + "&szDevice=301"));
+                Assert.True(WaitFor(() => Connection("301") == null && Connection("302") == null), "not cleared");
+            }
+            finally
+            {
+                CContext.Database.Delete<CToken>("token-cti-301");
+                Stop(pbx);
+            }
+        }
+
         private static void Start(params CParameter[] parameters)
         {
             var settings = ConfigurationManager.AppSettings;
