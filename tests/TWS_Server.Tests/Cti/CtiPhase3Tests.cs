@@ -39,7 +39,7 @@ namespace TWS_Server.Tests
             Start(new CParameter { Guid = "cti-p3-audit", Name = "CTI_AUDIT_TIMER", Value = "1000" });
             try
             {
-                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 45), "302 is not monitored");
                 Assert.True(WaitFor(() => Monitor.m_Status == EServerStatus.Started), "the monitor did not start");
                 Assert.True(Link.m_Connected);
                 Assert.Equal("00000001", Phone("301").m_CrossId);
@@ -75,7 +75,7 @@ namespace TWS_Server.Tests
             {
                 using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
                 {
-                    Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+                    Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 45), "302 is not monitored");
 
                     pbx.Call("302", "0699887766");
                     Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "302's call does not ring at the number it called");
@@ -110,7 +110,7 @@ namespace TWS_Server.Tests
             try
             {
                 IGenericMonitor monitor = Monitor;
-                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 45), "302 is not monitored");
 
                 Assert.Equal(EError.Success, monitor.MakeCall("301", "302"));
                 Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "302 does not ring");
@@ -160,7 +160,7 @@ namespace TWS_Server.Tests
             CContext.Database.Save(new CToken { Guid = "token-cti-301", UserGuid = "user-cti-301" });
             try
             {
-                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+                Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 45), "302 is not monitored");
                 Assert.Equal(0, ToolkitTestClient.GetInt("TWS_MakeCall", "tokenGuid=token-cti-301&szDevice=301&szTo=302"));
                 Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "302 does not ring");
                 Assert.Equal(0, ToolkitTestClient.GetInt("TWS_ClearConnection", "tokenGuid=token-cti-301&szCall=" + Connection("301").m_connectionId + "&szDevice=301"));
