@@ -75,7 +75,7 @@ namespace Telvirex.TWS.Server.CTI
                             && m_GenericDevice.genericCCos[0].m_Connections[0].m_NextActionCall == string.Empty)
                         {
                             System.Threading.Thread.Sleep(m_transferDelay);
-                            m_GenericDevice.TransferCall(m_GenericDevice.genericCCos[0].m_Connections[1].m_connectionId, m_GenericDevice.genericCCos[0].m_Connections[0].m_connectionId);
+                            m_GenericDevice.TransferCall(m_GenericDevice.genericCCos[0].m_Connections[0].m_connectionId, m_GenericDevice.genericCCos[0].m_Connections[1].m_connectionId);
                             m_Script = string.Empty;
                             m_GenericDevice.OnDeviceEvent = null;
                         }

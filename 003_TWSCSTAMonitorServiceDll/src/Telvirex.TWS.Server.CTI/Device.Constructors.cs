@@ -12,6 +12,7 @@ namespace Telvirex.TWS.Server.CTI
             : base(szDevice, domain, deviceType, ref genericApplication)
         {
             initDevice();
+            if (m_CDevice == null) genericApplication?.m_genericMonitor?.GetMyProvider(this, true); // a number the database lacks: the first link
         }
 
         /// <summary>A user's device.</summary>

@@ -44,6 +44,7 @@ namespace Telvirex.TWS.Server.CTI
             m_currentAction = EDeviceAction.None;
             m_LastError = EServerError.ServerErrorConnected;
             WebClientSendServerErrorEvent(m_LastError);
+            OnDeviceEvent?.Invoke(null);
         }
 
         #endregion monitor start results

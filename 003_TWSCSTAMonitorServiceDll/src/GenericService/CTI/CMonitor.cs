@@ -470,6 +470,7 @@ namespace Telvirex.TWS.Server.CTI
                     case EPbxType.EPbxType_TAG_SAMSUNG:
                     case EPbxType.EPbxType_TAG_ALCATEL_CR1_V4:
                     case EPbxType.EPbxType_TAG_ALCATEL_OXE_R12:
+                    case EPbxType.PBX_AASTRA:
                         COpenCall clsOpenCall = new COpenCall(Devices, (Device)clsDev, szTo);
                         clsOpenCall.Start();
                         break;

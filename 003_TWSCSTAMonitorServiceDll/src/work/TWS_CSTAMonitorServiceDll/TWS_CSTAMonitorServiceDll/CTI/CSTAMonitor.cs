@@ -562,6 +562,8 @@ namespace Telvirex.TWS.Server.CTI
                 }
             }
 
+            else if (objPdu is CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.ROS)
+                return SendPDU(objPdu);
             else if (objPdu is CSTAp2V3.ACSE_1.ACSE_apdu)
             {
                 ClTrace.WriteLine("CSTAv1 ASCE apdu");
