@@ -7,7 +7,7 @@ using static TWS_Server.Tests.SipTestData;
 
 namespace TWS_Server.Tests
 {
-    /// <summary>The CTI monitor's call helpers (OpenMakeCall with COpenCall, SendCSTAPdu) on the seed's phase III domain CTI_P3, from
+    /// <summary>The CTI monitor's call helpers (OpenMakeCall with COpenCall, SendCSTAPdu, Make2CallTransfer with CCallback) on the seed's phase III domain CTI_P3, from
     /// the program's start, against the PBX stand-in (stubs/CstaPbx, flavour p3) run in this process.</summary>
     public class CtiCallHelpersTests
     {
@@ -22,7 +22,7 @@ namespace TWS_Server.Tests
         private static CGenericConnection Connection(string number) => Phone(number)?.p_genericConnections.Values.OfType<CGenericConnection>().SingleOrDefault();
 
         [Fact]
-        public void OpenMakeCall_MonitorsAnUnmonitoredDeviceForItsCall_ThenReleasesIt_SendCSTAPdu_SendsTheClientsPdu()
+        public void OpenMakeCall_MonitorsAnUnmonitoredDeviceForItsCall_ThenReleasesIt_SendCSTAPdu_SendsTheClientsPdu_Make2CallTransfer_CallsTheFirstNumber()
         {
             var pbx = new CstaPbx.Pbx(3000, "p3");
             pbx.Start();
@@ -48,6 +48,12 @@ namespace TWS_Server.Tests
                 Assert.Equal(-1, Monitor.SendCSTAPdu("399", ros));
                 Monitor.SendCSTAPdu("301", ros);
                 Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "the client's make call does not ring at 302");
+                ((IGenericMonitor)Monitor).ClearConnection(Connection("302").m_connectionId, "302");
+                Assert.True(WaitFor(() => Connection("302") == null), "the client's call is not cleared");
+
+                // CCallback's first call (the consultation and transfer that follow need them at the PBX)
+                Assert.Equal(0, Monitor.Make2CallTransfer("301", "302", "0699887766"));
+                Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "the callback's first call does not ring at 302");
             }
             finally
             {
