@@ -2,6 +2,7 @@
 // PDU after its length on 2 bytes, as CProvider frames it for the phase I-III PBX types. A PDU whose first byte is 6x is ACSE.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Sockets;
 using CSTAp3V3;
 using CSTAp3V3.ACSE_1;
@@ -14,6 +15,7 @@ using CSTAp3V3.CSTA_device_identifiers;
 using CSTAp3V3.CSTA_established_event;
 using CSTAp3V3.CSTA_event_report_definitions;
 using CSTAp3V3.CSTA_failed_event;
+using CSTAp3V3.CSTA_get_message_waiting_indicator;
 using CSTAp3V3.CSTA_held_event;
 using CSTAp3V3.CSTA_hold_call;
 using CSTAp3V3.CSTA_make_call;
@@ -22,6 +24,7 @@ using CSTAp3V3.CSTA_originated_event;
 using CSTAp3V3.CSTA_retrieve_call;
 using CSTAp3V3.CSTA_retrieved_event;
 using CSTAp3V3.CSTA_service_initiated_event;
+using CSTAp3V3.CSTA_snapshot_call;
 using CSTAp3V3.CSTA_snapshot_device;
 using CSTAp3V3.CSTA_status_reporting;
 using CSTAp3V3.CSTA_system_status;
@@ -112,10 +115,29 @@ namespace CstaPbx
                     {
                         SnapshotDeviceData._element_ item = snapshotResult.CrossRefIDorSnapshotData.SnapshotData.NewElement();
                         item.ConnectionIdentifier = ConnectionOf(callId, snapshotDevice);
+                        item.LocalCallState.SimpleCallState = CallState(Switch.CallOf(callId), snapshotDevice);
                         snapshotResult.CrossRefIDorSnapshotData.SnapshotData.Add(item);
                     }
 
                     result = snapshotResult;
+                    break;
+                case SnapshotCallArgument snapshotCall:
+                    Call snapshotOf = Switch.CallOf(CallOf(snapshotCall.SnapshotObject));
+                    done = snapshotOf != null;
+                    if (done)
+                    {
+                        var callResult = new SnapshotCallResult { CallingDevice = new CallingDeviceID { DeviceIdentifier = Device(snapshotOf.Calling) }, CalledDevice = new CalledDeviceID { DeviceIdentifier = Device(snapshotOf.Called) } };
+                        foreach (Connection party in snapshotOf.Connections.ToArray())
+                        {
+                            callResult.CrossRefIDorSnapshotData.SnapshotData.Add(new SnapshotCallResponseInfo { LocalConnectionState = (int)party.State });
+                        }
+
+                        result = callResult;
+                    }
+
+                    break;
+                case GetMessageWaitingIndicatorArgument getMessageWaiting:
+                    result = new GetMessageWaitingIndicatorResult { MessageWaitingOn = Switch.MessageWaiting(Number(getMessageWaiting.Device)) };
                     break;
                 case SystemStatusArg _:
                     var status = new SystemStatusRes();
@@ -209,6 +231,15 @@ namespace CstaPbx
             frame[1] = (byte)data.Length;
             Array.Copy(data, 0, frame, 2, data.Length);
             Write(frame);
+        }
+
+        /// <summary>ECMA-285's simple call state at a device: its connection's state, then the other party's (0 when none).</summary>
+        private static int CallState(Call call, string device)
+        {
+            Connection[] parties = call?.Connections.ToArray() ?? new Connection[0];
+            Connection own = parties.FirstOrDefault(c => c.Device == device);
+            Connection other = parties.FirstOrDefault(c => c.Device != device);
+            return (int)(own?.State ?? 0) << 4 | (int)(other?.State ?? 0);
         }
 
         /// <summary>A cross reference id and a call id travel as 4 bytes (big endian).</summary>

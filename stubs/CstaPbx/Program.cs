@@ -6,8 +6,8 @@
 //   ECMA-323's 8-byte header: 2 bytes 0, the message length header included on 2 bytes (big endian), the invoke id in 4 ASCII digits
 //   (an answer repeats its request's; events carry 9999).
 // It keeps a plain call model (Switch.cs), answers MonitorStart, MakeCall, AnswerCall, ClearConnection, HoldCall, RetrieveCall, the
-// system status audit and (p3) the snapshot of a device (other requests get an error), and sends the events that follow to the
-// monitors of the devices involved.
+// system status audit and (p3) the snapshot of a device or a call and the message-waiting query (other requests get an error), and
+// sends the events that follow to the monitors of the devices involved.
 // Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
 // Usage: CstaPbx.exe --port 3000 --flavour p3|ed3
 using System;
@@ -100,6 +100,12 @@ namespace CstaPbx
             var events = new List<Delivery>();
             m_switch.MakeCall(from, to, events);
             Link.Deliver(events);
+        }
+
+        /// <summary>The device's calls are lost: they end at the switch and no event tells the links.</summary>
+        public void Lose(string device)
+        {
+            m_switch.Forget(device);
         }
 
         private void Accept()

@@ -86,6 +86,7 @@ namespace CstaPbx
         private readonly object m_lock = new object();
         private readonly Dictionary<int, Monitor> m_monitors = new Dictionary<int, Monitor>();
         private readonly List<Call> m_calls = new List<Call>();
+        private readonly HashSet<string> m_messageWaiting = new HashSet<string>();
         private int m_lastCrossRef;
         private int m_lastCallId;
 
@@ -116,6 +117,33 @@ namespace CstaPbx
             lock (m_lock)
             {
                 return m_calls.Where(c => c.At(device) != null).Select(c => c.Id).ToList();
+            }
+        }
+
+        /// <summary>A call the switch holds, or null.</summary>
+        public Call CallOf(int callId)
+        {
+            lock (m_lock)
+            {
+                return m_calls.FirstOrDefault(c => c.Id == callId);
+            }
+        }
+
+        /// <summary>The device's calls end without any event, as when the PBX's call processing restarts behind its links.</summary>
+        public void Forget(string device)
+        {
+            lock (m_lock)
+            {
+                m_calls.RemoveAll(c => c.At(device) != null);
+            }
+        }
+
+        /// <summary>Whether the device's message-waiting light is on.</summary>
+        public bool MessageWaiting(string device)
+        {
+            lock (m_lock)
+            {
+                return m_messageWaiting.Contains(device);
             }
         }
 

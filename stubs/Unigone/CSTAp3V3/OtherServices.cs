@@ -247,6 +247,11 @@ namespace CSTAp3V3.CSTA_get_message_waiting_indicator
         public DeviceID Device { get; set; } = new DeviceID();
     }
 
+    public class GetMessageWaitingIndicatorResult : Asn1Type
+    {
+        public bool MessageWaitingOn { get; set; }
+    }
+
     public static class getMessageWaitingIndicator_object
     {
         public static readonly Code operationCode = Code.OfLocal(267);
