@@ -31,7 +31,7 @@ using Unigone.Asn1RT.Type;
 
 namespace CstaPbx
 {
-    public class Phase3Link : Link
+    public partial class Phase3Link : Link
     {
         /// <summary>ECMA-285's cSTAEventReport operation, and universalFailure, the error of a request that cannot be done.</summary>
         private const long EventReport = 21;
@@ -122,6 +122,12 @@ namespace CstaPbx
                     status.NoData.SetValue();
                     result = status;
                     break;
+                case CSTAp3V3.CSTA_set_forwarding.SetForwardingArgument _:
+                case CSTAp3V3.CSTA_get_forwarding.GetForwardingArgument _:
+                case CSTAp3V3.CSTA_set_message_waiting_indicator.SetMessageWaitingIndicatorArgument _:
+                case CSTAp3V3.CSTA_generate_digits.GenerateDigitsArgument _:
+                    done = Feature(invoke.Argument, events, out result);
+                    break;
                 default:
                     done = false;
                     break;
@@ -150,6 +156,12 @@ namespace CstaPbx
 
         public override void Report(Delivery delivery)
         {
+            if (delivery.Event is FeatureEvent feature)
+            {
+                ReportFeature(delivery.CrossRef, feature);
+                return;
+            }
+
             CallEvent e = delivery.Event;
             ConnectionID connection = ConnectionOf(e.Call.Id, e.Connection.Device);
             SubjectDeviceID subject = Subject(e.Connection.Device);

@@ -102,6 +102,12 @@ namespace CstaPbx
             Link.Deliver(events);
         }
 
+        /// <summary>The digits a device has sent on its calls (GenerateDigits).</summary>
+        public string Digits(string device)
+        {
+            return m_switch.Digits(device);
+        }
+
         private void Accept()
         {
             try

@@ -75,7 +75,7 @@ namespace CstaPbx
         public ConnectionState Local;
     }
 
-    public class Switch
+    public partial class Switch
     {
         private class Monitor
         {
