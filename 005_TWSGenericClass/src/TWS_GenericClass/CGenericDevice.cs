@@ -717,7 +717,7 @@ namespace Telvirex.TWS.GenericClass
         /// <summary>An event whose content is an object of its own class.</summary>
         private class CGenericPayloadEvent : CGenericEvent
         {
-            public object genericObjectEvent;
+            [System.Runtime.Serialization.DataMember] public object genericObjectEvent;
 
             public CGenericPayloadEvent(string type, object payload)
             {

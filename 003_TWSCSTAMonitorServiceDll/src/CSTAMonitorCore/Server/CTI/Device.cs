@@ -67,7 +67,7 @@ namespace Telvirex.TWS.Server.CTI
 
 		public override TWS_Constants.EError ActionSendDTMFCallActive(String szDTMF)
 		{
-			TWS_Logger.ClTrace.WriteLine("<{0}> ActionSendDTMFCallActive({1})", m_Device);
+			TWS_Logger.ClTrace.WriteLine("<{0}> ActionSendDTMFCallActive({1})", m_Device, szDTMF);
 
 			CGenericConnection connection = getGenericActiveConnection();
 			if (connection != null)

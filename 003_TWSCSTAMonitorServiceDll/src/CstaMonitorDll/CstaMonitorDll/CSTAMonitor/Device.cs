@@ -142,7 +142,6 @@ namespace Telvirex.TWS.Server.CTI
 
                 CSTAp1V3.CSTA_set_feature.SetFeatureArgument cstaarg = new CSTAp1V3.CSTA_set_feature.SetFeatureArgument();
                 ((CSTAp1V3.CSTA_device_identifiers.DeviceID)(cstaarg.Device)).DialingNumber = m_Device;
-                ((CSTAp1V3.CSTA_device_feature_types.ForwardParameter)(((CSTAp1V3.CSTA_device_feature_types.SetDeviceFeature)(cstaarg.Feature)).Forward)).ForwardDN = szForwardNum;
                 ((CSTAp1V3.CSTA_device_feature_types.ForwardParameter)(((CSTAp1V3.CSTA_device_feature_types.SetDeviceFeature)(cstaarg.Feature)).Forward)).ForwardingType = intForwardType;
 
                 if (m_pbxType == EPbxType.CSTAp1_ETC)
@@ -191,6 +190,7 @@ namespace Telvirex.TWS.Server.CTI
                     }
                 }
 
+                ((CSTAp1V3.CSTA_device_feature_types.ForwardParameter)(((CSTAp1V3.CSTA_device_feature_types.SetDeviceFeature)(cstaarg.Feature)).Forward)).ForwardDN = szForwardNum;
                 lock (m_provider)
                 {
                     ((CSTAp1V3.Remote_Operations_Information_Objects.Code)(m_cstap1pdu.Invoke.Opcode)).SetValue(CSTAp1V3.CSTA_set_feature.setFeature_object.operationCode);
