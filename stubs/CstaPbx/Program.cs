@@ -108,6 +108,12 @@ namespace CstaPbx
             m_switch.Forget(device);
         }
 
+        /// <summary>The digits a device has sent on its calls (GenerateDigits).</summary>
+        public string Digits(string device)
+        {
+            return m_switch.Digits(device);
+        }
+
         private void Accept()
         {
             try
