@@ -31,7 +31,7 @@ using Unigone.Asn1RT.Type;
 
 namespace CstaPbx
 {
-    public class Phase3Link : Link
+    public partial class Phase3Link : Link
     {
         /// <summary>ECMA-285's cSTAEventReport operation, and universalFailure, the error of a request that cannot be done.</summary>
         private const long EventReport = 21;
@@ -123,7 +123,7 @@ namespace CstaPbx
                     result = status;
                     break;
                 default:
-                    done = false;
+                    done = TwoCalls(invoke.Argument, events, ref result);
                     break;
             }
 
@@ -184,6 +184,9 @@ namespace CstaPbx
                     break;
                 case EventKind.Failed:
                     events.Failed = new FailedEvent { FailedConnection = connection, FailingDevice = Subject(e.Call.Called), CallingDevice = calling, CalledDevice = called, Cause = e.Cause };
+                    break;
+                default:
+                    Report(delivery, connection, events);
                     break;
             }
 

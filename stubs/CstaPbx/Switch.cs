@@ -26,7 +26,10 @@ namespace CstaPbx
         Held,
         Retrieved,
         ConnectionCleared,
-        Failed
+        Failed,
+        Transferred,
+        Conferenced,
+        Diverted
     }
 
     /// <summary>ECMA-285 event causes.</summary>
@@ -64,6 +67,10 @@ namespace CstaPbx
         public Call Call;
         public Connection Connection;
         public int Cause;
+        /// <summary>Transferred and conferenced: the device's other call (0 for a single step transfer); diverted: the call's new
+        /// destination, transferred: the device it goes to, conferenced: the added party.</summary>
+        public int OtherCall;
+        public string Other;
     }
 
     /// <summary>An event to report to one monitor; Local is the state of the monitored device's connection in the call.</summary>
@@ -73,9 +80,10 @@ namespace CstaPbx
         public int CrossRef;
         public CallEvent Event;
         public ConnectionState Local;
+        public string Device;
     }
 
-    public class Switch
+    public partial class Switch
     {
         private class Monitor
         {
@@ -218,14 +226,14 @@ namespace CstaPbx
             return connection;
         }
 
-        private void Report(EventKind kind, Connection connection, int cause, List<Delivery> events)
+        private void Report(EventKind kind, Connection connection, int cause, List<Delivery> events, int otherCall = 0, string other = null)
         {
-            var callEvent = new CallEvent { Kind = kind, Call = connection.Call, Connection = connection, Cause = cause };
+            var callEvent = new CallEvent { Kind = kind, Call = connection.Call, Connection = connection, Cause = cause, OtherCall = otherCall, Other = other };
             foreach (Connection party in connection.Call.Connections)
             {
                 foreach (KeyValuePair<int, Monitor> monitor in m_monitors.Where(m => m.Value.Device == party.Device))
                 {
-                    events.Add(new Delivery { Link = monitor.Value.Link, CrossRef = monitor.Key, Event = callEvent, Local = party.State });
+                    events.Add(new Delivery { Link = monitor.Value.Link, CrossRef = monitor.Key, Event = callEvent, Local = party.State, Device = party.Device });
                 }
             }
         }
