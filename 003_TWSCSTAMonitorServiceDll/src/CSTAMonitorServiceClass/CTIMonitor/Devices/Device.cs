@@ -608,7 +608,7 @@ namespace Telvirex.TWS.Server.CTI
 
                 if (secConnection != null)
                 {
-                    secConnection.m_lastState = primConnection.m_currentState;
+                    secConnection.m_lastState = secConnection.m_currentState;
 
                     updateConverssationCallLog(secConnection);
                     if (this != null)
@@ -624,7 +624,7 @@ namespace Telvirex.TWS.Server.CTI
                     if ((primConnection.m_connectionDirection == EConnectionDirection.Incoming) && (primConnection.m_currentState != EConnectionState.Offered))
                         sendGenericQueueEvent(primConnection);
 
-                    if ((secConnection != null) && (secConnection.m_connectionDirection == EConnectionDirection.Incoming) && (primConnection.m_currentState != EConnectionState.Offered))
+                    if ((secConnection != null) && (secConnection.m_connectionDirection == EConnectionDirection.Incoming) && (secConnection.m_currentState != EConnectionState.Offered))
                         sendGenericQueueEvent(secConnection);
                 }
 

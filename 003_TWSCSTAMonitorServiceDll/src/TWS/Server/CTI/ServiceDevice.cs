@@ -130,7 +130,7 @@ namespace Telvirex.TWS.Server.CTI
 
                 if (this.m_Device == alertingDevice)
                 {
-                    connection.m_connectionDirection = TWS_Constants.EConnectionDirection.OUTBOUND;
+                    connection.m_connectionDirection = TWS_Constants.EConnectionDirection.INBOUND;
                     this.updateConnectionInfo(ref connection, callingDevice, null);
                     
                     connection.setAltertingSpeakerCallLog(m_domainGuid,connection.m_connectionDirection, alertingDevice);
@@ -151,7 +151,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 else
                 {
-                    connection.m_connectionDirection = TWS_Constants.EConnectionDirection.INBOUND;
+                    connection.m_connectionDirection = TWS_Constants.EConnectionDirection.OUTBOUND;
                     this.updateConnectionInfo(ref connection, alertingDevice, null);
 
                     connection.setAltertingSpeakerCallLog(m_domainGuid, connection.m_connectionDirection, alertingDevice);
