@@ -9,7 +9,6 @@ using CSTAp3V3.CSTA_connection_states;
 using CSTAp3V3.CSTA_conferenced_event;
 using CSTAp3V3.CSTA_consultation_call;
 using CSTAp3V3.CSTA_deflect_call;
-using CSTAp3V3.CSTA_directed_pickup_call;
 using CSTAp3V3.CSTA_diverted_event;
 using CSTAp3V3.CSTA_event_report_definitions;
 using CSTAp3V3.CSTA_reconnect_call;
@@ -39,11 +38,9 @@ namespace CstaPbx
                 case ConferenceCallArgument conference:
                     return Switch.Join(CallOf(conference.HeldCall), CallOf(conference.ActiveCall), DeviceOf(conference.ActiveCall), true, events);
                 case SingleStepTransArgument singleStep:
-                    return Switch.Redirect(CallOf(singleStep.ActiveCall), DeviceOf(singleStep.ActiveCall), Number(singleStep.TransferredTo), EventKind.Transferred, false, events);
+                    return Switch.Redirect(CallOf(singleStep.ActiveCall), DeviceOf(singleStep.ActiveCall), Number(singleStep.TransferredTo), EventKind.Transferred, events);
                 case DeflectCallArgument deflect:
-                    return Switch.Redirect(CallOf(deflect.CallToBeDiverted), DeviceOf(deflect.CallToBeDiverted), Number(deflect.NewDestination), EventKind.Diverted, false, events);
-                case DirectedPickupCallArgument pickup:
-                    return Switch.Redirect(CallOf(pickup.CallToBePickedUp), DeviceOf(pickup.CallToBePickedUp), Number(pickup.RequestingDevice), EventKind.Diverted, true, events);
+                    return Switch.Redirect(CallOf(deflect.CallToBeDiverted), DeviceOf(deflect.CallToBeDiverted), Number(deflect.NewDestination), EventKind.Diverted, events);
                 default:
                     return false;
             }

@@ -1,5 +1,5 @@
 // Stand-in for a PBX's CSTA computer link (see Program.cs): the switch's requests on two calls of a device (consultation, alternate,
-// reconnect, transfer, conference) and those that send a call elsewhere (single step transfer, deflect, directed pickup).
+// reconnect, transfer, conference) and those that send a call elsewhere (single step transfer, deflect).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -74,8 +74,8 @@ namespace CstaPbx
         }
 
         /// <summary>The device leaves its call, which rings at the number instead (a single step transfer of a call in
-        /// conversation, a deflection of a ringing one), or at the requesting device which answers it at once (directed pickup).</summary>
-        public bool Redirect(int callId, string device, string to, EventKind kind, bool answered, List<Delivery> events)
+        /// conversation, a deflection of a ringing one).</summary>
+        public bool Redirect(int callId, string device, string to, EventKind kind, List<Delivery> events)
         {
             lock (m_lock)
             {
@@ -89,8 +89,7 @@ namespace CstaPbx
                 connection.State = ConnectionState.Null;
                 Report(kind, connection, 0, events, 0, to);
                 connection.Call.Connections.Remove(connection);
-                Connection redirected = Add(connection.Call, to, answered ? ConnectionState.Connected : ConnectionState.Alerting);
-                Report(answered ? EventKind.Established : EventKind.Delivered, redirected, Cause.NewCall, events);
+                Report(EventKind.Delivered, Add(connection.Call, to, ConnectionState.Alerting), Cause.NewCall, events);
                 return true;
             }
         }
