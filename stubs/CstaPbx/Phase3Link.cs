@@ -151,7 +151,7 @@ namespace CstaPbx
                     done = Feature(invoke.Argument, events, out result);
                     break;
                 default:
-                    done = false;
+                    done = TwoCalls(invoke.Argument, events, ref result);
                     break;
             }
 
@@ -218,6 +218,9 @@ namespace CstaPbx
                     break;
                 case EventKind.Failed:
                     events.Failed = new FailedEvent { FailedConnection = connection, FailingDevice = Subject(e.Call.Called), CallingDevice = calling, CalledDevice = called, Cause = e.Cause };
+                    break;
+                default:
+                    Report(delivery, connection, events);
                     break;
             }
 
