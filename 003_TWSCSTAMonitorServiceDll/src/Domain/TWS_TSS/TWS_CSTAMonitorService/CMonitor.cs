@@ -56,6 +56,7 @@ namespace Telvirex.TWS.Server.CTI
 						{
 							CSTAp2V3.CSTA_monitor_start.MonitorStartResult resultData = (CSTAp2V3.CSTA_monitor_start.MonitorStartResult) m_pdu.ReturnResult.Result.Result;
 							CrossId = resultData.crossRefIdentifier().HexStringValue;
+							if (System.Threading.Monitor.TryEnter(genericProvider[providerId], 1000)) System.Threading.Monitor.Exit(genericProvider[providerId]); // the device keeps the link locked until it has the invoke id
 							device = Devices.GetByInvIdProviderId (invokeId, providerId) as Device;
 							if (device != null) device.onCSTAp2MonitorStartResult(providerId, resultData);
 							m_evtServiceCx.Set();
@@ -258,6 +259,7 @@ namespace Telvirex.TWS.Server.CTI
 						{
 							CSTAp3V3.CSTA_monitor_start.MonitorStartResult resultData = (CSTAp3V3.CSTA_monitor_start.MonitorStartResult) m_pdu.ReturnResult.Result.Result;
 							CrossId = resultData.crossRefIdentifier().HexStringValue;
+							if (System.Threading.Monitor.TryEnter(genericProvider[providerId], 1000)) System.Threading.Monitor.Exit(genericProvider[providerId]); // the device keeps the link locked until it has the invoke id
 							device = Devices.GetByInvIdProviderId (invokeId, providerId) as Device;
 							if (device != null) device.onCSTAp3MonitorStartResult(providerId, resultData);
 							m_evtServiceCx.Set();
