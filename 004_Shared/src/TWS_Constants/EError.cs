@@ -13,7 +13,8 @@ namespace TWS_Constants
         ERROR_RULE_PRIORITY_FORBIDDEN,
         EOK = None,
         ErrorNone = None,
-        Error,
+        // after the rules' errors (1 to 5): the aliases above would number it 1 again
+        Error = ERROR_RULE_PRIORITY_FORBIDDEN + 1,
         ErrorHost,
         ErrorFunctionFailed,
         ErrorConnectionCTIid,
