@@ -9,7 +9,8 @@
 // system status audit and (p3) the snapshot of a device or a call and the message-waiting query (other requests get an error), and
 // sends the events that follow to the monitors of the devices involved.
 // Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
-// Usage: CstaPbx.exe --port 3000 --flavour p3|ed3
+// - p2: CSTA phase II (ECMA-218) in BER, framed as p3; only MonitorStart, the audit and the ACD agent requests (Phase2Link.cs).
+// Usage: CstaPbx.exe --port 3000 --flavour p3|ed3|p2
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,9 +32,9 @@ namespace CstaPbx
                 else if (args[i] == "--flavour") flavour = args[i + 1];
             }
 
-            if (flavour != "p3" && flavour != "ed3")
+            if (flavour != "p3" && flavour != "ed3" && flavour != "p2")
             {
-                Console.Error.WriteLine("Usage: CstaPbx.exe --port <port> --flavour p3|ed3");
+                Console.Error.WriteLine("Usage: CstaPbx.exe --port <port> --flavour p3|ed3|p2");
                 return 1;
             }
 
@@ -121,7 +122,7 @@ namespace CstaPbx
                 while (true)
                 {
                     TcpClient client = m_listener.AcceptTcpClient();
-                    Link link = m_flavour == "p3" ? (Link)new Phase3Link(m_switch, client) : new Ed3Link(m_switch, client);
+                    Link link = m_flavour == "p3" ? (Link)new Phase3Link(m_switch, client) : m_flavour == "p2" ? new Phase2Link(m_switch, client) : new Ed3Link(m_switch, client);
                     lock (m_links)
                     {
                         m_links.Add(link);

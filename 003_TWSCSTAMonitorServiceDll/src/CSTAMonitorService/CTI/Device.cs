@@ -393,8 +393,8 @@ namespace Telvirex.TWS.Server.CTI
                     case EPresenceAgent.State_LoggedIn:
                         {
                             // Login Avaya Aes (L,I) / Aastra Openpcs
-                            UArgument.Feature.RequestedAgentState.AgentLoggedIn.AgentID = System.Text.Encoding.ASCII.GetBytes(m_Device);
-                            UArgument.Device.DialingNumber = agentID;
+                            UArgument.Feature.RequestedAgentState.AgentLoggedIn.AgentID = System.Text.Encoding.ASCII.GetBytes(agentID);
+                            UArgument.Device.DialingNumber = m_Device;
                         }
                         break;
 
@@ -457,7 +457,7 @@ namespace Telvirex.TWS.Server.CTI
                 // Device
                 UArgument.Device.DialingNumber = agentDevice;
 
-                UArgument.Feature.RequestedAgentState.AgentLoggedIn.AgentID = System.Text.Encoding.ASCII.GetBytes(m_Device);
+                UArgument.Feature.RequestedAgentState.AgentLoggedIn.AgentID = System.Text.Encoding.ASCII.GetBytes(agentID);
                 UArgument.Feature.RequestedAgentState.AgentLoggedIn.Group.DialingNumber = agentGroup;
                 UArgument.Feature.RequestedAgentState.AgentLoggedIn.Password = System.Text.Encoding.ASCII.GetBytes(password);
 

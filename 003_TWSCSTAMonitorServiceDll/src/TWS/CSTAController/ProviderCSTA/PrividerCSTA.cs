@@ -58,7 +58,7 @@ namespace Telvirex.TWS.Server.CTI
                     m_pbxType == TWS_Constants.EPbxType.ePbxNOE ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxAsterisk ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxNetsize ||
-                    m_pbxType == TWS_Constants.EPbxType.ePbxMejos
+                    m_pbxType == TWS_Constants.EPbxType.ePbxMejos || m_pbxType == TWS_Constants.EPbxType.ERICSSON
                     )
                 {
                     var shTemp = IPAddress.HostToNetworkOrder((Int16)pduEnc.Length);
@@ -406,7 +406,7 @@ namespace Telvirex.TWS.Server.CTI
                         m_pbxType == TWS_Constants.EPbxType.ePbxNOE ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxAsterisk ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxNetsize ||
-                        m_pbxType == TWS_Constants.EPbxType.ePbxMejos
+                        m_pbxType == TWS_Constants.EPbxType.ePbxMejos || m_pbxType == TWS_Constants.EPbxType.ERICSSON
                         )
                     {
                         //Read pdu size on 2 octets

@@ -105,6 +105,7 @@ namespace Telvirex.TWS.Server.CTI
                     case EPbxType.PBX_ALCATELOXE_CSTAV2:
                     case EPbxType.PBX_ECLIPSE_CSTAV2:
                     case EPbxType.PBX_FASTFORWARD_CSTAV2:
+                    case EPbxType.EPbxType_Ericsson:
                         m_ProtocolSubType = EProcoleSubType.CSTAV2;
                         break;
 
