@@ -134,7 +134,12 @@ namespace TWS_Server.Tests
         /// waits until the monitor has started and monitors both devices, runs the job, then stops both and removes the call logs.</summary>
         private static void Run(Action<CstaPbx.Pbx> job, params CParameter[] parameters)
         {
-            CtiSeed.Write(Domain);
+            var settings = ConfigurationManager.AppSettings;
+            CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
+            var seed = LiteDB.JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "TWS_Data.json"))).AsDocument;
+            foreach (var collection in seed)
+                foreach (var document in collection.Value.AsArray.Select(d => d.AsDocument).Where(d => d["Guid"] == Domain || d["DomainGuid"] == Domain))
+                    CContext.Database.Insert(collection.Key, document);
             foreach (CParameter parameter in parameters) CContext.Database.Save(parameter);
 
             var pbx = new CstaPbx.Pbx(Port, "ed3");
@@ -150,7 +155,6 @@ namespace TWS_Server.Tests
             {
                 TWS_Server_Console.Program.Stop();
                 pbx.Stop();
-                var settings = ConfigurationManager.AppSettings;
                 CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
                 CContext.Database.Delete<CParameter>(parameters.Select(p => p.Guid), 100);
                 CContext.Database.Delete<CCallHistory>(CContext.Database.Queryable<CCallHistory>().Where(h => h.UserGuid == "user-cti-401" || h.UserGuid == "user-cti-402").Select(h => h.Guid).ToList(), 100);

@@ -175,7 +175,12 @@ namespace TWS_Server.Tests
 
         private static void Start(params CParameter[] parameters)
         {
-            CtiSeed.Write(Domain);
+            var settings = ConfigurationManager.AppSettings;
+            CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
+            var seed = LiteDB.JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings["SeedFile"]))).AsDocument;
+            foreach (var collection in seed)
+                foreach (var document in collection.Value.AsArray.Select(d => d.AsDocument).Where(d => d["Guid"] == Domain || d["DomainGuid"] == Domain))
+                    CContext.Database.Insert(collection.Key, document);
             foreach (CParameter parameter in parameters) CContext.Database.Save(parameter);
             TWS_Server_Console.Program.Start();
         }
