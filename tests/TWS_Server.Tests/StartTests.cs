@@ -14,7 +14,7 @@ namespace TWS_Server.Tests
             TWS_Server_Console.Program.Start();
             try
             {
-                string log = File.ReadAllText(Path.Combine(CContext.DataPath, "TWS_Server.log"));
+                string log = TestContext.ReadLog(Path.Combine(CContext.DataPath, "TWS_Server.log"));
                 Assert.Contains("TWS Server is up", log);
                 var saved = new CResultHolder { Name = "x" };
                 Assert.True(CContext.Database.Save(saved).Ok);

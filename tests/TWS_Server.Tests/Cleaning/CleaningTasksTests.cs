@@ -99,7 +99,7 @@ namespace TWS_Server.Tests
             Assert.Equal(new[] { "call", "kept" }, Left<CDocument>());
             for (int i = 0; i < 50 && File.Exists(Path.Combine(dir, "mp4.jpg")); i++) Thread.Sleep(100);
             Assert.Equal(new[] { "kept.mp4", "png.png" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray());
-            Assert.DoesNotContain("Error when delete media file", File.ReadAllText(Path.Combine(CContext.DataPath, "TWS_Server.log")));
+            Assert.DoesNotContain("Error when delete media file", TestContext.ReadLog(Path.Combine(CContext.DataPath, "TWS_Server.log")));
         }
 
         [Fact]

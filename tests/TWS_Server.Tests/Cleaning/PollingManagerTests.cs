@@ -31,7 +31,7 @@ namespace TWS_Server.Tests
             {
                 Assert.True(BecomesRunning(installed.Single(s => s.ServiceName == CTwsWindowsServices.Database), 30));
                 Assert.Equal(ServiceControllerStatus.Stopped, installed.Single(s => s.ServiceName == CTwsWindowsServices.Telenor).Status);
-                Assert.Contains("Polling manager started", File.ReadAllText(Path.Combine(CContext.DataPath, "TWS_Server.log")));
+                Assert.Contains("Polling manager started", TestContext.ReadLog(Path.Combine(CContext.DataPath, "TWS_Server.log")));
             }
             finally { TWS_Server_Console.Program.Stop(); }
         }
@@ -40,18 +40,18 @@ namespace TWS_Server.Tests
         public void ProgramStart_RunsTheMediaPurgeOnABackgroundThreadThatStopsWithTheProgram()
         {
             string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
-            int before = File.Exists(log) ? File.ReadAllText(log).Length : 0; // in characters: the log holds accented ones
+            int before = File.Exists(log) ? TestContext.ReadLog(log).Length : 0; // in characters: the log holds accented ones
             TWS_Server_Console.Program.Start();
             var purge = (Thread)typeof(TWS_Server_Console.Program).GetField("s_mediaPurgeThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             try
             {
                 Assert.True(purge.IsBackground);
-                Assert.True(SecurityStartTests.WaitFor(() => File.ReadAllText(log).Substring(before).Contains("CPollingManagerSvc.Start()")));
+                Assert.True(SecurityStartTests.WaitFor(() => TestContext.ReadLog(log).Substring(before).Contains("CPollingManagerSvc.Start()")));
             }
             finally { TWS_Server_Console.Program.Stop(); }
             Assert.True(purge.Join(5000));
             Thread.Sleep(1); // the stop left the caller's thread uninterrupted
-            Assert.DoesNotContain("ThreadInterruptedException", File.ReadAllText(log).Substring(before));
+            Assert.DoesNotContain("ThreadInterruptedException", TestContext.ReadLog(log).Substring(before));
         }
 
         [Fact]

@@ -45,9 +45,7 @@ namespace TWS_Server.Tests
             CContext.Init(System.Configuration.ConfigurationManager.AppSettings["DataPath"], System.Configuration.ConfigurationManager.AppSettings["ConfigPath"], new Dictionary<string, int>());
             CContext.Database.Save(new CDomain { Guid = Domain, Name = "cisco-test" });
             CContext.Database.Save(new CPbxLink { Guid = Link, DomainGuid = Domain, PbxType = EPbxType.CISCO, Protocol = EPbxProtocol.E_CSTA, Ip = "127.0.0.1", Port = 2748, Username = "wduser", Password = "wdpass" });
-            var console = new StringWriter();
-            TextWriter output = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(console));
+            var console = new TestContext.ConsoleCapture();
             RemoteCertificateValidationCallback validation = ServicePointManager.ServerCertificateValidationCallback;
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.Subject == "CN=127.0.0.1";
             TWS_Server_Console.Program.Start();
@@ -66,7 +64,7 @@ namespace TWS_Server.Tests
             {
                 TWS_Server_Console.Program.Stop();
                 ServicePointManager.ServerCertificateValidationCallback = validation;
-                Console.SetOut(output);
+                console.Dispose();
                 webDialer.Stop();
                 CContext.Init(System.Configuration.ConfigurationManager.AppSettings["DataPath"], System.Configuration.ConfigurationManager.AppSettings["ConfigPath"], new Dictionary<string, int>());
                 CContext.Database.Delete<CDomain>(Domain);

@@ -36,9 +36,7 @@ namespace TWS_Server.Tests
         [Fact]
         public void Start_LinksAndMonitorsTheDevices_AuditsEveryPeriod_ALostLinkComesBackWithThePbx()
         {
-            var console = new StringWriter();
-            TextWriter output = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(console));
+            var console = new TestContext.ConsoleCapture();
             try
             {
                 Run(pbx =>
@@ -65,7 +63,7 @@ namespace TWS_Server.Tests
             }
             finally
             {
-                Console.SetOut(output);
+                console.Dispose();
             }
         }
 

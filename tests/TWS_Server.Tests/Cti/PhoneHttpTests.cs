@@ -40,9 +40,7 @@ namespace TWS_Server.Tests
                 phone.BeginGetContext(Answer, null);
             }
 
-            var console = new StringWriter();
-            TextWriter output = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(console));
+            var console = new TestContext.ConsoleCapture();
             CtiSeed.Write(Domain);
             TWS_Server_Console.Program.Start();
             try
@@ -76,7 +74,7 @@ namespace TWS_Server.Tests
             finally
             {
                 TWS_Server_Console.Program.Stop();
-                Console.SetOut(output);
+                console.Dispose();
                 phone.Close();
             }
         }

@@ -26,12 +26,12 @@ namespace TWS_Server.Tests
         public void ProgramStart_RunsTheLicenceLoopAndAnswersRemotingTestThroughAProxy()
         {
             string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
-            int before = File.Exists(log) ? File.ReadAllText(log).Length : 0; // in characters: the log holds accented ones
+            int before = File.Exists(log) ? TestContext.ReadLog(log).Length : 0; // in characters: the log holds accented ones
             TWS_Server_Console.Program.Start();
             try
             {
                 // No controller exists yet: the guard was started by the manager's loop.
-                Assert.True(WaitFor(() => File.ReadAllText(log).Substring(before).Contains("Licence guard")));
+                Assert.True(WaitFor(() => TestContext.ReadLog(log).Substring(before).Contains("Licence guard")));
 
                 var proxy = (ISecurityController)Activator.GetObject(typeof(ISecurityController), $"tcp://127.0.0.1:{CContext.Ports["Security"]}/SecurityController");
                 Assert.True(RemotingServices.IsTransparentProxy(proxy));
