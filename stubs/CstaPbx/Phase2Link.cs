@@ -1,27 +1,33 @@
 // Stand-in for a PBX's CSTA computer link (see Program.cs): CSTA phase II in BER (the CSTAp2V3 stand-in classes and codec), each
 // PDU after its length on 2 bytes, as CProvider frames it for the Ericsson PBX type (the CTI part sends no association for that
 // type). It answers MonitorStart, the system status audit, and the ACD agent requests: SetFeature's requested agent state
-// logged in / logged out (reported by a logged on / logged off event to the device's monitor) and QueryDevice's agent state (3 logged in, 1 logged off,
-// the values the CTI part reads). Other requests get an error.
+// logged in / logged out (reported by a logged on / logged off event to the device's monitor), ready / not ready / busy / working
+// after call of the agent logged in at the device (reported by its event) and QueryDevice's agent state (3 logged in, 1 logged off,
+// the values the CTI part reads); and ParkCall (Phase2Link.Calls.cs). Other requests get an error.
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using CSTAp2V3;
+using CSTAp2V3.CSTA_agent_busy_event;
 using CSTAp2V3.CSTA_device_feature_types;
 using CSTAp2V3.CSTA_event_report_definitions;
 using CSTAp2V3.CSTA_logged_off_event;
 using CSTAp2V3.CSTA_logged_on_event;
 using CSTAp2V3.CSTA_monitor_start;
+using CSTAp2V3.CSTA_not_ready_event;
+using CSTAp2V3.CSTA_park_call;
 using CSTAp2V3.CSTA_query_device;
+using CSTAp2V3.CSTA_ready_event;
 using CSTAp2V3.CSTA_set_feature;
 using CSTAp2V3.CSTA_system_status;
+using CSTAp2V3.CSTA_working_after_call_event;
 using CSTAp2V3.Remote_Operations_Generic_ROS_PDUs;
 using Unigone.Asn1RT;
 using Unigone.Asn1RT.Type;
 
 namespace CstaPbx
 {
-    public class Phase2Link : Link
+    public partial class Phase2Link : Link
     {
         /// <summary>ECMA-218's cSTAEventReport operation, and universalFailure, the error of a request that cannot be done.</summary>
         private const long EventReport = 21;
@@ -63,6 +69,7 @@ namespace CstaPbx
             bool done = true;
             AgentStateEvent report = null;
             string device = null;
+            var events = new List<Delivery>();
             switch (invoke.Argument)
             {
                 case MonitorStartArgument monitorStart:
@@ -79,19 +86,36 @@ namespace CstaPbx
                     device = setFeature.Device.DialingNumber;
                     SetDeviceFeature._requestedAgentState requested = setFeature.Feature.RequestedAgentState;
                     report = new AgentStateEvent();
+                    m_agents.TryGetValue(device, out LoggedOnEvent agent);
                     if (requested.AgentLoggedIn.AgentID != null)
                     {
                         report.LoggedOnEvent = new LoggedOnEvent { AgentID = requested.AgentLoggedIn.AgentID, AgentGroup = requested.AgentLoggedIn.Group };
                         m_agents[device] = report.LoggedOnEvent;
                     }
-                    else if (requested.AgentLoggedOut.AgentID != null && m_agents.TryGetValue(device, out LoggedOnEvent agent))
+                    else if (requested.AgentLoggedOut.AgentID != null && agent != null)
                     {
                         report.LoggedOffEvent = new LoggedOffEvent { AgentID = requested.AgentLoggedOut.AgentID, AgentGroup = agent.AgentGroup };
                         m_agents.Remove(device);
                     }
+                    else if (agent != null && !requested.AgentReady.IsEmpty())
+                    {
+                        report.ReadyEvent = new ReadyEvent { AgentID = agent.AgentID };
+                    }
+                    else if (agent != null && !requested.AgentNotReady.IsEmpty())
+                    {
+                        report.NotReadyEvent = new NotReadyEvent { AgentID = agent.AgentID };
+                    }
+                    else if (agent != null && !requested.AgentBusy.IsEmpty())
+                    {
+                        report.AgentBusyEvent = new AgentBusyEvent { AgentID = agent.AgentID, AgentGroup = agent.AgentGroup };
+                    }
+                    else if (agent != null && !requested.AgentWorkingAfterCall.IsEmpty())
+                    {
+                        report.WorkingAfterCallEvent = new WorkingAfterCallEvent { AgentID = agent.AgentID, AgentGroup = agent.AgentGroup };
+                    }
                     else
                     {
-                        done = false; // another agent state, or no agent to log out
+                        done = false; // no agent state, or no agent logged in at the device
                     }
 
                     break;
@@ -99,6 +123,9 @@ namespace CstaPbx
                     var answer = new QueryDeviceResult();
                     answer.DeviceInformation_ext.DeviceInformation.AgentState = m_agents.ContainsKey(query.Device.DialingNumber) ? 3 : 1;
                     result = answer;
+                    break;
+                case ParkCallArgument park:
+                    done = Park(park, events);
                     break;
                 default:
                     done = false;
@@ -136,11 +163,8 @@ namespace CstaPbx
                 Console.WriteLine($"-> agent state at {device} to monitor {crossRef}");
                 Send(ev);
             }
-        }
 
-        /// <summary>The phase II link reports no call events.</summary>
-        public override void Report(Delivery delivery)
-        {
+            Deliver(events);
         }
 
         private void Send(Asn1Type pdu)

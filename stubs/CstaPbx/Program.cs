@@ -9,7 +9,8 @@
 // system status audit and (p3) the snapshot of a device or a call and the message-waiting query (other requests get an error), and
 // sends the events that follow to the monitors of the devices involved.
 // Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
-// - p2: CSTA phase II (ECMA-218) in BER, framed as p3; only MonitorStart, the audit and the ACD agent requests (Phase2Link.cs).
+// - p2: CSTA phase II (ECMA-218) in BER, framed as p3; only MonitorStart, the audit, the ACD agent requests and ParkCall, with the
+//   agent-state events and the delivered and connection cleared events of the calls (Phase2Link.cs, Phase2Link.Calls.cs).
 // Usage: CstaPbx.exe --port 3000 --flavour p3|ed3|p2
 using System;
 using System.Collections.Generic;

@@ -313,13 +313,24 @@ namespace CSTAp2V3.CSTA_device_feature_types
 
             public _agentLoggedOut AgentLoggedOut { get; set; } = new _agentLoggedOut();
 
-            public Asn1NullType AgentNotReady { get; set; } = new Asn1NullType();
+            private Asn1NullType m_notReady = new Asn1NullType(), m_ready = new Asn1NullType(), m_busy = new Asn1NullType(), m_workingAfterCall = new Asn1NullType();
 
-            public Asn1NullType AgentReady { get; set; } = new Asn1NullType();
+            /// <summary>A NULL alternative is chosen by setting it, to null too, as the generated classes let the CTI part write it
+            /// (RequestedAgentState.AgentReady = null).</summary>
+            public Asn1NullType AgentNotReady { get { return m_notReady; } set { m_notReady = value ?? Chosen(); } }
 
-            public Asn1NullType AgentBusy { get; set; } = new Asn1NullType();
+            public Asn1NullType AgentReady { get { return m_ready; } set { m_ready = value ?? Chosen(); } }
 
-            public Asn1NullType AgentWorkingAfterCall { get; set; } = new Asn1NullType();
+            public Asn1NullType AgentBusy { get { return m_busy; } set { m_busy = value ?? Chosen(); } }
+
+            public Asn1NullType AgentWorkingAfterCall { get { return m_workingAfterCall; } set { m_workingAfterCall = value ?? Chosen(); } }
+
+            private static Asn1NullType Chosen()
+            {
+                var chosen = new Asn1NullType();
+                chosen.SetValue();
+                return chosen;
+            }
         }
 
         public bool MsgWaitingOn { get; set; }

@@ -48,6 +48,7 @@ namespace Telvirex.TWS.Server.CTI
 				if (m_pdu.IsReturnResult())
 				{
 					int invokeId = (Int32) ((CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.InvokeId)m_pdu.ReturnResult.InvokeId).Present;
+					if (System.Threading.Monitor.TryEnter(genericProvider[providerId], 1000)) System.Threading.Monitor.Exit(genericProvider[providerId]); // the device registers its request under the link's lock
 					if (m_pdu.ReturnResult.HasResult())
 					{
 						if (!(m_pdu.ReturnResult.Result.Result is CSTAp2V3.CSTA_system_status.SystemStatusResult))
