@@ -12,8 +12,8 @@ using static TWS_Server.Tests.SipTestData;
 
 namespace TWS_Server.Tests
 {
-    /// <summary>ACD agents and call park of the seed's phase II domain CTI_P2 (PBX type Ericsson, link 127.0.0.1:3002, user 601) from the program's
-    /// start, against the PBX stand-in (stubs/CstaPbx) in its p2 flavour, run in this process.</summary>
+    /// <summary>ACD agents and call park of the seed's phase II domain CTI_P2 (PBX type Ericsson, link 127.0.0.1:3002, user 601) from
+    /// the program's start, against the PBX stand-in (stubs/CstaPbx) in its p2 flavour, run in this process.</summary>
     public class CtiAgentsTests
     {
         private const string Domain = "domain-cti-p2";
