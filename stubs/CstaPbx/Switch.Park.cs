@@ -1,5 +1,5 @@
 // Stand-in for a PBX's CSTA computer link (see Program.cs): the switch's call park. The device's call leaves it and waits at the
-// park position (the parked-to number), held there for whoever picks it up.
+// park position (the parked-to number), held there.
 using System.Collections.Generic;
 
 namespace CstaPbx
