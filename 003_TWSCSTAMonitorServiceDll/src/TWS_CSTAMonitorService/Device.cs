@@ -729,6 +729,8 @@ namespace Telvirex.TWS.Server.CTI
                         break;
 
                     case EProcoleSubType.PROCOL_IP_YEALINK:
+                    case EProcoleSubType.PROCOL_IP_GET_XAML:
+                    case EProcoleSubType.PROCOL_IP_ANDROID:
                         m_CrossId = m_Device; // the phone's HTTP callbacks name the device: nothing to monitor at a PBX
                         updateMyCrossId(m_provider.m_Id, null);
                         break;

@@ -526,6 +526,8 @@ namespace Telvirex.TWS.Server.CTI
                                     break;
                                 }
                             case TWS_Constants.EPbxType.YEALINK:
+                            case TWS_Constants.EPbxType.AASTRAPHONE:
+                            case TWS_Constants.EPbxType.ANDROID:
                             case TWS_Constants.EPbxType.Jstel3:
                             case TWS_Constants.EPbxType.Jstel3Securesip:
                             case TWS_Constants.EPbxType.Mock:

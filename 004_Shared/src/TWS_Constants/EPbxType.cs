@@ -260,6 +260,9 @@ namespace TWS_Constants
         typeGRANDTELECALAO = 254,
         typeSNOMCTI = 255,
         typeSNOMCTISurHauteur = 256,
+        /// <summary>Aastra and Android phones: the link is the phones' REST host (CAastraPhoneProvider, CAndroidPhoneProvider), as YEALINK's.</summary>
+        AASTRAPHONE = 257,
+        ANDROID = 258,
         EPbxType_Sip = SIP,
         AVAYA = Avaya,
         EPbxType_Avaya = Avaya,

@@ -517,10 +517,12 @@ namespace Telvirex.TWS.Server.CTI
             switch (m_pbxType)
             {
                 case EPbxType.PBX_IP_YEALINK:
+                case EPbxType.AASTRAPHONE:
+                case EPbxType.ANDROID:
                     lock (this)
                     {
                         m_httpHostStopped = true;
-                        stopYealinkProvider();
+                        stopYealinkProvider(); // closes the link's REST host, of whichever phone type
                         m_Connected = false;
                         break;
                     }
@@ -558,10 +560,14 @@ namespace Telvirex.TWS.Server.CTI
             switch (m_pbxType)
             {
                 case EPbxType.PBX_IP_YEALINK:
+                case EPbxType.AASTRAPHONE:
+                case EPbxType.ANDROID:
                     lock (this)
                     {
                         // the phones call the link's REST host; the link is up while it listens (a stopped link's host stays closed)
-                        if (!m_httpHostStopped) startYealinkProvider();
+                        if (!m_httpHostStopped && m_pbxType == EPbxType.AASTRAPHONE) startAastraProvider();
+                        else if (!m_httpHostStopped && m_pbxType == EPbxType.ANDROID) startAndroidProvider();
+                        else if (!m_httpHostStopped) startYealinkProvider();
                         m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
                         break;
                     }
