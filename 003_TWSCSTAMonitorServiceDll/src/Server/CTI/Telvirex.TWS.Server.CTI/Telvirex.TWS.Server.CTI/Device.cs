@@ -319,7 +319,7 @@ namespace Telvirex.TWS.Server.CTI
                     szCallId = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((CSTAp2V3.CSTA_call_connection_identifiers.ConnectionID)cstaConnection).call()).HexStringValue;
                     break;
                 case EProcoleSubType.CstaPhase3:
-                    szCallId = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)cstaConnection).callID()).HexStringValue;
+                    szCallId = getConnectionIdToString((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)cstaConnection);
                     break;
                 case EProcoleSubType.XmlCstaEd5:
                     szCallId = ((CSTAp3XMLEd3.Ed3.ConnectionID)cstaConnection).Choice.Sequence.CallID;
