@@ -99,6 +99,9 @@ namespace CstaPbx
                 case AnswerCallArgument answerCall:
                     done = Switch.Answer(CallOf(answerCall.CallToBeAnswered), DeviceOf(answerCall.CallToBeAnswered), events);
                     break;
+                case CSTAp3V3.CSTA_directed_pickup_call.DirectedPickupCallArgument pickup:
+                    done = Pickup(pickup, events);
+                    break;
                 case ClearConnectionArgument clear:
                     done = Switch.Clear(CallOf(clear.ConnectionToBeCleared), DeviceOf(clear.ConnectionToBeCleared), events);
                     break;

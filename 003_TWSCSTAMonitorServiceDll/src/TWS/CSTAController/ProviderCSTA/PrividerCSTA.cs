@@ -51,6 +51,7 @@ namespace Telvirex.TWS.Server.CTI
                 if (m_pbxType == TWS_Constants.EPbxType.ePbxAvaya ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxSiemens ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxAastra ||
+                    m_pbxType == TWS_Constants.EPbxType.BROADSOFT ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxApenas ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxApenas35x ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxApenasHard ||
@@ -399,6 +400,7 @@ namespace Telvirex.TWS.Server.CTI
                     if (m_pbxType == TWS_Constants.EPbxType.ePbxAvaya ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxSiemens ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxAastra ||
+                        m_pbxType == TWS_Constants.EPbxType.BROADSOFT ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxApenas ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxApenas35x ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxApenasHard ||

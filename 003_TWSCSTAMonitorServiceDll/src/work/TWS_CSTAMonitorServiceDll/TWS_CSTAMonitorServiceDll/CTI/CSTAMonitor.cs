@@ -128,6 +128,7 @@ namespace Telvirex.TWS.Server.CTI
                     case EPbxType.PBX_QEK:
                     case EPbxType.PBX_CISCOUNITYCM:
                     case EPbxType.PBX_AASTRA:
+                    case EPbxType.BROADSOFT:
                         m_ProtocolSubType = EProcoleSubType.CSTAV8;
                         break;
 
