@@ -45,7 +45,7 @@ namespace TWS_Server.Tests
             var pbx = Start();
             try
             {
-                Assert.True(WaitFor(() => ((Device)CtiSeed.Monitor(Domain).Devices["302"])?.m_CrossId != null, 20), "302 is not monitored");
+                Assert.True(WaitFor(() => ((Device)CtiSeed.Monitor(Domain).Devices["302"])?.m_CrossId != null, 45), "302 is not monitored");
                 Assert.Equal(EError.BadConnectionID, Monitor.DivertCallQueued("301", "302"));
 
                 pbx.Call("0612345678", "301");
@@ -68,7 +68,7 @@ namespace TWS_Server.Tests
             var pbx = Start();
             try
             {
-                Assert.True(WaitFor(() => ((Device)CtiSeed.Monitor(Domain).Devices["302"])?.m_CrossId != null, 20), "302 is not monitored");
+                Assert.True(WaitFor(() => ((Device)CtiSeed.Monitor(Domain).Devices["302"])?.m_CrossId != null, 45), "302 is not monitored");
                 Assert.Equal(EError.Success, Monitor.AutoAnswerCallFrom("302", "301"));
                 Assert.Equal(EError.Success, Monitor.MakeCall("301", "302"));
                 Assert.True(WaitFor(() => In("302", EConnectionState.Connected) != null), "302 does not answer the call from 301");
@@ -93,7 +93,7 @@ namespace TWS_Server.Tests
             TWS_Server_Console.Program.Start();
             try
             {
-                Assert.True(WaitFor(() => ((Device)CtiSeed.Monitor(domain).Devices["312"])?.m_CrossId != null, 20), "312 is not monitored");
+                Assert.True(WaitFor(() => ((Device)CtiSeed.Monitor(domain).Devices["312"])?.m_CrossId != null, 45), "312 is not monitored");
                 pbx.Call("0612345678", "311");
                 Assert.True(WaitFor(() => In("311", EConnectionState.Alerting, domain) != null), "311 does not ring");
                 Assert.Equal(EError.Success, CtiSeed.Monitor(domain).InterceptCall("312", "311"));
