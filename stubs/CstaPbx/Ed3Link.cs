@@ -30,14 +30,12 @@ namespace CstaPbx
 
         protected override bool Serve()
         {
-            byte[] header = Read(8);
-            byte[] xml = header == null ? null : Read((header[2] << 8 | header[3]) - 8);
+            byte[] xml = ReadRequest(out int invokeId);
             if (xml == null)
             {
                 return false;
             }
 
-            int invokeId = int.Parse(Encoding.ASCII.GetString(header, 4, 4));
             string name = XDocument.Load(new MemoryStream(xml)).Root.Name.LocalName;
             System.Type type = typeof(MakeCall).Assembly.GetType(typeof(MakeCall).Namespace + "." + name);
             object request = type == null ? null : Activator.CreateInstance(type);
@@ -86,11 +84,7 @@ namespace CstaPbx
                 answer = new CSTAErrorCode();
             }
 
-            if (answer != null)
-            {
-                Send(invokeId, answer);
-            }
-
+            Send(invokeId, answer);
             Deliver(events);
             return true;
         }
@@ -155,8 +149,23 @@ namespace CstaPbx
             Send(EventInvokeId, message);
         }
 
-        private void Send(int invokeId, Asn1Type message)
+        /// <summary>The next request's XML and invoke id, or null at the end of the link.</summary>
+        protected virtual byte[] ReadRequest(out int invokeId)
         {
+            byte[] header = Read(8);
+            byte[] xml = header == null ? null : Read((header[2] << 8 | header[3]) - 8);
+            invokeId = xml == null ? 0 : int.Parse(Encoding.ASCII.GetString(header, 4, 4));
+            return xml;
+        }
+
+        /// <summary>Sends an answer (none: a request done without one) or an event.</summary>
+        protected virtual void Send(int invokeId, Asn1Type message)
+        {
+            if (message == null)
+            {
+                return;
+            }
+
             byte[] xml;
             lock (m_encoder)
             {

@@ -10,7 +10,8 @@
 // sends the events that follow to the monitors of the devices involved.
 // Console: `call <from> <to>` makes a number call a device; `quit` ends it (without a console it serves until killed).
 // - p2: CSTA phase II (ECMA-218) in BER, framed as p3; only MonitorStart, the audit and the ACD agent requests (Phase2Link.cs).
-// Usage: CstaPbx.exe --port 3000 --flavour p3|ed3|p2
+// - sip: the ed3 XML over SIP (uaCSTA, SipLink.cs): the PBX connects to the CTI server's port and registers each of --users there.
+// Usage: CstaPbx.exe --port 3000 --flavour p3|ed3|p2, or --port 3003 --flavour sip --users 451,452
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,19 +27,21 @@ namespace CstaPbx
         {
             int port = 3000;
             string flavour = "p3";
+            string[] users = new string[0];
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 else if (args[i] == "--flavour") flavour = args[i + 1];
+                else if (args[i] == "--users") users = args[i + 1].Split(',');
             }
 
-            if (flavour != "p3" && flavour != "ed3" && flavour != "p2")
+            if (flavour != "p3" && flavour != "ed3" && flavour != "p2" && flavour != "sip")
             {
-                Console.Error.WriteLine("Usage: CstaPbx.exe --port <port> --flavour p3|ed3|p2");
+                Console.Error.WriteLine("Usage: CstaPbx.exe --port <port> --flavour p3|ed3|p2|sip [--users <n>,<n>]");
                 return 1;
             }
 
-            var pbx = new Pbx(port, flavour);
+            var pbx = new Pbx(port, flavour, users);
             pbx.Start();
             Console.WriteLine($"CstaPbx: CSTA {flavour} link on 127.0.0.1:{port}; commands: call <from> <to>, quit");
             string line;
@@ -66,21 +69,28 @@ namespace CstaPbx
     }
 
     /// <summary>The PBX: a switch and the CTI links it accepts on a loopback port.</summary>
-    public class Pbx
+    public partial class Pbx
     {
         private readonly TcpListener m_listener;
         private readonly string m_flavour;
         private readonly Switch m_switch = new Switch();
         private readonly List<Link> m_links = new List<Link>();
 
-        public Pbx(int port, string flavour)
+        public Pbx(int port, string flavour, params string[] users)
         {
             m_listener = new TcpListener(IPAddress.Loopback, port);
             m_flavour = flavour;
+            m_users = users;
         }
 
         public void Start()
         {
+            if (m_flavour == "sip")
+            {
+                Register(((IPEndPoint)m_listener.LocalEndpoint).Port);
+                return;
+            }
+
             m_listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
         }
@@ -88,6 +98,7 @@ namespace CstaPbx
         /// <summary>The PBX goes away: it stops listening and closes its CTI links.</summary>
         public void Stop()
         {
+            m_stopped = true;
             m_listener.Stop();
             lock (m_links)
             {

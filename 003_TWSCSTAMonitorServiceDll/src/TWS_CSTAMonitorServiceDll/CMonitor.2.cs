@@ -457,6 +457,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.StrideCTI:
                             case TWS_Constants.EPbxType.IpModuleSip3Cx:
                             case TWS_Constants.EPbxType.eCSTAXmlTSAPI:
+                            case TWS_Constants.EPbxType.UA_CSTA:
                                 {
                                     CSTAp3XMLEd3.PDUS.PDU m_pdu6 = new CSTAp3XMLEd3.PDUS.PDU();
                                     if (e.m_pbxType == TWS_Constants.EPbxType.Grandstream || e.m_pbxType == TWS_Constants.EPbxType.IpModuleSipNat)

@@ -203,6 +203,7 @@ namespace Telvirex.TWS.Server.CTI
                                 Int64 ID = getInvokeID(_sd.device, sR.getCSeqNumber());
                                 ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, _sd.device, ID, msgData, msgData.Length);
                                 this.OnEvent(da);
+                                ApplicationSendKeepAlive(_sd.device); // the registered UA's CSTA dialog: INVITE with a system status request
                             }
                             else
                             {
@@ -369,7 +370,13 @@ namespace Telvirex.TWS.Server.CTI
                             }
                             else if (method == CSipConstants.SIP_INFO)
                             {
-                                J5QOXV4cef.Remove(sd.callId);
+                                if (sR.hasContent()) // the CSTA request's answer; the dialog stays for the next requests
+                                {
+                                    byte[] msgData = sm.getRawContent();
+                                    Int64 ID = getInvokeID(sd.device, (sR as SIPMessage).getCSeqNumber());
+                                    ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sd.device, ID, msgData, msgData.Length);
+                                    this.OnEvent(da);
+                                }
                             }
                         }
                         else if (sR.getStatusCode() == 423)

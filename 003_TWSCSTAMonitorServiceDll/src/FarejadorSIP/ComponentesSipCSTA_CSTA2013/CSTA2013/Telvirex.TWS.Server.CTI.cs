@@ -42,7 +42,7 @@ namespace Telvirex.TWS.Server.CTI
 		public override long OpenSipSession(string device, object objPdu)
 		{
 			string pdu = null;
-			if (m_pbxType == EPbxType.CstaSip || m_pbxType == EPbxType.CstaSipTls || m_pbxType == EPbxType.CstaSipEndPoint || m_pbxType == EPbxType.CstaSipEndPointTls)
+			if (m_pbxType == EPbxType.CstaSip || m_pbxType == EPbxType.CstaSipTls || m_pbxType == EPbxType.CstaSipEndPoint || m_pbxType == EPbxType.CstaSipEndPointTls || m_pbxType == EPbxType.UA_CSTA)
 			{
 				ClTrace.WriteLine(CProviderText.OpenSessionTrace, new object[]
 				{
@@ -61,7 +61,7 @@ namespace Telvirex.TWS.Server.CTI
 					{
 						SendSipInvite(device, pdu);
 					}
-					else if (m_pbxType == EPbxType.CstaSipEndPoint || m_pbxType == EPbxType.CstaSipEndPointTls)
+					else if (m_pbxType == EPbxType.CstaSipEndPoint || m_pbxType == EPbxType.CstaSipEndPointTls || m_pbxType == EPbxType.UA_CSTA)
 					{
 						CSipCSTADialog sipRegisterDialogByDevice = getSipRegisterDialogByDevice(device);
 						object networkClient = null;

@@ -146,6 +146,7 @@ namespace Telvirex.TWS.Server.CTI
 
                     case EPbxType.PBX_TELINTE:
                     case EPbxType.eCSTAXmlTSAPI:
+                    case EPbxType.UA_CSTA:
                         m_ProtocolSubType = EProcoleSubType.CSTAECMAWS;
                         break;
 

@@ -565,6 +565,7 @@ namespace Telvirex.TWS.Server.CTI
                         m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
                         break;
                     }
+                case EPbxType.UA_CSTA:
                 case EPbxType.UA_CSTA_SERVICE:
                     {
                         Start_UACSTA();
