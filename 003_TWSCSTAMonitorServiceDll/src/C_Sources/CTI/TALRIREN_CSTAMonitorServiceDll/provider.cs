@@ -203,7 +203,7 @@ namespace Telvirex.TWS.Server.CTI
                                 Int64 ID = getInvokeID(_sd.device, sR.getCSeqNumber());
                                 ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, _sd.device, ID, msgData, msgData.Length);
                                 this.OnEvent(da);
-                                ApplicationSendKeepAlive(_sd.device); // the registered UA's CSTA dialog: INVITE with a system status request
+                                lock (J5QOXV4cef) ApplicationSendKeepAlive(_sd.device); // the registered UA's CSTA dialog: INVITE with a system status request
                             }
                             else
                             {
