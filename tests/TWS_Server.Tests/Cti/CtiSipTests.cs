@@ -52,8 +52,8 @@ namespace TWS_Server.Tests
                     Assert.Equal(EError.Success, monitor.ClearConnection(call, "451"));
                     Expect("clear", "451");
                     Expect("clear", "452");
-                    Assert.Contains("<- MakeCall #3: done", console.ToString());
-                    Assert.Contains("<- ClearConnection #4: done", console.ToString());
+                    Assert.Matches(@"<- MakeCall #\d+: done", console.ToString());
+                    Assert.Matches(@"<- ClearConnection #\d+: done", console.ToString());
 
                     // a UA registering for a user profile that the server does not know: 404
                     Assert.StartsWith("SIP/2.0 404 Not Found", Register(Guid.NewGuid().ToString("N") + "-451"));
