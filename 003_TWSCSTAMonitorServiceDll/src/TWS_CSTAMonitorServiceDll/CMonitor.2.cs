@@ -425,6 +425,8 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.GenericACSE:
                             case TWS_Constants.EPbxType.Epicenter:
                             case TWS_Constants.EPbxType.Aastra:
+                            case TWS_Constants.EPbxType.EPbxType_INNOVAPHONE:
+                            case TWS_Constants.EPbxType.EPbxType_CISCO_MCC:
                                 {
                                     CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu10 = new CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.ROS();
                                     zQVvIsnjQH.Decode(e.Pdu, m_pdu10);

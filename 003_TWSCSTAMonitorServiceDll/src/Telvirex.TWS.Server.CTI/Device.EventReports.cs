@@ -96,6 +96,7 @@ namespace Telvirex.TWS.Server.CTI
                 else if (!a.EventSpecificInfo.PhysicalDeviceFeatureEvents.MessageWaiting.IsEmpty())
                     onCSTAp3MessageWaitingEvent(a.EventSpecificInfo.PhysicalDeviceFeatureEvents.MessageWaiting);
 
+                getGenericActiveCco(); // the call helpers read the device's calls (genericCCos) as the event left them
                 OnDeviceEvent?.Invoke(null);
             }
             catch (Exception ex)

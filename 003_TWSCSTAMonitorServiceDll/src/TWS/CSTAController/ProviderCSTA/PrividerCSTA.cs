@@ -58,6 +58,7 @@ namespace Telvirex.TWS.Server.CTI
                     m_pbxType == TWS_Constants.EPbxType.ePbxNOE ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxAsterisk ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxNetsize ||
+                    m_pbxType == TWS_Constants.EPbxType.EPbxType_INNOVAPHONE || m_pbxType == TWS_Constants.EPbxType.EPbxType_CISCO_MCC ||
                     m_pbxType == TWS_Constants.EPbxType.ePbxMejos || m_pbxType == TWS_Constants.EPbxType.ERICSSON
                     )
                 {
@@ -406,6 +407,7 @@ namespace Telvirex.TWS.Server.CTI
                         m_pbxType == TWS_Constants.EPbxType.ePbxNOE ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxAsterisk ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxNetsize ||
+                        m_pbxType == TWS_Constants.EPbxType.EPbxType_INNOVAPHONE || m_pbxType == TWS_Constants.EPbxType.EPbxType_CISCO_MCC ||
                         m_pbxType == TWS_Constants.EPbxType.ePbxMejos || m_pbxType == TWS_Constants.EPbxType.ERICSSON
                         )
                     {

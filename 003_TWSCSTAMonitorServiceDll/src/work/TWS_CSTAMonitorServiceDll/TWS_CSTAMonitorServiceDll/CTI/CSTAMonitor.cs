@@ -128,6 +128,8 @@ namespace Telvirex.TWS.Server.CTI
                     case EPbxType.PBX_QEK:
                     case EPbxType.PBX_CISCOUNITYCM:
                     case EPbxType.PBX_AASTRA:
+                    case EPbxType.EPbxType_INNOVAPHONE:
+                    case EPbxType.EPbxType_CISCO_MCC:
                         m_ProtocolSubType = EProcoleSubType.CSTAV8;
                         break;
 
