@@ -72,12 +72,12 @@ namespace Telvirex.TWS.Server.CTI
 			if ( hOJvhhjDLj.ContainsKey( requestId ) )
 			{
 				CRequestQueue request = (CRequestQueue)hOJvhhjDLj[requestId];
-				if ( request.evt != null )
-					request.evt.Set( );
 				if ( !request.waitResponse )
 					hOJvhhjDLj.Remove( requestId );
 				else
 					request.response = response;
+				if ( request.evt != null )
+					request.evt.Set( ); // once the response is there: the waiting request reads it as it wakes
 			}
 		}
         public CRequestQueue findDeviceRequest( long requestId )
