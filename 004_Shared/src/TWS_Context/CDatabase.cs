@@ -22,11 +22,19 @@ namespace TWS_Context
             m_db = new LiteDatabase(new ConnectionString { Filename = fileName }, mapper);
         }
 
-        private ILiteCollection<T> Collection<T>() => m_db.GetCollection<T>(typeof(T).Name);
+        /// <summary>LiteDB 5.0's mapper lets other threads read a type's map while it is being filled (Collection was modified,
+        /// or members missing): the collections are made, and their documents mapped, one thread at a time.</summary>
+        private ILiteCollection<T> Collection<T>()
+        {
+            lock (m_db) return m_db.GetCollection<T>(typeof(T).Name);
+        }
 
         public bool IsEmpty => !m_db.GetCollectionNames().Any();
 
-        public IQueryable<T> Queryable<T>() => Collection<T>().FindAll().ToList().AsQueryable();
+        public IQueryable<T> Queryable<T>()
+        {
+            lock (m_db) return Collection<T>().FindAll().ToList().AsQueryable();
+        }
 
         public CResult Save<T>(T entity)
         {
@@ -35,7 +43,7 @@ namespace TWS_Context
                 var guid = typeof(T).GetProperty("Guid");
                 if (guid != null && string.IsNullOrEmpty(guid.GetValue(entity) as string))
                     guid.SetValue(entity, System.Guid.NewGuid().ToString());
-                Collection<T>().Upsert(entity);
+                lock (m_db) Collection<T>().Upsert(entity);
             });
         }
 
