@@ -793,6 +793,7 @@ namespace Telvirex.TWS.Server.SIP
                     string user = sipRequest.Header.To?.ToURI?.User ?? "";
                     if (!string.IsNullOrEmpty(user) && AllSipClients.ContainsKey(user) && AllSipClients[user].Count > 0)
                     {
+                        lock (AllSipClients[user]) // the transport hands each request to its own thread: one line for each call
                         if (AllSipClients[user].Any(s => s.IsCallAccepted == false))//if lines exists
                         {
                             var l = AllSipClients[user].FirstOrDefault(s => s.IsCallAccepted == false);//first SIP client available
