@@ -249,6 +249,7 @@ namespace Telvirex.TWS.Server.CTI
 				if (m_pdu.IsReturnResult())
 				{
 					int invokeId = (Int32) ((CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.InvokeId)m_pdu.ReturnResult.InvokeId).Present;
+					if (findDeviceRequest(invokeId) == null && System.Threading.Monitor.TryEnter(genericProvider[providerId], 1000)) System.Threading.Monitor.Exit(genericProvider[providerId]); // the device keeps the link locked until it has the invoke id (and its request, added after the send)
 					device = Devices.GetByInvIdProviderId (invokeId, providerId) as Device;
 					if (m_pdu.ReturnResult.HasResult())
 					{
@@ -259,7 +260,6 @@ namespace Telvirex.TWS.Server.CTI
 						{
 							CSTAp3V3.CSTA_monitor_start.MonitorStartResult resultData = (CSTAp3V3.CSTA_monitor_start.MonitorStartResult) m_pdu.ReturnResult.Result.Result;
 							CrossId = resultData.crossRefIdentifier().HexStringValue;
-							if (System.Threading.Monitor.TryEnter(genericProvider[providerId], 1000)) System.Threading.Monitor.Exit(genericProvider[providerId]); // the device keeps the link locked until it has the invoke id
 							device = Devices.GetByInvIdProviderId (invokeId, providerId) as Device;
 							if (device != null) device.onCSTAp3MonitorStartResult(providerId, resultData);
 							m_evtServiceCx.Set();

@@ -113,7 +113,6 @@ namespace Telvirex.TWS.Server.CTI
                     CRequestQueue request = (CRequestQueue)hOJvhhjDLj[requestId];
 
 					//on attend de recevoir la reponse pendant maxi 5 secondes
-					request.evt = new AutoResetEvent( false );
 					if ( !request.evt.WaitOne( 5000, false ) )
 					{
 						error = EError.ERROR_RESPONSE_TIMEOUT;
