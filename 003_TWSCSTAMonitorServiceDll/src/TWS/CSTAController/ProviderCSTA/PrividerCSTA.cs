@@ -378,8 +378,8 @@ namespace Telvirex.TWS.Server.CTI
         {
             byte[] tempBuf = new byte[8];
             System.Net.Sockets.NetworkStream stream = null;
-            if (tcpClient != null)
-                stream = tcpClient.GetStream();
+            try { stream = tcpClient?.GetStream(); }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is ObjectDisposedException) { return; } // a restart closed the link before its reading thread began
             if (udpClient != null)
                 JXvOkifFHh = new byte[8192];
             TWS_Logger.ClTrace.WriteLine("CProvider::ReceivePdu: {0} -  Wait receive datagram", m_Status);
