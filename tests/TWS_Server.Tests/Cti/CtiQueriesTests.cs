@@ -51,9 +51,9 @@ namespace TWS_Server.Tests
             }
             finally
             {
+                CContext.Database.Delete<CParameter>("cti-queries-audit"); // before the stop, which closes the database
                 TWS_Server_Console.Program.Stop();
                 pbx.Stop();
-                CContext.Database.Delete<CParameter>("cti-queries-audit");
             }
         }
     }
