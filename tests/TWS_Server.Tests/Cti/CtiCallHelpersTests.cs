@@ -49,7 +49,7 @@ namespace TWS_Server.Tests
                 Monitor.SendCSTAPdu("301", ros);
                 Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "the client's make call does not ring at 302");
                 ((IGenericMonitor)Monitor).ClearConnection(Connection("302").m_connectionId, "302");
-                Assert.True(WaitFor(() => Connection("302") == null), "the client's call is not cleared");
+                Assert.True(WaitFor(() => Connection("302") == null && Connection("301") == null), "the client's call is not cleared"); // at both ends: the callback calls only from an idle 301
 
                 // CCallback's first call (the consultation and transfer that follow need them at the PBX)
                 Assert.Equal(0, Monitor.Make2CallTransfer("301", "302", "0699887766"));
