@@ -41,6 +41,7 @@ namespace TWS_Server.Tests
                         Assert.Equal((int)EConnectionState.Alerting, (int)connection["m_currentState"]);
                         string secondCallId = peer.Invite(Phone, "0611223345");
                         Assert.StartsWith("SIP/2.0 180", peer.WaitResponse(secondCallId, 180));
+                        events.Next(m => (string)m["eventType"] == "CallEvent" && m.ToString().Contains(secondCallId)); // its line holds it
 
                         Assert.Equal(EError.ErrorNone, Monitor.GetDevice(Phone).DivertCall(callId, "700"));
                         string redirect = peer.WaitResponse(callId, 300);
@@ -128,8 +129,10 @@ namespace TWS_Server.Tests
                 try
                 {
                     Assert.True(WaitFor(() => peer.Registered.ContainsKey(Phone)));
+                    using var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]);
                     string callId = peer.Invite(Phone, "0611223344");
                     Assert.NotNull(peer.WaitResponse(callId, 180));
+                    events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == Phone); // the line holds the call only after its 180
 
                     Monitor.GetDevice(Phone).DivertCall(callId, "700");
                     Assert.StartsWith("SIP/2.0 200", peer.WaitResponse(callId, 200));
