@@ -22,15 +22,13 @@ namespace TWS_Context
             m_db = new LiteDatabase(new ConnectionString { Filename = fileName }, mapper);
         }
 
-        /// <summary>LiteDB 5.0's mapper lets other threads read a type's map while it is being filled (Collection was modified,
-        /// or members missing): the collections are made, and their documents mapped, one thread at a time.</summary>
-        private ILiteCollection<T> Collection<T>()
-        {
-            lock (m_db) return m_db.GetCollection<T>(typeof(T).Name);
-        }
+        private ILiteCollection<T> Collection<T>() => m_db.GetCollection<T>(typeof(T).Name);
 
         public bool IsEmpty => !m_db.GetCollectionNames().Any();
 
+        /// <summary>LiteDB 5.0's mapper lets other threads read a type's map while it is being filled (Collection was modified,
+        /// or members missing), and its pages were once found mixed ("Page type must be data page"): the database is used one
+        /// thread at a time.</summary>
         public IQueryable<T> Queryable<T>()
         {
             lock (m_db) return Collection<T>().FindAll().ToList().AsQueryable();
@@ -43,7 +41,7 @@ namespace TWS_Context
                 var guid = typeof(T).GetProperty("Guid");
                 if (guid != null && string.IsNullOrEmpty(guid.GetValue(entity) as string))
                     guid.SetValue(entity, System.Guid.NewGuid().ToString());
-                lock (m_db) Collection<T>().Upsert(entity);
+                Collection<T>().Upsert(entity);
             });
         }
 
@@ -74,10 +72,10 @@ namespace TWS_Context
             m_db.GetCollection(collection).Upsert(document);
         }
 
-        private static CResult Run(Action action)
+        private CResult Run(Action action)
         {
             var result = new CResult();
-            try { action(); }
+            try { lock (m_db) action(); }
             catch (Exception e) { result.ErrorMessage = e.Message; }
             return result;
         }
