@@ -35,7 +35,7 @@ namespace Telvirex.TWS.GenericClass {
          // if SIP pbx, then just refresh the SipServer
          if (m_refGenericProvider.m_pbxType == EPbxType.SIP) {
             CContext.Controllers.Update.SignalUpdate(EUpdateWhat.SIP_SERVER, m_refGenericProvider.m_Id, true);
-         } else {
+         } else lock (m_refGenericProvider) { // one restart of a link at a time: one's Stop closed the socket under another's Connect
             m_refGenericProvider.Stop();
             m_refGenericProvider.Restart();
          }

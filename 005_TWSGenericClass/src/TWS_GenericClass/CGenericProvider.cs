@@ -289,7 +289,7 @@ namespace Telvirex.TWS.GenericClass
         public virtual void Shutdown()
         {
             m_restarter?.Shutdown();
-            Stop();
+            lock (this) Stop(); // not under a restart's Connect
         }
 
         public virtual void Restart()
