@@ -48,6 +48,7 @@ namespace Telvirex.TWS.Server.CTI
 				if (m_pdu.IsReturnResult())
 				{
 					int invokeId = (Int32) ((CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.InvokeId)m_pdu.ReturnResult.InvokeId).Present;
+					if (findDeviceRequest(invokeId) == null && System.Threading.Monitor.TryEnter(genericProvider[providerId], 1000)) System.Threading.Monitor.Exit(genericProvider[providerId]); // the device keeps the link locked until it has the invoke id (and its request, added after the send)
 					if (m_pdu.ReturnResult.HasResult())
 					{
 						if (!(m_pdu.ReturnResult.Result.Result is CSTAp2V3.CSTA_system_status.SystemStatusResult))
@@ -56,7 +57,6 @@ namespace Telvirex.TWS.Server.CTI
 						{
 							CSTAp2V3.CSTA_monitor_start.MonitorStartResult resultData = (CSTAp2V3.CSTA_monitor_start.MonitorStartResult) m_pdu.ReturnResult.Result.Result;
 							CrossId = resultData.crossRefIdentifier().HexStringValue;
-							if (System.Threading.Monitor.TryEnter(genericProvider[providerId], 1000)) System.Threading.Monitor.Exit(genericProvider[providerId]); // the device keeps the link locked until it has the invoke id
 							device = Devices.GetByInvIdProviderId (invokeId, providerId) as Device;
 							if (device != null) device.onCSTAp2MonitorStartResult(providerId, resultData);
 							m_evtServiceCx.Set();
