@@ -72,12 +72,12 @@ namespace Telvirex.TWS.Server.CTI
 			if ( hOJvhhjDLj.ContainsKey( requestId ) )
 			{
 				CRequestQueue request = (CRequestQueue)hOJvhhjDLj[requestId];
-				if ( request.evt != null )
-					request.evt.Set( );
 				if ( !request.waitResponse )
 					hOJvhhjDLj.Remove( requestId );
 				else
 					request.response = response;
+				if ( request.evt != null )
+					request.evt.Set( ); // after the response is kept: the waiter reads it as soon as it wakes
 			}
 		}
         public CRequestQueue findDeviceRequest( long requestId )
