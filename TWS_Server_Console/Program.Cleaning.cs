@@ -6,7 +6,7 @@ namespace TWS_Server_Console
 {
     public static partial class Program
     {
-        /// <summary>The polling manager: service checks and cleaning tasks (002). Its timers cannot be stopped.</summary>
+        /// <summary>The polling manager: service checks and cleaning tasks (002). Its tasks' timers stop with the program.</summary>
         private static CPollingManager s_pollingManager;
 
 #pragma warning disable CS0612 // CPollingManagerSvc is obsolete, but its loop holds the only media purge (DeleteDocuments, each minute)
@@ -28,6 +28,7 @@ namespace TWS_Server_Console
         {
             s_mediaPurge.Stop();
             s_mediaPurgeThread.Interrupt(); // ends its minute's wait
+            lock (CTask.Timers) { CTask.Timers.ForEach(t => t.Dispose()); CTask.Timers.Clear(); } // a stopped program's checks queued on the tasks' lock
         }
 #pragma warning restore CS0612
     }

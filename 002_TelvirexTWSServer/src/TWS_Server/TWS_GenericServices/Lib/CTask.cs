@@ -24,6 +24,9 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
 
         static readonly object _lock = new object();
 
+        /// <summary>The tasks' minute timers: the program stops them when it stops.</summary>
+        public static readonly System.Collections.Generic.List<System.Timers.Timer> Timers = new System.Collections.Generic.List<System.Timers.Timer>();
+
         public bool ByUser()
         {
             return TWS_Context.CContext.Controllers.Parameters.GetValue<bool>("ByUser", true);
@@ -46,6 +49,7 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
                 var clean = new System.Timers.Timer(60000);
                 clean.Elapsed += delegate { task.Start(null, null); };
                 clean.Start();
+                lock (Timers) Timers.Add(clean);
 
             }
             catch (Exception ex)
