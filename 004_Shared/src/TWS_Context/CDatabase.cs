@@ -26,7 +26,13 @@ namespace TWS_Context
 
         public bool IsEmpty => !m_db.GetCollectionNames().Any();
 
-        public IQueryable<T> Queryable<T>() => Collection<T>().FindAll().ToList().AsQueryable();
+        /// <summary>LiteDB 5.0's mapper lets other threads read a type's map while it is being filled (Collection was modified,
+        /// or members missing), and its pages were once found mixed ("Page type must be data page"): the database is used one
+        /// thread at a time.</summary>
+        public IQueryable<T> Queryable<T>()
+        {
+            lock (m_db) return Collection<T>().FindAll().ToList().AsQueryable();
+        }
 
         public CResult Save<T>(T entity)
         {
@@ -66,10 +72,10 @@ namespace TWS_Context
             m_db.GetCollection(collection).Upsert(document);
         }
 
-        private static CResult Run(Action action)
+        private CResult Run(Action action)
         {
             var result = new CResult();
-            try { action(); }
+            try { lock (m_db) action(); }
             catch (Exception e) { result.ErrorMessage = e.Message; }
             return result;
         }

@@ -53,7 +53,7 @@ namespace TWS_Server.Tests
                 Monitor.SendCSTAPdu("301", ros);
                 Assert.True(WaitFor(() => Connection("302")?.m_currentState == EConnectionState.Alerting), "the client's make call does not ring at 302");
                 ((IGenericMonitor)Monitor).ClearConnection(Connection("302").m_connectionId, "302");
-                Assert.True(WaitFor(() => Connection("302") == null), "the client's call is not cleared");
+                Assert.True(WaitFor(() => Connection("302") == null && Connection("301") == null), "the client's call is not cleared"); // at both ends: the callback calls only from an idle 301
 
                 // CCallback calls the first number; once answered, it holds that call and consults the second number. Its transfer
                 // step looks for both calls in one CCo, which the device's serviceInitiatedEvent makes only for a transfer: it stops here.

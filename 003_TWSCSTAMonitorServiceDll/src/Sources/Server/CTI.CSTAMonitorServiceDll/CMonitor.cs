@@ -77,7 +77,7 @@ namespace Telvirex.TWS.Server.CTI
 				else
 					request.response = response;
 				if ( request.evt != null )
-					request.evt.Set( ); // once the response is there: the waiting request reads it as it wakes
+					request.evt.Set( ); // after the response is kept: the waiter reads it as soon as it wakes
 			}
 		}
         public CRequestQueue findDeviceRequest( long requestId )
@@ -113,7 +113,6 @@ namespace Telvirex.TWS.Server.CTI
                     CRequestQueue request = (CRequestQueue)hOJvhhjDLj[requestId];
 
 					//on attend de recevoir la reponse pendant maxi 5 secondes
-					request.evt = new AutoResetEvent( false );
 					if ( !request.evt.WaitOne( 5000, false ) )
 					{
 						error = EError.ERROR_RESPONSE_TIMEOUT;
