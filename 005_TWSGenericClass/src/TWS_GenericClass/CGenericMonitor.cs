@@ -163,7 +163,15 @@ namespace Telvirex.TWS.GenericClass
             {
                 if (wait)
                 {
-                    DateTime until = DateTime.Now.AddSeconds(CGenericDevice.TimeoutSIPRegister);
+                    DateTime until;
+                    try
+                    {
+                        until = DateTime.Now.AddSeconds(CGenericDevice.TimeoutSIPRegister);
+                    }
+                    catch (Exception)
+                    {
+                        return; // the program stops: its database is closed
+                    }
                     while (DateTime.Now < until && m_Status != EServerStatus.Disconnected)
                     {
                         Thread.Sleep(500);
