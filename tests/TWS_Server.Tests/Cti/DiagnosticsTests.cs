@@ -55,6 +55,7 @@ namespace TWS_Server.Tests
                 Assert.Equal(length, new FileInfo(pduTrace).Length);
 
                 CMonitor phase3 = CtiSeed.Monitor("domain-cti-p3");
+                Assert.True(WaitFor(() => pbx.Pending(), 30), "the phase III link did not connect");
                 using (TcpClient link = pbx.AcceptTcpClient())
                 {
                     phase3.TWS_StartRawPduTrace();
@@ -80,7 +81,7 @@ namespace TWS_Server.Tests
             var from = new IPEndPoint(IPAddress.Any, 0);
             try
             {
-                while (true)
+                for (DateTime until = DateTime.Now.AddSeconds(5); DateTime.Now < until;)
                 {
                     string line = Encoding.UTF8.GetString(syslog.Receive(ref from));
                     if (line.Contains(text)) return line;
@@ -88,8 +89,8 @@ namespace TWS_Server.Tests
             }
             catch (SocketException)
             {
-                return null;
             }
+            return null;
         }
 
         private static void Callback(string query)
