@@ -161,6 +161,7 @@ namespace Telvirex.TWS.GenericClass
 
             m_callLogQueue.CompleteAdding();
             m_speakerUpdateQueue.CompleteAdding();
+            m_thAudit?.Abort(); // the audit loop runs until its thread is aborted (the service's stop)
         }
 
         public virtual void writeException(Exception ex, string source)
