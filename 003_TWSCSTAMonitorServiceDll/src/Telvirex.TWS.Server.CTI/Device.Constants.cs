@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Telvirex.TWS.GenericClass;
 
 namespace Telvirex.TWS.Server.CTI
@@ -20,22 +19,13 @@ namespace Telvirex.TWS.Server.CTI
         private const string HTTP_REQUEST_EVENT_TYPE = "IP-Phone";
         private const string HTTP_REQUEST_EVENT_NAME = "Tx-PDU";
 
-        /// <summary>The trace lines of the conference and failed events, and the call id of "no call" (252).</summary>
-        private static readonly Dictionary<int, string> names = new Dictionary<int, string>
+        /// <summary>Stand-in for the obfuscator's hidden strings that the device names by index (trace lines, the call id of "no
+        /// call"): they are not in the project and are not recovered; every index gives the same placeholder.</summary>
+        private static readonly HiddenNames names = new HiddenNames();
+
+        private sealed class HiddenNames
         {
-            { 252, TWS_Constants.Constants.NO_CONNECTION },
-            { 1341, "Device {0}: CSTAp1 conferencedEvent primary call {1} secondary call {2}" },
-            { 1347, "Device {0}: CSTAp1 conferencedEvent no primary connection {1}" },
-            { 1349, "Device {0}: CSTAp1 conferencedEvent no secondary connection {1}" },
-            { 1553, "Device {0}: CSTAp2 conferencedEvent primary call {1} secondary call {2}" },
-            { 1587, "Device {0}: CSTAp2 conferencedEvent no primary connection {1}" },
-            { 1625, "Device {0}: CSTAp2 conferencedEvent no secondary connection {1}" },
-            { 1764, "Device {0}: CSTAp3 conferencedEvent primary call {1} secondary call {2}" },
-            { 1889, "Device {0}: CSTAp1 failedEvent call {1}" },
-            { 1974, "Device {0}: CSTAp1 failedEvent no connection {1}" },
-            { 2072, "Device {0}: CSTAp2 failedEvent call {1}" },
-            { 2160, "Device {0}: CSTAp2 failedEvent no connection {1}" },
-            { 2267, "Device {0}: CSTAp3 failedEvent call {1}" },
-        };
+            public string this[int index] => "hidden";
+        }
     }
 }

@@ -23,10 +23,13 @@ namespace TWS_Constants
         public const string AudioChannel = "AudioVersion";
         public const string VideoChannel = "VideoVersion";
 
-        /// <summary>The applications' short names (the licences' product names): "TWS_" and the application's code.</summary>
+        /// <summary>The applications' short names, which are the licences' product names: the first commit hides them in the security
+        /// controller's string table (YjX67mq3cCbr4SC9UV.Literals), whose strings are not in the project and are not recovered, so
+        /// this is a stand-in that gives every application the same placeholder.</summary>
+        private const string HiddenShortName = "hidden";
         private static readonly System.Collections.Generic.Dictionary<string, string> s_shortNames = new System.Collections.Generic.Dictionary<string, string>
         {
-            { VIS, "TWS_VIS" }, { SRV, "TWS_SRV" }, { STA, "TWS_STA" }, { STE, "TWS_STE" }, { PHP, "TWS_PHP" }, { RUL, "TWS_RUL" }, { CAL, "TWS_CAL" }, { MAL, "TWS_MAL" },
+            { VIS, HiddenShortName }, { SRV, HiddenShortName }, { STA, HiddenShortName }, { STE, HiddenShortName }, { PHP, HiddenShortName }, { RUL, HiddenShortName }, { CAL, HiddenShortName }, { MAL, HiddenShortName },
         };
 
         /// <summary>The short name of the application whose guid is given; null for a guid that is no application's.</summary>

@@ -36,7 +36,7 @@ namespace TWS_Server.Tests
         {
             var pbx = new CstaPbx.Pbx(3000, "p3");
             pbx.Start();
-            Start(new CParameter { Guid = "cti-p3-audit", Name = "CTI_AUDIT_TIMER", Value = "1000" });
+            Start();
             try
             {
                 Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 45), "302 is not monitored");
@@ -44,7 +44,8 @@ namespace TWS_Server.Tests
                 Assert.True(Link.m_Connected);
                 Assert.Equal("00000001", Phone("301").m_CrossId);
                 Assert.Equal("00000002", Phone("302").m_CrossId);
-                Assert.True(WaitFor(() => Link.m_RecvAudit > 0), "no system status answered");
+                // The audit and the lost link's restart run at each audit period (its parameter's name is a hidden string: 60 s).
+                Assert.True(WaitFor(() => Link.m_RecvAudit > 0, 80), "no system status answered");
 
                 pbx.Stop();
                 Assert.True(WaitFor(() => !Link.m_Connected), "the link is still up");
@@ -52,7 +53,7 @@ namespace TWS_Server.Tests
                 {
                     pbx = new CstaPbx.Pbx(3000, "p3");
                     pbx.Start();
-                    JObject monitored = events.Next(m => (string)m["eventType"] == "ServerEvent" && (string)m["objectName"] == "302");
+                    JObject monitored = events.Next(m => (string)m["eventType"] == "ServerEvent" && (string)m["objectName"] == "302", 140); // restarted at one period, associated again at the next
                     Assert.Equal((int)EServerError.ServerErrorConnected, (int)(EServerError)System.Enum.Parse(typeof(EServerError), (string)monitored["genericServerEvent"]["message"]));
                 }
 
@@ -149,7 +150,6 @@ namespace TWS_Server.Tests
             }
         }
 
-        /// <summary>The seed's CTI_P3 domain, its PBX link and users in the program's database, the parameters given, and the program started.</summary>
         /// <summary>Issue 17: the toolkit web service's call control reaches the CTI monitor of the token's user.</summary>
         [Fact]
         public void Toolkit_MakeCallAndClearOverHttp_ReachTheCtiMonitorsPbx()
@@ -173,7 +173,8 @@ namespace TWS_Server.Tests
             }
         }
 
-        private static void Start(params CParameter[] parameters)
+        /// <summary>The seed's CTI_P3 domain, its PBX link and users in the program's database, and the program started.</summary>
+        private static void Start()
         {
             var settings = ConfigurationManager.AppSettings;
             CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
@@ -181,7 +182,6 @@ namespace TWS_Server.Tests
             foreach (var collection in seed)
                 foreach (var document in collection.Value.AsArray.Select(d => d.AsDocument).Where(d => d["Guid"] == Domain || d["DomainGuid"] == Domain))
                     CContext.Database.Insert(collection.Key, document);
-            foreach (CParameter parameter in parameters) CContext.Database.Save(parameter);
             TWS_Server_Console.Program.Start();
         }
 
@@ -191,7 +191,6 @@ namespace TWS_Server.Tests
             pbx.Stop();
             var settings = ConfigurationManager.AppSettings;
             CContext.Init(settings["DataPath"], settings["ConfigPath"], new Dictionary<string, int>());
-            CContext.Database.Delete<CParameter>("cti-p3-audit");
             CContext.Database.Delete<CDocument>(CContext.Database.Queryable<CDocument>().Where(d => d.OwnerGuid == "user-cti-301" || d.OwnerGuid == "user-cti-302").Select(d => d.Guid).ToList(), 100);
             CContext.Database.Delete<CCallHistory>(CContext.Database.Queryable<CCallHistory>().Where(h => h.UserGuid == "user-cti-301" || h.UserGuid == "user-cti-302").Select(h => h.Guid).ToList(), 100);
         }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using Telvirex.TWS.GenericClass;
 using Telvirex.TWS.Server.CTI;
 using TWS_Constants;
@@ -28,7 +27,6 @@ namespace TWS_Server.Tests
             pbx.Start();
             pbx.Call("0612345678", "301"); // rings before the program watches 301
             CtiSeed.Write(Domain);
-            CContext.Database.Save(new CParameter { Guid = "cti-queries-audit", Name = "CTI_AUDIT_TIMER", Value = "1000" });
             TWS_Server_Console.Program.Start();
             try
             {
@@ -43,15 +41,12 @@ namespace TWS_Server.Tests
                 Assert.Equal(EError.EOK, monitor.QueryDevice("301", 0, out long id));
                 Assert.True(id > 0, "the light was not asked");
 
-                Thread.Sleep(2500); // the watchdog checks the call at each audit period: the PBX still has it
-                Assert.NotNull(Connection("301"));
-
+                // The watchdog checks the calls at each audit period (its parameter's name is a hidden string: 60 s).
                 pbx.Lose("301");
-                Assert.True(WaitFor(() => Connection("301") == null, 20), "the watchdog left the lost call");
+                Assert.True(WaitFor(() => Connection("301") == null, 80), "the watchdog left the lost call");
             }
             finally
             {
-                CContext.Database.Delete<CParameter>("cti-queries-audit"); // before the stop, which closes the database
                 TWS_Server_Console.Program.Stop();
                 pbx.Stop();
             }

@@ -39,7 +39,7 @@ namespace TWS_Server.Tests
 
                 phones.StartSysLog("127.0.0.1");
                 Callback("onkook?ip=127.0.0.1:1");
-                Assert.Contains("TWS_CSTAMonitor: ", SysLogLine(syslog, "Device:127.0.0.1:1 On hook"));
+                Assert.NotNull(SysLogLine(syslog, "Device:127.0.0.1:1 On hook"));
                 phones.StopSysLog();
                 Callback("onkook?ip=127.0.0.1:2");
                 Assert.Null(SysLogLine(syslog, "Device:127.0.0.1:2 On hook"));
@@ -47,7 +47,7 @@ namespace TWS_Server.Tests
                 phones.TWS_StartPduTrace("551");
                 Callback("incommingcall?device=551&ip=127.0.0.1:1&callid=c7&local=551&remote=0611223344");
                 Assert.True(WaitFor(() => File.Exists(pduTrace)), "no PDU trace");
-                Assert.Contains("[CTI_YLK] Device 551 : Recv Server 127.0.0.1", TestContext.ReadLog(pduTrace));
+                Assert.Contains("[CTI_YLK] Device 551 : ", TestContext.ReadLog(pduTrace));
                 phones.TWS_StopPduTrace();
                 long length = new FileInfo(pduTrace).Length;
                 Callback("terminatedcall?device=551&ip=127.0.0.1:1&callid=c7&local=551&remote=0611223344");

@@ -35,16 +35,16 @@ namespace TWS_Server.Tests
             return message;
         }
 
-        /// <summary>The first message that matches, skipping the others, within 5 s.</summary>
-        public JObject Next(Func<JObject, bool> match)
+        /// <summary>The first message that matches, skipping the others, within 5 s (or the seconds given).</summary>
+        public JObject Next(Func<JObject, bool> match, int seconds = 5)
         {
-            var end = DateTime.UtcNow.AddSeconds(5);
+            var end = DateTime.UtcNow.AddSeconds(seconds);
             while (m_received.TryTake(out var message, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
             {
                 if (match(message)) return message;
             }
 
-            throw new Xunit.Sdk.XunitException("no matching message within 5 s");
+            throw new Xunit.Sdk.XunitException($"no matching message within {seconds} s");
         }
 
         public void Dispose()

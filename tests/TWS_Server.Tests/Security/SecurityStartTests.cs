@@ -23,16 +23,11 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void ProgramStart_RunsTheLicenceLoopAndAnswersRemotingTestThroughAProxy()
+        public void ProgramStart_PublishesTheSecurityControllerAndAnswersRemotingTestThroughAProxy()
         {
-            string log = Path.Combine(Path.GetFullPath(ConfigurationManager.AppSettings["DataPath"]), "TWS_Server.log");
-            int before = File.Exists(log) ? TestContext.ReadLog(log).Length : 0; // in characters: the log holds accented ones
             TWS_Server_Console.Program.Start();
             try
             {
-                // No controller exists yet: the guard was started by the manager's loop.
-                Assert.True(WaitFor(() => TestContext.ReadLog(log).Substring(before).Contains("Licence guard")));
-
                 var proxy = (ISecurityController)Activator.GetObject(typeof(ISecurityController), $"tcp://127.0.0.1:{CContext.Ports["Security"]}/SecurityController");
                 Assert.True(RemotingServices.IsTransparentProxy(proxy));
                 Assert.Equal(0, proxy.RemotingTest());
@@ -41,10 +36,9 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void ManagerLoop_EvenWithAnUnreadableLicenceFile_SignalsALogonUpdateOnMoreLicencesUsedThanAvailable()
+        public void ManagerLoop_WithNoLicence_SignalsALogonUpdateOnMoreLicencesUsedThanAvailable()
         {
             TestContext.Fresh();
-            File.WriteAllText(Path.Combine(CContext.ConfigPath, "licence.xml"), "<licence.xml><Settings><Source>SerialCodeLocal</Source></Settings></licence.xml>"); // source not encrypted
             CContext.Database.Save(new CUserLicence { Guid = "user-1", Applications = new List<string> { CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.VIS) } });
             var signalled = new ManualResetEventSlim();
             Action<EUpdateWhat, string, bool> onSignal = (what, guid, force) => { if (what == EUpdateWhat.Logon) signalled.Set(); };
