@@ -249,10 +249,12 @@ namespace Telvirex.TWS.GenericClass
             return result;
         }
 
-        /// <summary>The device's forwarding as the PBX last told it (null for a number the monitor does not monitor).</summary>
+        /// <summary>The device's forwarding, asked of the PBX again (CGetExtentedForwardInfo; the answer updates it); null for a number
+        /// the monitor does not monitor.</summary>
         public virtual CForwardInfo QueryDeviceForwardInfo(string szDevice)
         {
-            return (Devices?[szDevice] as CGenericDevice)?.m_forwardInfo;
+            CGenericDevice device = Devices?[szDevice] as CGenericDevice;
+            return device == null ? null : new Telvirex.TWS.Server.CTI.CGetExtentedForwardInfo(device).GetExtentedForwardInfo(device);
         }
 
         public virtual CForwardInfo SetAllForwards(string szDevice, CForwardInfo fwdToDelete, CForwardInfo fwdToSet)

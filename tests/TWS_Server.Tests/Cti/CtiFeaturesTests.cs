@@ -62,11 +62,13 @@ namespace TWS_Server.Tests
             {
                 IGenericMonitor monitor = Monitor;
                 Assert.True(WaitFor(() => Phone("302")?.m_CrossId != null, 20), "302 is not monitored");
+                using (var console = new TestContext.ConsoleCapture())
                 using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
                 {
                     Assert.Equal(EError.EOK, monitor.SetForward("301", 2, 0, "0611223344", out long id));
                     Assert.Equal("0611223344", (string)ForwardEvent(events, "301")["Imm"]);
                     Assert.Equal("0611223344", monitor.QueryDeviceForwardInfo("301").Imm);
+                    Assert.True(WaitFor(() => console.ToString().Contains("<- GetForwardingArgument")), "the forwarding was not asked of the PBX");
                     Assert.Equal(EError.EOK, monitor.ForwardUpdate("301"));
 
                     Assert.Equal(EError.EOK, monitor.SetForward("301", 2, 1, "", out id));
