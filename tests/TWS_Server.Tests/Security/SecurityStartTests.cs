@@ -36,9 +36,10 @@ namespace TWS_Server.Tests
         }
 
         [Fact]
-        public void ManagerLoop_WithNoLicence_SignalsALogonUpdateOnMoreLicencesUsedThanAvailable()
+        public void ManagerLoop_EvenWithAnUnreadableLicenceFile_SignalsALogonUpdateOnMoreLicencesUsedThanAvailable()
         {
             TestContext.Fresh();
+            Assert.Equal(-10, new CSecurityController().SaveLicenceFile("not a licence")); // written, then unreadable
             CContext.Database.Save(new CUserLicence { Guid = "user-1", Applications = new List<string> { CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.VIS) } });
             var signalled = new ManualResetEventSlim();
             Action<EUpdateWhat, string, bool> onSignal = (what, guid, force) => { if (what == EUpdateWhat.Logon) signalled.Set(); };
