@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.IO;
 using System.Runtime.Remoting;
 using System.Threading;
 using TWS_Constants;
