@@ -94,6 +94,29 @@ namespace TWS_Server.Tests
             }
         }
 
+        /// <summary>On a link whose PBX type has the PBX's own single step transfer (BROADSOFT), CCallback calls the first number and, once
+        /// answered, transfers that call to the second.</summary>
+        [Fact]
+        public void Make2CallTransfer_OnABroadSoftLink_CallsTheFirstNumberThenTransfersItToTheSecond()
+        {
+            var pbx = StartDomain("cb", "BROADSOFT", 3007, "331", "332");
+            try
+            {
+                var monitor = (IGenericMonitor)CtiSeed.Monitor("domain-cti-cb");
+                Assert.True(WaitFor(() => Phone("cb", "332")?.m_CrossId != null, 20), "332 is not monitored");
+                Assert.Equal(-1, CtiSeed.Monitor("domain-cti-cb").Make2CallTransfer("399", "332", "333"));
+
+                Assert.Equal(0, CtiSeed.Monitor("domain-cti-cb").Make2CallTransfer("331", "332", "333"));
+                Assert.True(WaitFor(() => Connections("cb", "332").SingleOrDefault()?.m_currentState == EConnectionState.Alerting), "the callback's first call does not ring at 332");
+                monitor.AnswerCall(Connections("cb", "332")[0].m_connectionId, "332");
+                Assert.True(WaitFor(() => Connections("cb", "331").Length == 0 && Connections("cb", "332").Length == 1), "the callback's call is not transferred to the second number");
+            }
+            finally
+            {
+                StopDomain(pbx, "cb", "331", "332");
+            }
+        }
+
         /// <summary>CSingleStepTransfer2 consults the number; its transfer waits for the consultation to be the child of the held call
         /// (connectionChild), which the device's serviceInitiatedEvent makes only for a transfer: it stops at the consultation.</summary>
         [Fact]
