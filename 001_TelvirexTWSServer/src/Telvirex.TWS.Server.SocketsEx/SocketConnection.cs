@@ -52,7 +52,7 @@ namespace Telvirex.TWS.Server.SocketsEx
                 m_receiveRequests++;
             }
 
-            ThreadPool.QueueUserWorkItem(_ => Deliver());
+            new Thread(Deliver) { IsBackground = true }.Start();
         }
 
         public void BeginSend(byte[] buffer)
@@ -82,7 +82,7 @@ namespace Telvirex.TWS.Server.SocketsEx
                 m_sending = true;
             }
 
-            ThreadPool.QueueUserWorkItem(_ => SendQueued());
+            new Thread(SendQueued) { IsBackground = true }.Start();
         }
 
         public void BeginDisconnect()
@@ -139,7 +139,7 @@ namespace Telvirex.TWS.Server.SocketsEx
                                 m_received.Enqueue(m_pending.GetRange(0, keepDelimiter ? m_pending.Count : length).ToArray());
                             }
 
-                            ThreadPool.QueueUserWorkItem(_ => Deliver());
+                            new Thread(Deliver) { IsBackground = true }.Start();
                         }
                     }
 
