@@ -30,7 +30,7 @@ namespace TWS_Server_Console
             s_toolkitHost = new WebServiceHost(Toolkit, address);
             s_toolkitHost.AddServiceEndpoint(typeof(IToolkitWebSvc), new WebHttpBinding(), "")
                 .Behaviors.Add(new CToolkitWebHttpBehavior { DefaultBodyStyle = WebMessageBodyStyle.WrappedRequest });
-            s_toolkitHost.Open();
+            lock (CContext.HttpHostsLock) s_toolkitHost.Open();
             CLogger.Info("Toolkit web service started: {0}", address);
         }
 

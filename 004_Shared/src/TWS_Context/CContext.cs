@@ -11,6 +11,10 @@ namespace TWS_Context
         public static Dictionary<string, int> Ports { get; } = new Dictionary<string, int>();
         public static CDatabase Database { get; private set; }
 
+        /// <summary>Taken by each opening of the program's HTTP hosts: Mono's WCF keeps its HTTP listeners in one table that two opens
+        /// at the same time break.</summary>
+        public static readonly object HttpHostsLock = new object();
+
         public static void Init(string dataPath, string configPath, IDictionary<string, int> ports)
         {
             DataPath = Path.GetFullPath(dataPath);

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Telvirex.TWS.GenericClass;
 using Telvirex.TWS.Server.CTI;
@@ -77,11 +78,28 @@ namespace TWS_Server.Tests
 
         private static IGenericMonitor StartMonitoring(string domain, string device)
         {
-            CtiSeed.Write(domain);
+            // the three phone links of the seed: their hosts open beside each other at the start, and each listens
+            foreach (string phones in new[] { "domain-cti-ylk", "domain-cti-aastra", "domain-cti-android" })
+                CtiSeed.Write(phones);
             TWS_Server_Console.Program.Start();
             CMonitor monitor = CtiSeed.Monitor(domain);
             Assert.True(WaitFor(() => (monitor.Devices[device] as Device)?.m_CrossId == device, 30), device + " not monitored");
+            foreach (int port in new[] { 3090, 3091, 3092 })
+                Assert.True(WaitFor(() => Listens(port)), "no phone host on " + port);
             return monitor;
+        }
+
+        private static bool Listens(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         private static void Callback(string url)

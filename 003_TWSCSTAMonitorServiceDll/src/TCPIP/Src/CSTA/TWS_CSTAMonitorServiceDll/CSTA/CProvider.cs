@@ -565,9 +565,12 @@ namespace Telvirex.TWS.Server.CTI
                     lock (this)
                     {
                         // the phones call the link's REST host; the link is up while it listens (a stopped link's host stays closed)
-                        if (!m_httpHostStopped && m_pbxType == EPbxType.AASTRAPHONE) startAastraProvider();
-                        else if (!m_httpHostStopped && m_pbxType == EPbxType.ANDROID) startAndroidProvider();
-                        else if (!m_httpHostStopped) startYealinkProvider();
+                        lock (CContext.HttpHostsLock)
+                        {
+                            if (!m_httpHostStopped && m_pbxType == EPbxType.AASTRAPHONE) startAastraProvider();
+                            else if (!m_httpHostStopped && m_pbxType == EPbxType.ANDROID) startAndroidProvider();
+                            else if (!m_httpHostStopped) startYealinkProvider();
+                        }
                         m_Connected = _ServiceHostRest?.State == System.ServiceModel.CommunicationState.Opened;
                         break;
                     }
