@@ -100,7 +100,9 @@ namespace Unigone.Asn1RT
                     foreach (PropertyInfo member in Asn1Type.MembersOf(value.GetType()))
                     {
                         object memberValue = member.GetValue(value);
-                        if (Asn1Values.IsPresent(memberValue))
+                        // a value set in a member declared of another class (an operation's result) is there even when empty (an idle
+                        // device's snapshot: a SEQUENCE OF with no element), and is written with no content
+                        if (Asn1Values.IsPresent(memberValue) || (memberValue != null && memberValue.GetType() != member.PropertyType))
                         {
                             WriteMember(output, application ? 0x40 : 0x80, number, member.PropertyType, memberValue);
                         }

@@ -44,6 +44,8 @@ namespace TWS_Server.Tests
                 // The watchdog checks the calls at each audit period (its parameter's name is a hidden string: 60 s).
                 pbx.Lose("301");
                 Assert.True(WaitFor(() => Connection("301") == null, 80), "the watchdog left the lost call");
+                Assert.Equal(EError.Success, monitor.SnapshotDevice("301")); // idle: the PBX's result holds no call
+                Assert.Null(Connection("301"));
             }
             finally
             {
