@@ -6,7 +6,8 @@
 //   The alternatives of a class named ACSE_apdu are tagged [APPLICATION position] from 0 (aarq 60, aare 61 ...), as in ACSE, so
 //   that the first byte tells an ACSE APDU (6x) from a ROS PDU.
 // - A member whose value's class is not its declared class (ROS Invoke.Argument declared Asn1Type holding a MakeCallArgument) is
-//   tagged [PRIVATE n]: its contents are a UTF8String with the class's full name, then a SEQUENCE with the value's contents.
+//   tagged [PRIVATE n]: its contents are a UTF8String with the class's full name, then a SEQUENCE with the value's contents;
+//   it is written even when that value is empty (an empty SEQUENCE OF result), and read back as an empty value.
 // - Contents: INTEGER / ENUMERATED / C# integers and enums two's complement, BOOLEAN one byte, NULL empty, strings UTF-8, octet
 //   strings their bytes, BIT STRING a count of unused bits then the bits, OBJECT IDENTIFIER / int[] each arc in base 128,
 //   a SEQUENCE OF one TLV [0] per element, an open type a UTF8String class name then a SEQUENCE (Value) or an OCTET STRING (Data),
