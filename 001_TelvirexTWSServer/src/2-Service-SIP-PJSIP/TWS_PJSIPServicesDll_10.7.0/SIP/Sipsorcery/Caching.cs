@@ -34,7 +34,8 @@ namespace Telvirex.TWS.Server.SIP.sipsorcery
                 {
                     fileContents = objectSettingFunction.Invoke(cacheItemName);
                 }
-                cache.Set(cacheItemName, fileContents, policy);
+                if (fileContents != null)
+                    cache.Set(cacheItemName, fileContents, policy);
             }
             return fileContents;
         }
