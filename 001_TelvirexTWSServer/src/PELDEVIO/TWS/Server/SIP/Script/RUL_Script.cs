@@ -520,6 +520,7 @@ namespace Telvirex.TWS.Server.SIP.Script
             for (int level = 0; level < _CIRCULARLEVEL; level++)
             {
                 CContact[] contacts = TWS_Context.CContext.Controllers.Contacts.GetByPhoneNumber(currentDevice, _domainGuid);
+                ownerGuid = null;
                 if (contacts != null && contacts.Length > 0)
                     ownerGuid = contacts[0].Guid;
                 if (string.IsNullOrWhiteSpace(ownerGuid))
