@@ -1496,7 +1496,7 @@ namespace Telvirex.TWS.Server.SIP
                         connection.setLastRedirectedSpeaker(m_domainGuid, connection.m_connectionDirection, lastRedirectionDevice);
                     }
 
-                    if (lastRedirectionDevice == null && alertingDevice != calledDevice)
+                    if (String.IsNullOrEmpty(lastRedirectionDevice) && alertingDevice != calledDevice)
                     {
                         //forward locally
                         connection.setForwardedSpeaker(m_domainGuid, connection.m_connectionDirection, calledDevice);
@@ -1520,7 +1520,7 @@ namespace Telvirex.TWS.Server.SIP
                         connection.setForwardedSpeaker(m_domainGuid, connection.m_connectionDirection, lastRedirectionDevice);
                     }
 
-                    if (lastRedirectionDevice == null && alertingDevice != calledDevice)
+                    if (String.IsNullOrEmpty(lastRedirectionDevice) && alertingDevice != calledDevice)
                     {
                         connection.setForwardedSpeaker(m_domainGuid, connection.m_connectionDirection, calledDevice);
                     }
@@ -1541,7 +1541,7 @@ namespace Telvirex.TWS.Server.SIP
 
                 connection.m_currentReason = reason;
 
-                if (lastRedirectionDevice != null)
+                if (!String.IsNullOrEmpty(lastRedirectionDevice))
                 {
                     connection.m_currentReason = EStateReason.CrBusy;
                 }
@@ -1731,6 +1731,7 @@ namespace Telvirex.TWS.Server.SIP
                     divert.szTo = szTo;
 
                     PJSIPService.Instance.DivertCallFromQueue(null, divert);
+                    retour = EError.ErrorNone;
 
                 }
             }

@@ -95,6 +95,7 @@ namespace TWS_Server.Tests
                         Assert.Equal(pjsipUser, (string)ofDevice["userGuid"]);
                         JToken connection = ofDevice["genericCallEvent"][0]["m_Connections"][0];
                         Assert.Equal((int)EConnectionState.Alerting, (int)connection["m_currentState"]);
+                        Assert.NotEqual((int)EStateReason.CrBusy, (int)connection["m_currentReason"]);
                         Assert.Equal("660", (string)connection["m_Users"][0]["m_publicUserNumber"]);
 
                         string cid = (string)caller.Next(m => (string)m["eventType"] == "CallEvent")["objectGuid"];
