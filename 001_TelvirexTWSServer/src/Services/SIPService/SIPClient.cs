@@ -432,7 +432,7 @@ namespace Telvirex.TWS.Server.SIP.sipsorcery
                 // Need a regex to process NOTIFY messages, to process "SIP/2.0 100" status codes in
                 // the body will be received as a request.
                 Match statusLineMatch = Regex.Match(sipFrag, @"^SIP/2\.0 (?<statusCode>\d{3})");
-                if (statusLineMatch.Success)
+                if (statusLineMatch.Success && !statusLineMatch.Result("${statusCode}").StartsWith("1"))
                 {
                     SIPResponseStatusCodesEnum transferStatus = (SIPResponseStatusCodesEnum)Int32.Parse(statusLineMatch.Result("${statusCode}"));
 
@@ -590,7 +590,7 @@ namespace Telvirex.TWS.Server.SIP.sipsorcery
         {
             CGenericConnection genericConnection = null;
 
-            if (this.genericCCo == null  )
+            if (this.genericCCo == null || String.IsNullOrEmpty(this.genericCCo.m_ccoId))
             {
                 this.genericCCo = new CGenericCCo();
                 this.genericCCo.m_ccoId = call.Request?.Header.CallId;
