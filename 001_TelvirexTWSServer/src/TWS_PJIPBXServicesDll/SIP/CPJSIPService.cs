@@ -164,6 +164,7 @@ namespace Telvirex.TWS.Server.SIP
                 {
                     if (acc.isMediaServiceAccount)
                     {
+                        myAccounts.TryRemove(acc.myInitAccount.AccountId, out _);
                         dispatcher.BeginInvoke(new Action(() =>
                         {
                             acc.shutdown();
@@ -172,7 +173,6 @@ namespace Telvirex.TWS.Server.SIP
                     }
                 }
 
-                myAccounts.Clear();
             }
             catch (Exception ex)
             {
