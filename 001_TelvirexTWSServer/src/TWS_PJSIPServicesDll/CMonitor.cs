@@ -486,7 +486,8 @@ namespace Telvirex.TWS.Server.SIP
                 if (astRequests.ContainsKey(requestId))
                 {
                     CRequestQueue requestQueue = astRequests[requestId];
-                    requestQueue.evt = new AutoResetEvent(false);
+                    if (requestQueue.evt == null)
+                        requestQueue.evt = new AutoResetEvent(false);
                     if (!requestQueue.evt.WaitOne(5000, false))
                     {
                         err = EError.ProviderResponseTimeout;
@@ -923,7 +924,7 @@ namespace Telvirex.TWS.Server.SIP
             }
             else
             {
-                device.m_cpNumber = GetProviderByRef(device.m_CDevice.SipConfiguration.Proxy, device.m_CDevice.SipConfiguration.ProxyPort);
+                device.m_cpNumber = device.m_CDevice.SipConfiguration == null ? null : GetProviderByRef(device.m_CDevice.SipConfiguration.Proxy, device.m_CDevice.SipConfiguration.ProxyPort);
             }
             
             device.m_cpNumber = device.m_cpNumber == null ? GetFreeProvider() : device.m_cpNumber;
