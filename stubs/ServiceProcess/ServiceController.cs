@@ -1,4 +1,4 @@
-// Stand-in for System.ServiceProcess (ServiceController, ServiceControllerStatus, ServiceStartMode): the Windows service
+// Stand-in for System.ServiceProcess (ServiceController, ServiceControllerStatus, ServiceStartMode, TimeoutException): the Windows service
 // control manager, which these machines lack (Mono's ServiceController throws NotImplementedException). It keeps the
 // services installed on this machine and their states; Start and Stop change a service's state at once.
 // The installed services are read from the file that appSettings "ServicesFile" names, beside the program: one service a
@@ -84,6 +84,13 @@ namespace System.ServiceProcess
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             if (Status != desiredStatus) throw new TimeoutException("Time out has expired and the operation has not been completed.");
+        }
+    }
+
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message)
+        {
         }
     }
 }

@@ -121,7 +121,7 @@ namespace ServiceControl
                     else
                     {
                         string ifs = null;
-                        string serviceFile = @"C:\inetpub\wwwroot\";
+                        string serviceFile = "sc.exe";
                         if (path == CTwsWindowsServices.RMTAccess)
                         {
                             ifs = registry ? @"delete " + path_origin
@@ -258,7 +258,14 @@ namespace ServiceControl
                 if (CSvcStr.Svc.Status != ServiceControllerStatus.Stopped && CSvcStr.Svc.CanStop)
                 {
                     CSvcStr.Svc.Stop();
-                    CSvcStr.Svc.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 1, 0));
+                    try
+                    {
+                        CSvcStr.Svc.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 1, 0));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                        CSvcStr.Svc.Refresh();
+                    }
                     if (CSvcStr.Svc.Status != ServiceControllerStatus.Stopped)
                     {
                         var P = Process.GetProcessesByName(CSvcStr.SvcName);
@@ -533,7 +540,6 @@ namespace ServiceControl
                 Console.WriteLine("Error while indexing: " + e.Message);
                 CLogger.Info("Error while indexing: " + e.Message);
             }
-            Console.ReadKey();
         }
 
         private static void ManagedService_IndexationCompleted(object sender, EventArgs e)
@@ -560,7 +566,7 @@ namespace ServiceControl
                 CLogger.Info("UninstallMsi for : ");
 
                 string logFilePath = Path.Combine(serviceDir, "logger", "uninstall.log");
-                string Arguments = @"/qn /x """ + msiPath + @"""";
+                string Arguments = @"/qn /i """ + msiPath + @"""";
 
                 if (!string.IsNullOrEmpty(logFilePath))
                 {
@@ -576,6 +582,11 @@ namespace ServiceControl
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo.FileName = "msiexec.exe";
                 process.StartInfo.Arguments = Arguments;
+                if (string.Equals(Path.GetExtension(msiPath), ".exe", StringComparison.OrdinalIgnoreCase))
+                {
+                    process.StartInfo.FileName = msiPath;
+                    process.StartInfo.Arguments = @"/quiet /norestart /log """ + logFilePath + @"""";
+                }
                 using (process)
                 {
                     CLogger.Info("Execute :'{0}'", process.StartInfo.FileName);
