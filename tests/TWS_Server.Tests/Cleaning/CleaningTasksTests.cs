@@ -25,7 +25,7 @@ namespace TWS_Server.Tests
 
         private static CDocument Doc(string guid, int actionType, int daysOld, string mediaPath = null)
         {
-            var doc = new CDocument { Guid = guid, OwnerGuid = User, ActionType = actionType, CreateOn = DateTime.Now.AddDays(-daysOld), MediaFile = mediaPath == null ? null : new CMediaFile { Path = mediaPath } };
+            var doc = new CDocument { Guid = guid, OwnerGuid = User, ActionType = actionType, CreateOn = DateTime.Now.AddDays(-daysOld), MediaFile = mediaPath == null ? null : new CMediaFile { Path = mediaPath, State = EMailMessageState.Readed.ToString() } };
             CContext.Database.Save(doc);
             return doc;
         }
@@ -85,7 +85,7 @@ namespace TWS_Server.Tests
         [Fact]
         public void Mail_DeletesOldMailsBeyondToKeepWithTheirMediaFiles()
         {
-            Set("Cleaning.DaysToKeepMail", 10); Set("Cleaning.NbToKeepMail", 1);
+            Set("Cleaning.DaysToKeepMail", 10); Set("Cleaning.NbToKeepMail", 1); Set("Cleaning.MediaFileRemoveWithMail", true);
             string dir = Path.Combine(CContext.DataPath, "Media"); // paths are case-sensitive here
             Directory.CreateDirectory(dir);
             string File_(string name) { string f = Path.Combine(dir, name); File.WriteAllText(f, "x"); return f; }
@@ -100,6 +100,22 @@ namespace TWS_Server.Tests
             for (int i = 0; i < 50 && File.Exists(Path.Combine(dir, "mp4.jpg")); i++) Thread.Sleep(100);
             Assert.Equal(new[] { "kept.mp4", "png.png" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray());
             Assert.DoesNotContain("Error when delete media file", TestContext.ReadLog(Path.Combine(CContext.DataPath, "TWS_Server.log")));
+        }
+
+        [Fact]
+        public void Mail_WithoutMediaFileRemoval_DeletesOldMailsAndKeepsTheirMediaFiles()
+        {
+            Set("Cleaning.DaysToKeepMail", 10); Set("Cleaning.NbToKeepMail", 0);
+            string media = Path.Combine(CContext.DataPath, "Media", "old.mp4");
+            Directory.CreateDirectory(Path.GetDirectoryName(media));
+            File.WriteAllText(media, "x");
+            Doc("old", 5, 30, media);
+
+            new CClean_Mail().Clean();
+
+            Assert.Empty(Left<CDocument>());
+            Thread.Sleep(500);
+            Assert.True(File.Exists(media));
         }
 
         [Fact]

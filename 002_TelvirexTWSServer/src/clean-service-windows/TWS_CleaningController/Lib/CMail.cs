@@ -48,7 +48,7 @@ namespace Telvirex.TWS.Server.TWS_GenericServices.Lib
                         try
                         {
                             doc = del_fn.Where(x=>x.Guid==s).FirstOrDefault();
-                            if (doc != null && doc.MediaFile!=null && !string.IsNullOrEmpty(doc.MediaFile.Path))
+                            if (md_remove && doc != null && doc.MediaFile!=null && !string.IsNullOrEmpty(doc.MediaFile.Path))
                             {
                                 var ext = "";
                                 if (CTools.IsExtInFileName(doc.MediaFile.Path, ".jpg"))
