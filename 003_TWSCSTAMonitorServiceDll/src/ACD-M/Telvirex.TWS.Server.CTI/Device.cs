@@ -312,7 +312,7 @@ namespace Telvirex.TWS.Server.CTI
                 cco = getCco(secConnection);
             }
 
-            if (confController == base.m_Device)
+            if (confController == base.m_Device && secConnection != null)
             {
                 string ccoId = secConnection.m_connectionId;
 

@@ -105,6 +105,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (m_cstap2pdu, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (m_cstap2pdu, "PDUError[OUT]");
+						devError = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
 			}
@@ -135,6 +136,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (m_cstap3pdu, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (m_cstap3pdu, "PDUError[OUT]");
+						devError = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
 			}
@@ -176,6 +178,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (argument, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (argument, "PDUError[OUT]");
+						devError = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
 			}
@@ -205,6 +208,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (argument, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (argument, "PDUError[OUT]");
+						devError = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
 			}
@@ -339,6 +343,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (m_cstap1pdu, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (m_cstap1pdu, "PDUError[OUT]");
+						result = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
 			}
@@ -369,6 +374,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (m_cstap2pdu, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (m_cstap2pdu, "PDUError[OUT]");
+						result = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
                 m_genericApplication.m_genericMonitor.waitResponseEvent(m_currentInvId);
