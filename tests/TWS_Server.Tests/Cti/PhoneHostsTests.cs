@@ -66,7 +66,7 @@ namespace TWS_Server.Tests
                     JToken call = events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == "571")["genericCallEvent"][0]["m_Connections"][0];
                     Assert.Equal("d1", (string)call["m_connectionId"]);
 
-                    Callback(host + "clearedcall?device=571&ip=127.0.0.1:7002&callid=d1&local=571&remote=0699887766");
+                    Callback(host + "clearedcall?device=571&ip=127.0.0.1:7002&callid=d1&local=sip:571@127.0.0.1&remote=0699887766");
                     Assert.True(WaitFor(() => ((Device)CtiSeed.Monitor("domain-cti-android").Devices["571"]).p_genericConnections.Count == 0), "the call was not cleared");
                 }
             }

@@ -123,10 +123,10 @@ namespace Telvirex.TWS.Server.CTI
             split = telURI.Split(":".ToCharArray());
             if (split.Length > 1)
             {
-                string[] split1 = split[0].Split("@".ToCharArray());
+                string[] split1 = split[1].Split("@".ToCharArray());
                 if (split1.Length > 1)
                 {
-                    tel = split1[1];
+                    tel = split1[0];
                 }
                 else
                 {
@@ -143,6 +143,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
+                lock (m_httpDialogs)
                 foreach (CHTTPDialog cHTTPDialog in m_httpDialogs.Values)
                 {
                     if ((cHTTPDialog.ip == ip))
@@ -165,6 +166,7 @@ namespace Telvirex.TWS.Server.CTI
             try
             {
                 CHTTPDialog cHTTPDialog = null;
+                lock (m_httpDialogs)
                 if (!m_httpDialogs.ContainsKey(device))
                 {
                     ClTrace.WriteLine("onready: create new dialog for {0} with address {1}", device, ip);
@@ -201,6 +203,7 @@ namespace Telvirex.TWS.Server.CTI
             try
             {
                 CHTTPDialog cHTTPDialog = null;
+                lock (m_httpDialogs)
                 if (!m_httpDialogs.ContainsKey(device))
                 {
                     ClTrace.WriteLine("onready: create new dialog for {0} with address {1}", device, ip);
@@ -316,7 +319,7 @@ namespace Telvirex.TWS.Server.CTI
             {
                 string s = telFromTelURI(local);
                 string key = getConnectionKey(s, callid);
-                if (m_httpConnectionsByDevice.ContainsKey(key)) m_httpConnectionsByDevice.Remove(key);
+                lock (m_httpConnectionsByDevice) if (m_httpConnectionsByDevice.ContainsKey(key)) m_httpConnectionsByDevice.Remove(key);
                 updateHttpConnection(s, callid, remote, EHttpState.cleared);
                 CSTAp3XMLEd3.PDUS.EventPDU evt = new CSTAp3XMLEd3.PDUS.EventPDU();
                 evt.ConnectionClearedEvent.MonitorCrossRefID = s;
@@ -437,6 +440,7 @@ namespace Telvirex.TWS.Server.CTI
             ClTrace.WriteLine("offkook: device={0} ip={1} model={2} firmware={3}", device, ip, model, firmware);
 
             CHTTPDialog cHTTPDialog = null;
+            lock (m_httpDialogs)
             if (!m_httpDialogs.ContainsKey(device))
             {
                 ClTrace.WriteLine("offkook: create new ConnectionInfo for {0} with ip {1}", device, ip);
