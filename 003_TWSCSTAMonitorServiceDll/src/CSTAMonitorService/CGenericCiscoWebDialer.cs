@@ -20,7 +20,7 @@ namespace Telvirex.TWS.Server.CTI
 
         public CCiscoOpenCall(CProvider gp)
         {
-            if ( m_ciscoWebDialerService == null )
+            if ( m_ciscoWebDialerService == null || m_ConfigResponse == null )
             {
                 m_ciscoWebDialerService = new WebdialerSoap();
                 m_ciscoWebDialerService.Url = m_ciscoWebDialerService.Url.Replace("///", gp.m_pbxLink.Ip);
