@@ -80,7 +80,7 @@ namespace Telvirex.TWS.Server.CTI
                 if (!string.IsNullOrWhiteSpace(chName))
                 {
                     var data = chName.Split('/');
-                    return data[2];
+                    return data.Length > 2 ? data[2] : data[data.Length - 1];
                 }
                 return chName;
             }
