@@ -573,10 +573,10 @@ namespace  Telvirex.TWS.Server.CTI
                      // Send PDU
                      m_currentInvId = m_provider.SendPDU(m_cstap3pdu);
 
-
-                     m_genericApplication.m_genericMonitor.waitResponseEvent(m_currentInvId);
-
                  }
+
+
+                 m_genericApplication.m_genericMonitor.waitResponseEvent(m_currentInvId);
 
 
                  CRequestQueue voQueue = m_genericApplication.m_genericMonitor.findDeviceRequestObject(m_currentInvId) as CRequestQueue;
