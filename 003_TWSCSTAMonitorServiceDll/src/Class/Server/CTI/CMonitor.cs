@@ -459,10 +459,12 @@ namespace Telvirex.TWS.Server.CTI
                                 if (queryDeviceResult.Sequence_.HasExtensions() && queryDeviceResult.Sequence_.Extensions.Manufacturer != null)
                                 {
                                     int[] tmpParser = queryDeviceResult.Sequence_.Extensions.Manufacturer;
-                                    var data = queryDeviceResult.Sequence_.Extensions.Data.ByteArrayValue;
                                     byte privDataType = 2;
                                     if (queryDeviceResult.Sequence_.Extensions.Data != null)
+                                    {
+                                        var data = queryDeviceResult.Sequence_.Extensions.Data.ByteArrayValue;
                                         privDataType = data[data.Length - 1];
+                                    }
                                     if (tmpParser.Length == 7 && tmpParser[6] == 19 && privDataType == 0)
                                     {
                                         int numItems = queryDeviceResult.Sequence_.DeviceInformation.Forward.Count;
