@@ -287,11 +287,11 @@ namespace Telvirex.TWS.Server.CTI
 						else if (element.IsNewConnectionAndDeviceID())
 						{	
 							di = element.NewConnectionAndDeviceID.DeviceID;
-							if (m_CSTAConferenceConnectionIDs.ContainsKey(((CSTAp2V3.CSTA_device_identifiers.DeviceID)element.NewConnectionAndDeviceID.DeviceID).DialingNumber))
+							if (di.IsDialingNumber() && m_CSTAConferenceConnectionIDs.ContainsKey(((CSTAp2V3.CSTA_device_identifiers.DeviceID)element.NewConnectionAndDeviceID.DeviceID).DialingNumber))
 							{
 								m_CSTAConferenceConnectionIDs[((CSTAp2V3.CSTA_device_identifiers.DeviceID)element.NewConnectionAndDeviceID.DeviceID).DialingNumber] = element.NewConnectionAndDeviceID;
 							}
-							else
+							else if (di.IsDialingNumber())
 							{
 								m_CSTAConferenceConnectionIDs.Add(((CSTAp2V3.CSTA_device_identifiers.DeviceID)element.NewConnectionAndDeviceID.DeviceID).DialingNumber,element.NewConnectionAndDeviceID);
 							}
