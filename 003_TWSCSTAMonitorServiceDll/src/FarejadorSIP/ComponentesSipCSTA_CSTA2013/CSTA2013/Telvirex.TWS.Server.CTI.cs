@@ -295,6 +295,7 @@ namespace Telvirex.TWS.Server.CTI
 			{
 				networkClient = sipRegisterDialogByDevice.networkClient;
 			}
+			string invokeDevice = device;
 			device = CProviderText.InviteDevice;
 			CSipCSTADialog csipCSTADialog = new CSipCSTADialog();
 			csipCSTADialog.device = device;
@@ -348,7 +349,7 @@ namespace Telvirex.TWS.Server.CTI
 			{
 				printSipProviderMessage(sIPRequest.ToString(), CProviderText.SentLabel);
 			}
-			return getInvokeID(device, sIPRequest.getCSeqNumber());
+			return getInvokeID(invokeDevice, sIPRequest.getCSeqNumber());
 		}
 
 		public long SendSipReInvite(string device, string xmlCSTA)
