@@ -307,6 +307,8 @@ namespace Telvirex.TWS.Server.CTI
             ClTrace.WriteLine(LM.Trace, MT.DeviceStartDivertFromQueue, m_Device, szTo);
 
             CGenericConnection connection = this.getGenericConnection(szCco);
+            if (connection == null)
+                return EError.BadConnectionID;
             object cstaConnection = getCSTAConnectionID(connection.m_connectionId);
 
             string szCallId = null;
@@ -321,7 +323,11 @@ namespace Telvirex.TWS.Server.CTI
                 case EProcoleSubType.CstaPhase3:
                     szCallId = getConnectionIdToString((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)cstaConnection);
                     break;
+                case EProcoleSubType.XmlCstaEd3:
                 case EProcoleSubType.XmlCstaEd5:
+                case EProcoleSubType.XmlCstaEd5p3:
+                case EProcoleSubType.XmlCstaEd5p4:
+                case EProcoleSubType.XmlCstaEd5_2:
                     szCallId = ((CSTAp3XMLEd3.Ed3.ConnectionID)cstaConnection).Choice.Sequence.CallID;
                     break;
                 case EProcoleSubType.XmlCstaEd4:
