@@ -80,9 +80,9 @@ namespace Telvirex.TWS.Server.CTI
 
 
                 byte[] bytesPacket = Encoding.ASCII.GetBytes($"auth {StripLineBreaks(password)}\n\n");
-                conn1.BeginSend(bytesPacket);
-
                 responseMsg = MessageSourceObservable.Where(x => x.ContenType == "command/reply").FirstAsync().GetAwaiter();
+
+                conn1.BeginSend(bytesPacket);
 
 
 
@@ -94,16 +94,16 @@ namespace Telvirex.TWS.Server.CTI
 
 
                 bytesPacket = Encoding.ASCII.GetBytes($"event plain {MessageParser.ToUpperWithUnderscores(EventName.ChannelState.ToString())}\n\n");
-                conn1.BeginSend(bytesPacket);
                 responseMsg = MessageSourceObservable.Where(x => x.ContenType == "command/reply").FirstAsync().GetAwaiter();
+                conn1.BeginSend(bytesPacket);
                 var rezReplay = await responseMsg;
                 System.Console.WriteLine("RESPONSE:\n {0}", rezReplay.ToString());
 
 
 
                 bytesPacket = Encoding.ASCII.GetBytes($"filter Event-Calling-Context {StripLineBreaks(context)}\n\n");
-                conn1.BeginSend(bytesPacket);
                 responseMsg = MessageSourceObservable.Where(x => x.ContenType == "command/reply").FirstAsync().GetAwaiter();
+                conn1.BeginSend(bytesPacket);
                 var rezReplay1 = await responseMsg;
                 System.Console.WriteLine("RESPONSE:\n {0}", rezReplay1.ToString());
 
@@ -152,7 +152,7 @@ namespace Telvirex.TWS.Server.CTI
             try
             {
                 string strDevice = message.Device;
-                if (message.GetEventheader("Event-Calling-Context") == "DOWN")
+                if (message.GetEventheader("Original-Channel-Call-State") == "DOWN")
                 {
                     oPkg = new CSTAp3XMLEd3.PDUS.EventPDU();
 
