@@ -344,7 +344,7 @@ namespace Telvirex.TWS.Server.CTI
                     EvtPdu.EstablishedEvent.CalledDevice.Choice.DeviceIdentifier.Number = remote;
                 }
                 EvtPdu.EstablishedEvent.LastRedirectionDevice.Choice.NotKnown.Empty = null;
-                EvtPdu.EstablishedEvent.LocalConnectionInfo = (int)ELocalConnectionInfo.alerting;
+                EvtPdu.EstablishedEvent.LocalConnectionInfo = (int)ELocalConnectionInfo.connected;
                 EvtPdu.EstablishedEvent.Cause = (int)ETypeOfEventCause.newCall;
                 ProviderEventArgs eventArgs = new ProviderEventArgs(MyProvider.m_Id, MyProvider.m_pbxType, MyProvider.m_pbxLink.Ip, telFromTelURI(local), 0, EvtPdu);
 
@@ -406,7 +406,7 @@ namespace Telvirex.TWS.Server.CTI
                 EvtPdu.RetrievedEvent.RetrievedConnection.Choice.DeviceID.Number = number;
                 EvtPdu.RetrievedEvent.RetrievingDevice.Choice.DeviceIdentifier.TypeOfNumber = (int)ETypeOfLowerDeviceIdentifier.ATTPrivate;
                 EvtPdu.RetrievedEvent.RetrievingDevice.Choice.DeviceIdentifier.Number = number;
-                EvtPdu.RetrievedEvent.LocalConnectionInfo = (int)ELocalConnectionInfo.alerting;
+                EvtPdu.RetrievedEvent.LocalConnectionInfo = (int)ELocalConnectionInfo.connected;
                 EvtPdu.RetrievedEvent.Cause = (int)ETypeOfEventCause.newCall;
                 ProviderEventArgs eventArgs = new ProviderEventArgs(MyProvider.m_Id, MyProvider.m_pbxType, MyProvider.m_pbxLink.Ip, telFromTelURI(local), 0, EvtPdu);
 
