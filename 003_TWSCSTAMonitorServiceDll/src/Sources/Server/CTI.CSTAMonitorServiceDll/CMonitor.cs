@@ -626,6 +626,8 @@ namespace Telvirex.TWS.Server.CTI
 				{
 					CLogger.Debug( "ProcAudit()-Timer:{0}", m_AuditTimer );
 					Thread.Sleep( m_AuditTimer );
+					try
+					{
 
 					//pour chaque provider on envoi un message system status pour les protocoles concernes
 					foreach ( CGenericProvider provider in genericProvider.Values)
@@ -682,6 +684,15 @@ namespace Telvirex.TWS.Server.CTI
 							if ( error > 0 )
 								provider.m_SendAudit++;
 						}
+					}
+					}
+					catch ( ThreadAbortException )
+					{
+						throw;
+					}
+					catch ( Exception excIter )
+					{
+						CLogger.Error( excIter, true );
 					}
 				}
 			}
