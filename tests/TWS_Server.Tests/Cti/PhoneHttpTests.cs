@@ -49,13 +49,16 @@ namespace TWS_Server.Tests
                 Assert.True(WaitFor(() => (monitor.Devices["551"] as Device)?.m_CrossId == "551", 30), "551 not monitored");
                 using (var events = new JsonSocketClient(CContext.Ports[EPortsName.JSON.ToString()]))
                 {
-                    // a call from a phone that has not announced itself (offkook): the link does not know its device, nothing reaches it
+                    // a call from a phone that has not announced itself (offkook): the link takes the device from the call's local number
                     Callback("incommingcall?device=551&ip=127.0.0.9:1&callid=c0&local=551&remote=0611223344");
                     Assert.Contains("Could not found active dial", console.ToString());
+                    Assert.Equal((int)EConnectionState.Alerting, (int)Connection(events, "c0")["m_currentState"]);
+                    Callback("terminatedcall?device=551&ip=127.0.0.9:1&callid=c0&local=551&remote=0611223344");
+                    Assert.True(WaitFor(() => ((Device)monitor.Devices["551"]).p_genericConnections.Count == 0), "the call was not cleared");
 
                     Callback("offkook?device=551&ip=" + phoneIp + "&model=T46S&firmware=66.70");
                     Callback("incommingcall?device=551&ip=" + phoneIp + "&callid=c1&local=551&remote=0611223344");
-                    JToken alerting = events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == "551")["genericCallEvent"][0]["m_Connections"][0];
+                    JToken alerting = Connection(events, "c1");
                     Assert.Equal("c1", (string)alerting["m_connectionId"]);
                     Assert.Equal((int)EConnectionState.Alerting, (int)alerting["m_currentState"]);
 
@@ -77,6 +80,12 @@ namespace TWS_Server.Tests
                 console.Dispose();
                 phone.Close();
             }
+        }
+
+        private static JToken Connection(JsonSocketClient events, string callId)
+        {
+            return events.Next(m => (string)m["eventType"] == "CallEvent" && (string)m["objectName"] == "551"
+                && (string)m.SelectToken("genericCallEvent[0].m_Connections[0].m_connectionId") == callId)["genericCallEvent"][0]["m_Connections"][0];
         }
 
         private static void Callback(string query)

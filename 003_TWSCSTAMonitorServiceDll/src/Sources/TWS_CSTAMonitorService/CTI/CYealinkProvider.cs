@@ -186,7 +186,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("Could not found active dial");
                 }
-                deviceLine = dialog.device; 
+                if (dialog != null)
+                    deviceLine = dialog.device; 
                 CHTTPConnection http = updateHttpConnection(deviceLine, callid, remote, EHttpState.incomming);
 
                 CSTAp3XMLEd3.PDUS.EventPDU response = new CSTAp3XMLEd3.PDUS.EventPDU();
@@ -228,7 +229,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("Could not found active dial");
                 }
-                deviceLine = dialog.device; 
+                if (dialog != null)
+                    deviceLine = dialog.device; 
 
 
                 CHTTPConnection http = updateHttpConnection(deviceLine, callid, remote, EHttpState.outgoing);
@@ -287,7 +289,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("Could not found active dial");
                 }
-                deviceLine = dialog.device; 
+                if (dialog != null)
+                    deviceLine = dialog.device; 
 
 
                 string key = getConnectionKey(deviceLine, callid);
@@ -329,7 +332,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("Could not found active dial");
                 }
-                deviceLine = dialog.device; 
+                if (dialog != null)
+                    deviceLine = dialog.device; 
 
                 string key = getConnectionKey(deviceLine, callid);
                 if (dicHTTPConnections.ContainsKey(key) == true)
@@ -373,7 +377,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("Could not found active dial");
                 }
-                deviceLine = dialog.device; 
+                if (dialog != null)
+                    deviceLine = dialog.device; 
 
                 CHTTPConnection http = updateHttpConnection(deviceLine, callid,remote,EHttpState.established);
                 
@@ -382,7 +387,7 @@ namespace Telvirex.TWS.Server.CTI
                 response.EstablishedEvent.EstablishedConnection.Choice.Sequence.CallID = callid;
                 response.EstablishedEvent.EstablishedConnection.Choice.DeviceID.TypeOfNumber = TYPE_OF_NUMBER.locn;
                 response.EstablishedEvent.EstablishedConnection.Choice.DeviceID.Number = deviceLine;
-                if (direction == "outbound")
+                if (direction != "outbound")
                 {
                     response.EstablishedEvent.AnsweringDevice.Choice.DeviceIdentifier.TypeOfNumber = TYPE_OF_NUMBER.locn;
                     response.EstablishedEvent.AnsweringDevice.Choice.DeviceIdentifier.Number = deviceLine;
@@ -426,7 +431,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("Could not found active dial");
                 }
-                deviceLine = dialog.device; 
+                if (dialog != null)
+                    deviceLine = dialog.device; 
 
 
                 CHTTPConnection http = updateHttpConnection(deviceLine, callid, remote, EHttpState.hold);
@@ -462,7 +468,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("Could not found active dial");
                 }
-                deviceLine = dialog.device; 
+                if (dialog != null)
+                    deviceLine = dialog.device; 
 
                 CHTTPConnection http = updateHttpConnection(deviceLine, callid, remote, EHttpState.established);
 
