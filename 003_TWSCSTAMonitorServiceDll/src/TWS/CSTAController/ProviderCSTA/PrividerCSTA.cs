@@ -349,8 +349,9 @@ namespace Telvirex.TWS.Server.CTI
             {
                 try
                 {
-                    receivedBytes += socket.Receive(buffer, offset + receivedBytes,
+                    int read = socket.Receive(buffer, offset + receivedBytes,
                       size - receivedBytes, SocketFlags.None);
+                    receivedBytes += read;
                     if (receivedBytes < size)
                     {
                         TWS_Logger.ClTrace.WriteLine("CProvider::ReceivePdu: {0} - Fragmented datagram offset ({1}) difference of size({2})",
@@ -361,7 +362,7 @@ namespace Telvirex.TWS.Server.CTI
                         TWS_Logger.ClTrace.WriteLine("CProvider::ReceivePdu: {0} - No Fragmented datagram offset ({1})== size({2})",
                           m_domain.Name, receivedBytes, size);
                     }
-                    if (receivedBytes == 0)
+                    if (read == 0)
                     {
                         throw new SocketException(10058);
                     }
