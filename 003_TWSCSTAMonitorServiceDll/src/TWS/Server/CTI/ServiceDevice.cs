@@ -377,7 +377,7 @@ namespace Telvirex.TWS.Server.CTI
 
             if (this.m_Device == queue)
             {
-                connection.m_connectionDirection = TWS_Constants.EConnectionDirection.OUTBOUND;
+                connection.m_connectionDirection = TWS_Constants.EConnectionDirection.INBOUND;
                 this.updateConnectionInfo(ref connection, callingDevice, null);
 
                 if (lastRedirectionDevice != null && lastRedirectionDevice != string.Empty)
