@@ -144,6 +144,10 @@ namespace Telvirex.TWS.Server.CTI
                 OnEvent(eventArgs);
                 SendOk(sipRequest, networkClient);
             }
+            else
+            {
+                SendOk(sipRequest, networkClient);
+            }
         }
 
         public void OnReceiveSipMessage(SIPMessage sipMessage, object networkClient)
