@@ -182,7 +182,10 @@ namespace Telvirex.TWS.Server.CTI
         {
             if (networkConnection == null)
                 return;
-            var end = (networkConnection as System.Net.Sockets.TcpClient).Client.RemoteEndPoint;
+            if (networkConnection is System.Net.Sockets.TcpClient)
+            {
+                var end = (networkConnection as System.Net.Sockets.TcpClient).Client.RemoteEndPoint;
+            }
 
             var sipDialog = getSipRegisterDialogByDevice(device);
             if (sipDialog == null)
@@ -196,6 +199,12 @@ namespace Telvirex.TWS.Server.CTI
 
             // Get the original INVITE dialog
             var originalSipDialog = getSipDialogByDevice(device);
+            if (originalSipDialog == null)
+            {
+                TWS_Logger.ClTrace.WriteLine("Device : {0} cannot receive any events.", device);
+
+                return;
+            }
 
             // build our re-invite request
             var sipReq = new SIPRequest();
