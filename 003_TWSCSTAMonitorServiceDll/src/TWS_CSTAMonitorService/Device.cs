@@ -226,9 +226,9 @@ namespace Telvirex.TWS.Server.CTI
             {
                 foreach (CGenericCCo _cco in p_genericCCos.Values)
                 {
-                    for (int i = 0; i < _cco.m_Connections.Length; i++)
+                    for (int i = 0; i < _cco.m_Connections?.Length; i++)
                     {
-                        if (_cco.m_Connections[i].m_connectionId == ccoId)
+                        if (_cco.m_Connections[i] != null && _cco.m_Connections[i].m_connectionId == ccoId)
                         {
                             cco = _cco;
                         }
@@ -571,7 +571,7 @@ namespace Telvirex.TWS.Server.CTI
                cco.m_Connections.Length == 2 && cco.m_Connections[1] != null ? cco.m_Connections[1].m_connectionId : "null");
 
             
-            cco.m_Connections = new CGenericConnection[cco.m_Connections.Length - 1];
+            cco.m_Connections = Array.FindAll(cco.m_Connections, c => c == null || c.m_connectionId != connectionId);
         }
 
         private string newCorrelatorData()
