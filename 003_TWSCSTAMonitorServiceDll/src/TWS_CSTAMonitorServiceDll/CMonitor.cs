@@ -81,11 +81,11 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 else if (m_pdu.IsSetForwardingResponse())
                 {
-                    GetForwardingResponse getForwardingResponse = m_pdu.GetForwardingResponse;
+                    GetForwardingResponse getForwardingResponse = m_pdu.IsGetForwardingResponse() ? m_pdu.GetForwardingResponse : null;
                     device2 = Devices[device] as Device;
                     var forwardInfoT = new CForwardInfo();
                     int num;
-                    if (device2 != null)
+                    if (device2 != null && getForwardingResponse != null)
                     {
                         num = (int)getForwardingResponse.ForwardingList.Length;
                         forwardInfoT.Count = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list.Count;
@@ -137,7 +137,7 @@ namespace Telvirex.TWS.Server.CTI
                             }
                         }
                     }
-                    if (device2 != null)
+                    if (device2 != null && getForwardingResponse != null)
                     {
                         device2.m_forwardInfo = forwardInfoT;
                     }
@@ -280,28 +280,28 @@ namespace Telvirex.TWS.Server.CTI
                         {
                             switch (((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardingType)
                             {
-                                case 2L:
+                                case 9L:
                                     forwardInfoT.NoAns = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
-                                case 6L:
+                                case 10L:
                                     forwardInfoT.NoAnsExt = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
-                                case 5L:
+                                case 11L:
                                     forwardInfoT.NoAnsInt = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
-                                case 1L:
+                                case 0L:
                                     forwardInfoT.Busy = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
-                                case 4L:
+                                case 1L:
                                     forwardInfoT.BusyExt = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
-                                case 3L:
+                                case 2L:
                                     forwardInfoT.BusyInt = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
-                                case 0L:
+                                case 8L:
                                     forwardInfoT.Imm = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
-                                case 8L:
+                                case 6L:
                                     forwardInfoT.ImmExt = ((ForwardList)getForwardingResponse.ForwardingList).ForwardListItem_list[i].ForwardDN.Number;
                                     continue;
                                 case 7L:
