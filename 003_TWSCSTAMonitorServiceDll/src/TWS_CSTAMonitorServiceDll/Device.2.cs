@@ -632,9 +632,9 @@ namespace Telvirex.TWS.Server.CTI
                       "uri=sip:%TELNUMBER%@%IPADDRESS%&" +
                       "cmd=action&" +
                       "device=%TELNUMBER%&" +
-                      "customCmd=HandOff&" +
+                      "customCmd=HandDown&" +
                       "id=1&" +
-                      "key=1";
+                      "key=0";
 
                     httpMessage = httpMessage.Replace("%USER%", (m_provider as CProvider).m_pbxLink.Username);
                     httpMessage = httpMessage.Replace("%PASSWORD%", (m_provider as CProvider).m_pbxLink.Password);
