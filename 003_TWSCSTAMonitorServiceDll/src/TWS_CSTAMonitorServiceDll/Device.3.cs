@@ -372,6 +372,8 @@ namespace Telvirex.TWS.Server.CTI
             {
     ClTrace.WriteLine("CSTAp3ClearConnectionActive+Retrieve sur {0}", m_Device);
 
+                if (activeConnection != null)
+                {
                 var input_CSTAp3 = new CSTAp3V3.CSTA_clear_connection.ClearConnectionArgument();
                 ((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)input_CSTAp3.ConnectionToBeCleared).SetValue(activeConnection);
                 
@@ -388,6 +390,7 @@ namespace Telvirex.TWS.Server.CTI
                     }
                 }
                 m_genericApplication.m_genericMonitor.waitResponseEvent(m_currentInvId);
+                }
 
     ClTrace.WriteLine("CSTAp3RetrieveCall sur {0}", m_Device);
                 var retrieve_CSTAp3 = new CSTAp3V3.CSTA_retrieve_call.RetrieveCallArgument();
