@@ -160,7 +160,7 @@ namespace Telvirex.TWS.Server.CTI
         private long CSTAp3QueryDevice(Int16 intFeature)
         {
             bool isMonitoredByServer = (m_CDevice != null && m_CDevice.SipConfiguration != null && m_CDevice.SipConfiguration.IsMonitoredByServer);
-            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100703, m_Device, intFeature, m_LastError.ToString(), m_DeviceType.ToString(), isMonitoredByServer ? TWS_Constants.Constants.MSG202048 : TWS_Constants.Constants.MSG202047, m_pbxType, m_CDevice.Protocole);
+            TWS_Logger.ClTrace.WriteLine(TWS_Constants.Constants.MSG100703, m_Device, intFeature, m_LastError.ToString(), m_DeviceType.ToString(), isMonitoredByServer ? TWS_Constants.Constants.MSG202048 : TWS_Constants.Constants.MSG202047, m_pbxType, m_CDevice?.Protocole);
 
             CSTAp3QueryDeviceAll(intFeature);
 
@@ -498,7 +498,6 @@ namespace Telvirex.TWS.Server.CTI
                     m_currentInvId = m_provider.getNextInvId();
                     this.m_genericApplication.m_genericMonitor.addDeviceRequest(m_currentInvId, this);
                     m_currentInvId = m_provider.SendPDU(m_cstap2pdu);
-                    m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
 
                     DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100375);
 
@@ -507,6 +506,7 @@ namespace Telvirex.TWS.Server.CTI
                         DevicePrintPdu(m_cstap2pdu, TWS_Constants.Constants.MSG100734);
                     }
                 }
+                m_genericApplication.m_genericMonitor.waitResponseEvent((long)m_currentInvId);
 
                 MergeForwardInfo(this.m_ForwardInfo, ref cur);
 
