@@ -207,11 +207,11 @@ namespace Telvirex.TWS.Server.CTI
 						
 						if (version < 71)
 						{
-							sPhoneOrder = "POST /ipp/$0/ HTTP/1.1\r\nContent-Length: 10\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
+							sPhoneOrder = "POST /ipp/$0/ HTTP/1.1\r\nContent-Length: 12\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
 						}
 						else
 						{
-							sPhoneOrder = "POST /application/ecmhmi/page_ip.htm HTTP/1.1\r\nContent-Length: 10\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
+							sPhoneOrder = "POST /application/ecmhmi/page_ip.htm HTTP/1.1\r\nContent-Length: 12\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
 						}
 						if (((CProvider)m_provider).m_httpDirectRoot)
 						{
@@ -245,11 +245,11 @@ namespace Telvirex.TWS.Server.CTI
 						string sPhoneOrder;
 						if (version < 71)
 						{
-							sPhoneOrder = "POST /ipp/$0/ HTTP/1.1\r\nContent-Length: 10\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
+							sPhoneOrder = "POST /ipp/$0/ HTTP/1.1\r\nContent-Length: 12\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
 						}
 						else
 						{
-							sPhoneOrder = "POST /application/ecmhmi/page_ip.htm HTTP/1.1\r\nContent-Length: 10\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
+							sPhoneOrder = "POST /application/ecmhmi/page_ip.htm HTTP/1.1\r\nContent-Length: 12\r\nAuthorization: Basic $1\r\nHost: $3\r\nDetect-Actsw-Status: 1\r\nContent-Type: application/x-www-form-urlencoded\nAccept: */*\r\nAccept-Language: zh-CN\r\nUA-CPU: x86\r\nAccept-Encoding: gzip, deflate\r\nUser-Agent: Microsoft-CryptoAPI/6.1\r\nConnection: Keep-Alive\r\n\r\nDialB2BReqCs";
 						}
 						if (((CProvider)m_provider).m_httpDirectRoot)
 						{
