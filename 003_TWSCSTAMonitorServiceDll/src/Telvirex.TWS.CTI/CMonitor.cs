@@ -253,7 +253,7 @@ namespace Telvirex.TWS.Server.CTI
 
             if (hex)
             {
-                return ToHex(System.Text.Encoding.Default.GetString(result)).ToLower();
+                return BitConverter.ToString(result).ToLower().Replace(StringTable.Get(1888), "");
             }
             else
             {
