@@ -75,6 +75,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (m_cstap1pdu, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (m_cstap1pdu, "PDUError[OUT]");
+						devError = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
 			}
@@ -272,7 +273,9 @@ namespace Telvirex.TWS.Server.CTI
 					case TWS_Constants.EProcoleSubType.CSTAp1:
 						if (m_pbxType == TWS_Constants.EPbxType.SamsungPbx) {
 							result = HoldCallActive ();
-							result = CSTAp1MakeCall (szTo);
+							if (result == TWS_Constants.EError.None) {
+								result = CSTAp1MakeCall (szTo);
+							}
 						} else {
 							result = CSTAp1ConsultationCall (connection, szTo);
 						}
@@ -420,6 +423,7 @@ namespace Telvirex.TWS.Server.CTI
 					DevicePrintPdu (m_cstap3pdu, "PDU[OUT]");
 					if (m_currentInvId == -1) {
 						DevicePrintPdu (m_cstap3pdu, "PDUError[OUT]");
+						result = TWS_Constants.EError.ctidErrorOnSendMessage;
 					}
 				}
 			}
