@@ -82,7 +82,7 @@ namespace Telvirex.TWS.Server.CTI
             else if (newConnections.IsCallinformation() && (newConnections.Callinformation).Count > 0) newCall = ((CSTAp1V3.CSTA_call_connection_identifiers.ConnectionID)(newConnections.Callinformation[0].Endpoint)).call();
             foreach (object o in this.m_CSTAConnectionIDs.Values)
             {
-                if (((CSTAp1V3.CSTA_call_connection_identifiers.ConnectionID)o).call().Equals(oldConnectionID.call()))
+                if (newCall != null && ((CSTAp1V3.CSTA_call_connection_identifiers.ConnectionID)o).call().Equals(oldConnectionID.call()))
                 {
                     ((CSTAp1V3.CSTA_call_connection_identifiers.ConnectionID)o).Call = newCall.ByteArrayValue;
                     TWS_Logger.ClTrace.WriteLine(cRes.Resources.getResourceString(266), this.m_Device, oldConnectionID.call().HexStringValue, ((CSTAp1V3.CSTA_call_connection_identifiers.ConnectionID)o).call().HexStringValue);
@@ -104,7 +104,7 @@ namespace Telvirex.TWS.Server.CTI
                 else if (connexion.IsAllInformation() && connexion.AllInformation.NewConnection.HasCall()) newCall = connexion.AllInformation.NewConnection.call();
                 foreach (object o in this.m_CSTAConnectionIDs.Values)
                 {
-                    if (((CSTAp2V3.CSTA_call_connection_identifiers.ConnectionID)o).call().Equals(oldConnectionID.call()))
+                    if (newCall != null && ((CSTAp2V3.CSTA_call_connection_identifiers.ConnectionID)o).call().Equals(oldConnectionID.call()))
                     {
                         ((CSTAp2V3.CSTA_call_connection_identifiers.ConnectionID)o).Call = newCall.ByteArrayValue;
                         TWS_Logger.ClTrace.WriteLine(cRes.Resources.getResourceString(266), this.m_Device, oldConnectionID.call().HexStringValue, ((CSTAp2V3.CSTA_call_connection_identifiers.ConnectionID)o).call().HexStringValue);
@@ -127,7 +127,7 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     if (((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)o).IsCallID())
                     {
-                        if (((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)o).callID().Equals(oldConnectionID.callID()))
+                        if (newCall != null && ((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)o).callID().Equals(oldConnectionID.callID()))
                         {
                             ((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)o).CallID = newCall.ByteArrayValue;
                             TWS_Logger.ClTrace.WriteLine(cRes.Resources.getResourceString(266), this.m_Device, oldConnectionID.callID().HexStringValue, ((CSTAp3V3.CSTA_call_connection_identifiers.ConnectionID)o).callID().HexStringValue);
@@ -178,7 +178,8 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     if (((CSTAp3XMLEd4.Ed4.ConnectionID)o).Choice.Sequence.CallID != null && ((CSTAp3XMLEd4.Ed4.ConnectionID)o).Choice.Sequence.CallID.Equals(oldConnectionID.Choice.Sequence.CallID))
                     {
-                        ((CSTAp3XMLEd4.Ed4.ConnectionID)o).Choice.Sequence.CallID = newCall;
+                        if (String.IsNullOrWhiteSpace(newCall)) ((CSTAp3XMLEd4.Ed4.ConnectionID)o).Choice.Sequence.CallID = oldConnectionID.Choice.Sequence.CallID;
+                        else ((CSTAp3XMLEd4.Ed4.ConnectionID)o).Choice.Sequence.CallID = newCall;
                         TWS_Logger.ClTrace.WriteLine(cRes.Resources.getResourceString(266), this.m_Device, oldConnectionID.Choice.Sequence.CallID, ((CSTAp3XMLEd4.Ed4.ConnectionID)o).Choice.Sequence.CallID);
 
                     }
