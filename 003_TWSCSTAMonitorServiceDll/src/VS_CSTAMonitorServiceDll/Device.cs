@@ -298,19 +298,19 @@ namespace Telvirex.TWS.Server.CTI
             string telUri = number;
             if (m_pbxType == EPbxType.EPBX_ALCATELTSAPI)
             {
-                telUri = "tel:+" + m_Device + ";context=" + phoneContext;
+                telUri = "tel:+" + number + ";context=" + phoneContext;
             }
             else if (m_pbxType == EPbxType.EPBX_OXESIPTSAPI)
             {
-                telUri = m_Device + "@" + m_provider.m_sipDomain;
+                telUri = number + "@" + m_provider.m_sipDomain;
             }
             else if (m_pbxType == EPbxType.EPBX_SIPTSAPI)
             {
                 if (String.IsNullOrWhiteSpace(m_provider.m_sipDomain))
                 {
-                    if (String.IsNullOrWhiteSpace(m_ctiAccount))
+                    if (String.IsNullOrWhiteSpace(m_ctiAccount) || number != m_Device)
                     {
-                        telUri = "tel:" + m_Device + "@" + m_pbxDomain;
+                        telUri = "tel:" + number + "@" + m_pbxDomain;
                     }
                     else
                     {
@@ -319,7 +319,7 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 else
                 {
-                    telUri = "tel:" + m_Device + "@" + m_provider.m_sipDomain;
+                    telUri = "tel:" + number + "@" + m_provider.m_sipDomain;
                 }
             }
 
