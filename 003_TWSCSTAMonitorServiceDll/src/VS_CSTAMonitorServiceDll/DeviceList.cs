@@ -106,6 +106,8 @@ namespace Telvirex.TWS.Server.CTI
         {
             Hashtable providerCrossIds = null;
 
+            lock (this)
+            {
             if (!this.providersCrossIds.ContainsKey(providerid))
             {
                 providerCrossIds = new Hashtable();
@@ -134,6 +136,7 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     providerCrossIds.Add(szCrossId, device);
                 }
+            }
             }
         }
 
