@@ -609,7 +609,11 @@ namespace Telvirex.TWS.Server.CTI
                 {
                     ClTrace.WriteLine("SendPduThread wait to send PDU requestQueue.Count {0} intTest {1}", requestQueue.Count, nReqSend);
 
-                    QueuedRequest request = requestQueue.Dequeue() as QueuedRequest;
+                    QueuedRequest request;
+                    lock (requestQueue.SyncRoot)
+                    {
+                        request = requestQueue.Dequeue() as QueuedRequest;
+                    }
 
 
                     //nbReqProvider is to close ti the pbx request limit
@@ -660,7 +664,10 @@ namespace Telvirex.TWS.Server.CTI
         {
 
             QueuedRequest request = new QueuedRequest(ref pduEnc);
-            requestQueue.Enqueue(request);
+            lock (requestQueue.SyncRoot)
+            {
+                requestQueue.Enqueue(request);
+            }
 
             threadSendPduEvt.Set();
 
