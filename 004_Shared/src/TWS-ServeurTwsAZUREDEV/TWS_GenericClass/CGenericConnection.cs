@@ -45,8 +45,9 @@ namespace Telvirex.TWS.GenericClass
                         var currentDbContact = genericConnexion.p_genericSpeakers != null && genericConnexion.p_genericSpeakers.Length > 0
                             ? genericConnexion.p_genericSpeakers[0] as CContact
                             : null;
-                        CContext.Controllers.Contacts.Resolve(ref currentDbContact,
-                            genericConnexion.p_genericSpeakers[0].m_publicUserNumber, genericConnexion.m_userGuid, genericConnexion.m_domainGuid);
+                        if (genericConnexion.p_genericSpeakers != null && genericConnexion.p_genericSpeakers.Length > 0)
+                            CContext.Controllers.Contacts.Resolve(ref currentDbContact,
+                                genericConnexion.p_genericSpeakers[0].m_publicUserNumber, genericConnexion.m_userGuid, genericConnexion.m_domainGuid);
 
                         if (currentDbContact is not null && currentDbContact.PersonGuid == null)
                         {
