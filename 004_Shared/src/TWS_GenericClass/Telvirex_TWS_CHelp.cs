@@ -24,7 +24,7 @@ public class CHelp {
 		              bool found = false;
 		              if (c.Phones != null) {
 		                foreach (var item in c.Phones) {
-		                  if (item.RedList == $"{true}" && item.RawValue.Trim("+33".ToCharArray()) == conn.m_deviceNumber) {
+		                  if (item.RedList == $"{true}" && (item.RawValue.StartsWith("+33") ? item.RawValue.Substring(3) : item.RawValue) == conn.m_deviceNumber) {
 		                    found = item.RedList == $"{true}";
 		                    if (found) {
 		                      CLogger.Info("Found contact ({0}) for user {1} with FLName: {2},{3}", conn.m_deviceNumber, conn.m_userGuid, string.IsNullOrEmpty(c.Firstname) ? "" : c.Firstname, string.IsNullOrEmpty(c.Lastname) ? "" : c.Lastname);
