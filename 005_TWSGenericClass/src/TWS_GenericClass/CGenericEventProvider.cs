@@ -65,18 +65,26 @@ namespace Telvirex.TWS.GenericClass
         private void Send(string json)
         {
             byte[] message = Encoding.UTF8.GetBytes(json).Concat(CDelimiter.STATICDELIMITER).ToArray();
+            Socket[] clients;
             lock (m_clients)
             {
-                foreach (var client in m_clients.ToArray())
+                clients = m_clients.ToArray();
+            }
+            foreach (var client in clients)
+            {
+                try
                 {
-                    try
+                    lock (client)
                     {
                         client.Send(message);
                     }
-                    catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+                }
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+                {
+                    // the client has gone
+                    client.Close();
+                    lock (m_clients)
                     {
-                        // the client has gone
-                        client.Close();
                         m_clients.Remove(client);
                     }
                 }
