@@ -56,7 +56,7 @@ namespace TWS_Manager.Manager.libs
                             }
                             catch (Exception)
                             {
-                                propertyInfo.SetValue(CParameters.Instance, Convert.ChangeType(type.GetDefaultValue(), type)); 
+                                propertyInfo.SetValue(CParameters.Instance, Activator.CreateInstance(propertyInfo.PropertyType, miniParameter, type.GetDefaultValue()));
                                 CLogger.Warn(string.Format("Set Parameter {0} : Cast Error - set default value = {1}", miniParameter.Name, propertyInfo.PropertyType.GetDefaultValue()));
                             }
                         }
