@@ -83,7 +83,7 @@ namespace TWS_Manager.Manager.libs
             {
                 Thread.Sleep(2000);
                 String[] cc = IdS.Split(";".ToCharArray());
-                lock (this[cc[0]])
+                lock (locker)
                 {
                     this[cc[0]].Remove(cc[1]);
                     CLogger.Debug("Removed - {0}:: {1}", cc[0], cc[1]);
@@ -155,7 +155,7 @@ namespace TWS_Manager.Manager.libs
             {
                 Thread.Sleep(20000);
                 String[] cc = IdS.Split(";".ToCharArray());
-                lock (this[cc[0]])
+                lock (locker)
                 {
                     if (this[cc[0]] == cc[1])
                     {
