@@ -349,10 +349,6 @@ namespace RalvaNex
                             lock (GetProfileLock())
                             {
                                 rules.ProfileActive = oldActiveProfile;
-                                if (rules.Count > 0)
-                                {
-                                    rules.ToList().ForEach(r => r.NewActivation = ERuleActivationState.Desactivated);
-                                }
                                 CResult<CProfile> resultResultprod = CContext.Controllers.User.SetActiveProfile(guidUser, guidProfile);
                                 isDatabaseProfileChanged = true;
                                 //we set to true because we don't know if the procedure fail, tester resultResultprod should give a better result
@@ -361,6 +357,7 @@ namespace RalvaNex
                                     rules.ProfileActive = resultResultprod.Result;
                                     if (rules.Count > 0)
                                     {
+                                        rules.ToList().ForEach(r => r.NewActivation = ERuleActivationState.Desactivated);
                                         //Setting each activated rules that are in the profile to activated
                                         if (resultResultprod.Result.RulesGuids != null && resultResultprod.Result.RulesGuids.Count > 0)
                                         {
@@ -373,8 +370,12 @@ namespace RalvaNex
                                             }
                                         }
                                     }
+                                    SaveRulesActivation(rules, guidUser);
                                 }
-                                SaveRulesActivation(rules, guidUser);
+                                else
+                                {
+                                    result.ErrorMessage = resultResultprod.ErrorMessage ?? EError.Error_saving_rules.ToString();
+                                }
                             }
                             TryToSaveAProfile(CTwsApplicationsGuids.CAL, guidProfile, guidUser, true);
                             rules.KeepRulesInCacheWhileAdminUpdateOrMultiUpdates = false;
