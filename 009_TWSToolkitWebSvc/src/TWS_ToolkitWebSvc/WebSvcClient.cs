@@ -589,7 +589,7 @@ namespace TWS_ToolkitWebSvc {
         /// <param name="fwdToSet"></param>
         /// <returns></returns>
         [OperationContract]
-        [WebInvoke(Method = "POST")]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest)]
         CForwardInfo TWS_SetAllForwards(string tokenGuid, string userGuid, CForwardInfo fwdToDelete, CForwardInfo fwdToSet);
 
         [WebInvoke(Method = "GET")]
