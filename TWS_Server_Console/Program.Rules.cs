@@ -17,7 +17,7 @@ namespace TWS_Server_Console
         {
             if (s_rulesChannel != null) return;
             int port = CContext.Ports["Rules"];
-            s_rulesChannel = new TcpChannel(new Hashtable { ["name"] = "Rules", ["port"] = port }, null, null);
+            s_rulesChannel = new TcpChannel(new Hashtable { ["name"] = "Rules", ["port"] = port, ["bindTo"] = "127.0.0.1" }, null, null);
             ChannelServices.RegisterChannel(s_rulesChannel, false);
             RemotingServices.Marshal(CContext.Controllers.Rules, "RulesController");
             CLogger.Info("Rules controller published: tcp://localhost:{0}/RulesController", port);
