@@ -28,7 +28,7 @@ namespace TWS_Server_Console
             new Thread(s_securityManager.Start) { IsBackground = true, Name = "CSecurityManagerSvc" }.Start();
 
             int port = CContext.Ports["Security"];
-            s_securityChannel = new TcpChannel(new Hashtable { ["name"] = "Security", ["port"] = port }, null, null);
+            s_securityChannel = new TcpChannel(new Hashtable { ["name"] = "Security", ["port"] = port, ["bindTo"] = "127.0.0.1" }, null, null);
             ChannelServices.RegisterChannel(s_securityChannel, false);
             if (!s_securityControllerRegistered)
             {
