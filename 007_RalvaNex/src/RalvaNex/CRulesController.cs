@@ -437,7 +437,11 @@ namespace RalvaNex
             CResult<CProfile> result = new CResult<CProfile>();
             try
             {
-                result = CContext.Controllers.User.SaveProfile(guidUser, profile);
+                string ownerGuid = CContext.Database.Queryable<CProfile>().FirstOrDefault(recordToSelect => recordToSelect.Guid == profile.Guid)?.UserGuid ?? profile.UserGuid;
+                if (!string.IsNullOrEmpty(ownerGuid) && ownerGuid != guidUser && !IsAuthorizedForPhoneQueue(guidUser, ownerGuid, true))
+                    result.ErrorMessage = "This profile isn't yours.";
+                else
+                    result = CContext.Controllers.User.SaveProfile(guidUser, profile);
                 if(result.Result != null)
                 {
                     result = GetUserRules(CTwsApplicationsGuids.CAL, result.Result?.Guid, guidUser);

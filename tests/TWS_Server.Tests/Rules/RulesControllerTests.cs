@@ -39,6 +39,8 @@ namespace TWS_Server.Tests
             Assert.True(saved.Ok, saved.ErrorMessage);
             var profiles = rules.GetProfiles(user).Result;
             Assert.Equal(2, profiles.Length);
+            Assert.False(rules.SaveProfile(NewGuid(), new CProfile { Guid = saved.Result.Guid, OutNumber = "0700" }).Ok);
+            Assert.Equal("0600", rules.GetProfiles(user).Result.Single(p => p.Guid == saved.Result.Guid).OutNumber);
             string defaultGuid = profiles.Single(p => p.IsDefault).Guid;
             Assert.Equal(defaultGuid, rules.GetActiveProfile(user).Result.Guid);
 
