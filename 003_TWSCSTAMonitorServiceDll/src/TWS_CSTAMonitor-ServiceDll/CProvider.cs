@@ -123,12 +123,12 @@ namespace Telvirex.TWS.Server.CTI
                 CSipCSTADialog oldSipCstaDialog = getSipRegisterDialogByDevice(cSipCstaDialog.device);
                 if (oldSipCstaDialog != null)
                 {
-                    if (tR2ZKbnXE9.ContainsKey(oldSipCstaDialog.callId))
+                    if (m_sipRegisterDialogs.ContainsKey(oldSipCstaDialog.callId))
                     {
-                        tR2ZKbnXE9.TryRemove(oldSipCstaDialog.callId, out oldSipCstaDialog);
+                        m_sipRegisterDialogs.TryRemove(oldSipCstaDialog.callId, out oldSipCstaDialog);
                     }
                 }
-                tR2ZKbnXE9.TryAdd(callId, cSipCstaDialog);
+                m_sipRegisterDialogs.TryAdd(callId, cSipCstaDialog);
 
 
                 BackInServiceEvent tBackInServiceEvent = new BackInServiceEvent();
@@ -136,8 +136,8 @@ namespace Telvirex.TWS.Server.CTI
                 tBackInServiceEvent.Cause = 3;
                 tBackInServiceEvent.MonitorCrossRefID = string.Empty;
 
-                hJyOdJEY3d.Encode(tBackInServiceEvent);
-                byte[] encBytes = hJyOdJEY3d.Data;
+                m_xmlEd3Encoder.Encode(tBackInServiceEvent);
+                byte[] encBytes = m_xmlEd3Encoder.Data;
 
                 long invokeID = getInvokeID(cSipCstaDialog.device, sipMessage.getCSeqNumber());
                 ProviderEventArgs eventArgs = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, cSipCstaDialog.device, invokeID, encBytes, encBytes.Length);
@@ -154,7 +154,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                if (ksIOu3iQWe)
+                if (bSipParserTrace)
                 {
                     printSipProviderMessage(sipMessage.ToString(), "  ##### RECEIVE");
                 }
@@ -197,14 +197,14 @@ namespace Telvirex.TWS.Server.CTI
                             tOutOfServiceEvent.Cause = 57;
                             tOutOfServiceEvent.MonitorCrossRefID = sipDialog.device;
 
-                            hJyOdJEY3d.Encode(tOutOfServiceEvent);
-                            byte[] encBytes = hJyOdJEY3d.Data;
+                            m_xmlEd3Encoder.Encode(tOutOfServiceEvent);
+                            byte[] encBytes = m_xmlEd3Encoder.Data;
 
                             long invokeID = getInvokeID(sipDialog.device, sipRequest.getCSeqNumber());
                             ProviderEventArgs eventArgs = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sipDialog.device, invokeID, encBytes, encBytes.Length);
                             OnEvent(eventArgs);
 
-                            J5QOXV4cef.Remove(sipDialog.callId);
+                            m_sipCstaDialogs.Remove(sipDialog.callId);
                         }
                     }
                 }
@@ -247,17 +247,17 @@ namespace Telvirex.TWS.Server.CTI
                         else if (cseqMethod == "REGISTER")
                         {
                             string strExpires = sipResponse.getExpires().getValue();
-                            poSZcqpxeg = Convert.ToInt32(strExpires) * 1000 - (10 * 1000);
+                            m_sipRegisterRefreshPeriod = Convert.ToInt32(strExpires) * 1000 - (10 * 1000);
 
                             SIPHeader minExpiresHeader = sipResponse.getHeader("min-expires");
                             if (minExpiresHeader != null)
                             {
-                                s2pZMCNEiL = minExpiresHeader.getValue();
+                                m_sipGruu = minExpiresHeader.getValue();
                             }
                         }
                         else if (cseqMethod == "UNREGISTER")
                         {
-                            J5QOXV4cef.Remove(sipDialog.callId);
+                            m_sipCstaDialogs.Remove(sipDialog.callId);
                         }
                     }
                     else if (sipResponse.getStatusCode() == 423)
@@ -265,7 +265,7 @@ namespace Telvirex.TWS.Server.CTI
                         if (cseqMethod == "REGISTER")
                         {
                             string strExpires = sipResponse.getMinExpires().getValue();
-                            poSZcqpxeg = Convert.ToInt32(strExpires) * 1000 - (10 * 1000);
+                            m_sipRegisterRefreshPeriod = Convert.ToInt32(strExpires) * 1000 - (10 * 1000);
                         }
                     }
                     else if (sipResponse.getStatusCode() == 481)
@@ -277,14 +277,14 @@ namespace Telvirex.TWS.Server.CTI
                             tOutOfServiceEvent.Cause = 57;
                             tOutOfServiceEvent.MonitorCrossRefID = sipDialog.device;
 
-                            hJyOdJEY3d.Encode(tOutOfServiceEvent);
-                            byte[] encBytes = hJyOdJEY3d.Data;
+                            m_xmlEd3Encoder.Encode(tOutOfServiceEvent);
+                            byte[] encBytes = m_xmlEd3Encoder.Data;
 
                             long invokeID = getInvokeID(sipDialog.device, sipResponse.getCSeqNumber());
                             ProviderEventArgs eventArgs = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sipDialog.device, invokeID, encBytes, encBytes.Length);
                             OnEvent(eventArgs);
 
-                            J5QOXV4cef.Remove(sipDialog.callId);
+                            m_sipCstaDialogs.Remove(sipDialog.callId);
                         }
                     }   
                     else if (sipResponse.getStatusCode() == 404)
@@ -296,14 +296,14 @@ namespace Telvirex.TWS.Server.CTI
                             tOutOfServiceEvent.Cause = 99;
                             tOutOfServiceEvent.MonitorCrossRefID = sipDialog.device;
 
-                            hJyOdJEY3d.Encode(tOutOfServiceEvent);
-                            byte[] encBytes = hJyOdJEY3d.Data;
+                            m_xmlEd3Encoder.Encode(tOutOfServiceEvent);
+                            byte[] encBytes = m_xmlEd3Encoder.Data;
 
                             long invokeID = getInvokeID(sipDialog.device, sipResponse.getCSeqNumber());
                             ProviderEventArgs eventArgs = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sipDialog.device, invokeID, encBytes, encBytes.Length);
                             OnEvent(eventArgs);
 
-                            J5QOXV4cef.Remove(sipDialog.callId);
+                            m_sipCstaDialogs.Remove(sipDialog.callId);
                         }
                     }
                     else

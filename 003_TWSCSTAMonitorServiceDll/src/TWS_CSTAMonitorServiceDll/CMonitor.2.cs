@@ -330,7 +330,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.Aastra:
                                 {
                                     ACSE_apdu m_pdu = new ACSE_apdu();
-                                    zQVvIsnjQH.Decode(e.Pdu, m_pdu);
+                                    m_ctiDecoderCSTAp3.Decode(e.Pdu, m_pdu);
                                     try
                                     {
                                         m_pdu.Validate();
@@ -341,7 +341,7 @@ namespace Telvirex.TWS.Server.CTI
                                             case TWS_Constants.EPbxType.Nortel:
                                             case TWS_Constants.EPbxType.Lucent:
                                             case TWS_Constants.EPbxType.Aastra:
-                                                aH4vLJEoNa(e.Id);
+                                                SetProviderAssociated(e.Id);
                                                 m_evtProviderStarted.Set();
                                                 break;
                                             case TWS_Constants.EPbxType.None:
@@ -371,7 +371,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.Sdctel:
                                 {
                                     CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu9 = new CSTAp2V3.Remote_Operations_Generic_ROS_PDUs.ROS();
-                                    DcUvR1jPma.Decode(e.Pdu, m_pdu9);
+                                    m_ctiDecoderCSTAp2.Decode(e.Pdu, m_pdu9);
                                     try
                                     {
                                         m_pdu9.Validate();
@@ -397,7 +397,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.Lucent:
                                 {
                                     CSTAp1V3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu5 = new CSTAp1V3.Remote_Operations_Generic_ROS_PDUs.ROS();
-                                    cWgvoY8cLH.Decode(e.Pdu, m_pdu5);
+                                    m_ctiDecoderCSTAp1.Decode(e.Pdu, m_pdu5);
                                     try
                                     {
                                         m_pdu5.Validate();
@@ -430,7 +430,7 @@ namespace Telvirex.TWS.Server.CTI
                             case TWS_Constants.EPbxType.EPbxType_CISCO_MCC:
                                 {
                                     CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu10 = new CSTAp3V3.Remote_Operations_Generic_ROS_PDUs.ROS();
-                                    zQVvIsnjQH.Decode(e.Pdu, m_pdu10);
+                                    m_ctiDecoderCSTAp3.Decode(e.Pdu, m_pdu10);
                                     try
                                     {
                                         m_pdu10.Validate();
@@ -482,7 +482,7 @@ namespace Telvirex.TWS.Server.CTI
                                                 szString = szString.Replace(wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(69896), "");
                                             }
                                         }
-                                        GNKvts353v.Decode(ascii.GetBytes(szString), m_pdu6);
+                                        m_xmlEd3Decoder.Decode(ascii.GetBytes(szString), m_pdu6);
                                     }
                                     else if (e.m_pbxType == TWS_Constants.EPbxType.IpModuleSip3Cx)
                                     {
@@ -493,11 +493,11 @@ namespace Telvirex.TWS.Server.CTI
                                         doc.Descendants().Where((XElement x) => x.Name.LocalName == wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(69960)).Remove();
                                         doc.Descendants().Where((XElement x) => x.Name.LocalName == wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(70008)).Remove();
                                         encodedString = doc.ToString();
-                                        GNKvts353v.Decode(ascii2.GetBytes(encodedString), m_pdu6);
+                                        m_xmlEd3Decoder.Decode(ascii2.GetBytes(encodedString), m_pdu6);
                                     }
                                     else
                                     {
-                                        GNKvts353v.Decode(e.Pdu, m_pdu6);
+                                        m_xmlEd3Decoder.Decode(e.Pdu, m_pdu6);
                                     }
                                     try
                                     {
@@ -558,11 +558,11 @@ namespace Telvirex.TWS.Server.CTI
                                     if (szString3.IndexOf(wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(69960)) > 0)
                                     {
                                         szString3 = szString3.Replace(wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(69960), wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(49018));
-                                        GCovN6JXa6.Decode(ascii3.GetBytes(szString3), m_pdu8);
+                                        m_ctiDecoderCSTAp3XMLEd4.Decode(ascii3.GetBytes(szString3), m_pdu8);
                                     }
                                     else
                                     {
-                                        GCovN6JXa6.Decode(ascii3.GetBytes(szString3), m_pdu8);
+                                        m_ctiDecoderCSTAp3XMLEd4.Decode(ascii3.GetBytes(szString3), m_pdu8);
                                     }
                                     try
                                     {
@@ -599,7 +599,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             catch (Exception ex11)
             {
-                XQfZ49BHHm(ex11, wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(70464));
+                TraceException(ex11, wt7OF71Ow5hnh6mdUK.I4R3e6uKdjL0Sk7TDQ.kHSvAkR9WQ(70464));
             }
             finally
             {

@@ -16,33 +16,13 @@ namespace Telvirex.TWS.Server.CTI
     public partial class CMonitor
     {
         /// <summary>The requests sent to the PBXs (CRequestQueue), by invoke id.</summary>
-        private readonly Hashtable hOJvhhjDLj = Hashtable.Synchronized(new Hashtable());
+        private readonly Hashtable m_requests = Hashtable.Synchronized(new Hashtable());
         /// <summary>The PDU trace file's lock.</summary>
-        private readonly object h0yvgFwbjF = new object();
+        private readonly object m_pduTraceLock = new object();
         private Thread m_reconnectThread;
 
         #region decoders (CSTA phase I, II, III and XML ed3, ed4)
-        private IDecoder cWgvoY8cLH
-        {
-            get { return m_ctiDecoderCSTAp1; }
-        }
-
-        private IDecoder DcUvR1jPma
-        {
-            get { return m_ctiDecoderCSTAp2; }
-        }
-
-        private IDecoder zQVvIsnjQH
-        {
-            get { return m_ctiDecoderCSTAp3; }
-        }
-
-        private readonly IDecoder GNKvts353v = CSTAp3XMLEd3.CSTAp3XMLEd3Factory.CreateDecoder();
-
-        private IDecoder GCovN6JXa6
-        {
-            get { return m_ctiDecoderCSTAp3XMLEd4; }
-        }
+        private readonly IDecoder m_xmlEd3Decoder = CSTAp3XMLEd3.CSTAp3XMLEd3Factory.CreateDecoder();
         #endregion
 
         private void OnProviderEvent(object sender, ProviderEventArgs e)
@@ -52,13 +32,8 @@ namespace Telvirex.TWS.Server.CTI
             onProviderDataReceived(sender, e);
         }
 
-        private void XQfZ49BHHm(Exception ex, string source)
-        {
-            TraceException(ex, source);
-        }
-
         /// <summary>The PBX accepted the link's association: the link is up and its audit counts again.</summary>
-        private void aH4vLJEoNa(string providerId)
+        private void SetProviderAssociated(string providerId)
         {
             CGenericProvider provider = genericProvider[providerId] as CGenericProvider;
             if (provider != null)

@@ -22,22 +22,22 @@ namespace Telvirex.TWS.Server.CTI
     {
         #region SIP dialogs
         /// <summary>The register dialogs of the SIP end points (phones) and the CSTA dialogs, by Call-ID.</summary>
-        private ConcurrentDictionary<string, CSipCSTADialog> tR2ZKbnXE9 = new ConcurrentDictionary<string, CSipCSTADialog>();
-        private Dictionary<string, CSipCSTADialog> J5QOXV4cef = new Dictionary<string, CSipCSTADialog>();
+        private ConcurrentDictionary<string, CSipCSTADialog> m_sipRegisterDialogs = new ConcurrentDictionary<string, CSipCSTADialog>();
+        private Dictionary<string, CSipCSTADialog> m_sipCstaDialogs = new Dictionary<string, CSipCSTADialog>();
         private SortedList<string, CSipCSTADialog> m_SipDialogList;
         private ConcurrentDictionary<string, CSipCSTADialog> dictDialogList;
-        /// <summary>The REGISTER the link refreshes (its CSeq goes up), every poSZcqpxeg ms (the registration's expiry less 10 s), on the thread A52ZOknjWF.</summary>
-        private SIPRequest IkDOz1cLq1;
-        private int poSZcqpxeg = 150000;
-        private Thread A52ZOknjWF;
+        /// <summary>The REGISTER the link refreshes (its CSeq goes up), every m_sipRegisterRefreshPeriod ms (the registration's expiry less 10 s), on the thread m_sipKeepAliveThread.</summary>
+        private SIPRequest m_sipRegisterRequest;
+        private int m_sipRegisterRefreshPeriod = 150000;
+        private Thread m_sipKeepAliveThread;
         /// <summary>The GRUU the PBX gave at the registration (X-UnaUserInfo header).</summary>
-        private string s2pZMCNEiL;
+        private string m_sipGruu;
         /// <summary>The ECMA-323 application session: its id and duration (seconds).</summary>
-        private string N7WZEnT3FS;
-        private int x11Z7Z1ihi;
+        private string m_applicationSessionId;
+        private int m_applicationSessionDuration;
         private SIPParser m_sipParser;
-        private SIPParser YTHOn72BVy = new SIPParser();
-        private byte[] JXvOkifFHh;
+        private SIPParser m_receiveSipParser = new SIPParser();
+        private byte[] m_udpReceiveBuffer;
         #endregion
 
         #region encoders
@@ -50,39 +50,26 @@ namespace Telvirex.TWS.Server.CTI
         private ExtendedXerEncoder m_ExtendedXerEncCstap3XmlEd4Qsig;
         private ExtendedXerEncoder m_ExtendedXerEncCstap3XmlEd5;
         /// <summary>CSTA XML ed3, ed4, ed5 and application session (ed3) encoders.</summary>
-        private IEncoder hJyOdJEY3d = CSTAp3XMLEd3.CSTAp3XMLEd3Factory.CreateEncoder();
-        private IEncoder JndOx3KIDv
-        {
-            get { return m_ExtendedXerEncCstap3XmlEd4; }
-        }
-        private IEncoder PmKOsnn6Ly
-        {
-            get { return m_ExtendedXerEncCstap3XmlEd5; }
-        }
-        private IEncoder ti0OyJWOMW = CSTAp3XMLEd3.CSTAp3XMLEd3Factory.CreateEncoder();
+        private IEncoder m_xmlEd3Encoder = CSTAp3XMLEd3.CSTAp3XMLEd3Factory.CreateEncoder();
+        private IEncoder m_sessionEncoder = CSTAp3XMLEd3.CSTAp3XMLEd3Factory.CreateEncoder();
         #endregion
 
         #region traces
         /// <summary>SIP traces (UA_CSTA_PARSER_TRACE, STACK_SIP_TRACE) and their counts.</summary>
-        private bool ksIOu3iQWe;
+        private bool bSipParserTrace;
         private bool bStackSipTrace;
         private CParserExceptionTrace sipExceptionTrace;
         private CParserTrace sipParserTrace;
-        private CParserExceptionTrace nubO1EEmVf;
-        private CParserTrace EldOAlTMlV;
-        private readonly object sCRZZhDbn6 = new object();
-        private int YYOZvYvbRD;
-        private long go1O6F1QQr;
+        private CParserExceptionTrace tcpExceptionTrace;
+        private CParserTrace tcpParserTrace;
+        private readonly object sipMessageLogLock = new object();
+        private int sipMessageLogCount;
+        private long pduSentCount;
         private FileStream writeBinaryFile;
 
         private static string sipResponse200OK
         {
             get { return CProviderText.SentLabel; }
-        }
-
-        private void F4GOY7IU1k(ref string mess, long invokeId, string dir)
-        {
-            WriteSipProviderMessage(ref mess, invokeId, dir);
         }
 
         private void release(ref string mess, long invokeId, string dir)
@@ -112,14 +99,6 @@ namespace Telvirex.TWS.Server.CTI
 
         #region other PBXs (Freeswitch)
         private bool m_ConnectedStateForOtherPBX;
-        private FreeswitchProvider W2DOW7Lhhg
-        {
-            get { return _fsProvider; }
-        }
-        private CancellationTokenSource NghOpL8Mle
-        {
-            get { return _source; }
-        }
         #endregion
 
         /// <summary>Whether the devices send their HTTP commands to the phones themselves through the link (SendHTTPPDU), which only
@@ -133,7 +112,7 @@ namespace Telvirex.TWS.Server.CTI
         private bool m_httpHostStopped;
 
         /// <summary>The key the phone HTTP providers give the link.</summary>
-        private object GWyOl2CyCR;
+        private object p_providerKey;
 
         /// <summary>The monitor decodes what the link receives (with the decoder it chose for the PBX type).</summary>
         public CProvider(string id, IDecoder decoder, CPbxLink pbxLink, CDomain domain) : this(id, pbxLink, domain)

@@ -67,7 +67,7 @@ namespace Telvirex.TWS.Server.CTI
 
 			byte[] sljs = sipRequest.encodeAsBytes();
 			SendPDUToDevice(sljs, networkClient);
-			if (ksIOu3iQWe == true)
+			if (bSipParserTrace == true)
 			{
 				printSipProviderMessage(sipRequest.ToString(), sipResponse200OK);
 			}
@@ -78,11 +78,11 @@ namespace Telvirex.TWS.Server.CTI
 
 			CPbxLink pbxLink = m_pbxLink;
 			SendSipRegister(pbxLink.Username, 160);
-			if (A52ZOknjWF == null)
+			if (m_sipKeepAliveThread == null)
 			{
-				A52ZOknjWF = new Thread(new ThreadStart(sipKeepAlive));
-				A52ZOknjWF.IsBackground = true;
-				A52ZOknjWF.Start();
+				m_sipKeepAliveThread = new Thread(new ThreadStart(sipKeepAlive));
+				m_sipKeepAliveThread.IsBackground = true;
+				m_sipKeepAliveThread.Start();
 			}
 			base.Login();
 			return true;
@@ -92,21 +92,21 @@ namespace Telvirex.TWS.Server.CTI
 		{
 			while (true)
 			{
-				Thread.Sleep(poSZcqpxeg);
+				Thread.Sleep(m_sipRegisterRefreshPeriod);
 				try
 				{
-					if (IkDOz1cLq1 != null)
+					if (m_sipRegisterRequest != null)
 					{
-						S.Header.CSeq cseq = IkDOz1cLq1.getCSeq();
+						S.Header.CSeq cseq = m_sipRegisterRequest.getCSeq();
 						if (cseq != null)
 						{
 							cseq.setSequenceNumber(cseq.getSequenceNumber() + 1);
-							IkDOz1cLq1.setCSeq(cseq);
-							byte[] sljs = IkDOz1cLq1.encodeAsBytes();
+							m_sipRegisterRequest.setCSeq(cseq);
+							byte[] sljs = m_sipRegisterRequest.encodeAsBytes();
 							SendPDU(sljs);
-							if (ksIOu3iQWe == true)
+							if (bSipParserTrace == true)
 							{
-								printSipProviderMessage(IkDOz1cLq1.ToString(), sipResponse200OK);
+								printSipProviderMessage(m_sipRegisterRequest.ToString(), sipResponse200OK);
 							}
 						}
 					}
@@ -133,8 +133,8 @@ namespace Telvirex.TWS.Server.CTI
 
 
 			CSTAp3XMLEd3.Ed3.RequestSystemStatus v = new CSTAp3XMLEd3.Ed3.RequestSystemStatus();
-			hJyOdJEY3d.Encode(v);
-			byte[] data1 = hJyOdJEY3d.Data;
+			m_xmlEd3Encoder.Encode(v);
+			byte[] data1 = m_xmlEd3Encoder.Data;
 			string sdpBody = System.Text.Encoding.UTF8.GetString(data1);
 			this.SendSipInvite("uasultimate", sdpBody);
 
@@ -145,20 +145,20 @@ namespace Telvirex.TWS.Server.CTI
 		{
 
 			Encoding utf8 = new UTF8Encoding();
-			if (x11Z7Z1ihi == 0)
+			if (m_applicationSessionDuration == 0)
 			{
-				x11Z7Z1ihi = 30;
+				m_applicationSessionDuration = 30;
 			}
 			while (true)
 			{
-				Thread.Sleep((x11Z7Z1ihi * 1000) - 10000);
+				Thread.Sleep((m_applicationSessionDuration * 1000) - 10000);
 				try
 				{
 					CSTAp3XMLEd3.Appl_session.ResetApplicationSessionTimer v = new CSTAp3XMLEd3.Appl_session.ResetApplicationSessionTimer();
-					v.SessionID = N7WZEnT3FS;
-					v.RequestedSessionDuration = (long)x11Z7Z1ihi;
-					ti0OyJWOMW.Encode(v);
-					byte[] data = ti0OyJWOMW.Data;
+					v.SessionID = m_applicationSessionId;
+					v.RequestedSessionDuration = (long)m_applicationSessionDuration;
+					m_sessionEncoder.Encode(v);
+					byte[] data = m_sessionEncoder.Data;
 					lock (this)
 					{
 						SendPDU(data);
@@ -187,8 +187,8 @@ namespace Telvirex.TWS.Server.CTI
 			v.ApplicationInfo.ApplicationSpecificInfo.Elem_list.Add(specificInfo);
 			v.RequestedProtocolVersions.ProtocolVersion_list.Add("http://www.ecma-international.org/standards/ecma-323/ppdu/ed3");
 			v.RequestedSessionDuration = 180;
-			ti0OyJWOMW.Encode(v);
-			byte[] data = ti0OyJWOMW.Data;
+			m_sessionEncoder.Encode(v);
+			byte[] data = m_sessionEncoder.Data;
 			if (m_InvokeID > 9999)
 			{
 				m_InvokeID = 1;
@@ -239,21 +239,21 @@ namespace Telvirex.TWS.Server.CTI
 				XDocument doc = XDocument.Parse(s1);
 				XNamespace ns = doc.Root.Name.Namespace;
 				XElement[] query2 = doc.Root.Elements(ns + "ApplicationSessionID").ToArray();
-				N7WZEnT3FS = query2[0].Value;
+				m_applicationSessionId = query2[0].Value;
 				query2 = doc.Root.Elements(ns + "NegotiatedSessionDuration").ToArray();
-				x11Z7Z1ihi = Convert.ToInt32(query2[0].Value);
-				ClTrace.WriteLine("{0} sessId = {1}", new object[] { m_szDomain, N7WZEnT3FS });
+				m_applicationSessionDuration = Convert.ToInt32(query2[0].Value);
+				ClTrace.WriteLine("{0} sessId = {1}", new object[] { m_szDomain, m_applicationSessionId });
 			}
 			else
 			{
 				ClTrace.WriteLine("StartApplicationSessionNegConf {0}", new object[] { m_szDomain });
 			}
 
-			if (A52ZOknjWF == null)
+			if (m_sipKeepAliveThread == null)
 			{
-				A52ZOknjWF = new Thread(new ThreadStart(ApplicationSessionKeepAlive));
-				A52ZOknjWF.IsBackground = true;
-				A52ZOknjWF.Start();
+				m_sipKeepAliveThread = new Thread(new ThreadStart(ApplicationSessionKeepAlive));
+				m_sipKeepAliveThread.IsBackground = true;
+				m_sipKeepAliveThread.Start();
 			}
 			base.Login();
 			return true;
@@ -273,8 +273,8 @@ namespace Telvirex.TWS.Server.CTI
 			v.ApplicationInfo.ApplicationSpecificInfo.Elem_list.Add(specificInfo);
 			v.RequestedProtocolVersions.ProtocolVersion_list.Add("http://www.ecma-international.org/standards/ecma-323/ppdu/ed3");
 			v.RequestedSessionDuration = 180;
-			ti0OyJWOMW.Encode(v);
-			string xml = "<?xml version='1.0' encoding='UTF-8'?>" + System.Text.Encoding.ASCII.GetString(ti0OyJWOMW.Data);
+			m_sessionEncoder.Encode(v);
+			string xml = "<?xml version='1.0' encoding='UTF-8'?>" + System.Text.Encoding.ASCII.GetString(m_sessionEncoder.Data);
 			byte[] data = utf8.GetBytes(xml);
 			if (m_InvokeID > 9999)
 			{
@@ -315,21 +315,21 @@ namespace Telvirex.TWS.Server.CTI
 				XDocument doc = XDocument.Parse(s1);
 				XNamespace ns = doc.Root.Name.Namespace;
 				XElement[] query2 = doc.Root.Elements(ns + "ApplicationSessionID").ToArray();
-				N7WZEnT3FS = query2[0].Value;
+				m_applicationSessionId = query2[0].Value;
 				query2 = doc.Root.Elements(ns + "NegotiatedSessionDuration").ToArray();
-				x11Z7Z1ihi = Convert.ToInt32(query2[0].Value);
-				ClTrace.WriteLine("{0} sessId = {1}", new object[] { m_szDomain, N7WZEnT3FS });
+				m_applicationSessionDuration = Convert.ToInt32(query2[0].Value);
+				ClTrace.WriteLine("{0} sessId = {1}", new object[] { m_szDomain, m_applicationSessionId });
 			}
 			else
 			{
 				ClTrace.WriteLine("StartApplicationSessionNegConf {0}", new object[] { m_szDomain });
 			}
 
-			if (A52ZOknjWF == null)
+			if (m_sipKeepAliveThread == null)
 			{
-				A52ZOknjWF = new Thread(new ThreadStart(ApplicationSessionKeepAlive));
-				A52ZOknjWF.IsBackground = true;
-				A52ZOknjWF.Start();
+				m_sipKeepAliveThread = new Thread(new ThreadStart(ApplicationSessionKeepAlive));
+				m_sipKeepAliveThread.IsBackground = true;
+				m_sipKeepAliveThread.Start();
 			}
 			base.Login();
 			return true;
@@ -363,8 +363,8 @@ namespace Telvirex.TWS.Server.CTI
 			v.ApplicationInfo.ApplicationSpecificInfo.Elem_list.Add(specificInfo);
 			v.RequestedProtocolVersions.ProtocolVersion_list.Add("http://www.ecma-international.org/standards/ecma-323/ppdu/ed3");
 			v.RequestedSessionDuration = 180;
-			ti0OyJWOMW.Encode(v);
-			byte[] data = ti0OyJWOMW.Data;
+			m_sessionEncoder.Encode(v);
+			byte[] data = m_sessionEncoder.Data;
 			if (m_InvokeID > 9999)
 			{
 				m_InvokeID = 1;
@@ -386,20 +386,20 @@ namespace Telvirex.TWS.Server.CTI
 		#region Logoff
 		public void LogOffCme()
 		{
-			if (IkDOz1cLq1 != null)
+			if (m_sipRegisterRequest != null)
 			{
 				S.Header.HeaderFactory hf = new S.Header.HeaderFactory();
-				S.Header.CSeq cseq = IkDOz1cLq1.getCSeq();
+				S.Header.CSeq cseq = m_sipRegisterRequest.getCSeq();
 				if (cseq != null)
 				{
 					cseq.setSequenceNumber(cseq.getSequenceNumber() + 1);
-					IkDOz1cLq1.setCSeq(cseq);
-					IkDOz1cLq1.getExpires().setExpires(0);
-					byte[] sljs = IkDOz1cLq1.encodeAsBytes();
+					m_sipRegisterRequest.setCSeq(cseq);
+					m_sipRegisterRequest.getExpires().setExpires(0);
+					byte[] sljs = m_sipRegisterRequest.encodeAsBytes();
 					SendPDU(sljs);
-					if (ksIOu3iQWe == true)
+					if (bSipParserTrace == true)
 					{
-						printSipProviderMessage(IkDOz1cLq1.ToString(), sipResponse200OK);
+						printSipProviderMessage(m_sipRegisterRequest.ToString(), sipResponse200OK);
 					}
 
 					Thread.Sleep(1000);

@@ -62,26 +62,26 @@ namespace Telvirex.TWS.Server.CTI
 
                     ClTrace.WriteLine("OnReceiveSipMessageFromUaClient DISCONNECTED [{0}] [{1}]", rd.device, rd.remoteEP);
 
-                    tR2ZKbnXE9.TryRemove(rd.callId, out rd);
+                    m_sipRegisterDialogs.TryRemove(rd.callId, out rd);
 
                     CSipCSTADialog csd = getSipDialogByDevice(rd.device);
                     if (null != csd)
                     {
-                        J5QOXV4cef.Remove(csd.callId);
+                        m_sipCstaDialogs.Remove(csd.callId);
                     }
 
                     OutOfServiceEvent message = new OutOfServiceEvent();
                     message.Cause = OutOfServiceCause.ServiceBusy;
 
-                    hJyOdJEY3d.Encode(message);
-                    byte[] msgData = hJyOdJEY3d.Data;
+                    m_xmlEd3Encoder.Encode(message);
+                    byte[] msgData = m_xmlEd3Encoder.Data;
                     ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, rd.device, -1, msgData, msgData.Length);
                     this.OnEvent(da);
                     return;
                 }
 
                 SIPMessage sm = _sipMessage as SIPMessage;
-                if (ksIOu3iQWe)
+                if (bSipParserTrace)
                 {
                     printSipProviderMessage(sm.ToString(), "Txn");
                 }
@@ -185,25 +185,25 @@ namespace Telvirex.TWS.Server.CTI
                                 CSipCSTADialog dsd = getSipRegisterDialogByDevice(_sd.device);
                                 if (dsd != null)
                                 {
-                                    if (tR2ZKbnXE9.ContainsKey(dsd.callId))
+                                    if (m_sipRegisterDialogs.ContainsKey(dsd.callId))
                                     {
-                                        tR2ZKbnXE9.TryRemove(dsd.callId, out dsd);
+                                        m_sipRegisterDialogs.TryRemove(dsd.callId, out dsd);
                                     }
                                 }
 
-                                tR2ZKbnXE9.TryAdd(cA, _sd);
+                                m_sipRegisterDialogs.TryAdd(cA, _sd);
 
                                 BackInServiceEvent message = new BackInServiceEvent();
                                 message.Device.Choice.DeviceIdentifier.Number = _sd.device;
                                 message.Cause = BackInServiceCause.NewCall;
                                 message.MonitorCrossRefID = String.Empty;
-                                hJyOdJEY3d.Encode(message);
-                                byte[] msgData = hJyOdJEY3d.Data;
+                                m_xmlEd3Encoder.Encode(message);
+                                byte[] msgData = m_xmlEd3Encoder.Data;
 
                                 Int64 ID = getInvokeID(_sd.device, sR.getCSeqNumber());
                                 ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, _sd.device, ID, msgData, msgData.Length);
                                 this.OnEvent(da);
-                                lock (J5QOXV4cef) ApplicationSendKeepAlive(_sd.device); // the registered UA's CSTA dialog: INVITE with a system status request
+                                lock (m_sipCstaDialogs) ApplicationSendKeepAlive(_sd.device); // the registered UA's CSTA dialog: INVITE with a system status request
                             }
                             else
                             {
@@ -217,19 +217,19 @@ namespace Telvirex.TWS.Server.CTI
                                 {
                                     ClTrace.WriteLine("Disconnect [{0}]", expires);
 
-                                    tR2ZKbnXE9.TryRemove(cA, out sd);
+                                    m_sipRegisterDialogs.TryRemove(cA, out sd);
 
                                     CSipCSTADialog csd = getSipDialogByDevice(sd.device);
                                     if (null != csd)
                                     {
-                                        J5QOXV4cef.Remove(csd.callId);
+                                        m_sipCstaDialogs.Remove(csd.callId);
                                     }
 
                                     OutOfServiceEvent message = new OutOfServiceEvent();
                                     message.MonitorCrossRefID = String.Empty;
                                     message.Cause = OutOfServiceCause.ServiceBusy;
-                                    hJyOdJEY3d.Encode(message);
-                                    byte[] msgData = hJyOdJEY3d.Data;
+                                    m_xmlEd3Encoder.Encode(message);
+                                    byte[] msgData = m_xmlEd3Encoder.Data;
 
                                     ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sd.device, -1, msgData, msgData.Length);
 
@@ -307,13 +307,13 @@ namespace Telvirex.TWS.Server.CTI
                                 message.Cause = OutOfServiceCause.Network;
                                 message.MonitorCrossRefID = sd.device;
 
-                                hJyOdJEY3d.Encode(message);
-                                byte[] msgData = hJyOdJEY3d.Data;
+                                m_xmlEd3Encoder.Encode(message);
+                                byte[] msgData = m_xmlEd3Encoder.Data;
                                 Int64 ID = getInvokeID(sd.device, sR.getCSeqNumber());
                                 ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sd.device, ID, msgData, msgData.Length);
                                 this.OnEvent(da);
 
-                                J5QOXV4cef.Remove(sd.callId);
+                                m_sipCstaDialogs.Remove(sd.callId);
                             }
                         }
                     }
@@ -360,12 +360,12 @@ namespace Telvirex.TWS.Server.CTI
                             else if (method == CSipConstants.SIP_REGISTER)
                             {
                                 String expires = (sR as SIPMessage).getExpires().getValue();
-                                poSZcqpxeg = (Convert.ToInt32(expires) * 1000) - 10000;
+                                m_sipRegisterRefreshPeriod = (Convert.ToInt32(expires) * 1000) - 10000;
 
                                 SIPHeader gruu = (sR as SIPMessage).getHeader("Contact");
                                 if (null != gruu)
                                 {
-                                    s2pZMCNEiL = gruu.getValue();
+                                    m_sipGruu = gruu.getValue();
                                 }
                             }
                             else if (method == CSipConstants.SIP_INFO)
@@ -384,7 +384,7 @@ namespace Telvirex.TWS.Server.CTI
                             if (method == CSipConstants.SIP_REGISTER)
                             {
                                 String minExpires = (sR as SIPMessage).getMinExpires().getValue();
-                                poSZcqpxeg = (Convert.ToInt32(minExpires) * 1000) - 10000;
+                                m_sipRegisterRefreshPeriod = (Convert.ToInt32(minExpires) * 1000) - 10000;
                             }
                         }
                         else if (sR.getStatusCode() == 481)
@@ -395,13 +395,13 @@ namespace Telvirex.TWS.Server.CTI
                                 message.Device.Choice.DeviceIdentifier.Number = sd.device;
                                 message.Cause = OutOfServiceCause.Network;
                                 message.MonitorCrossRefID = sd.device;
-                                hJyOdJEY3d.Encode(message);
-                                byte[] msgData = hJyOdJEY3d.Data;
+                                m_xmlEd3Encoder.Encode(message);
+                                byte[] msgData = m_xmlEd3Encoder.Data;
                                 Int64 ID = getInvokeID(sd.device, sR.getCSeqNumber());
                                 ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sd.device, ID, msgData, msgData.Length);
                                 this.OnEvent(da);
 
-                                J5QOXV4cef.Remove(sd.callId);
+                                m_sipCstaDialogs.Remove(sd.callId);
                             }
                         }
                         else if (sR.getStatusCode() == 404)
@@ -412,13 +412,13 @@ namespace Telvirex.TWS.Server.CTI
                                 message.Device.Choice.DeviceIdentifier.Number = sd.device;
                                 message.Cause = OutOfServiceCause.ServiceBusy;
                                 message.MonitorCrossRefID = sd.device;
-                                hJyOdJEY3d.Encode(message);
-                                byte[] msgData = hJyOdJEY3d.Data;
+                                m_xmlEd3Encoder.Encode(message);
+                                byte[] msgData = m_xmlEd3Encoder.Data;
                                 Int64 ID = getInvokeID(sd.device, sR.getCSeqNumber());
                                 ProviderEventArgs da = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, sd.device, ID, msgData, msgData.Length);
                                 this.OnEvent(da);
 
-                                J5QOXV4cef.Remove(sd.callId);
+                                m_sipCstaDialogs.Remove(sd.callId);
                             }
                         }
                     }
@@ -437,9 +437,9 @@ namespace Telvirex.TWS.Server.CTI
 
         async private Task doConnectt()
         {
-            while (!(m_ConnectedStateForOtherPBX) && !(NghOpL8Mle.IsCancellationRequested))
+            while (!(m_ConnectedStateForOtherPBX) && !(_source.IsCancellationRequested))
             {
-                m_ConnectedStateForOtherPBX = await W2DOW7Lhhg.Start(this.m_pbxLink.Ip,
+                m_ConnectedStateForOtherPBX = await _fsProvider.Start(this.m_pbxLink.Ip,
                 this.m_pbxLink.Port, this.m_pbxLink.Password,
                 this.m_pbxLink.PbxDomain);
 
@@ -457,7 +457,7 @@ namespace Telvirex.TWS.Server.CTI
             {
                 Byte[] msgData = sipResponse.encodeAsBytes();
                 SendPDUToDevice(msgData, networkclient);
-                EldOAlTMlV.printSipMessage(Encoding.UTF8.GetString(msgData), String.Format("XML TXN To Siebel"));
+                tcpParserTrace.printSipMessage(Encoding.UTF8.GetString(msgData), String.Format("XML TXN To Siebel"));
             }
             catch (Exception ex)
             {

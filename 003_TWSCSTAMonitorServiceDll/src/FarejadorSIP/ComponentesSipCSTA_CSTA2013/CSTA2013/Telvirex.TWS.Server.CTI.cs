@@ -54,8 +54,8 @@ namespace Telvirex.TWS.Server.CTI
 					{
 						m_InvokeID = 1L;
 					}
-					hJyOdJEY3d.Encode(objPdu as Asn1Type);
-					byte[] array = hJyOdJEY3d.Data;
+					m_xmlEd3Encoder.Encode(objPdu as Asn1Type);
+					byte[] array = m_xmlEd3Encoder.Data;
 					pdu = Encoding.UTF8.GetString(array);
 					if (m_pbxType == EPbxType.CstaSip || m_pbxType == EPbxType.CstaSipTls)
 					{
@@ -74,7 +74,7 @@ namespace Telvirex.TWS.Server.CTI
 				}
 				catch (Exception ex)
 				{
-					F4GOY7IU1k(ref pdu, m_InvokeID, "WhatFor___Login");
+					WriteSipProviderMessage(ref pdu, m_InvokeID, "WhatFor___Login");
 					CLogger.Error(ex, true);
 					return -1L;
 				}
@@ -87,14 +87,14 @@ namespace Telvirex.TWS.Server.CTI
 					{
 						m_InvokeID = 1L;
 					}
-					JndOx3KIDv.Encode(objPdu as Asn1Type);
-					byte[] array = JndOx3KIDv.Data;
+					m_ExtendedXerEncCstap3XmlEd4.Encode(objPdu as Asn1Type);
+					byte[] array = m_ExtendedXerEncCstap3XmlEd4.Data;
 					pdu = Encoding.UTF8.GetString(array);
 					SendSipInvite(device, pdu);
 				}
 				catch (Exception ex3)
 				{
-					F4GOY7IU1k(ref pdu, m_InvokeID, "WhatFor___Login");
+					WriteSipProviderMessage(ref pdu, m_InvokeID, "WhatFor___Login");
 					CLogger.Error(ex3, true);
 					return -1L;
 				}
@@ -107,14 +107,14 @@ namespace Telvirex.TWS.Server.CTI
 					{
 						m_InvokeID = 1L;
 					}
-					hJyOdJEY3d.Encode(objPdu as Asn1Type);
-					byte[] array = hJyOdJEY3d.Data;
+					m_xmlEd3Encoder.Encode(objPdu as Asn1Type);
+					byte[] array = m_xmlEd3Encoder.Data;
 					pdu = Encoding.UTF8.GetString(array);
 					SendSipInvite(device, pdu);
 				}
 				catch (Exception ex4)
 				{
-					F4GOY7IU1k(ref pdu, m_InvokeID, "WhatFor___Login");
+					WriteSipProviderMessage(ref pdu, m_InvokeID, "WhatFor___Login");
 					CLogger.Error(ex4, true);
 					return -1L;
 				}
@@ -135,14 +135,14 @@ namespace Telvirex.TWS.Server.CTI
 				{
 					m_InvokeID = 1L;
 				}
-				hJyOdJEY3d.Encode(objPdu as Asn1Type);
-				byte[] array = hJyOdJEY3d.Data;
+				m_xmlEd3Encoder.Encode(objPdu as Asn1Type);
+				byte[] array = m_xmlEd3Encoder.Data;
 				pdu = Encoding.UTF8.GetString(array);
 				SendSipInviteToEndPoint(device, pdu, endPoint);
 			}
 			catch (Exception ex)
 			{
-				F4GOY7IU1k(ref pdu, m_InvokeID, "WhatFor___Login");
+				WriteSipProviderMessage(ref pdu, m_InvokeID, "WhatFor___Login");
 				CLogger.Error(ex, true);
 				return -1L;
 			}
@@ -162,15 +162,15 @@ namespace Telvirex.TWS.Server.CTI
 					}
 					if (objPdu != null)
 					{
-						hJyOdJEY3d.Encode(objPdu as Asn1Type);
-						byte[] array = hJyOdJEY3d.Data;
+						m_xmlEd3Encoder.Encode(objPdu as Asn1Type);
+						byte[] array = m_xmlEd3Encoder.Data;
 						pdu = Encoding.UTF8.GetString(array);
 					}
 					SendSipBye(device, pdu);
 				}
 				catch (Exception ex)
 				{
-					F4GOY7IU1k(ref pdu, m_InvokeID, "WhatFor___Login");
+					WriteSipProviderMessage(ref pdu, m_InvokeID, "WhatFor___Login");
 					CLogger.Error(ex, true);
 					return -1L;
 				}
@@ -183,14 +183,14 @@ namespace Telvirex.TWS.Server.CTI
 					{
 						m_InvokeID = 1L;
 					}
-					JndOx3KIDv.Encode(objPdu as Asn1Type);
-					byte[] array = JndOx3KIDv.Data;
+					m_ExtendedXerEncCstap3XmlEd4.Encode(objPdu as Asn1Type);
+					byte[] array = m_ExtendedXerEncCstap3XmlEd4.Data;
 					pdu = Encoding.UTF8.GetString(array);
 					SendSipBye(device, pdu);
 				}
 				catch (Exception ex3)
 				{
-					F4GOY7IU1k(ref pdu, m_InvokeID, "WhatFor___Login");
+					WriteSipProviderMessage(ref pdu, m_InvokeID, "WhatFor___Login");
 					CLogger.Error(ex3, true);
 					return -1L;
 				}
@@ -225,7 +225,7 @@ namespace Telvirex.TWS.Server.CTI
 			{
 				application
 			});
-			J5QOXV4cef.Clear();
+			m_sipCstaDialogs.Clear();
 			HeaderFactory headerFactory = new HeaderFactory();
 			SIPRequest sIPRequest = new SIPRequest();
 			sIPRequest.setMethod(CProviderText.RegisterMethod);
@@ -277,10 +277,10 @@ namespace Telvirex.TWS.Server.CTI
 			sIPRequest.setHeader(contact);
 			sIPRequest.addHeader(headerFactory.createExpiresHeader(expires));
 			sIPRequest.addHeader(headerFactory.createHeader(CProviderText.ApplicationHeader, application));
-			IkDOz1cLq1 = sIPRequest;
+			m_sipRegisterRequest = sIPRequest;
 			byte[] message = sIPRequest.encodeAsBytes();
 			SendPDU(message);
-			if (ksIOu3iQWe)
+			if (bSipParserTrace)
 			{
 				printSipProviderMessage(sIPRequest.ToString(), CProviderText.SentLabel);
 			}
@@ -327,13 +327,13 @@ namespace Telvirex.TWS.Server.CTI
 			sIPRequest.setMaxForwards(maxForwardsHeader);
 			sIPRequest.setVia(getMyVias());
 			sIPRequest.addHeader(getMyUa());
-			if (s2pZMCNEiL != null)
+			if (m_sipGruu != null)
 			{
-				sIPRequest.addHeader(headerFactory.createHeader(CProviderText.ApplicationHeader, s2pZMCNEiL));
+				sIPRequest.addHeader(headerFactory.createHeader(CProviderText.ApplicationHeader, m_sipGruu));
 			}
 			sIPRequest.addHeader(headerFactory.createContentDispositionHeader(CProviderText.ContentDisposition));
 			sIPRequest.addHeader(headerFactory.createMaxForwardsHeader(70));
-			J5QOXV4cef.Add(csipCSTADialog.callId, csipCSTADialog);
+			m_sipCstaDialogs.Add(csipCSTADialog.callId, csipCSTADialog);
 			ContentType contentTypehr = headerFactory.createContentTypeHeader("application", CProviderText.ContentSubType);
 			sIPRequest.setContent(xmlCSTA, contentTypehr);
 			byte[] message = sIPRequest.encodeAsBytes();
@@ -345,7 +345,7 @@ namespace Telvirex.TWS.Server.CTI
 			{
 				SendPDUToDevice(message, networkClient);
 			}
-			if (ksIOu3iQWe)
+			if (bSipParserTrace)
 			{
 				printSipProviderMessage(sIPRequest.ToString(), CProviderText.SentLabel);
 			}
@@ -384,9 +384,9 @@ namespace Telvirex.TWS.Server.CTI
 			sIPRequest.setMaxForwards(maxForwardsHeader);
 			sIPRequest.setVia(getMyVias());
 			sIPRequest.addHeader(getMyUa());
-			if (s2pZMCNEiL != null)
+			if (m_sipGruu != null)
 			{
-				sIPRequest.addHeader(headerFactory.createHeader(CProviderText.ApplicationHeader, s2pZMCNEiL));
+				sIPRequest.addHeader(headerFactory.createHeader(CProviderText.ApplicationHeader, m_sipGruu));
 			}
 			sIPRequest.addHeader(headerFactory.createContentDispositionHeader(CProviderText.ContentDisposition));
 			sIPRequest.addHeader(headerFactory.createMaxForwardsHeader(70));
@@ -402,7 +402,7 @@ namespace Telvirex.TWS.Server.CTI
 			{
 				SendPDUToDevice(message, networkClient);
 			}
-			if (ksIOu3iQWe)
+			if (bSipParserTrace)
 			{
 				printSipProviderMessage(sIPRequest.ToString(), CProviderText.SentLabel);
 			}

@@ -20,14 +20,14 @@ namespace Telvirex.TWS.Server.CTI
 												CGenericDevice	device
 											 )
 		{
-			ClTrace.WriteLine("{0}-addDeviceRequest({1}) nombre requete:{2}", m_domain.Name, requestId, hOJvhhjDLj.Count);
-			if ( !hOJvhhjDLj.ContainsKey( requestId ) )
+			ClTrace.WriteLine("{0}-addDeviceRequest({1}) nombre requete:{2}", m_domain.Name, requestId, m_requests.Count);
+			if ( !m_requests.ContainsKey( requestId ) )
 			{
 				CRequestQueue request = new CRequestQueue( requestId,
 															device,
 															null
 															);
-				hOJvhhjDLj.Add( requestId, request );
+				m_requests.Add( requestId, request );
 			}
 		}
 		public override void addDeviceRequest(	long			requestId,
@@ -35,45 +35,45 @@ namespace Telvirex.TWS.Server.CTI
 												bool			waitResponse
 											 )
 		{
-			ClTrace.WriteLine("{0}-addDeviceRequest({1}) nombre requete:{2}", m_domain.Name, requestId, hOJvhhjDLj.Count);
-			if ( !hOJvhhjDLj.ContainsKey( requestId ) )
+			ClTrace.WriteLine("{0}-addDeviceRequest({1}) nombre requete:{2}", m_domain.Name, requestId, m_requests.Count);
+			if ( !m_requests.ContainsKey( requestId ) )
 			{
 				CRequestQueue request = new CRequestQueue( requestId,
 															device,
 															null,
 															waitResponse
 															);
-				hOJvhhjDLj.Add( requestId, request );
+				m_requests.Add( requestId, request );
 			}
 		}
 		public override void addDeviceRequest( object _rq )
 		{
 			CRequestQueue request = _rq as CRequestQueue;
 
-			ClTrace.WriteLine( "{0}-addDeviceRequest({1}) nombre requete:{2}", m_domain.Name, request.id, hOJvhhjDLj.Count );
-			if ( !hOJvhhjDLj.ContainsKey( request.id ) )
+			ClTrace.WriteLine( "{0}-addDeviceRequest({1}) nombre requete:{2}", m_domain.Name, request.id, m_requests.Count );
+			if ( !m_requests.ContainsKey( request.id ) )
 			{
-				hOJvhhjDLj.Add( request.id, request );
+				m_requests.Add( request.id, request );
 			}
 		}
         public override void removeDeviceRequest( long requestId )
         {
-            if (hOJvhhjDLj.ContainsKey(requestId))
+            if (m_requests.ContainsKey(requestId))
             {
-                CRequestQueue request = (CRequestQueue)hOJvhhjDLj[requestId];
+                CRequestQueue request = (CRequestQueue)m_requests[requestId];
 				if ( request.evt != null )
                 request.evt.Set();
 				if ( !request.waitResponse )
-					hOJvhhjDLj.Remove( requestId );
+					m_requests.Remove( requestId );
 			}
         }
 		public void removeDeviceRequest( long requestId, object response )
 		{
-			if ( hOJvhhjDLj.ContainsKey( requestId ) )
+			if ( m_requests.ContainsKey( requestId ) )
 			{
-				CRequestQueue request = (CRequestQueue)hOJvhhjDLj[requestId];
+				CRequestQueue request = (CRequestQueue)m_requests[requestId];
 				if ( !request.waitResponse )
-					hOJvhhjDLj.Remove( requestId );
+					m_requests.Remove( requestId );
 				else
 					request.response = response;
 				if ( request.evt != null )
@@ -84,9 +84,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             CRequestQueue request = null;
 
-            if (hOJvhhjDLj.ContainsKey(requestId))
+            if (m_requests.ContainsKey(requestId))
             {
-                request = (CRequestQueue)hOJvhhjDLj[requestId];
+                request = (CRequestQueue)m_requests[requestId];
             }
             return request;
         }
@@ -94,9 +94,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             CRequestQueue request = null;
 
-            if (hOJvhhjDLj.ContainsKey(requestId))
+            if (m_requests.ContainsKey(requestId))
             {
-                request = (CRequestQueue)hOJvhhjDLj[requestId];
+                request = (CRequestQueue)m_requests[requestId];
             }
             return request;
         }
@@ -108,9 +108,9 @@ namespace Telvirex.TWS.Server.CTI
 			try
 			{
 				ClTrace.WriteLine( "{0}-waitResponseEvent({1})", m_domain.Name, requestId );
-				if ( hOJvhhjDLj.ContainsKey( requestId ) )
+				if ( m_requests.ContainsKey( requestId ) )
 				{
-                    CRequestQueue request = (CRequestQueue)hOJvhhjDLj[requestId];
+                    CRequestQueue request = (CRequestQueue)m_requests[requestId];
 
 					//on attend de recevoir la reponse pendant maxi 5 secondes
 					if ( !request.evt.WaitOne( 5000, false ) )

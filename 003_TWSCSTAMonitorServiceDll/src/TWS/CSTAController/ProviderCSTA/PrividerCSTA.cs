@@ -37,7 +37,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                go1O6F1QQr++;
+                pduSentCount++;
 
                 if (this.s == null) return 0;
                 if (!this.s.Connected) return 0;
@@ -150,7 +150,7 @@ namespace Telvirex.TWS.Server.CTI
         {
             try
             {
-                go1O6F1QQr++;
+                pduSentCount++;
 
                 if (this.s == null) return 0;
                 if (!this.s.Connected) return 0;
@@ -267,7 +267,7 @@ namespace Telvirex.TWS.Server.CTI
                     rAdress = (networkConnection as IPEndPoint).ToString();
                 }
                 TWS_Logger.ClTrace.WriteLine(" Send To : {0}", rAdress);
-                go1O6F1QQr++;
+                pduSentCount++;
                 if (m_Status != TWS_Constants.EProviderStatus.eRunning &&
                       m_Status != TWS_Constants.EProviderStatus.eConnecting)
                 {
@@ -301,9 +301,9 @@ namespace Telvirex.TWS.Server.CTI
         #region Xml management for Ecma V3 monitor
         public override long SendXmlEd3PDU(Object objPdu)
         {
-            hJyOdJEY3d.Encode(objPdu as Asn1Type);
+            m_xmlEd3Encoder.Encode(objPdu as Asn1Type);
 
-            byte[] tabByte = hJyOdJEY3d.Data;
+            byte[] tabByte = m_xmlEd3Encoder.Data;
             string dataStr = System.Text.Encoding.UTF8.GetString(tabByte);
             Byte[] data1 = new System.Text.UTF8Encoding().GetBytes(dataStr);
 
@@ -311,9 +311,9 @@ namespace Telvirex.TWS.Server.CTI
         }
         public long SendRespXmlEd3PDU(long invokeID, Object objPdu)
         {
-            hJyOdJEY3d.Encode(objPdu as Asn1Type);
+            m_xmlEd3Encoder.Encode(objPdu as Asn1Type);
 
-            byte[] tabByte = hJyOdJEY3d.Data;
+            byte[] tabByte = m_xmlEd3Encoder.Data;
             string dataStr = System.Text.Encoding.UTF8.GetString(tabByte);
             Byte[] data1 = new System.Text.UTF8Encoding().GetBytes(dataStr);
 
@@ -321,9 +321,9 @@ namespace Telvirex.TWS.Server.CTI
         }
         public override long SendXmlEd5PDU(Object objPdu)
         {
-            PmKOsnn6Ly.Encode(objPdu as Asn1Type);
+            m_ExtendedXerEncCstap3XmlEd5.Encode(objPdu as Asn1Type);
 
-            byte[] tabByte = PmKOsnn6Ly.Data;
+            byte[] tabByte = m_ExtendedXerEncCstap3XmlEd5.Data;
             string dataStr = System.Text.Encoding.UTF8.GetString(tabByte);
             Byte[] data1 = new System.Text.UTF8Encoding().GetBytes(dataStr);
 
@@ -331,8 +331,8 @@ namespace Telvirex.TWS.Server.CTI
         }
         public override long SendXmlEd4PDU(Object objPdu)
         {
-            JndOx3KIDv.Encode(objPdu as Asn1Type);
-            byte[] tabByte = JndOx3KIDv.Data;
+            m_ExtendedXerEncCstap3XmlEd4.Encode(objPdu as Asn1Type);
+            byte[] tabByte = m_ExtendedXerEncCstap3XmlEd4.Data;
             string dataStr = System.Text.Encoding.UTF8.GetString(tabByte);
 
             dataStr = "<?xml version='1.0' encoding='UTF-8'?>" + dataStr;
@@ -384,7 +384,7 @@ namespace Telvirex.TWS.Server.CTI
             try { stream = tcpClient?.GetStream(); }
             catch (Exception ex) when (ex is InvalidOperationException || ex is ObjectDisposedException) { return; } // a restart closed the link before its reading thread began
             if (udpClient != null)
-                JXvOkifFHh = new byte[8192];
+                m_udpReceiveBuffer = new byte[8192];
             TWS_Logger.ClTrace.WriteLine("CProvider::ReceivePdu: {0} -  Wait receive datagram", m_Status);
             while (m_Status != TWS_Constants.EProviderStatus.eStopped)
             {
@@ -507,7 +507,7 @@ namespace Telvirex.TWS.Server.CTI
                              m_pbxType == TWS_Constants.EPbxType.eCSTASipCiscoNet ||
                              m_pbxType == TWS_Constants.EPbxType.eCSTA3GPP)
                     {
-                        SIPMessage mess = YTHOn72BVy.parse(stream);
+                        SIPMessage mess = m_receiveSipParser.parse(stream);
                         if (mess is SIPRequest)
                         {
                             TWS_Logger.ClTrace.WriteLine("CProvider::ReceivePdu: {0},Content({1}",
@@ -524,7 +524,7 @@ namespace Telvirex.TWS.Server.CTI
                     #region ISC NO Isc SIP pdu read methode
                     else if (m_pbxType == TWS_Constants.EPbxType.eCSTANetwork)
                     {
-                        SIPMessage mess = YTHOn72BVy.parse(stream);
+                        SIPMessage mess = m_receiveSipParser.parse(stream);
                         if (mess is SIPRequest)
                         {
                             TWS_Logger.ClTrace.WriteLine("CProvider::ReceivePdu: {0},Content({1}",
@@ -542,8 +542,8 @@ namespace Telvirex.TWS.Server.CTI
                     else if (m_pbxType == TWS_Constants.EPbxType.eCSTAUCM80)
                     {
                         IPEndPoint RemoteIPEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                        JXvOkifFHh = udpClient.Receive(ref RemoteIPEndPoint);
-                        SIPMessage mess = YTHOn72BVy.parse(JXvOkifFHh);
+                        m_udpReceiveBuffer = udpClient.Receive(ref RemoteIPEndPoint);
+                        SIPMessage mess = m_receiveSipParser.parse(m_udpReceiveBuffer);
                         if (mess is SIPRequest)
                         {
                             TWS_Logger.ClTrace.WriteLine("CProvider::ReceivePdu: {0},Content({1}",

@@ -57,9 +57,9 @@ namespace Telvirex.TWS.Server.CTI
 
             sipReq.addHeader(getMyUa());
 
-            if (s2pZMCNEiL != null)
+            if (m_sipGruu != null)
             {
-                sipReq.addHeader(headerFactory.createHeader("X-UnaUserInfo", s2pZMCNEiL));
+                sipReq.addHeader(headerFactory.createHeader("X-UnaUserInfo", m_sipGruu));
             }
 
             sipReq.addHeader(headerFactory.createContentDispositionHeader("by-away"));
@@ -79,7 +79,7 @@ namespace Telvirex.TWS.Server.CTI
                 SendPDUToDevice(data, sipDialog.networkClient);
             }
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipReq.ToString(), "CSTA:");
             }
@@ -107,10 +107,10 @@ namespace Telvirex.TWS.Server.CTI
             }
 
             // remove all others device dialogs
-            foreach (CSipCSTADialog old in J5QOXV4cef.Values.Where(cSipCSTADialog => cSipCSTADialog.device == device).ToArray())
+            foreach (CSipCSTADialog old in m_sipCstaDialogs.Values.Where(cSipCSTADialog => cSipCSTADialog.device == device).ToArray())
             {
                 TWS_Logger.ClTrace.WriteLine("Removed SIP INFO dialog for device {0}", device);
-                J5QOXV4cef.Remove(old.callId);
+                m_sipCstaDialogs.Remove(old.callId);
             }
 
             var headerFactory = new HeaderFactory();
@@ -153,9 +153,9 @@ namespace Telvirex.TWS.Server.CTI
             sipReq.addHeader(headerFactory.createContentDispositionHeader("by-away"));
             sipReq.addHeader(headerFactory.createMaxForwardsHeader(70));
 
-            J5QOXV4cef.Add(newSipDialog.callId, newSipDialog);
+            m_sipCstaDialogs.Add(newSipDialog.callId, newSipDialog);
 
-            if (J5QOXV4cef.Count() > tR2ZKbnXE9.Count())
+            if (m_sipCstaDialogs.Count() > m_sipRegisterDialogs.Count())
             {
                 TWS_Logger.ClTrace.WriteLine("Warning old SIP INFO invites for device {0} are perhaps not removed.", device);
             }
@@ -170,7 +170,7 @@ namespace Telvirex.TWS.Server.CTI
             byte[] data = sipReq.encodeAsBytes();
             SendPDUToDevice(data, networkConnection);
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipReq.ToString(), "CSTA:");
             }
@@ -227,7 +227,7 @@ namespace Telvirex.TWS.Server.CTI
             sipReq.addHeader(headerFactory.createContentDispositionHeader("by-away"));
             sipReq.addHeader(headerFactory.createMaxForwardsHeader(70));
 
-            J5QOXV4cef.Add(originalSipDialog.callId, originalSipDialog);
+            m_sipCstaDialogs.Add(originalSipDialog.callId, originalSipDialog);
 
             // set the request content
             ContentType contentTypeHeader = headerFactory.createContentTypeHeader("application", "csta+xml");
@@ -239,7 +239,7 @@ namespace Telvirex.TWS.Server.CTI
             byte[] data = sipReq.encodeAsBytes();
             SendPDUToDevice(data, networkConnection);
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipReq.ToString(), "CSTA:");
             }
@@ -281,7 +281,7 @@ namespace Telvirex.TWS.Server.CTI
             sipReq.addHeader(headerFactory.createContentDispositionHeader("by-away"));
             sipReq.addHeader(headerFactory.createMaxForwardsHeader(70));
 
-            J5QOXV4cef.Add(sipDialog.callId, sipDialog);
+            m_sipCstaDialogs.Add(sipDialog.callId, sipDialog);
 
             // set the request content
             ContentType contentTypeHeader = headerFactory.createContentTypeHeader("application", "csta+xml");
@@ -293,7 +293,7 @@ namespace Telvirex.TWS.Server.CTI
             byte[] data = sipReq.encodeAsBytes();
             SendPDU(data);
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipReq.ToString(), "CSTA:");
             }
@@ -335,9 +335,9 @@ namespace Telvirex.TWS.Server.CTI
 
             sipReq.addHeader(getMyUa());
 
-            if (s2pZMCNEiL != null)
+            if (m_sipGruu != null)
             {
-                sipReq.addHeader(headerFactory.createHeader("X-UnaUserInfo", s2pZMCNEiL));
+                sipReq.addHeader(headerFactory.createHeader("X-UnaUserInfo", m_sipGruu));
             }
 
             sipReq.addHeader(headerFactory.createContentDispositionHeader("by-away"));
@@ -361,7 +361,7 @@ namespace Telvirex.TWS.Server.CTI
                 SendPDUToDevice(data, sipDialog.networkClient);
             }
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipReq.ToString(), "CSTA:");
             }
@@ -412,7 +412,7 @@ namespace Telvirex.TWS.Server.CTI
                 SendPDUToDevice(data, sipDialog.networkClient);
             }
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipReq.ToString(), "CSTA:");
             }
@@ -423,7 +423,7 @@ namespace Telvirex.TWS.Server.CTI
             byte[] data = sipReq.createResponse(200).encodeAsBytes();
             SendPDU(data);
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipReq.ToString(), "CSTA:");
             }
@@ -445,7 +445,7 @@ namespace Telvirex.TWS.Server.CTI
 
             SendPDUToDevice(data, networkConnection);
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipResp.ToString(), "CSTA:");
             }
@@ -460,7 +460,7 @@ namespace Telvirex.TWS.Server.CTI
 
             SendPDUToDevice(data, networkConnection);
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(sipResp.ToString(), "CSTA:");
             }

@@ -24,8 +24,8 @@ namespace Telvirex.TWS.Server.CTI
     {
         public object m_providerKey
         {
-            get { return GWyOl2CyCR; }
-            set { GWyOl2CyCR = value; }
+            get { return p_providerKey; }
+            set { p_providerKey = value; }
         }
 
 
@@ -47,21 +47,21 @@ namespace Telvirex.TWS.Server.CTI
                     {
                         TWS_Logger.ClTrace.WriteLine("接收到TCP请求关闭的消息，设备信息[device:{0}],连接ID:{1}", registerDialog.device,registerDialog.remoteEP);
                     }
-                        tR2ZKbnXE9.TryRemove(registerDialog.callId, out registerDialog);
+                        m_sipRegisterDialogs.TryRemove(registerDialog.callId, out registerDialog);
                     CSipCSTADialog d = getSipDialogByDevice(registerDialog.device);
                     if (d != null )
-                        J5QOXV4cef.Remove(d.callId);
+                        m_sipCstaDialogs.Remove(d.callId);
 
                         OutOfServiceEvent outofserveice = new OutOfServiceEvent();
                     outofserveice.Cause = 99;
-                    hJyOdJEY3d.Encode(outofserveice);
-                    Byte[] curReceiveCSTAPDU = (hJyOdJEY3d.Data);
+                    m_xmlEd3Encoder.Encode(outofserveice);
+                    Byte[] curReceiveCSTAPDU = (m_xmlEd3Encoder.Data);
                     ProviderEventArgs e = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, registerDialog.device, -1, curReceiveCSTAPDU, curReceiveCSTAPDU.Length);
                     OnEvent(e);
                     return;
                 }
                 SIPMessage sipMessage = _sipMessage as SIPMessage;
-                if (ksIOu3iQWe)
+                if (bSipParserTrace)
                 {
                     printSipProviderMessage(sipMessage.ToString(), "接收");
                 }
@@ -121,18 +121,18 @@ namespace Telvirex.TWS.Server.CTI
                                 d.networkClient = networkClient;
                                 d.remoteEP = (networkClient as myTcpClient).Client.RemoteEndPoint.ToString();
                                 CSipCSTADialog registerDialog = getSipRegisterDialogByDevice(d.device);
-                                if(registerDialog!=null && tR2ZKbnXE9.ContainsKey(registerDialog.callId))
+                                if(registerDialog!=null && m_sipRegisterDialogs.ContainsKey(registerDialog.callId))
                                 {
-                                    tR2ZKbnXE9.TryRemove(registerDialog.callId, out registerDialog);
+                                    m_sipRegisterDialogs.TryRemove(registerDialog.callId, out registerDialog);
                                 }
-                                tR2ZKbnXE9.TryAdd(callId, d);
+                                m_sipRegisterDialogs.TryAdd(callId, d);
 
                                    BackInServiceEvent backInServiceEvent = new BackInServiceEvent();
                                 ((DeviceID)backInServiceEvent.Device.Choice.DeviceIdentifier).Number = d.device;
                                 backInServiceEvent.Cause = 3;
                                 backInServiceEvent.MonitorCrossRefID = d.device;
-                                hJyOdJEY3d.Encode(backInServiceEvent);
-                                Byte[] curReceiveCSTAPDU = (hJyOdJEY3d.Data);
+                                m_xmlEd3Encoder.Encode(backInServiceEvent);
+                                Byte[] curReceiveCSTAPDU = (m_xmlEd3Encoder.Data);
                                 long invokeIDByXMLDevice = getInvokeID(d.device, sipRequest.getCSeqNumber());
                                 ProviderEventArgs e = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, d.device, invokeIDByXMLDevice, curReceiveCSTAPDU, curReceiveCSTAPDU.Length);
                                 OnEvent(e);
@@ -195,12 +195,12 @@ namespace Telvirex.TWS.Server.CTI
                                 ((DeviceID)outofserveice.Device.Choice.DeviceIdentifier).Number = dialog.device;
                                 outofserveice.Cause = 57;
                                 outofserveice.MonitorCrossRefID = dialog.device;
-                                hJyOdJEY3d.Encode(outofserveice);
-                                Byte[] curReceiveCSTAPDU = (hJyOdJEY3d.Data);
+                                m_xmlEd3Encoder.Encode(outofserveice);
+                                Byte[] curReceiveCSTAPDU = (m_xmlEd3Encoder.Data);
                                 long invokeIDByXMLDevice = getInvokeID(dialog.device, req.getCSeqNumber());
                                 ProviderEventArgs e = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, dialog.device, invokeIDByXMLDevice, curReceiveCSTAPDU, curReceiveCSTAPDU.Length);
                                 OnEvent(e);
-                                J5QOXV4cef.Remove(dialog.callId);
+                                m_sipCstaDialogs.Remove(dialog.callId);
                             }
                         }
                     }
@@ -249,17 +249,17 @@ namespace Telvirex.TWS.Server.CTI
                             else if (method == Method.INVITE)
                             {//接收到服务器确认OK信息
                                 String exp = resp.getExpires().getValue();
-                                poSZcqpxeg = Convert.ToInt32(exp) * 1000 - 10000;
+                                m_sipRegisterRefreshPeriod = Convert.ToInt32(exp) * 1000 - 10000;
                                 SIPHeader contactHeader = resp.getHeader("Contact");
                                 if (contactHeader != null)
                                 {
-                                    s2pZMCNEiL = contactHeader.getValue();
+                                    m_sipGruu = contactHeader.getValue();
                                 }
 
                             }
                             else if (method == Method.BYE)
                             {//remove register dialog when receiving SBC BYE-OK
-                                J5QOXV4cef.Remove(dialog.callId);
+                                m_sipCstaDialogs.Remove(dialog.callId);
                                 
                             }
 
@@ -269,7 +269,7 @@ namespace Telvirex.TWS.Server.CTI
                             if (method == Method.INVITE)
                             {
                                 String exp = resp.getMinExpires().getValue();
-                                poSZcqpxeg = Convert.ToInt32(exp) * 1000 - 10000;
+                                m_sipRegisterRefreshPeriod = Convert.ToInt32(exp) * 1000 - 10000;
                             }
                         }
                         else if (resp.getStatusCode() == 481)
@@ -280,12 +280,12 @@ namespace Telvirex.TWS.Server.CTI
                                 ((DeviceID)outofserveice.Device.Choice.DeviceIdentifier).Number = dialog.device;
                                 outofserveice.Cause = 57;
                                 outofserveice.MonitorCrossRefID = dialog.device;
-                                hJyOdJEY3d.Encode(outofserveice);
-                                Byte[] curReceiveCSTAPDU = (hJyOdJEY3d.Data);
+                                m_xmlEd3Encoder.Encode(outofserveice);
+                                Byte[] curReceiveCSTAPDU = (m_xmlEd3Encoder.Data);
                                 long invokeIDByXMLDevice = getInvokeID(dialog.device, resp.getCSeqNumber());
                                 ProviderEventArgs e = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, dialog.device, invokeIDByXMLDevice, curReceiveCSTAPDU, curReceiveCSTAPDU.Length);
                                 OnEvent(e);
-                                J5QOXV4cef.Remove(dialog.callId);
+                                m_sipCstaDialogs.Remove(dialog.callId);
                             }
                         }
                         else if (resp.getStatusCode() == 404)
@@ -296,12 +296,12 @@ namespace Telvirex.TWS.Server.CTI
                                 ((DeviceID)outofserveice.Device.Choice.DeviceIdentifier).Number = dialog.device;
                                 outofserveice.Cause = 99;
                                 outofserveice.MonitorCrossRefID = dialog.device;
-                                hJyOdJEY3d.Encode(outofserveice);
-                                Byte[] curReceiveCSTAPDU = (hJyOdJEY3d.Data);
+                                m_xmlEd3Encoder.Encode(outofserveice);
+                                Byte[] curReceiveCSTAPDU = (m_xmlEd3Encoder.Data);
                                 long invokeIDByXMLDevice = getInvokeID(dialog.device, resp.getCSeqNumber());
                                 ProviderEventArgs e = new ProviderEventArgs(m_Id, m_pbxType, m_pbxLink.Ip, dialog.device, invokeIDByXMLDevice, curReceiveCSTAPDU, curReceiveCSTAPDU.Length);
                                 OnEvent(e);
-                                J5QOXV4cef.Remove(dialog.callId);
+                                m_sipCstaDialogs.Remove(dialog.callId);
                             }
                         }
                     }
@@ -393,7 +393,7 @@ namespace Telvirex.TWS.Server.CTI
 
 
 
-            if (ksIOu3iQWe)
+            if (bSipParserTrace)
             {
                 printSipProviderMessage(req.ToString(), "发送");
             }

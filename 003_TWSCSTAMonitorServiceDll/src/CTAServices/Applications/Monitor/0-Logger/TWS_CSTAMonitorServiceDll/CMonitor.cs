@@ -328,7 +328,7 @@ namespace Telvirex.TWS.Server.CTI
 			}
 			string identInEntrete = "[" + m_domain.Name + "] Device " + device + " : " + InOut + " Server " + providerIp;
 
-			lock (h0yvgFwbjF)
+			lock (m_pduTraceLock)
 			{
 				try
 				{
@@ -370,7 +370,7 @@ namespace Telvirex.TWS.Server.CTI
 			string device = "0";
 			string identInEntrete = "[" + m_domain.Name + "] Device " + device + " : " + InOut + " Server " + providerIp;
 
-			lock (h0yvgFwbjF)
+			lock (m_pduTraceLock)
 			{
 				try
 				{

@@ -36,13 +36,13 @@ namespace Telvirex.TWS.Server.CTI
                 networkStream = tcpClient.GetStream();
             }
 
-            ksIOu3iQWe = CContext.Controllers.Parameters.GetValue<bool>("UA_CSTA_PARSER_TRACE", false);
-            if (ksIOu3iQWe == true)
+            bSipParserTrace = CContext.Controllers.Parameters.GetValue<bool>("UA_CSTA_PARSER_TRACE", false);
+            if (bSipParserTrace == true)
             {
-                nubO1EEmVf = new CParserExceptionTrace(tcpClient.Client.RemoteEndPoint.ToString(), ksIOu3iQWe);
-                EldOAlTMlV = new CParserTrace(tcpClient.Client.RemoteEndPoint.ToString(), ksIOu3iQWe);
-                parser.setExceptionListener(nubO1EEmVf);
-                parser.setExceptionListener(EldOAlTMlV);
+                tcpExceptionTrace = new CParserExceptionTrace(tcpClient.Client.RemoteEndPoint.ToString(), bSipParserTrace);
+                tcpParserTrace = new CParserTrace(tcpClient.Client.RemoteEndPoint.ToString(), bSipParserTrace);
+                parser.setExceptionListener(tcpExceptionTrace);
+                parser.setExceptionListener(tcpParserTrace);
             }
 
             ClTrace.WriteLine("---------------------------Tcp thread start ---------------------------");
@@ -473,7 +473,7 @@ namespace Telvirex.TWS.Server.CTI
             RequestSystemStatus cstaRequest = new RequestSystemStatus();
 
 
-            hJyOdJEY3d.Encode(cstaRequest);
+            m_xmlEd3Encoder.Encode(cstaRequest);
             SendXmlEd3PDU(cstaRequest);
 
             return true;
@@ -494,9 +494,9 @@ namespace Telvirex.TWS.Server.CTI
                 }
                 // fermer toutes les connection
 
-                lock (J5QOXV4cef)
+                lock (m_sipCstaDialogs)
                 {
-                    foreach (CSipCSTADialog _csipDialog in tR2ZKbnXE9.Values)
+                    foreach (CSipCSTADialog _csipDialog in m_sipRegisterDialogs.Values)
                     {
                         if (_csipDialog.networkClient != null)
                         {
@@ -512,7 +512,7 @@ namespace Telvirex.TWS.Server.CTI
 
             }
 
-            tR2ZKbnXE9.Clear();
+            m_sipRegisterDialogs.Clear();
 
             switch (m_pbxType)
             {
@@ -628,7 +628,7 @@ namespace Telvirex.TWS.Server.CTI
 
         public void printSipProviderMessage(string mess, string inout)
         {
-            lock (sCRZZhDbn6)
+            lock (sipMessageLogLock)
             {
                 try
                 {
@@ -654,7 +654,7 @@ namespace Telvirex.TWS.Server.CTI
 
                     LogWriter.WriteLine(mess);
                     LogWriter.Close();
-                    YYOZvYvbRD++;
+                    sipMessageLogCount++;
                 }
                 catch (Exception e)
                 {
@@ -669,9 +669,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             CSipCSTADialog _sipDialog = null;
 
-            lock (J5QOXV4cef)
+            lock (m_sipCstaDialogs)
             {
-                foreach (CSipCSTADialog _csipDialog in J5QOXV4cef.Values)
+                foreach (CSipCSTADialog _csipDialog in m_sipCstaDialogs.Values)
                 {
                     if (_csipDialog.callId == callId)
                     {
@@ -688,9 +688,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             CSipCSTADialog _sipDialog = null;
 
-            lock (J5QOXV4cef)
+            lock (m_sipCstaDialogs)
             {
-                foreach (CSipCSTADialog _csipDialog in tR2ZKbnXE9.Values)
+                foreach (CSipCSTADialog _csipDialog in m_sipRegisterDialogs.Values)
                 {
                     if (_csipDialog.callId == callId)
                     {
@@ -706,9 +706,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             CSipCSTADialog _sipDialog = null;
 
-            lock (J5QOXV4cef)
+            lock (m_sipCstaDialogs)
             {
-                foreach (CSipCSTADialog _csipDialog in tR2ZKbnXE9.Values)
+                foreach (CSipCSTADialog _csipDialog in m_sipRegisterDialogs.Values)
                 {
                     if (_csipDialog.networkClient == tcpClient)
                     {
@@ -727,9 +727,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             CSipCSTADialog _sipDialog = null;
 
-            lock (J5QOXV4cef)
+            lock (m_sipCstaDialogs)
             {
-                foreach (CSipCSTADialog _csipDialog in J5QOXV4cef.Values)
+                foreach (CSipCSTADialog _csipDialog in m_sipCstaDialogs.Values)
                 {
                     if (_csipDialog.device == device)
                     {
@@ -747,9 +747,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             CSipCSTADialog _sipDialog = null;
 
-            lock (J5QOXV4cef)
+            lock (m_sipCstaDialogs)
             {
-                foreach (CSipCSTADialog _csipDialog in tR2ZKbnXE9.Values)
+                foreach (CSipCSTADialog _csipDialog in m_sipRegisterDialogs.Values)
                 {
                     if (_csipDialog.device == device)
                     {
@@ -765,9 +765,9 @@ namespace Telvirex.TWS.Server.CTI
         {
             string device = null;
 
-            lock (J5QOXV4cef)
+            lock (m_sipCstaDialogs)
             {
-                foreach (CSipCSTADialog _csipDialog in J5QOXV4cef.Values)
+                foreach (CSipCSTADialog _csipDialog in m_sipCstaDialogs.Values)
                 {
                     if (_csipDialog.callId == callId)
                     {
@@ -796,8 +796,8 @@ namespace Telvirex.TWS.Server.CTI
                 try
                 {
 
-                    hJyOdJEY3d.Encode(objPdu as Unigone.Asn1RT.Type.Asn1Type);
-                    byte[] notify = hJyOdJEY3d.Data;
+                    m_xmlEd3Encoder.Encode(objPdu as Unigone.Asn1RT.Type.Asn1Type);
+                    byte[] notify = m_xmlEd3Encoder.Data;
                     bytes = Encoding.UTF8.GetString(notify);
                     if (m_pbxType == EPbxType.UA_CSTA)
                     {
@@ -831,8 +831,8 @@ namespace Telvirex.TWS.Server.CTI
                     ClTrace.WriteLine("---------------------------SENDING SIP MESSAGE for DEVICE---------------------------{0}", device);
                     try
                     {
-                        hJyOdJEY3d.Encode(objPdu as Unigone.Asn1RT.Type.Asn1Type);
-                        byte[] notify = hJyOdJEY3d.Data;
+                        m_xmlEd3Encoder.Encode(objPdu as Unigone.Asn1RT.Type.Asn1Type);
+                        byte[] notify = m_xmlEd3Encoder.Data;
                         bytes = Encoding.UTF8.GetString(notify);
 
                         m_InvokeID = SendSipInvite(device, bytes);
@@ -860,8 +860,8 @@ namespace Telvirex.TWS.Server.CTI
                     ClTrace.WriteLine("---------------------------SENDING SIP MESSAGE for DEVICE---------------------------{0}", device);
                     try
                     {
-                        hJyOdJEY3d.Encode(objPdu as Unigone.Asn1RT.Type.Asn1Type);
-                        byte[] notify = hJyOdJEY3d.Data;
+                        m_xmlEd3Encoder.Encode(objPdu as Unigone.Asn1RT.Type.Asn1Type);
+                        byte[] notify = m_xmlEd3Encoder.Data;
                         bytes = Encoding.UTF8.GetString(notify);
                         m_InvokeID = SendSipReInvite(device, bytes);
 
