@@ -213,7 +213,7 @@ namespace Telvirex.TWS.Server.SIP
 
 				CGenericConnection.updateQueueSpeakerInfo(gc);
 
-				//datas for calltree - fixed issue #427776
+				//datas for calltree
 				if (gc.genericForwardedUser != null)
 				{
 					gc.setAnsweringSpeakerCallLog(gc.m_domainGuid, gc.m_connectionDirection, gc.genericForwardedUser.m_publicUserNumber);

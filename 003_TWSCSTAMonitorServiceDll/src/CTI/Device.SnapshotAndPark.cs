@@ -457,7 +457,7 @@ namespace  Telvirex.TWS.Server.CTI
 
 
             if (m_currentInvId == -1)
-                DevicePrintPdu(m_cstap3pdu, "Error Msg With m_currentInvId -1: "); // TestLogFailure #270
+                DevicePrintPdu(m_cstap3pdu, "Error Msg With m_currentInvId -1: ");
 
             // Send PDU
             m_currentInvId = m_provider.SendPDU(m_cstap3pdu);
@@ -568,7 +568,7 @@ namespace  Telvirex.TWS.Server.CTI
 
 
                      if (m_currentInvId == -1)
-                         DevicePrintPdu(m_cstap3pdu, "Error Msg With m_currentInvId -1: "); // TestLogFailure #270
+                         DevicePrintPdu(m_cstap3pdu, "Error Msg With m_currentInvId -1: ");
 
                      // Send PDU
                      m_currentInvId = m_provider.SendPDU(m_cstap3pdu);

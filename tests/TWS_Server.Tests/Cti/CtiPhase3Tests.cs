@@ -150,7 +150,7 @@ namespace TWS_Server.Tests
             }
         }
 
-        /// <summary>Issue 17: the toolkit web service's call control reaches the CTI monitor of the token's user.</summary>
+        /// <summary>The toolkit web service's call control reaches the CTI monitor of the token's user.</summary>
         [Fact]
         public void Toolkit_MakeCallAndClearOverHttp_ReachTheCtiMonitorsPbx()
         {
