@@ -486,8 +486,6 @@ namespace Telvirex.TWS.Server.SIP
                 if (astRequests.ContainsKey(requestId))
                 {
                     CRequestQueue requestQueue = astRequests[requestId];
-                    if (requestQueue.evt == null)
-                        requestQueue.evt = new AutoResetEvent(false);
                     if (!requestQueue.evt.WaitOne(5000, false))
                     {
                         err = EError.ProviderResponseTimeout;

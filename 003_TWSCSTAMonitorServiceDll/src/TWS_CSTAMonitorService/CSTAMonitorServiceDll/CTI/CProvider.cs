@@ -182,10 +182,6 @@ namespace Telvirex.TWS.Server.CTI
         {
             if (networkConnection == null)
                 return;
-            if (networkConnection is System.Net.Sockets.TcpClient)
-            {
-                var end = (networkConnection as System.Net.Sockets.TcpClient).Client.RemoteEndPoint;
-            }
 
             var sipDialog = getSipRegisterDialogByDevice(device);
             if (sipDialog == null)
