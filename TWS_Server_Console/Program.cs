@@ -23,6 +23,10 @@ namespace TWS_Server_Console
 
         public static void Start()
         {
+            // Mono's WCF HTTP hosts (the toolkit's, the phone links' REST hosts) each keep thread-pool threads waiting for requests:
+            // the pool starts with enough threads for them and for the program's own work (a PJSIP play's timer ran 5 s late on 2 cores)
+            ThreadPool.GetMinThreads(out int workers, out int completionPorts);
+            ThreadPool.SetMinThreads(Math.Max(workers, 32), completionPorts);
             var settings = ConfigurationManager.AppSettings;
             var ports = new Dictionary<string, int>();
             foreach (string key in settings.AllKeys)
