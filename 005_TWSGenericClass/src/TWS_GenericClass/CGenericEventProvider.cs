@@ -14,8 +14,8 @@ namespace Telvirex.TWS.GenericClass
 {
     /// <summary>The server's event hub: the services hand it their events (sendGenericEvent), and it sends each one as JSON,
     /// one message ending with the static delimiter, to every client connected to the event service's port (Ports "JSON").
-    /// The clients send their own events the same way (CEventManager.SendGenericEvent): each message with an eventType goes on to
-    /// every client; the others (a client's first message, which announces it) are logged.</summary>
+    /// The clients send their own events the same way (CEventManager.SendGenericEvent): each message with an eventType from a client
+    /// that announced a stored token goes on to every client; the others (a client's first message, which announces it) are logged.</summary>
     public class CGenericEventProvider : IGenericEventProvider
     {
         private readonly List<Socket> m_clients = new List<Socket>();
@@ -115,6 +115,7 @@ namespace Telvirex.TWS.GenericClass
         {
             var message = new List<byte>();
             var buffer = new byte[8192];
+            bool announced = false;
             try
             {
                 int read;
@@ -127,7 +128,7 @@ namespace Telvirex.TWS.GenericClass
                             message.Add(buffer[i]);
                             continue;
                         }
-                        Relay(Encoding.UTF8.GetString(message.ToArray()));
+                        Relay(Encoding.UTF8.GetString(message.ToArray()), ref announced);
                         message.Clear();
                     }
                 }
@@ -138,21 +139,27 @@ namespace Telvirex.TWS.GenericClass
             }
         }
 
-        private void Relay(string json)
+        private void Relay(string json, ref bool announced)
         {
             string eventType = null;
+            string token = null;
             try
             {
-                eventType = (string)Newtonsoft.Json.Linq.JObject.Parse(json)["eventType"];
+                var message = Newtonsoft.Json.Linq.JObject.Parse(json);
+                eventType = (string)message["eventType"];
+                token = (string)message["token"];
             }
             catch (JsonException)
             {
             }
 
-            if (eventType != null)
+            if (eventType != null && announced)
                 Send(json);
             else
+            {
+                announced = announced || (token != null && CContext.Database.Queryable<TWS_Database.CToken>().Any(t => t.Guid == token));
                 CLogger.Info("CGenericEventProvider: a client says {0}", json);
+            }
         }
     }
 }

@@ -51,6 +51,7 @@ namespace TWS_Server.Tests
             try
             {
                 EventPort(CContext.Ports[EPortsName.JSON.ToString()]);
+                CContext.Database.Save(User().Token);
                 var manager = new CEventManager(User(), EApplication.EApplication_TWS, "ManagerTests");
                 Assert.True(manager.IsConnected);
                 Assert.Equal("127.0.0.1", manager.LocalIp);
@@ -87,6 +88,33 @@ namespace TWS_Server.Tests
             finally
             {
                 GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister(recipient);
+                TWS_Server_Console.Program.Stop();
+            }
+        }
+
+        [Fact]
+        public void Events_OfAClientThatAnnouncedNoStoredToken_AreNotRelayed()
+        {
+            TWS_Server_Console.Program.Start();
+            try
+            {
+                CContext.Database.Save(User().Token);
+                int port = CContext.Ports[EPortsName.JSON.ToString()];
+                using (var listener = new JsonSocketClient(port))
+                using (var stranger = new JsonSocketClient(port))
+                using (var client = new JsonSocketClient(port))
+                {
+                    stranger.Send(new { token = "token-unknown" });
+                    stranger.Send(new { eventType = "NotificationEvent", objectName = "stranger" });
+                    client.Send(new { token = "token-sip-210" });
+                    client.Send(new { eventType = "NotificationEvent", objectName = "client" });
+                    Func<Newtonsoft.Json.Linq.JObject, bool> notification = m => (string)m["eventType"] == "NotificationEvent";
+                    Assert.Equal("client", (string)listener.Next(notification)["objectName"]);
+                    Assert.Throws<Xunit.Sdk.XunitException>(() => listener.Next(notification, 1));
+                }
+            }
+            finally
+            {
                 TWS_Server_Console.Program.Stop();
             }
         }
