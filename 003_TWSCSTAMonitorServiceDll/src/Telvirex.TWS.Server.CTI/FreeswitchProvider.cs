@@ -91,7 +91,11 @@ namespace Telvirex.TWS.Server.CTI
 
                 MessageObservable.Remove(rezAuth);
 
-
+                if (!rezAuth.idOk())
+                {
+                    agentClient.Stop();
+                    return false;
+                }
 
                 bytesPacket = Encoding.ASCII.GetBytes($"event plain {MessageParser.ToUpperWithUnderscores(EventName.ChannelState.ToString())}\n\n");
                 responseMsg = MessageSourceObservable.Where(x => x.ContenType == "command/reply").FirstAsync().GetAwaiter();

@@ -52,6 +52,27 @@ namespace TWS_Server.Tests
             }
         }
 
+        [Fact]
+        public void Start_WithAPasswordThatTheSwitchRefuses_TheLinkIsNotConnected()
+        {
+            Seeded();
+            var freeswitch = new EventSocket(8021, "not-ClueCon");
+            freeswitch.Start();
+            var console = new TestContext.ConsoleCapture();
+            TWS_Server_Console.Program.Start();
+            try
+            {
+                Assert.True(WaitFor(() => console.ToString().Contains("Freeswitch 127.0.0.1:8021 not connected"), 30), "the refused link is taken as connected");
+                Assert.Equal(new[] { "auth ClueCon" }, freeswitch.Commands);
+            }
+            finally
+            {
+                TWS_Server_Console.Program.Stop();
+                console.Dispose();
+                freeswitch.Stop();
+            }
+        }
+
         /// <summary>The program fills an empty database from its seed: the database that other tests left is removed when it lacks the
         /// seed's Freeswitch domain.</summary>
         private static void Seeded()
