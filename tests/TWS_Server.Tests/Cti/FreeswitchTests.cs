@@ -73,6 +73,14 @@ namespace TWS_Server.Tests
             }
         }
 
+        [Fact]
+        public void Parser_ABodyWithAnAccentEndsAtItsContentLengthInBytes()
+        {
+            var parser = new MessageParser();
+            Assert.Null(parser.addLine("Content-Type: api/response\nContent-Length: 11\n\n"));
+            Assert.NotNull(parser.addLine("-ERR Zoë\n\n"));
+        }
+
         /// <summary>The program fills an empty database from its seed: the database that other tests left is removed when it lacks the
         /// seed's Freeswitch domain.</summary>
         private static void Seeded()

@@ -32,7 +32,7 @@ namespace Telvirex.TWS.Server.CTI
             }
             else if (BodyToWait >0)
             {
-                BodyToWait = BodyToWait - frame.Length;
+                BodyToWait = BodyToWait - Encoding.UTF8.GetByteCount(frame);
                 msg.AddBody(frame);
                 if (BodyToWait <= 0)
                     c = true;
