@@ -22,7 +22,7 @@ namespace TWS_Server_Console
         private static WebServiceHost s_toolkitHost;
 
         /// <summary>After the monitors (they are in CToolkitWebSvc.Monitors): the toolkit web service at http://host:Port.Toolkit/Toolkit/,
-        /// each operation a GET with its parameters in the query string (TWS_SetAllForwards: POST, its parameters wrapped in the body).</summary>
+        /// each operation a GET with its parameters in the query string (TWS_SetAllForwards, TWS_AgentLogin and TWS_AgentLogout: POST, their parameters wrapped in the body).</summary>
         static partial void StartToolkit()
         {
             Toolkit = new CToolkitWebSvc(EventProvider);

@@ -735,11 +735,11 @@ namespace TWS_ToolkitWebSvc {
         /// <param name="agentGroup">The agentsgroup</param>
         /// <param name="password">The password</param>
         /// <returns></returns>
-        [WebInvoke(Method = "GET")]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest)]
         [OperationContract]
         int TWS_AgentLogin(string tokenGuid, string szDevice, string agentDevice, string agentID, string agentGroup, string password);
 
-        [WebInvoke(Method = "GET")]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest)]
         [OperationContract]
         int TWS_AgentLogout(string tokenGuid, string szDevice, string agentID, string password);
 

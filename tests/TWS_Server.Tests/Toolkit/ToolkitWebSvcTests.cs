@@ -120,6 +120,8 @@ namespace TWS_Server.Tests
                     Assert.Equal("true", Get("TWS_QueryDeviceForwardInfoByDevice", Q(Phone)).Field("Busy").Attributes().Single(a => a.Name.LocalName == "nil").Value);
 
                     Assert.Equal(-1, GetInt("TWS_QueryAgentState", Q(Phone)));
+                    // the agent's password goes in the body of a POST
+                    Assert.Equal((int)EError.ErrorFunctionFailed, int.Parse(Post("TWS_AgentLogin", $"{{\"tokenGuid\":\"{Token}\",\"szDevice\":\"{Phone}\",\"agentDevice\":\"{Phone}\",\"agentID\":\"A1\",\"agentGroup\":\"G1\",\"password\":\"1234\"}}").Value));
                     Assert.Empty(Get("TWS_GetMyDeviceSetList", Q(Phone)).Elements());
                 }
                 finally
