@@ -700,7 +700,7 @@ namespace Telvirex.TWS.Server.CTI
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://{ip}/servlet?key=".Replace("{ip}", dialog.ip) + number);
                     request.Method = "GET";
 
-                    request.Credentials = new NetworkCredential("admin", "admin");
+                    request.Credentials = new NetworkCredential(myProvider.m_pbxLink.Username, myProvider.m_pbxLink.Password);
 
                     ClTrace.WriteLine(@"Send Call {0} to :{1}", device, number);
 
@@ -719,7 +719,7 @@ namespace Telvirex.TWS.Server.CTI
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://{ip}/servlet?command=busyidle".Replace("{ip}", dialog.ip));
                     request.Method = "GET";
 
-                    request.Credentials = new NetworkCredential("admin", "admin");
+                    request.Credentials = new NetworkCredential(myProvider.m_pbxLink.Username, myProvider.m_pbxLink.Password);
 
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
@@ -755,7 +755,7 @@ namespace Telvirex.TWS.Server.CTI
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://{ip}/servlet?line=1&action=hold".Replace("{ip}", dialog.ip));
                     request.Method = "GET";
 
-                    request.Credentials = new NetworkCredential("admin", "admin");
+                    request.Credentials = new NetworkCredential(myProvider.m_pbxLink.Username, myProvider.m_pbxLink.Password);
 
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
@@ -770,7 +770,7 @@ namespace Telvirex.TWS.Server.CTI
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://{ip}/servlet?line=1&action=hold".Replace("{ip}", dialog.ip));
                     request.Method = "GET";
 
-                    request.Credentials = new NetworkCredential("admin", "admin");
+                    request.Credentials = new NetworkCredential(myProvider.m_pbxLink.Username, myProvider.m_pbxLink.Password);
 
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
@@ -785,7 +785,7 @@ namespace Telvirex.TWS.Server.CTI
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://{ip}/servlet?action=answercall".Replace("{ip}", dialog.ip));
                     request.Method = "GET";
 
-                    request.Credentials = new NetworkCredential("admin", "admin");
+                    request.Credentials = new NetworkCredential(myProvider.m_pbxLink.Username, myProvider.m_pbxLink.Password);
 
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
