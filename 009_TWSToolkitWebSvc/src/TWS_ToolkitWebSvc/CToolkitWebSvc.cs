@@ -25,6 +25,9 @@ namespace TWS_ToolkitWebSvc
         /// <summary>How long an event client's request waits for an event.</summary>
         private const int c_EventWaitMs = 10000;
 
+        /// <summary>An event client that has not asked for its events for this long has gone: it is dropped at the next event.</summary>
+        private const int c_EventClientIdleMs = 60000;
+
         /// <summary>Lifetime of an API key created for a server: a year.</summary>
         private const string c_ApiKeyLifetimeMinutes = "525600";
 
@@ -37,10 +40,11 @@ namespace TWS_ToolkitWebSvc
         [ThreadStatic]
         private static CContact t_user;
 
-        /// <summary>An event client (ConnectToEventService): its user's events, kept until it gets them.</summary>
+        /// <summary>An event client (ConnectToEventService): its user's events, kept until it gets them; when it last asked for them.</summary>
         private class CEventClient
         {
             public string UserGuid;
+            public DateTime LastAsked = DateTime.Now;
             public BlockingCollection<CGenericEvent> Events = new BlockingCollection<CGenericEvent>();
         }
 
@@ -49,6 +53,12 @@ namespace TWS_ToolkitWebSvc
             m_eventProvider = eventProvider;
             m_eventProvider.GenericEventSent += genericEvent =>
             {
+                CEventClient gone;
+                foreach (string idle in m_eventClients.Where(c => (DateTime.Now - c.Value.LastAsked).TotalMilliseconds > c_EventClientIdleMs).Select(c => c.Key).ToArray())
+                {
+                    m_eventClients.TryRemove(idle, out gone);
+                }
+
                 foreach (CEventClient client in m_eventClients.Values.Where(c => c.UserGuid == genericEvent.userGuid))
                 {
                     client.Events.Add(genericEvent);
@@ -577,6 +587,7 @@ namespace TWS_ToolkitWebSvc
         {
             CEventClient client;
             if (eventId == null || !m_eventClients.TryGetValue(eventId, out client)) return null;
+            client.LastAsked = DateTime.Now;
             CGenericEvent genericEvent;
             DateTime end = DateTime.Now.AddMilliseconds(c_EventWaitMs);
             while (client.Events.TryTake(out genericEvent, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
