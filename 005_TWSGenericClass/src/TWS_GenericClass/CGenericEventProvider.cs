@@ -8,6 +8,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using TWS_Constants;
 using TWS_Context;
+using TWS_Database;
 using TWS_Logger;
 
 namespace Telvirex.TWS.GenericClass
@@ -157,7 +158,7 @@ namespace Telvirex.TWS.GenericClass
                 Send(json);
             else
             {
-                announced = announced || (token != null && CContext.Database.Queryable<TWS_Database.CToken>().Any(t => t.Guid == token));
+                announced = announced || (token != null && CContext.Database.Queryable<CToken>().Any(t => t.Guid == token));
                 CLogger.Info("CGenericEventProvider: a client says {0}", json);
             }
         }
